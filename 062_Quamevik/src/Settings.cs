@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+
+class Settings
+{
+    /// <summary>
+    /// This table is shared by all callers and stays null until something assigns it.
+    /// </summary>
+    internal static Dictionary<string, int> Values;
+}
