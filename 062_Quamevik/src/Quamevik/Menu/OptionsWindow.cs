@@ -709,10 +709,10 @@ namespace Quamevik.Menu
 			Rect artworkOuter = new Rect(rect.x + DetailInset, artworkTop, rect.width - 18f, artworkBottom - artworkTop);
 			Well(artworkOuter);
 			// Fixed text rows; the picture is scaled to fit between them.
-			float text = artworkOuter.y + 24f, bottomText = artworkOuter.yMax - 38f;
+			float textTop = artworkOuter.y + 24f, bottomText = artworkOuter.yMax - 38f;
 			GUI.Label(new Rect(artworkOuter.x, artworkOuter.y + 1f, artworkOuter.width, 24f),
 				"Instruction (very important)", artworkCaption);
-			Rect art = new Rect(artworkOuter.x + 6f, text, artworkOuter.width - 12f, bottomText - text);
+			Rect art = new Rect(artworkOuter.x + 6f, textTop, artworkOuter.width - 12f, bottomText - textTop);
 			GUI.DrawTexture(art, artwork, ScaleMode.ScaleToFit);
 			GUI.Label(new Rect(artworkOuter.x, bottomText, artworkOuter.width, 38f),
 				"enable -> fast KSP\ndisable -> slow KSP", artworkCaption);

@@ -1,0 +1,63 @@
+// The program's start: `dotnet out/KSP/KSP.dll [--stock] [--toolbar] [--click TEXT]...`.
+// It runs the startup scenes in order: loading (Instantly), main menu, space centre, flight, back
+// to the main menu, then quits. --stock starts from a stock GameData (this plug-in and Harmony
+// only, copied beside the game folder); --toolbar presses the mod toolbar buttons at the space
+// centre and logs the window they open; each --click presses the control with that text.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string root = AppContext.BaseDirectory;
+            if (args.Contains("--stock")) root = StockCopy(root);
+            var clicks = new List<string>();
+            for (int i = 0; i < args.Length - 1; i++) if (args[i] == "--click") clicks.Add(args[i + 1]);
+            Game.Boot(root);
+            Game.LoadScene(GameScenes.MAINMENU);
+            Game.LoadScene(GameScenes.SPACECENTER);
+            if (args.Contains("--toolbar")) {
+                foreach (var button in Game.Launcher.Buttons.ToList()) {
+                    Debug.Log("[Host] Pressing toolbar button " + (button.texture != null ? button.texture.name : "?"));
+                    button.Press();
+                }
+                Game.Frames(2);
+                Game.DumpGui();
+                foreach (string text in clicks) {
+                    Debug.Log("[Host] Clicking '" + text + "': " + (Game.Click(text) ? "done" : "not shown"));
+                    Game.DumpGui();
+                }
+            }
+            Game.LoadScene(GameScenes.FLIGHT);
+            Game.LoadScene(GameScenes.MAINMENU);
+            Game.Quit();
+            return 0;
+        }
+
+        /// <summary>A game folder beside this one with a stock GameData: Squad, Harmony and this plug-in.</summary>
+        private static string StockCopy(string root)
+        {
+            string stock = Path.GetFullPath(Path.Combine(root, "..", "KSP-stock"));
+            if (Directory.Exists(stock)) Directory.Delete(stock, true);
+            Copy(root, stock, top: true);
+            return stock;
+        }
+
+        private static void Copy(string from, string to, bool top)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string directory in Directory.GetDirectories(from)) {
+                string name = Path.GetFileName(directory);
+                if (Path.GetFileName(from) == "GameData" && name != "Squad" && name != "000_Harmony" && name != "KerbalOverEngineering") continue;
+                Copy(directory, Path.Combine(to, name), false);
+            }
+        }
+    }
+}

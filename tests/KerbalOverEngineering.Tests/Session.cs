@@ -1,0 +1,62 @@
+// One game session per test process: the host stand-in boots out/KSP once and the tests share it
+// (the game keeps static state). Every log line is kept for the tests to read.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace KerbalOverEngineering.Tests
+{
+    public static class Session
+    {
+        private static readonly object gate = new object();
+        private static bool booted;
+        public static readonly List<string> Log = new List<string>();
+
+        public static string RepoRoot {
+            get {
+                string dir = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "Directory.Build.props"))) dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
+        }
+        public static string GameRoot => Path.Combine(RepoRoot, "out", "KSP");
+        public static string PluginData => Path.Combine(GameRoot, "GameData", "KerbalOverEngineering", "PluginData");
+
+        /// <summary>Boots the game once and enters the main menu (Bootstrap loads modules.tsv there).</summary>
+        public static void Start()
+        {
+            lock (gate) {
+                if (booted) return;
+                booted = true;
+                Application.logMessageReceived += (message, trace, type) => { lock (Log) Log.Add(message); };
+                Game.Boot(GameRoot);
+                Game.LoadScene(GameScenes.MAINMENU);
+            }
+        }
+
+        public static bool Logged(string text) { lock (Log) return Log.Any(line => line.Contains(text)); }
+        public static string[] Lines(string text) { lock (Log) return Log.Where(line => line.Contains(text)).ToArray(); }
+
+        /// <summary>Starts the host as its own process (a second game session) and returns its log.</summary>
+        public static string RunHost(string root, params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(root, "KSP.dll"));
+            foreach (string arg in args) info.ArgumentList.Add(arg);
+            using (Process process = Process.Start(info)) {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                return output;
+            }
+        }
+    }
+
+    [CollectionDefinition("Game", DisableParallelization = true)]
+    public sealed class GameCollection { }
+}
