@@ -17,6 +17,19 @@ namespace KerbalOverEngineering.Tests
         private static bool booted;
         public static readonly List<string> Log = new List<string>();
 
+        /// <summary>Plug-in and mod types named by tests resolve to the files in GameData, as in the game.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void ResolveFromGameData()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => {
+                string name = new System.Reflection.AssemblyName(args.Name).Name;
+                var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+                if (loaded != null) return loaded;
+                string file = Directory.GetFiles(Path.Combine(GameRoot, "GameData"), name + ".dll", SearchOption.AllDirectories).FirstOrDefault();
+                return file == null ? null : System.Reflection.Assembly.LoadFrom(file);
+            };
+        }
+
         public static string RepoRoot {
             get {
                 string dir = AppContext.BaseDirectory;
@@ -41,6 +54,19 @@ namespace KerbalOverEngineering.Tests
 
         public static bool Logged(string text) { lock (Log) return Log.Any(line => line.Contains(text)); }
         public static string[] Lines(string text) { lock (Log) return Log.Where(line => line.Contains(text)).ToArray(); }
+
+        /// <summary>A fresh copy of the built game folder, for a second session that changes files.</summary>
+        public static string CopyGame()
+        {
+            string copy = Path.Combine(Path.GetTempPath(), "koe-" + Guid.NewGuid().ToString("N"), "KSP");
+            foreach (string file in Directory.GetFiles(GameRoot, "*", SearchOption.AllDirectories)) {
+                string target = Path.Combine(copy, Path.GetRelativePath(GameRoot, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            File.Delete(Path.Combine(copy, "GameData", "KerbalOverEngineering", "PluginData", "options.cfg"));
+            return copy;
+        }
 
         /// <summary>Starts the host as its own process (a second game session) and returns its log.</summary>
         public static string RunHost(string root, params string[] args)
