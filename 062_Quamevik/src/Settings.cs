@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
-class Settings
+class SettingsValues
 {
     /// <summary>
     /// This table is shared by all callers and stays null until something assigns it.

@@ -34,6 +34,10 @@ namespace Host
             Player.OpenLog(Path.Combine(Root, "KSP.log"));
             AppDomain.CurrentDomain.AssemblyResolve += Resolve;
             string gameData = Path.Combine(Root, "GameData");
+            LayOutExpansions(Path.Combine(gameData, "SquadExpansion"));
+            // The player binary beside the game's data folder (a stand-in file, not Unity's).
+            string player = Path.Combine(Root, "UnityPlayer.dll");
+            if (!File.Exists(player)) File.WriteAllText(player, "UnityPlayer stand-in\n");
             var files = Directory.GetFiles(gameData, "*.dll", SearchOption.AllDirectories)
                 .OrderBy(f => Path.GetFileName(f) == "0Harmony.dll" ? 0 : 1)
                 .ThenBy(f => f.Substring(gameData.Length), StringComparer.OrdinalIgnoreCase).ToList();
@@ -69,8 +73,27 @@ namespace Host
             Create(KSPAddon.Startup.Instantly);
             Create(KSPAddon.Startup.EveryScene);
             Frames(FramesPerScene);
+            // The game's own loaders run once the add-ons have started.
+            var expansions = new GameObject("ExpansionsLoader");
+            expansions.AddComponent<Expansions.ExpansionsLoader>();
+            UnityEngine.Object.DontDestroyOnLoad(expansions);
+            Frames(FramesPerScene);
             GameEvents.OnGameDatabaseLoaded.Fire();
             Frames(FramesPerScene);
+        }
+
+        /// <summary>The DLC bundles of the game install (stand-in content), written once.</summary>
+        private static void LayOutExpansions(string root)
+        {
+            var bundles = new[] {
+                ("MakingHistory", "makinghistory_assets", new[] { "assets/expansions/missions/parts/engine.prefab", "assets/expansions/missions/parts/tank.prefab" }, new string[0]),
+                ("MakingHistory", "makinghistory_scene", new string[0], new[] { "assets/expansions/missions/scenes/missionbuilder.unity" }),
+                ("Serenity", "serenity_assets", new[] { "assets/expansions/serenity/parts/robotics/hinge.prefab", "assets/expansions/serenity/parts/robotics/rotor.prefab" }, new string[0]),
+            };
+            foreach (var (expansion, name, assets, scenes) in bundles) {
+                string file = Path.Combine(root, expansion, "AssetBundles", name);
+                if (!File.Exists(file)) AssetBundle.WriteFile(file, name, assets, scenes, "lzma");
+            }
         }
 
         private static Assembly Resolve(object sender, ResolveEventArgs args)
@@ -107,9 +130,13 @@ namespace Host
             }
         }
 
+        /// <summary>Runs frames of about a millisecond each, so that work on other threads moves on.</summary>
         public static void Frames(int count)
         {
-            for (int i = 0; i < count; i++) Player.Frame();
+            for (int i = 0; i < count; i++) {
+                Player.Frame();
+                System.Threading.Thread.Sleep(1);
+            }
         }
 
         /// <summary>Loads a game scene as HighLogic.LoadScene does, then runs its frames.</summary>

@@ -44,19 +44,18 @@ namespace Host
         private static string StockCopy(string root)
         {
             string stock = Path.GetFullPath(Path.Combine(root, "..", "KSP-stock"));
-            if (Directory.Exists(stock)) Directory.Delete(stock, true);
-            Copy(root, stock, top: true);
+            Copy(root, stock);
             return stock;
         }
 
-        private static void Copy(string from, string to, bool top)
+        private static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
             foreach (string directory in Directory.GetDirectories(from)) {
                 string name = Path.GetFileName(directory);
-                if (Path.GetFileName(from) == "GameData" && name != "Squad" && name != "000_Harmony" && name != "KerbalOverEngineering") continue;
-                Copy(directory, Path.Combine(to, name), false);
+                if (Path.GetFileName(from) == "GameData" && name != "Squad" && name != "SquadExpansion" && name != "000_Harmony" && name != "KerbalOverEngineering") continue;
+                Copy(directory, Path.Combine(to, name));
             }
         }
     }

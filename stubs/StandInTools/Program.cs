@@ -30,8 +30,9 @@ static class Program
 
 static class Shapes
 {
-    // [StandInShape("dup-pop:<callee>")] puts "dup; pop" right after the first call to <callee>,
-    // the shape that the host compiler leaves and that some transpilers look for.
+    // [StandInShape("dup-pop:<callee>")] puts "dup; pop" right after the first call to <callee>
+    // ("dup-pop-last:<callee>": the last call), the shape that the host compiler leaves and that
+    // some transpilers look for.
     internal static void Apply(MethodDefinition method)
     {
         foreach (CustomAttribute attribute in method.CustomAttributes.Where(a =>
@@ -39,10 +40,11 @@ static class Shapes
             string shape = (string)attribute.ConstructorArguments[0].Value;
             string[] parts = shape.Split(':');
             ILProcessor il = method.Body.GetILProcessor();
-            if (parts[0] == "dup-pop") {
-                Instruction call = method.Body.Instructions.First(i =>
+            if (parts[0] == "dup-pop" || parts[0] == "dup-pop-last") {
+                var calls = method.Body.Instructions.Where(i =>
                     (i.OpCode == OpCodes.Call || i.OpCode == OpCodes.Callvirt) &&
                     ((MethodReference)i.Operand).Name == parts[1]);
+                Instruction call = parts[0] == "dup-pop" ? calls.First() : calls.Last();
                 Instruction dup = il.Create(OpCodes.Dup);
                 il.InsertAfter(call, dup);
                 il.InsertAfter(dup, il.Create(OpCodes.Pop));

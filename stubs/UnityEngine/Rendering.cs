@@ -387,3 +387,13 @@ namespace Unity.Collections.LowLevel.Unsafe
             new NativeArray<T> { buffer = dataPointer, length = length };
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>Native render-event calls are recorded, not run.</summary>
+    public static partial class GL
+    {
+        public static int PluginEvents { get; private set; }
+        public static void IssuePluginEvent(System.IntPtr callback, int eventID) => PluginEvents++;
+    }
+}

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Quamevik.Menu;
-using Quamevik.Statistics.Interfaces;
 using UnityEngine;
 
 namespace KerbalOverEngineering.Options
@@ -10,10 +9,13 @@ namespace KerbalOverEngineering.Options
     {
         public static bool Enabled(string key)
         {
-            // Only these two keys can ever be on, and each also needs
-            // QuamevikCommunityOwnership.Available.
-            return (key == "Stock.DlcLz4Cache" || key == "Stock.DlcEarlyPreparation") &&
-                   QuamevikCommunityOwnership.Available(key);
+            // One Settings serves every folder: each key that a folder turns on stays on, the DLC
+            // and PQS noise keys only while QuamevikCommunityOwnership.Available; others are off.
+            return key == "Stock.CraftLinkIndex" || key == "Stock.NativeTextureEncoder" ||
+                   key == "Stock.PortraitFullRate" || key == "Stock.PropellantGaugeLookup" ||
+                   key == "Rendering.ShaderConstantUpdates" || key == "Rendering.ShadowDrawBatching" ||
+                   (key == "Stock.DlcLz4Cache" || key == "Stock.DlcEarlyPreparation" ||
+                    key == "Stock.PqsNoisePreparation") && QuamevikCommunityOwnership.Available(key);
         }
     }
 }

@@ -1,0 +1,80 @@
+// Stand-in for the game's craft loading: ShipConstruct.LoadShip builds parts from PART nodes
+// (`part = name_<craftID>`, `parent = <craftID>`, `attach = <node>,<craftID>`), links them by
+// craftID (KSPUtil.GetPartByCraftID) and initializes their modules.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static partial class KSPUtil
+{
+    public static Part GetPartByCraftID(List<Part> parts, uint id)
+    {
+        for (int i = 0; i < parts.Count; i++)
+            if (parts[i] != null && parts[i].craftID == id) return parts[i];
+        return null;
+    }
+}
+
+public partial class Part
+{
+    public uint craftID;
+    public List<AttachNode> attachNodes = new List<AttachNode>();
+    public bool modulesInitialized;
+    public void InitializeModules()
+    {
+        foreach (PartModule module in Modules) module.part = this;
+        modulesInitialized = true;
+    }
+}
+
+public partial class AttachNode
+{
+    public string id;
+    public uint attachedPartId;
+    public Part attachedPart;
+    public Part owner;
+
+    public void FindAttachedPart(List<Part> parts)
+    {
+        attachedPart = KSPUtil.GetPartByCraftID(parts, attachedPartId);
+    }
+}
+
+public partial class ShipConstruct
+{
+    public List<Part> parts = new List<Part>();
+    public string shipName = "";
+
+    public bool LoadShip(ConfigNode root, uint launchID, bool verifyFacility, out string errorMessage)
+    {
+        errorMessage = "";
+        shipName = root.GetValue("ship") ?? "";
+        var parents = new List<uint>();
+        foreach (ConfigNode node in root.GetNodes("PART")) {
+            string tag = node.GetValue("part");
+            int split = tag.LastIndexOf('_');
+            var part = new GameObject(tag.Substring(0, split)).AddComponent<Part>();
+            part.partName = part.gameObject.name;
+            part.craftID = uint.Parse(tag.Substring(split + 1));
+            parents.Add(uint.Parse(node.GetValue("parent") ?? "0"));
+            foreach (ConfigNode.Value value in node.values) {
+                if (value.name != "attach") continue;
+                string[] fields = value.value.Split(',');
+                part.attachNodes.Add(new AttachNode { id = fields[0], attachedPartId = uint.Parse(fields[1]), owner = part });
+            }
+            parts.Add(part);
+        }
+        for (int i = 0; i < parts.Count; i++) {
+            Part part = parts[i];
+            part.parent = KSPUtil.GetPartByCraftID(parts, parents[i]);
+            if (part.parent != null) {
+                part.parent.children.Add(part);
+                part.transform.SetParent(part.parent.transform, false);
+            }
+            foreach (AttachNode attach in part.attachNodes)
+                attach.attachedPart = KSPUtil.GetPartByCraftID(parts, attach.attachedPartId);
+        }
+        for (int i = 0; i < parts.Count; i++)
+            parts[i].InitializeModules();
+        return true;
+    }
+}
