@@ -41,6 +41,7 @@ namespace Host
                 try {
                     Assembly assembly = Assembly.LoadFrom(file);
                     plugins.Add(assembly);
+                    AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(assembly, file));
                     Debug.Log("[AddonLoader] Loaded assembly " + assembly.GetName().Name + " from " + file.Substring(Root.Length));
                 } catch (Exception error) {
                     Debug.LogError("[AddonLoader] Failed to load " + file + ": " + error.Message);
