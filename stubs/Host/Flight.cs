@@ -4,7 +4,8 @@
 // renderers with their own materials, a base variant, attach nodes, the modules the save names,
 // proto snapshots and stage icons. It adds the flight UI (map view, hatch tooltip, vessel
 // overlays, autopilot, navball, runway, alarm clock with a maneuver alarm, a tooltip and dialog
-// canvas on the UI master) and retires one terrain quad. Leaving flight destroys the scene's
+// canvas on the UI master), mounts the persistent velocity camera on the active vessel's cargo part
+// and retires one terrain quad. Leaving flight destroys the scene's
 // objects; the game's flight state (FlightState) keeps the proto snapshots, whose back-references
 // still reach the destroyed vessels, as the game's do.
 using System.Collections.Generic;
@@ -24,6 +25,7 @@ namespace Host
         public static readonly List<ProtoVessel> FlightState = new List<ProtoVessel>();
         private static readonly List<CelestialBody> bodies = new List<CelestialBody>();
         private static PQSMod_QuadMeshColliders quadColliders;
+        private static VelocityCameraRig cameraRig;
 
         private const string NewGame =
             "GAME\n{\n\tFLIGHTSTATE\n\t{\n" +
@@ -157,6 +159,36 @@ namespace Host
             new GameObject("Runway_Section_2").AddComponent<DestructibleBuilding>();
             var alarms = new GameObject("AlarmClockScenario").AddComponent<AlarmClockScenario>();
             alarms.AddAlarm(new AlarmTypeManeuver { vessel = active, title = "Maneuver" });
+            if (cameraRig == null) {
+                cameraRig = new GameObject("VelocityCameraRig").AddComponent<VelocityCameraRig>();
+                Object.DontDestroyOnLoad(cameraRig.gameObject);
+            }
+            Part cargo = active?.parts.FirstOrDefault(p => p.FindModuleImplementing<ModuleCargoPart>() != null);
+            if (cargo != null) cameraRig.Mount(cargo);
+        }
+
+        /// <summary>The persistent rig of the "velocity camera": in flight its node is mounted on a
+        /// part; leaving flight the rig takes the node back and drops the camera.</summary>
+        private sealed class VelocityCameraRig : MonoBehaviour
+        {
+            private GameObject node;
+
+            internal void Mount(Part part)
+            {
+                node = new GameObject("velocity camera");
+                node.AddComponent<Camera>();
+                node.transform.SetParent(part.transform);
+                GameEvents.onGameSceneLoadRequested.Add(Dismount);
+            }
+
+            private void Dismount(GameScenes scene)
+            {
+                GameEvents.onGameSceneLoadRequested.Remove(Dismount);
+                if (node == null) return;
+                node.transform.SetParent(transform);
+                Destroy(node.GetComponent<Camera>());
+                node = null;
+            }
         }
 
         /// <summary>A terrain quad of the persistent PQS under the launch site is destroyed as the

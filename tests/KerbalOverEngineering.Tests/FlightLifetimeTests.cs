@@ -173,10 +173,12 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void CargoSubscriptionsOfDestroyedPartsAreRemoved()
         {
-            Fly();
+            Vessel vessel = Fly();
+            GameObject node = vessel.parts[2].transform.Find("velocity camera").gameObject;
             var held = new GameObject("held").AddComponent<HeldCargo>();
             Game.Frames(1);
             Leave();
+            Assert.True(node == null);
             // Only the destroyed subclass' entry is left: the job removes plain ModuleCargoPart ones.
             Assert.Equal(1, DeadSubscribers(GameEvents.OnEVAConstructionMode));
             Assert.True(Session.Logged("[QUAMEVIK Cargo Lifecycle] Removed 1 callbacks belonging to destroyed cargo parts."));
