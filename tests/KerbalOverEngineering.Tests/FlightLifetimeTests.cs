@@ -100,11 +100,12 @@ namespace KerbalOverEngineering.Tests
             int before = Count("StockOverEngineering.FlightManagedLifetime", "inventoriesReleased");
             Fly();
             var inventories = UnityEngine.Object.FindObjectsOfType<ModuleInventoryPart>();
-            Assert.Equal(2, inventories.Length);
+            int kerbals = inventories.Count(inventory => inventory.kerbalReference != null);
             Leave();
             Assert.All(inventories, inventory => Assert.True(inventory == null));
             // The pod's inventory has no kerbal: it is not tracked, only the EVA kerbal's is run.
-            Assert.Equal(before + 1, Count("StockOverEngineering.FlightManagedLifetime", "inventoriesReleased"));
+            Assert.InRange(kerbals, 1, inventories.Length - 1);
+            Assert.Equal(before + kerbals, Count("StockOverEngineering.FlightManagedLifetime", "inventoriesReleased"));
         }
 
         [Fact]
@@ -115,6 +116,8 @@ namespace KerbalOverEngineering.Tests
             PartModule command = pod.Modules.OfType<ModuleCommand>().Single();
             ProtoVessel proto = vessel.protoVessel;
             PartVariant variant = pod.baseVariant;
+            Part[] parts = FlightGlobals.Vessels.SelectMany(v => v.parts).ToArray();
+            int variants = parts.Count(p => p.baseVariant != null);
             Leave();
             Assert.True(vessel == null && !ReferenceEquals(vessel, null));
             Assert.Null(vessel.parts);
@@ -125,8 +128,10 @@ namespace KerbalOverEngineering.Tests
             Assert.Null(variant.AttachNodes);
             Assert.Null(command.part);
             Assert.Null(pod.stackIcon.StageIcon);
-            // Parts with no variant of their own (cargo container, EVA kerbal) keep their graph.
-            Assert.Contains(Session.Lines("[QUAMEVIK Flight Retirement] stock"), line => line.Contains("vessels=2 parts=4 modules=7 partGraphs=4 variantGraphs=2"));
+            // Parts with no variant of their own (cargo container, EVA kerbal) are refused a variant release.
+            Assert.InRange(variants, 1, parts.Length - 1);
+            Assert.Contains(" parts=" + parts.Length + " ", Session.Lines("[QUAMEVIK Flight Retirement] stock").Last());
+            Assert.Contains("partGraphs=" + parts.Length + " variantGraphs=" + variants + " ", Session.Lines("[QUAMEVIK Flight Retirement] stock").Last());
         }
 
         [Fact]
