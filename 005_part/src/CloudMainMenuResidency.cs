@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Runs once at startup; the Harmony patches are static and outlive this component, which destroys

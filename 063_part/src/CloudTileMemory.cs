@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using HarmonyLib;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 [KSPAddon(KSPAddon.Startup.Instantly, true)]
 public sealed class CloudTileMemory : MonoBehaviour {
