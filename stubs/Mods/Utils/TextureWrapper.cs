@@ -1,0 +1,34 @@
+// Stand-in for EVE's TextureWrapper: a configured texture whose alpha mask channel selects the
+// shader keywords and properties of layer i.
+using UnityEngine;
+
+namespace Utils
+{
+    public enum AlphaMaskEnum { ALPHAMAP_R, ALPHAMAP_G, ALPHAMAP_B, ALPHAMAP_A }
+
+    public partial class TextureWrapper
+    {
+        public bool isAlphaMap;
+        public AlphaMaskEnum alphaMask;
+
+        public void SetAlphaMask(Material mat, int i)
+        {
+            Vector4 mask = new Vector4(alphaMask == AlphaMaskEnum.ALPHAMAP_R ? 1f : 0f, alphaMask == AlphaMaskEnum.ALPHAMAP_G ? 1f : 0f,
+                alphaMask == AlphaMaskEnum.ALPHAMAP_B ? 1f : 0f, alphaMask == AlphaMaskEnum.ALPHAMAP_A ? 1f : 0f);
+            if (isAlphaMap)
+            {
+                mat.EnableKeyword("ALPHAMAP_" + i);
+                mat.DisableKeyword("ALPHAMAP_N_" + i);
+                mat.SetVector("alphaMask" + i, mask);
+                mat.SetFloat("useAlphaMask" + i, 1f);
+                mat.EnableKeyword(alphaMask.ToString() + "_" + i);
+            }
+            else
+            {
+                mat.DisableKeyword("ALPHAMAP_" + i);
+                mat.SetFloat("useAlphaMask" + i, 0f);
+                mat.DisableKeyword(alphaMask.ToString() + "_" + i);
+            }
+        }
+    }
+}
