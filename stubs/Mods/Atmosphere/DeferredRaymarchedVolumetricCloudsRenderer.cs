@@ -42,8 +42,8 @@ namespace Atmosphere
 
         public void ReleaseRenderTextures()
         {
-            newRaysRT.Release();
-            newMotionVectorsRT.Release();
+            if (newRaysRT != null) newRaysRT.Release();
+            if (newMotionVectorsRT != null) newMotionVectorsRT.Release();
             RenderTextureUtils.ReleaseRTHistoryManager(historyRT);
         }
 
