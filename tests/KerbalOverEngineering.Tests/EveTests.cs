@@ -128,6 +128,8 @@ namespace KerbalOverEngineering.Tests
             TextureConverter.DDSToTexture(small, false, Vector2.zero, null, false);
             Assert.Equal(smallPayload, small.texture.GetRawTextureData());
             Assert.Equal(pinned + largePayload.Length, (long)Get(typeof(Quamevik.Menu.CloudDdsUpload), "pinnedBytes"));
+            File.Delete(large.file.fullPath);
+            File.Delete(small.file.fullPath);
         }
 
         [Fact]
