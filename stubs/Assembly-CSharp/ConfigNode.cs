@@ -71,6 +71,7 @@ public partial class ConfigNode
         return found.ToArray();
     }
     public ConfigNode GetNode(string key) { ConfigNode[] found = GetNodes(key); return found.Length > 0 ? found[0] : null; }
+    public bool HasNode(string key) => GetNode(key) != null;
 
     public static ConfigNode Load(string fileFullName) => Load(fileFullName, false);
 
