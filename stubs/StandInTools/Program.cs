@@ -30,8 +30,8 @@ static class Program
 
 static class Shapes
 {
-    // [StandInShape("dup-pop:<callee>")] puts "dup; pop" right after the first call to <callee>,
-    // the shape that the host compiler leaves and that some transpilers look for.
+    // [StandInShape("dup-pop:<callee>[:<n>]")] puts "dup; pop" right after the first (or n-th)
+    // call to <callee>, the shape that the host compiler leaves and that some transpilers look for.
     internal static void Apply(MethodDefinition method)
     {
         foreach (CustomAttribute attribute in method.CustomAttributes.Where(a =>
@@ -40,9 +40,10 @@ static class Shapes
             string[] parts = shape.Split(':');
             ILProcessor il = method.Body.GetILProcessor();
             if (parts[0] == "dup-pop") {
-                Instruction call = method.Body.Instructions.First(i =>
+                int nth = parts.Length > 2 ? int.Parse(parts[2]) : 1;
+                Instruction call = method.Body.Instructions.Where(i =>
                     (i.OpCode == OpCodes.Call || i.OpCode == OpCodes.Callvirt) &&
-                    ((MethodReference)i.Operand).Name == parts[1]);
+                    ((MethodReference)i.Operand).Name == parts[1]).ElementAt(nth - 1);
                 Instruction dup = il.Create(OpCodes.Dup);
                 il.InsertAfter(call, dup);
                 il.InsertAfter(dup, il.Create(OpCodes.Pop));
