@@ -10,9 +10,7 @@ namespace UnityEngine
         {
             // The position comes first, as in Unity's layout.
             private Vector3 m_Position;
-            private Vector3 m_Velocity;
             public Vector3 position { get => m_Position; set => m_Position = value; }
-            public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
         }
 
         private Particle[] particles = new Particle[0];

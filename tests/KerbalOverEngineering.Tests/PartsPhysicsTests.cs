@@ -72,8 +72,8 @@ namespace KerbalOverEngineering.Tests
             var stage = new DeltaVStageInfo(parts);
             var engines = parts.Take(3).Select(part => {
                 var engine = new DeltaVEngineInfo(stage.GetPartInfo(part));
-                engine.propellantInfo.Add(new DeltaVPropellantInfo(new Propellant("LiquidFuel", 1)));
-                engine.propellantInfo.Add(new DeltaVPropellantInfo(new Propellant("Oxidizer", 2)));
+                engine.propellantInfo.Add(new DeltaVPropellantInfo(new Propellant(1)));
+                engine.propellantInfo.Add(new DeltaVPropellantInfo(new Propellant(2)));
                 return engine;
             }).ToList();
             MethodInfo collect = typeof(DeltaVStageInfo).GetMethod("GetEngineResourceParts", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -245,7 +245,7 @@ namespace KerbalOverEngineering.Tests
                 Part part = NewPart(1);
                 part.rb = part.gameObject.AddComponent<Rigidbody>();
                 part.rb.velocity = new Vector3(12f, -3f, 40f);
-                var group = new FXGroup("running");
+                var group = new FXGroup();
                 for (int i = 0; i < 2; i++) group.fxEmitters.Add(part.gameObject.AddComponent<ParticleSystem>());
                 var particles = Enumerable.Range(0, 5).Select(i => new ParticleSystem.Particle { position = new Vector3(i, 2f * i, 1f) }).ToArray();
                 group.fxEmitters[1].SetParticles(particles, particles.Length);

@@ -4,9 +4,8 @@ using System.Collections.Generic;
 
 public partial class Propellant
 {
-    public string name;
     public int id;
-    public Propellant(string name, int id) { this.name = name; this.id = id; }
+    public Propellant(int id) { this.id = id; }
 }
 
 public partial class DeltaVPropellantInfo

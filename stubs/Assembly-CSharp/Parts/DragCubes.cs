@@ -6,7 +6,6 @@ public partial class FloatCurve
 {
     public AnimationCurve Curve;
     public FloatCurve() { Curve = new AnimationCurve(); }
-    public FloatCurve(Keyframe[] keys) { Curve = new AnimationCurve(keys); }
     public void Add(float time, float value) { Curve.AddKey(time, value); }
     public float Evaluate(float time) => Curve.Evaluate(time);
 }
@@ -23,7 +22,6 @@ public partial class PhysicsGlobals
 
     public partial class LiftingSurfaceCurve
     {
-        public string name;
         public FloatCurve liftCurve = new FloatCurve();
     }
 

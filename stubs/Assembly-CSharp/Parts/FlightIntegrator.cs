@@ -3,10 +3,7 @@
 // declared for the engine add-ons.
 using UnityEngine;
 
-public partial class VesselModule : MonoBehaviour
-{
-    public Vessel vessel;
-}
+public partial class VesselModule : MonoBehaviour { }
 
 public partial class FlightIntegrator : VesselModule
 {

@@ -27,9 +27,7 @@ public partial class Krakensbane : MonoBehaviour
 
 public partial class FXGroup
 {
-    public string name;
     public List<ParticleSystem> fxEmitters = new List<ParticleSystem>();
-    public FXGroup(string name) { this.name = name; }
 }
 
 public partial class Part

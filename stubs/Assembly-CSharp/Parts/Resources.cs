@@ -19,12 +19,11 @@ public partial class PartResource
     public enum FlowMode { None = 0, Out = 1, In = 2, Both = 3 }
     public Part part;
     public PartResourceDefinition info;
-    public string resourceName;
     public double amount;
     public double maxAmount;
     public FlowMode flowMode = FlowMode.Both;
     public PartResource(Part part, PartResourceDefinition info, double amount, double maxAmount)
-    { this.part = part; this.info = info; resourceName = info.name; this.amount = amount; this.maxAmount = maxAmount; }
+    { this.part = part; this.info = info; this.amount = amount; this.maxAmount = maxAmount; }
 }
 
 /// <summary>A dictionary that also keeps its values in insertion order.</summary>
