@@ -11,10 +11,17 @@ public partial class FlightGlobals : MonoBehaviour
     public List<Vessel> vessels = new List<Vessel>();
     public List<CelestialBody> bodies = new List<CelestialBody>();
     public Vessel activeVessel;
-    public static List<Vessel> Vessels => fetch != null ? fetch.vessels : new List<Vessel>();
+    // Outside flight (no FlightGlobals object) the lists and the active vessel live here.
+    private static readonly List<Vessel> looseVessels = new List<Vessel>();
+    private static readonly List<CelestialBody> looseBodies = new List<CelestialBody>();
+    private static Vessel looseActive;
+    public static List<Vessel> Vessels => fetch != null ? fetch.vessels : looseVessels;
     public static List<Vessel> VesselsLoaded => Vessels.Where(v => v != null && v.loaded).ToList();
-    public static List<CelestialBody> Bodies => fetch != null ? fetch.bodies : new List<CelestialBody>();
-    public static Vessel ActiveVessel => fetch != null ? fetch.activeVessel : null;
+    public static List<CelestialBody> Bodies => fetch != null ? fetch.bodies : looseBodies;
+    public static Vessel ActiveVessel {
+        get => fetch != null ? fetch.activeVessel : looseActive;
+        set { if (fetch != null) fetch.activeVessel = value; else looseActive = value; }
+    }
     private void Awake() { fetch = this; }
 }
 
