@@ -124,6 +124,7 @@ namespace Host
                 if (addon.startup != startup) continue;
                 if (addon.once && !created.Add((type, startup))) continue;
                 try {
+                    Debug.Log("[AddonLoader] Instantiating addon '" + type.Name + "' from assembly '" + type.Assembly.GetName().Name + "'");
                     new GameObject(type.Name).AddComponent(type);
                 } catch (Exception error) {
                     Debug.LogException(error);
