@@ -90,7 +90,7 @@ namespace Quamevik.FlightPasses {
                 };
             }
 
-            private static void IntegratePart(FlightIntegrator integrator, Part item) {
+            internal static void IntegratePart(FlightIntegrator integrator, Part item) {
                 frameSample.Advance(integrator, FlightClock.Step);
                 Rigidbody rb = item.rb;
                 List<Part.ForceHolder> forces = item.forces;
@@ -130,7 +130,7 @@ namespace Quamevik.FlightPasses {
                     body.AddForce(frameSample.Acceleration, ForceMode.Acceleration);
             }
 
-            private static void UpdateAero(FlightIntegrator integrator, Part item) {
+            internal static void UpdateAero(FlightIntegrator integrator, Part item) {
                 frameSample.Advance(integrator, FlightClock.Step);
                 Rigidbody rb = item.rb;
                 bool hasRb = FlightMath.HasNativeObject(rb), hasServoRb = FlightMath.HasNativeObject(item.servoRb);
@@ -301,7 +301,7 @@ namespace Quamevik.FlightPasses {
             /// SumAttachedMass reads each child's resourceMass, which is written only in
             /// RefreshThermalMass.
             /// </summary>
-            private static void ApplyMassDistribution(FlightIntegrator integrator) {
+            internal static void ApplyMassDistribution(FlightIntegrator integrator) {
                 List<Part> roster = integrator.vessel.parts;
                 int last = roster.Count - 1;
                 for (int i = last; i >= 0; i--)
@@ -392,7 +392,7 @@ namespace Quamevik.FlightPasses {
                 return total;
             }
 
-            private static void PrepareRadiation(FlightIntegrator integrator, PartThermalData data) {
+            internal static void PrepareRadiation(FlightIntegrator integrator, PartThermalData data) {
                 Part part = data.part;
                 double radiationFactor = integrator.cacheRadiationFactor * 0.001;
                 double body = integrator.bodyEmissiveFlux + integrator.bodyAlbedoFlux;
@@ -458,10 +458,10 @@ namespace Quamevik.FlightPasses {
                 data.unexpFlux += flux * interiorArea;
             }
 
-            private static double SolarProjectedArea(FlightIntegrator integrator, PartThermalData data) =>
+            internal static double SolarProjectedArea(FlightIntegrator integrator, PartThermalData data) =>
                 ProjectedDragArea(data.part, integrator.sunVector, data.sunAreaMultiplier);
 
-            private static double BodyProjectedArea(FlightIntegrator integrator, PartThermalData data) =>
+            internal static double BodyProjectedArea(FlightIntegrator integrator, PartThermalData data) =>
                 ProjectedDragArea(data.part, -integrator.vessel.upAxis, data.bodyAreaMultiplier);
 
             /// <summary>
@@ -486,7 +486,7 @@ namespace Quamevik.FlightPasses {
                 return total * multiplier;
             }
 
-            private static void UpdateSurfaceFx(ModuleSurfaceFX module) {
+            internal static void UpdateSurfaceFx(ModuleSurfaceFX module) {
                 if (!HighLogic.LoadedSceneIsFlight || !GameSettings.SURFACE_FX)
                     return;
                 IThrustProvider provider = module.engineModule;
@@ -581,7 +581,7 @@ namespace Quamevik.FlightPasses {
                 module.srfFX = null;
             }
 
-            private static void EvaluateConvectionVisibility(FlightIntegrator flight) {
+            internal static void EvaluateConvectionVisibility(FlightIntegrator flight) {
                 // At or below Mach 1 every multiplier is reset to 1 once, then the flag is cleared
                 // so later subsonic frames return at once.
                 if (flight.mach <= 1d) {
@@ -635,11 +635,11 @@ namespace Quamevik.FlightPasses {
                 data.convectionTempMultiplier = state.Temperature;
             }
 
-            private static void EvaluateSolarVisibility(FlightIntegrator flight) =>
+            internal static void EvaluateSolarVisibility(FlightIntegrator flight) =>
                 EvaluateRadiantVisibility(flight, flight.occlusionSun, flight.occludersSun,
                     flight.sunVector, false);
 
-            private static void EvaluateBodyVisibility(FlightIntegrator flight) =>
+            internal static void EvaluateBodyVisibility(FlightIntegrator flight) =>
                 EvaluateRadiantVisibility(flight, flight.occlusionBody, flight.occludersBody,
                     -flight.vessel.upAxis, true);
 
@@ -752,7 +752,7 @@ namespace Quamevik.FlightPasses {
                 sample.maxWidthDepth = cubes.Depth;
             }
 
-            private static void CalculateVessel(VesselPrecalculate state) {
+            internal static void CalculateVessel(VesselPrecalculate state) {
                 Vessel craft = state.vessel;
                 // An unloaded vessel, or one whose rigid parts have no positive mass, takes the
                 // recovery path. The first-run flag is set either way.
