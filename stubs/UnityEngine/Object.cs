@@ -29,8 +29,9 @@ namespace UnityEngine
         private readonly int instanceId;
         internal bool destroyed;
         internal bool dontDestroyOnLoad;
-        // Non-zero while the native side of the object lives, as in Unity.
-        internal IntPtr m_CachedPtr;
+        // Non-zero while the native side of the object lives, as in Unity (private there; the
+        // plug-ins were built against a publicized UnityEngine).
+        public IntPtr m_CachedPtr;
 
         public Object()
         {

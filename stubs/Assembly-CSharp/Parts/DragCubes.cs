@@ -64,9 +64,9 @@ public partial class DragCubeList
     private static Vector3[] faceDirections = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
 
     // Per face (right, left, up, down, forward, back): occluded area, drag weight and depth.
-    protected float[] areaOccluded = new float[6];
-    protected float[] weightedDrag = new float[6];
-    protected float[] weightedDepth = new float[6];
+    public float[] areaOccluded = new float[6];
+    public float[] weightedDrag = new float[6];
+    public float[] weightedDepth = new float[6];
 
     public PhysicsGlobals.SurfaceCurvesList SurfaceCurves = new PhysicsGlobals.SurfaceCurvesList();
     public FloatCurve DragCurveCd = new FloatCurve();

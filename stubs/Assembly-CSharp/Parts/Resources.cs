@@ -31,7 +31,7 @@ public partial class PartResource
 public partial class DictionaryValueList<TKey, TValue>
 {
     private readonly Dictionary<TKey, TValue> dict = new Dictionary<TKey, TValue>();
-    private readonly List<TValue> list = new List<TValue>();
+    public readonly List<TValue> list = new List<TValue>();
     public List<TValue> ValuesList => list;
     public int Count => list.Count;
     public bool Contains(TKey key) => dict.ContainsKey(key);
@@ -40,7 +40,7 @@ public partial class DictionaryValueList<TKey, TValue>
 
 public partial class PartResourceList
 {
-    protected DictionaryValueList<int, PartResource> dict = new DictionaryValueList<int, PartResource>();
+    public DictionaryValueList<int, PartResource> dict = new DictionaryValueList<int, PartResource>();
     public int Count => dict.Count;
     public PartResource this[int index] => dict.ValuesList[index];
     public bool Contains(int id) => dict.Contains(id);
