@@ -52,8 +52,9 @@ public partial class FlightIntegrator
     /// <summary>Drag along the flow, against the part's motion through the air.</summary>
     public void ApplyAeroDrag(Part part, Rigidbody rb, ForceMode mode) => rb.AddForce(-part.dragVectorDir * part.dragScalar, mode);
 
+    /// <summary>The skin's share of the thermal mass: its area times its mass per area (kg per m², in tonnes).</summary>
     public void SetSkinThermalMass(Part part) =>
-        part.skinThermalMass = part.radiativeArea * part.skinMassPerArea * cacheStandardSpecificHeatCapacity * part.thermalMassModifier;
+        part.skinThermalMass = part.radiativeArea * part.skinMassPerArea * 0.001 * cacheStandardSpecificHeatCapacity * part.thermalMassModifier;
 
     /// <summary>Drag from the part's own drag cube along its velocity through the air.</summary>
     public void UpdateAerodynamics(Part part)
@@ -159,8 +160,8 @@ public partial class OcclusionCone
 
     /// <summary>
     /// The shock cone opens at the Mach angle omega from the part's nose. Behind the shock the
-    /// flow is hotter and slower by delta; directly behind the part (the rectangle) it is
-    /// shielded by the part's fineness.
+    /// flow is hotter and slower by delta; directly behind the part (the rectangle) it is cooler
+    /// and covers less area, the more so the stronger the shock.
     /// </summary>
     public void Setup(OcclusionData data, double logMach, double omega, double delta)
     {
@@ -174,7 +175,7 @@ public partial class OcclusionCone
         shockConvectionCoeffMult = 1d - 0.5 * delta;
         occludeConvectionTempMult = 1d - 0.5 * delta;
         occludeConvectionCoeffMult = 1d - delta;
-        occludeConvectionAreaMult = Math.Max(0d, 1d - delta * (1d - data.invFineness));
+        occludeConvectionAreaMult = 1d - delta;
     }
 }
 
