@@ -5,6 +5,11 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+public partial class VesselModule
+{
+    public Vessel vessel;
+}
+
 public partial class FlightIntegrator
 {
     public bool cacheApplyDrag = true, cacheApplyDragToNonPhysicsParts = true, cacheDragUsesAcceleration;
