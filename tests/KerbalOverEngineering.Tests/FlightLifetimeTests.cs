@@ -62,9 +62,9 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void ResourceLifetimeReleasesPartMaterialsOverlayCamerasAndColliders()
         {
+            Vessel vessel = Fly();
             int materials = Count("StockOverEngineering.FlightResourceLifetime", "materialsReleased");
             int colliders = Count("StockOverEngineering.FlightResourceLifetime", "collidersReleased");
-            Vessel vessel = Fly();
             Material clone = vessel.rootPart.GetComponentInChildren<Renderer>().sharedMaterial;
             Material variant = vessel.rootPart.baseVariant.Materials[0];
             Camera overlay = UnityEngine.Object.FindObjectOfType<FlightVesselOverlays>().overlayCamera;
@@ -160,8 +160,8 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void UiLifecycleDestroysTooltipAndCanvasAtOnce()
         {
-            int before = Count("StockOverEngineering.FlightUiLifecycle", "destroyed");
             Fly();
+            int before = Count("StockOverEngineering.FlightUiLifecycle", "destroyed");
             UIMasterController ui = UIMasterController.Instance;
             Component tooltip = ui.currentTooltip, canvas = ui.dialogCanvas;
             typeof(UIMasterController).GetMethod("OnSceneChange", Any).Invoke(ui, new object[] { GameScenes.MAINMENU });

@@ -90,7 +90,7 @@ public partial class PatchedConicSolver : MonoBehaviour { }
 public partial class DictionaryValueList<TKey, TValue>
 {
     private readonly Dictionary<TKey, TValue> dict = new Dictionary<TKey, TValue>();
-    private readonly List<TValue> list = new List<TValue>();
+    public readonly List<TValue> list = new List<TValue>();
     public List<TValue> Values => list;
     public int Count => list.Count;
     public TValue this[TKey key] => dict[key];

@@ -28,7 +28,6 @@ public partial class FlightGlobals : MonoBehaviour
 public partial class CelestialBody : MonoBehaviour
 {
     public string bodyName;
-    public double Radius;
     public double gravParameter;
 }
 

@@ -34,7 +34,7 @@ public partial class DictionaryValueList<TKey, TValue>
 
 public partial class PartResourceList
 {
-    protected DictionaryValueList<int, PartResource> dict = new DictionaryValueList<int, PartResource>();
+    public DictionaryValueList<int, PartResource> dict = new DictionaryValueList<int, PartResource>();
     public int Count => dict.Count;
     public PartResource this[int index] => dict.ValuesList[index];
     public bool Contains(int id) => dict.Contains(id);
