@@ -65,6 +65,9 @@ namespace Host
             var toolbar = new GameObject("ApplicationLauncher");
             Launcher = toolbar.AddComponent<ApplicationLauncher>();
             UnityEngine.Object.DontDestroyOnLoad(toolbar);
+            var database = new GameObject("GameDatabase");
+            database.AddComponent<GameDatabase>().root = UrlDir.CreateRoot(gameData);
+            UnityEngine.Object.DontDestroyOnLoad(database);
             HighLogic.LoadedScene = GameScenes.LOADING;
             Create(KSPAddon.Startup.Instantly);
             Create(KSPAddon.Startup.EveryScene);

@@ -301,9 +301,9 @@ namespace UnityEngine
     {
         public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => Player.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) =>
+        public Coroutine StartCoroutine(string methodName) => StartNamed(methodName,
             StartCoroutine((IEnumerator)GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance |
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(this, null));
+                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(this, null)));
         public void StopCoroutine(Coroutine routine) => Player.StopCoroutine(routine);
         public void StopCoroutine(IEnumerator routine) => Player.StopCoroutine(this, routine);
         public void StopAllCoroutines() => Player.StopAllCoroutines(this);

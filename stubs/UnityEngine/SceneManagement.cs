@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.SceneManagement: the host stand-in raises sceneUnloaded and
-// sceneLoaded at each game scene change.
+// Stand-in for UnityEngine.SceneManagement: the host stand-in raises sceneUnloaded (after the
+// scene's objects are destroyed, as Unity does) and sceneLoaded at each game scene change.
 using System;
 
 namespace UnityEngine.SceneManagement
@@ -26,8 +26,8 @@ namespace UnityEngine.SceneManagement
         public static void Switch(string name, int buildIndex)
         {
             Scene previous = active;
-            Raise(sceneUnloaded, previous);
             Player.UnloadScene();
+            Raise(sceneUnloaded, previous);
             active = new Scene { name = name, buildIndex = buildIndex };
             if (sceneLoaded != null)
                 foreach (Action<Scene, LoadSceneMode> handler in sceneLoaded.GetInvocationList())
