@@ -42,19 +42,19 @@ namespace UnityEngine
         public void Play() => Play(true);
         public void Play(bool withChildren)
         {
-            Alive();
+            Live();
             isPlaying = true;
             particleCount = Math.Max(particleCount, 1);
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            Alive();
+            Live();
             isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
 
-        private void Alive()
+        private void Live()
         {
             if (destroyed) throw new MissingReferenceException("The object of type 'ParticleSystem' has been destroyed but you are still trying to access it.");
         }
