@@ -42,14 +42,12 @@ public partial class ModuleColorChanger : PartModule
 
 public partial class ConfigNode
 {
-    public string name;
-    public List<ConfigNode> nodes = new List<ConfigNode>();
-    public List<KeyValuePair<string, string>> values = new List<KeyValuePair<string, string>>();
-    public ConfigNode(string name) { this.name = name; }
-
-    public string GetValue(string key) => GetValues(key).FirstOrDefault();
-    public string[] GetValues(string key) => values.Where(v => v.Key == key).Select(v => v.Value).ToArray();
-    public ConfigNode GetNode(string key) => nodes.FirstOrDefault(n => n.name == key);
+    public string[] GetValues(string key)
+    {
+        var found = new List<string>();
+        foreach (Value v in values) if (v.name == key) found.Add(v.value);
+        return found.ToArray();
+    }
 
     /// <summary>Reads a .cfg file (`NAME { key = value }`) into a node named "root"; null when malformed.</summary>
     public static ConfigNode Load(string fileFullName, bool bypassLocalization)
@@ -66,14 +64,12 @@ public partial class ConfigNode
                 int brace = line.IndexOfAny(new[] { '{', '}' });
                 string text = (brace < 0 ? line : line.Substring(0, brace)).Trim();
                 int split = text.IndexOf('=');
-                if (split > 0) current.values.Add(new KeyValuePair<string, string>(text.Substring(0, split).Trim(), text.Substring(split + 1).Trim()));
+                if (split > 0) current.AddValue(text.Substring(0, split).Trim(), text.Substring(split + 1).Trim());
                 else if (text.Length > 0) pending = text;
                 if (brace < 0) break;
                 if (line[brace] == '{') {
-                    var child = new ConfigNode(pending ?? "");
-                    current.nodes.Add(child);
                     open.Push(current);
-                    current = child;
+                    current = current.AddNode(pending ?? "");
                     pending = null;
                 } else {
                     if (open.Count == 0) return null;
