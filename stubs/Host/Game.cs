@@ -72,6 +72,9 @@ namespace Host
             var database = new GameObject("GameDatabase");
             database.AddComponent<GameDatabase>().root = UrlDir.CreateRoot(gameData);
             UnityEngine.Object.DontDestroyOnLoad(database);
+            // The home body's terrain sphere and the music player live across scenes.
+            foreach (Type kept in new[] { typeof(PQS), typeof(MusicLogic) })
+                UnityEngine.Object.DontDestroyOnLoad(new GameObject(kept.Name, kept));
             HighLogic.LoadedScene = GameScenes.LOADING;
             Create(KSPAddon.Startup.Instantly);
             Create(KSPAddon.Startup.EveryScene);

@@ -1,6 +1,6 @@
-// Stand-in for the game's music player (MusicLogic): entering flight starts the flight playlist
-// coroutine from PlayFlight(); leaving it resets the flight values (the playlist routine is left
-// running, as in the game).
+// Stand-in for the game's music player (MusicLogic, kept across scenes): entering flight starts
+// the flight playlist coroutine from PlayFlight(); leaving it resets the flight values (the
+// playlist routine is left running, as in the game).
 using System.Collections;
 using UnityEngine;
 
@@ -13,6 +13,13 @@ public partial class MusicLogic : MonoBehaviour
     private void Awake()
     {
         fetch = this;
+        GameEvents.onLevelWasLoaded.Add(SceneLoaded);
+    }
+
+    private void SceneLoaded(GameScenes scene)
+    {
+        if (scene == GameScenes.FLIGHT) FlightSpaceMusic();
+        else if (flightMusicActive) ResetFlightValues();
     }
 
     public void FlightSpaceMusic()
@@ -38,5 +45,6 @@ public partial class MusicLogic : MonoBehaviour
     private void OnDestroy()
     {
         if (fetch == this) fetch = null;
+        GameEvents.onLevelWasLoaded.Remove(SceneLoaded);
     }
 }

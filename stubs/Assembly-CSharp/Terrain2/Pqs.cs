@@ -1,6 +1,7 @@
 // Stand-in for the game's terrain sphere members that the stock PQS add-ons reach: the sphere's
-// update and reset coroutines (started from an IEnumerator, stopped by name, as the game does),
-// tangent building over a quad's mesh normals, the vertex build data and the Voronoi crater mod.
+// update and reset coroutines (started from an IEnumerator, stopped by name, as the game does; the
+// sphere starts when flight is ready and resets when flight is left), tangent building over a
+// quad's mesh normals, the vertex build data and the Voronoi crater mod.
 using System;
 using System.Collections;
 using UnityEngine;
@@ -17,6 +18,17 @@ public partial class PQS : MonoBehaviour
     {
         public Vector3d directionFromCenter;
         public double vertHeight;
+    }
+
+    private void Awake()
+    {
+        GameEvents.onFlightReady.Add(ForceStart);
+        GameEvents.onGameSceneLoadRequested.Add(LeaveScene);
+    }
+
+    private void LeaveScene(GameScenes next)
+    {
+        if (HighLogic.LoadedSceneIsFlight) ResetSphere();
     }
 
     public void StartSphere(bool force)
@@ -62,6 +74,8 @@ public partial class PQS : MonoBehaviour
     private void OnDestroy()
     {
         sphereStarted = false;
+        GameEvents.onFlightReady.Remove(ForceStart);
+        GameEvents.onGameSceneLoadRequested.Remove(LeaveScene);
     }
 
     /// <summary>
