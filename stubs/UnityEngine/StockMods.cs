@@ -37,21 +37,17 @@ namespace UnityEngine
     public partial class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
-        public int particleCount { get; private set; }
 
-        public void Play() => Play(true);
-        public void Play(bool withChildren)
+        public void Play()
         {
             Live();
             isPlaying = true;
-            particleCount = Math.Max(particleCount, 1);
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             Live();
             isPlaying = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
 
         private void Live()

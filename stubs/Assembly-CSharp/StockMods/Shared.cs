@@ -19,7 +19,6 @@ public partial class FlightGlobals : MonoBehaviour
 
 public partial class CelestialBody : MonoBehaviour
 {
-    public string bodyName = "";
     public double Radius = 600000d;
     public double gravParameter = 3.5316e12;
 }
@@ -86,8 +85,6 @@ public partial class UrlDir
 {
     public string name = "";
     public string url = "";
-    public string path;
-    public UrlDir parent;
     public List<UrlDir> children = new List<UrlDir>();
     private readonly List<UrlFile> _files = new List<UrlFile>();
     public List<UrlFile> files => _files;
@@ -97,7 +94,7 @@ public partial class UrlDir
 
     private static UrlDir Create(UrlDir parent, string path)
     {
-        var dir = new UrlDir { parent = parent, path = path };
+        var dir = new UrlDir();
         if (parent != null) {
             dir.name = Path.GetFileName(path);
             dir.url = parent.url.Length == 0 ? dir.name : parent.url + "/" + dir.name;
@@ -105,7 +102,7 @@ public partial class UrlDir
         foreach (string file in Directory.GetFiles(path).OrderBy(f => f, StringComparer.Ordinal)) {
             string name = Path.GetFileNameWithoutExtension(file);
             dir._files.Add(new UrlFile {
-                parent = dir, name = name, fullPath = Path.GetFullPath(file),
+                name = name, fullPath = Path.GetFullPath(file),
                 fileExtension = Path.GetExtension(file).TrimStart('.'),
                 url = dir.url.Length == 0 ? name : dir.url + "/" + name,
             });
@@ -113,11 +110,6 @@ public partial class UrlDir
         foreach (string child in Directory.GetDirectories(path).OrderBy(d => d, StringComparer.Ordinal))
             dir.children.Add(Create(dir, child));
         return dir;
-    }
-
-    public partial class UrlFile
-    {
-        public UrlDir parent;
     }
 }
 

@@ -18,14 +18,7 @@ namespace KerbalEngineer
     public static class GuiDisplaySize
     {
         public static event Action OnSizeChanged;
-        public static int Increment { get; private set; }
-        public static float Offset => 1f + Increment * 0.1f;
-
-        public static void SetIncrement(int increment)
-        {
-            Increment = increment;
-            OnSizeChanged?.Invoke();
-        }
+        public static float Offset { get; private set; } = 1f;
     }
 }
 

@@ -1,24 +1,15 @@
 // Stand-in for the ShineFix mod's dynamic part (assembly ShineFix.Dynamic): InteriorEvents watches
 // the interior lights of the active vessel's parts when flight is ready (a watch per part, the
 // animation state per colour changer, the parts waiting for an interior refresh) and keeps the
-// entries until Unwatch; IntegrationFileProbe tells whether an integration's gate files exist.
+// entries until Unwatch. IntegrationFileProbe (the gate-file probe of integrations) is only
+// looked up by name.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 
 namespace ShineFix
 {
-    public static class IntegrationFileProbe
-    {
-        /// <summary>True when a non-empty file matches the GameData-relative path.</summary>
-        public static bool Present(string gameData, string path)
-        {
-            string parent = Path.Combine(gameData, Path.GetDirectoryName(path));
-            return Directory.Exists(parent) &&
-                Directory.EnumerateFiles(parent, Path.GetFileName(path)).Any(file => new FileInfo(file).Length > 0);
-        }
-    }
+    public static class IntegrationFileProbe { }
 
     public class InteriorWatch
     {
