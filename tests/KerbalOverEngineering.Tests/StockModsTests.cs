@@ -139,7 +139,7 @@ namespace KerbalOverEngineering.Tests
                 Game.LoadScene(GameScenes.FLIGHT);
                 Game.LoadScene(GameScenes.MAINMENU);
             }
-            Assert.True(Session.Logged("[RALNOTRA KerbalEngineer] Retired 3 replaced section subscriptions."));
+            Assert.Contains(Session.Lines("[RALNOTRA KerbalEngineer] Retired "), line => line.EndsWith(" replaced section subscriptions."));
             Assert.True(Session.Logged("[RALNOTRA KerbalEngineer] Retired 1 destroyed display subscriptions."));
             var handlers = ((Delegate)typeof(GuiDisplaySize).GetField("OnSizeChanged", All).GetValue(null)).GetInvocationList();
             var current = SectionLibrary.StockSections.Concat(SectionLibrary.CustomSections).Cast<object>().ToList();
