@@ -252,6 +252,8 @@ namespace KerbalOverEngineering.Tests
             globals.activeVessel = new GameObject("ship").AddComponent<Vessel>();
             globals.activeVessel.vesselName = "ship";
             globals.activeVessel.mainBody = FlightGlobals.currentMainBody = new GameObject("Kerbin").AddComponent<CelestialBody>();
+            FlightGlobals.currentMainBody.Radius = 600000.0;
+            FlightGlobals.currentMainBody.gravParameter = 3.5316e12;
             try {
                 // A readout drawn without a section is still refused.
                 readout.Draw(null);

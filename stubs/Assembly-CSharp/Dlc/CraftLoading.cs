@@ -17,7 +17,6 @@ public static partial class KSPUtil
 public partial class Part
 {
     public uint craftID;
-    public List<AttachNode> attachNodes = new List<AttachNode>();
     public bool modulesInitialized;
     public void InitializeModules()
     {
@@ -28,10 +27,7 @@ public partial class Part
 
 public partial class AttachNode
 {
-    public string id;
     public uint attachedPartId;
-    public Part attachedPart;
-    public Part owner;
 
     public void FindAttachedPart(List<Part> parts)
     {
@@ -59,7 +55,7 @@ public partial class ShipConstruct
             foreach (ConfigNode.Value value in node.values) {
                 if (value.name != "attach") continue;
                 string[] fields = value.value.Split(',');
-                part.attachNodes.Add(new AttachNode { id = fields[0], attachedPartId = uint.Parse(fields[1]), owner = part });
+                part.attachNodes.Add(new AttachNode(fields[0], part) { attachedPartId = uint.Parse(fields[1]) });
             }
             parts.Add(part);
         }

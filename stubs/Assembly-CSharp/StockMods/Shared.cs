@@ -1,5 +1,5 @@
-// Stand-in for game types that the stock-mod add-ons share with other areas (flight registry and
-// bodies, the config reader, the GameData URL tree and texture lookups): only the members these
+// Stand-in for game members that the stock-mod add-ons reach in types other areas declare (flight
+// registry, vessel, config reader, GameData URL tree and texture lookups): only the members these
 // add-ons reach. FlightGlobals.currentMainBody is a field, as the gravity readout loads it.
 using System;
 using System.Collections;
@@ -8,19 +8,9 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-public partial class FlightGlobals : MonoBehaviour
+public partial class FlightGlobals
 {
-    public static FlightGlobals fetch;
     public static CelestialBody currentMainBody;
-    public Vessel activeVessel;
-    public static Vessel ActiveVessel => fetch != null ? fetch.activeVessel : null;
-    private void Awake() { fetch = this; }
-}
-
-public partial class CelestialBody : MonoBehaviour
-{
-    public double Radius = 600000d;
-    public double gravParameter = 3.5316e12;
 }
 
 public partial class Vessel
@@ -48,37 +38,6 @@ public partial class ConfigNode
         return found.ToArray();
     }
 
-    /// <summary>Reads a .cfg file (`NAME { key = value }`) into a node named "root"; null when malformed.</summary>
-    public static ConfigNode Load(string fileFullName, bool bypassLocalization)
-    {
-        if (!File.Exists(fileFullName)) return null;
-        var root = new ConfigNode("root");
-        var open = new Stack<ConfigNode>();
-        ConfigNode current = root;
-        string pending = null;
-        foreach (string raw in File.ReadAllLines(fileFullName)) {
-            int comment = raw.IndexOf("//", StringComparison.Ordinal);
-            string line = (comment < 0 ? raw : raw.Substring(0, comment)).Trim();
-            while (line.Length > 0) {
-                int brace = line.IndexOfAny(new[] { '{', '}' });
-                string text = (brace < 0 ? line : line.Substring(0, brace)).Trim();
-                int split = text.IndexOf('=');
-                if (split > 0) current.AddValue(text.Substring(0, split).Trim(), text.Substring(split + 1).Trim());
-                else if (text.Length > 0) pending = text;
-                if (brace < 0) break;
-                if (line[brace] == '{') {
-                    open.Push(current);
-                    current = current.AddNode(pending ?? "");
-                    pending = null;
-                } else {
-                    if (open.Count == 0) return null;
-                    current = open.Pop();
-                }
-                line = line.Substring(brace + 1).Trim();
-            }
-        }
-        return open.Count == 0 ? root : null;
-    }
 }
 
 public partial class UrlDir
