@@ -70,6 +70,12 @@ namespace Host
             var toolbar = new GameObject("ApplicationLauncher");
             Launcher = toolbar.AddComponent<ApplicationLauncher>();
             UnityEngine.Object.DontDestroyOnLoad(toolbar);
+            var database = new GameObject("GameDatabase");
+            database.AddComponent<GameDatabase>().root = UrlDir.CreateRoot(gameData);
+            UnityEngine.Object.DontDestroyOnLoad(database);
+            // The home body's terrain sphere and the music player live across scenes.
+            foreach (Type kept in new[] { typeof(PQS), typeof(MusicLogic) })
+                UnityEngine.Object.DontDestroyOnLoad(new GameObject(kept.Name, kept));
             HighLogic.LoadedScene = GameScenes.LOADING;
             Create(KSPAddon.Startup.Instantly);
             Create(KSPAddon.Startup.EveryScene);

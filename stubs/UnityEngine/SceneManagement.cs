@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.SceneManagement: the host stand-in raises sceneUnloaded and
-// sceneLoaded at each game scene change.
+// Stand-in for UnityEngine.SceneManagement: the host stand-in raises sceneUnloaded (after the
+// scene's objects are destroyed, as Unity does) and sceneLoaded at each game scene change.
 using System;
 
 namespace UnityEngine.SceneManagement
