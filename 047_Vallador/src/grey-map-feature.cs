@@ -8,6 +8,7 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using HarmonyLib;
+using Vallador;
 
 public static class GreyMapFeature
 {

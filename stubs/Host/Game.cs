@@ -69,6 +69,7 @@ namespace Host
             Create(KSPAddon.Startup.Instantly);
             Create(KSPAddon.Startup.EveryScene);
             Frames(FramesPerScene);
+            Loading.Run(gameData);
             GameEvents.OnGameDatabaseLoaded.Fire();
             Frames(FramesPerScene);
         }
