@@ -7,12 +7,12 @@ using UnityEngine;
 
 public static class AtlasBlend
 {
-    static readonly byte[] quantized = MakeQuantization();
+    static readonly int[] quantized = MakeQuantization();
 
-    private static byte[] MakeQuantization()
+    private static int[] MakeQuantization()
     {
         /* Exactly replicates Mathf.RoundToInt(value / 10.0f) * 10L. */
-        byte[] table = new byte[256];
+        int[] table = new int[256];
 
         for (int value = 0; value < table.Length; value++)
         {
@@ -24,13 +24,13 @@ public static class AtlasBlend
             if (remainder > 5 || (remainder == 5 && (rounded & 1) != 0))
                 rounded++;
 
-            table[value] = (byte)(rounded * 10);
+            table[value] = rounded * 10;
         }
 
         return table;
     }
 
-    public static byte Quantize(byte value) => quantized[value];
+    public static int Quantize(byte value) => quantized[value];
 
     public static CBTextureAtlasSO.CBTextureAtlasPoint Read(CBTextureAtlasSO map, int minX, int maxX, int minY, int maxY, double centerX, double centerY)
     {
