@@ -27,11 +27,11 @@ public static class OcclusionProjectFeature {
         MethodInfo project = AccessTools.DeclaredMethod(typeof(OcclusionData), "ProjectCorners", new[] { typeof(Quaternion) });
         if (update == null || project == null || Harmony.GetPatchInfo(update) != null)
             return "Stock occlusion projection unavailable or already owned";
-        if (!Avx2.IsSupported) return "AVX2 is not supported by this processor";
         string path = Environment.GetEnvironmentVariable("RALNOTRA_STOCK_NATIVE_FEATURE");
         IntPtr module;
         if (string.IsNullOrEmpty(path) || !File.Exists(path) || !NativeLibrary.TryLoad(path, out module))
             return "AVX2 occlusion kernel unavailable: " + path;
+        if (!Avx2.IsSupported) return "AVX2 is not supported by this processor";
         kernel = Marshal.GetDelegateForFunctionPointer<ProjectKernel>(NativeLibrary.GetExport(module, "ProjectOcclusionCorners"));
         new Harmony(Owner).Patch(update, transpiler: new HarmonyMethod(typeof(OcclusionProjectFeature), nameof(Rewrite)));
         return "Installed";

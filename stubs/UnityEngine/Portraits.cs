@@ -6,7 +6,6 @@ namespace UnityEngine
     {
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
-        internal static void ForceUpdateCanvases() { willRenderCanvases?.Invoke(); }
     }
 
     public partial class Camera : Behaviour

@@ -14,7 +14,6 @@ public partial class ConfigNode
 
     public void AddValue(string name, string value) { values.Add(new Value(name, value)); }
     public ConfigNode AddNode(string name) { var node = new ConfigNode(name); nodes.Add(node); return node; }
-    public string GetValue(string name) { foreach (Value v in values.All) if (v.name == name) return v.value; return null; }
 
     /// <summary>Reads the `name { key = value }` text of a .cfg file into a root node.</summary>
     public static ConfigNode Load(string path)
@@ -49,7 +48,6 @@ public partial class ConfigNode
         private List<Value> values = new List<Value>();
         public int listCapacitySteps = 10;
         public int Count => values.Count;
-        public IEnumerable<Value> All => values;
         [StandIn.StandInShape("dup-pop:get_Capacity")]
         public void Add(Value v)
         {
