@@ -1,20 +1,11 @@
-// Stand-in for the game's config tree (ConfigNode with its value and node lists, and the
-// GameDatabase root's UrlConfig entries) as far as 028 config-compaction walks it. Value lists
-// grow by listCapacitySteps as the game's do, so a loaded node keeps spare slots.
+// Stand-in for the game's config loading (ConfigNode.Load of a .cfg file, and the GameDatabase
+// root's UrlConfig entries) as far as 028 config-compaction walks it. The lists grow by
+// listCapacitySteps as the game's do, so a loaded node keeps spare slots.
 using System.Collections.Generic;
 using System.IO;
 
 public partial class ConfigNode
 {
-    public string name;
-    public ValueList values = new ValueList();
-    public ConfigNodeList nodes = new ConfigNodeList();
-    public ConfigNode() : this("") { }
-    public ConfigNode(string name) { this.name = name; }
-
-    public void AddValue(string name, string value) { values.Add(new Value(name, value)); }
-    public ConfigNode AddNode(string name) { var node = new ConfigNode(name); nodes.Add(node); return node; }
-
     /// <summary>Reads the `name { key = value }` text of a .cfg file into a root node.</summary>
     public static ConfigNode Load(string path)
     {
@@ -35,33 +26,6 @@ public partial class ConfigNode
             else pending = line;
         }
         return root;
-    }
-
-    public partial class Value
-    {
-        public string name, value;
-        public Value(string name, string value) { this.name = name; this.value = value; }
-    }
-
-    public partial class ValueList
-    {
-        private List<Value> values = new List<Value>();
-        public int listCapacitySteps = 10;
-        public int Count => values.Count;
-        [StandIn.StandInShape("dup-pop:get_Capacity")]
-        public void Add(Value v)
-        {
-            if (values.Count == values.Capacity) values.Capacity += listCapacitySteps;
-            values.Add(v);
-        }
-    }
-
-    public partial class ConfigNodeList
-    {
-        private List<ConfigNode> nodes = new List<ConfigNode>();
-        public int Count => nodes.Count;
-        public ConfigNode this[int index] => nodes[index];
-        public void Add(ConfigNode node) { nodes.Add(node); }
     }
 }
 

@@ -1,7 +1,8 @@
 // Stand-in for the game's crew portraits (Kerbal with its avatar and seat cameras, ProtoCrewMember,
 // KerbalPortraitGallery) as 058 crew-pause reaches them. A Kerbal starts in the DEAD state, whose
-// overlay shows static, until the stock start-up delay clears it; each portrait render switches
-// the UI canvases' willRenderCanvases off around the camera render and restores it afterwards.
+// overlay shows static, until the stock start-up delay clears it; each portrait render (the
+// avatar in the render cycle, the seat camera each frame) switches the UI canvases'
+// willRenderCanvases off around the camera render and restores it afterwards.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -36,7 +37,7 @@ public partial class Kerbal : MonoBehaviour
 
     public States CurrentState => state;
 
-    private void Start()
+    private void Awake()
     {
         state = States.DEAD;
         startFrame = Time.frameCount;
@@ -50,7 +51,6 @@ public partial class Kerbal : MonoBehaviour
             state = States.ALIVE;
             CameraOverlayUpdate();
         }
-        kerbalAvatarUpdate();
         if (seatCamera != null) kerbalSeatCamUpdate();
     }
 
