@@ -202,20 +202,21 @@ namespace KerbalOverEngineering.Tests
             // A crew member whose roster status is Dead keeps the overlay.
             Assert.Equal(Kerbal.States.DEAD, lost.CurrentState);
 
-            Vessel previous = FlightGlobals.ActiveVessel;
+            FlightGlobals previous = FlightGlobals.fetch;
             var vessel = new GameObject("ship").AddComponent<Vessel>();
             Part Seat(Vessel owner) { var part = new GameObject("seat").AddComponent<Part>(); part.vessel = owner; owner.parts.Add(part); return part; }
             Part a = Seat(vessel), b = Seat(vessel), other = Seat(new GameObject("other").AddComponent<Vessel>());
             var gallery = new GameObject("gallery").AddComponent<KerbalPortraitGallery>();
+            var globals = new GameObject("globals").AddComponent<FlightGlobals>();
             try {
-                FlightGlobals.ActiveVessel = vessel;
+                globals.activeVessel = vessel;
                 GameEvents.onCrewTransferred.Fire(new GameEvents.HostedFromToAction<ProtoCrewMember, Part>(jeb.protoCrewMember, a, b));
                 Assert.Equal((0, 1), (gallery.rebuilds, gallery.refreshes));
                 GameEvents.onCrewTransferred.Fire(new GameEvents.HostedFromToAction<ProtoCrewMember, Part>(jeb.protoCrewMember, a, other));
                 Assert.Equal((1, 2), (gallery.rebuilds, gallery.refreshes));
             } finally {
-                FlightGlobals.ActiveVessel = previous;
-                foreach (var o in new UnityEngine.Object[] { gallery.gameObject, vessel.gameObject, other.vessel.gameObject, jeb.gameObject, lost.gameObject })
+                FlightGlobals.fetch = previous;
+                foreach (var o in new UnityEngine.Object[] { globals.gameObject, gallery.gameObject, vessel.gameObject, other.vessel.gameObject, jeb.gameObject, lost.gameObject })
                     UnityEngine.Object.Destroy(o);
                 Game.Frames(1);
             }

@@ -59,6 +59,7 @@ public partial class MapView : MonoBehaviour
     {
         fetch = this;
         orbitLinesMaterial = new Material(OrbitLinesMaterialStatic);
+        TimingManager.LateUpdateAdd(TimingManager.TimingStage.Normal, new TimingManager.UpdateAction(OnLateUpdate));
     }
 
     private void OnDestroy()

@@ -66,13 +66,11 @@ public partial class TimingManager : MonoBehaviour
     }
 }
 
-/// <summary>Registers its late update in Awake; stock OnDestroy leaves it registered.</summary>
+/// <summary>The late update MapView registers in Awake; stock OnDestroy leaves it registered.</summary>
 public partial class MapView : MonoBehaviour
 {
     public int lateUpdates;
-    private void Awake() { TimingManager.LateUpdateAdd(TimingManager.TimingStage.Normal, new TimingManager.UpdateAction(OnLateUpdate)); }
     private void OnLateUpdate() { lateUpdates++; }
-    private void OnDestroy() { lateUpdates = 0; }
 }
 
 namespace KSP.UI.Screens
