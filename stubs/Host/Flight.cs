@@ -2,8 +2,8 @@
 // saves/default/persistent.sfs through ConfigNode.Load (a small default game is written the first
 // time) and builds FlightGlobals with the bodies and each saved vessel: parts with rigidbodies,
 // renderers with their own materials, a base variant, attach nodes, the modules the save names,
-// proto snapshots and stage icons. It adds the flight UI (map view, hatch tooltip, vessel
-// overlays, autopilot, navball, runway, alarm clock with a maneuver alarm, a tooltip and dialog
+// proto snapshots, stage icons and the vessel's resource part set. It adds the flight UI (map
+// view, hatch tooltip, vessel overlays, autopilot, navball, runway, alarm clock with a maneuver alarm, a tooltip and dialog
 // canvas on the UI master), mounts the persistent velocity camera on the active vessel's cargo part
 // and retires one terrain quad. Leaving flight destroys the scene's
 // objects; the game's flight state (FlightState) keeps the proto snapshots, whose back-references
@@ -101,6 +101,7 @@ namespace Host
                 previous = part;
             }
             vessel.rootPart = vessel.parts.FirstOrDefault();
+            vessel.resourcePartSet = new PartSet(vessel);
             return vessel;
         }
 
