@@ -3,9 +3,9 @@
 // time) and builds FlightGlobals with the bodies and each saved vessel: parts with rigidbodies,
 // renderers with their own materials, a base variant, attach nodes, the modules the save names,
 // proto snapshots, stage icons and the vessel's resource part set. It adds the flight UI (map
-// view, hatch tooltip, vessel overlays, autopilot, navball, runway, alarm clock with a maneuver alarm, a tooltip and dialog
-// canvas on the UI master), mounts the persistent velocity camera on the active vessel's cargo part
-// and retires one terrain quad. Leaving flight destroys the scene's
+// view, hatch tooltip, vessel overlays, autopilot, navball, runway, alarm clock with a maneuver
+// alarm, a tooltip and dialog canvas on the UI master), mounts the persistent velocity camera on
+// the active vessel's cargo part and retires one terrain quad. Leaving flight destroys the scene's
 // objects; the game's flight state (FlightState) keeps the proto snapshots, whose back-references
 // still reach the destroyed vessels, as the game's do.
 using System.Collections.Generic;
