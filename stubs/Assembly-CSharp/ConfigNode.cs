@@ -46,7 +46,7 @@ public partial class ConfigNode
         public int Count => values.Count;
         public Value this[int index] => values[index];
 
-        [StandIn.StandInShape("dup-pop-last:get_Capacity")]
+        [StandIn.StandInShape("dup-pop:get_Capacity:2")]
         public void Add(Value value)
         {
             if (values.Count == values.Capacity)

@@ -148,7 +148,8 @@ namespace KerbalOverEngineering.Tests
                 UnityEngine.Object.Destroy(preloader.gameObject);
                 Assert.Contains(mesh, Kopernicus.RuntimeUtility.MeshPreloader.Loaded);
                 Assert.DoesNotContain(Kopernicus.RuntimeUtility.MeshPreloader.Loaded, f => f.Contains("KerbalOverEngineering"));
-                Assert.True(Session.Logged("[QUAMEVIK Kopernicus] excluded private files=1"));
+                int privateFiles = Directory.GetFiles(Path.Combine(gameData, "KerbalOverEngineering"), "*.bin", SearchOption.AllDirectories).Length;
+                Assert.True(Session.Logged("[QUAMEVIK Kopernicus] excluded private files=" + privateFiles));
             } finally { File.Delete(mesh); }
             // A scan with two GetFiles calls is left as it is.
             MethodInfo getFiles = typeof(Directory).GetMethod("GetFiles", new[] { typeof(string), typeof(string), typeof(SearchOption) });

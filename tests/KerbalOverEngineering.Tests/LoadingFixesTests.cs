@@ -106,12 +106,12 @@ namespace KerbalOverEngineering.Tests
             Session.Start();
             Assert.True(Session.Logged("[RALNOTRA EventPath] Applied Stock.PropellantGaugeLookup"));
             var engine = new GameObject("engine").AddComponent<ModuleEngines>();
-            var fuel = new Propellant { displayName = "LiquidFuel", currentAmount = 30, totalResourceCapacity = 120 };
+            var fuel = new Propellant(1) { displayName = "LiquidFuel", currentAmount = 30, totalResourceCapacity = 120 };
             var gauge = engine.AddPropellantGauge(fuel);
             engine.UpdatePropellantGauge(fuel);
             Assert.Equal(0.25f, gauge.value);
             Assert.Equal("LiquidFuel", gauge.message);
-            engine.UpdatePropellantGauge(new Propellant());
+            engine.UpdatePropellantGauge(new Propellant(2));
             // Keys that Settings leaves off install nothing.
             Assert.Null(Harmony.GetPatchInfo(AccessTools.DeclaredMethod(typeof(KSP.UI.Screens.StageManager), "ActivateStage")));
             UnityEngine.Object.Destroy(engine.gameObject);

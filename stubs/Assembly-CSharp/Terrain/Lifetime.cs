@@ -14,11 +14,6 @@ public enum DeltaVSituationOptions { SeaLevel, Altitude, Vacuum }
 
 public partial class ShipConstruct { }
 
-public partial class PartResource
-{
-    public enum FlowMode { None = 0, Out = 1, In = 2, Both = 3 }
-}
-
 public static partial class GameEvents
 {
     public static EventData<MapObject> onPlanetariumTargetChanged = new EventData<MapObject>("onPlanetariumTargetChanged");
@@ -96,11 +91,9 @@ public partial class PartSet
 {
     protected Vessel vessel;
     protected ShipConstruct ship;
-    protected HashSet<Part> targetParts = new HashSet<Part>();
     public int flowChanges;
 
-    public PartSet(Vessel vessel) { this.vessel = vessel; HookEvents(); }
-    public PartSet(HashSet<Part> parts) { targetParts = parts; HookEvents(); }
+    public PartSet(Vessel vessel) { this.vessel = vessel; targetParts = new HashSet<Part>(vessel.parts); HookEvents(); }
 
     protected void HookEvents()
     {
