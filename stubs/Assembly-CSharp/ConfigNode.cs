@@ -42,7 +42,7 @@ public partial class ConfigNode
     public partial class ValueList : IEnumerable<Value>
     {
         private List<Value> values = new List<Value>();
-        private int listCapacitySteps = 10;
+        public int listCapacitySteps = 10;
         public int Count => values.Count;
         public Value this[int index] => values[index];
 

@@ -85,6 +85,7 @@ namespace Host
             expansions.AddComponent<Expansions.ExpansionsLoader>();
             UnityEngine.Object.DontDestroyOnLoad(expansions);
             Frames(FramesPerScene);
+            Loading.Run(gameData);
             GameEvents.OnGameDatabaseLoaded.Fire();
             Frames(FramesPerScene);
         }

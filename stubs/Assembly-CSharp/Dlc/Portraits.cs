@@ -16,6 +16,7 @@ public partial class Kerbal : MonoBehaviour
     protected IEnumerator kerbalAvatarUpdateCycle()
     {
         while (true) {
+            kerbalAvatarUpdate();
             avatarRenders++;
             yield return new WaitForSeconds(avatarUpdateInterval);
         }

@@ -10,13 +10,13 @@ public partial class PartSet
         public List<List<PartResource>> lists = new List<List<PartResource>>();
     }
 
-    protected HashSet<Part> parts;
+    protected HashSet<Part> targetParts;
     private readonly Dictionary<(int, bool, bool), ResourcePrioritySet> sets =
         new Dictionary<(int, bool, bool), ResourcePrioritySet>();
 
-    public PartSet(HashSet<Part> parts) { this.parts = parts; }
+    public PartSet(HashSet<Part> parts) { targetParts = parts; HookEvents(); }
 
-    public HashSet<Part> GetParts() => parts;
+    public HashSet<Part> GetParts() => targetParts;
 
     /// <summary>The resources of one kind in the set, grouped by part priority.</summary>
     public ResourcePrioritySet GetOrCreateList(int id, bool pulling, bool simulate)
@@ -24,7 +24,7 @@ public partial class PartSet
         ResourcePrioritySet set;
         if (sets.TryGetValue((id, pulling, simulate), out set)) return set;
         var groups = new SortedDictionary<int, List<PartResource>>();
-        foreach (Part part in parts)
+        foreach (Part part in targetParts)
         {
             PartResourceList list = simulate ? part.SimulationResources : part.Resources;
             for (int i = 0; i < list.Count; i++)
