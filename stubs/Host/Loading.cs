@@ -13,9 +13,7 @@ namespace Host
     {
         internal static void Run(string gameData)
         {
-            var database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
-            UnityEngine.Object.DontDestroyOnLoad(database);
-            database.LoadConfigs(gameData);
+            GameDatabase.Instance.LoadConfigs(gameData);
             foreach (string font in new[] { "NotoSans-Regular", "Calibri" }) {
                 var asset = ScriptableObject.CreateInstance<KSPFontAsset>();
                 asset.fontName = font;

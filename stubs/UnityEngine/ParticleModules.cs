@@ -9,10 +9,8 @@ namespace UnityEngine
     public partial class ParticleSystem : Component
     {
         internal MinMaxCurve velocityX, velocityY, velocityZ, lifetime = new MinMaxCurve(5f);
-        public bool isPlaying { get; private set; }
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public MainModule main => new MainModule(this);
-        public void Play() { isPlaying = true; }
 
         public partial struct MinMaxCurve
         {

@@ -18,12 +18,10 @@ public partial class UrlDir
 
 public partial class GameDatabase
 {
-    public UrlDir root;
-
     /// <summary>Loads every .cfg under GameData: each top-level node becomes a UrlConfig, as the game's loader does.</summary>
     public void LoadConfigs(string gameData)
     {
-        root = new UrlDir();
+        if (root == null) root = new UrlDir();
         foreach (string file in Directory.GetFiles(gameData, "*.cfg", SearchOption.AllDirectories)) {
             string url = Path.ChangeExtension(Path.GetRelativePath(gameData, file), null).Replace('\\', '/');
             ConfigNode top = ConfigNode.Load(file);

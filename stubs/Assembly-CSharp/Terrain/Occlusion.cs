@@ -7,7 +7,6 @@ public partial class OcclusionData
 {
     public Vector3[] corners = new Vector3[8];
     public float minX, maxX, minZ, maxZ;
-    public double projectedArea;
 
     public OcclusionData(Bounds bounds)
     {
