@@ -11,11 +11,12 @@ namespace Scatterer
     public partial class SkyNode : MonoBehaviour
     {
         public int atlasWidth = 256, atlasHeight = 128;
+        public TextureFormat atlasFormat = TextureFormat.RGBAHalf;
         public Texture2D transmittance;
 
         public void LoadPrecomputedAtmo(string path)
         {
-            Texture2D texture = new Texture2D(atlasWidth, atlasHeight, TextureFormat.RGBAHalf, false);
+            Texture2D texture = new Texture2D(atlasWidth, atlasHeight, atlasFormat, false);
             texture.LoadRawTextureData(File.ReadAllBytes(path));
             texture.Apply();
             transmittance = texture;
