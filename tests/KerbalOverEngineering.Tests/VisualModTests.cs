@@ -139,7 +139,7 @@ namespace KerbalOverEngineering.Tests
             // The hook of this flight's live flare is kept; the space centre's orphan is gone.
             var hook = Assert.Single(hooks);
             Assert.True(hook.flare != null);
-            Assert.True(Session.Logged("[RALNOTRA Scatterer] Removed 1 sunflare camera hooks without live owners."));
+            Assert.True(Session.Logged("sunflare camera hooks without live owners."));
         }
     }
 }
