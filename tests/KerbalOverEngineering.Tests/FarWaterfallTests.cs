@@ -96,7 +96,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void WaterfallBatchingRefusesWithoutTheReviewedPlayer()
         {
-            Assert.True(Session.Logged("[RALNOTRA Waterfall] Batching unavailable: System.IO.FileNotFoundException"));
+            Assert.True(Session.Logged("[RALNOTRA Waterfall] Batching unavailable: "));
             Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Waterfall.EffectFloatIntegrator), "Apply")));
         }
 

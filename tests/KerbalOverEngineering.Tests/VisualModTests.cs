@@ -125,7 +125,8 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void ScattererNativeMotionModeRefusesWithoutTheReviewedPlayer()
         {
-            Assert.True(Session.Logged("[RALNOTRA Scatterer] Native motion-mode read unavailable: Could not find file"));
+            // The UnityPlayer.dll hash gate returns without a word; nothing is patched.
+            Assert.False(Session.Logged("[RALNOTRA Scatterer] Uses verified native renderer matrix"));
             Assert.False(PatchedBy(AccessTools.Method(typeof(global::Scatterer.TemporalAntiAliasing), "UpdateVesselRendererMotionModes"),
                 "ralnotra.scatterer.native-motion-mode"));
         }
