@@ -88,9 +88,13 @@ namespace KerbalOverEngineering.Tests
             hull.sharedMaterial = new Material(Shader.Find("KSP/Specular"));
             ShineFix.Runtime.PatchRenderer("hull", hull, true, true);
             Assert.EndsWith("(ShineFix)", hull.sharedMaterial.name);
+            // The plume's own material copy goes to the flight resource lifetime (008) with the module.
+            Material copy = plume.material;
             UnityEngine.Object.Destroy(engine);
             UnityEngine.Object.Destroy(hull.gameObject);
-            Game.Frames(1);
+            Game.Frames(3);
+            Assert.True(Session.Logged("[QUAMEVIK Waterfall Material Lifetime] ownership tracking enabled"));
+            Assert.True(copy == null);
         }
 
         [Fact]
