@@ -16,6 +16,7 @@ namespace CameraTools
 
         private void Start()
         {
+            GameEvents.onGUIApplicationLauncherReady.Add(AddToolbarButton);
             if (ApplicationLauncher.Ready) AddToolbarButton();
         }
 
@@ -34,6 +35,7 @@ namespace CameraTools
 
         private void OnDestroy()
         {
+            GameEvents.onGUIApplicationLauncherReady.Remove(AddToolbarButton);
             if (fetch == this) fetch = null;
         }
     }
