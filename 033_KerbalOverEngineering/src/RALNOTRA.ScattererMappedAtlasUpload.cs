@@ -153,3 +153,113 @@ namespace KerbalOverEngineering
         }
     }
 }
+
+// The same class stands in 062 (Quamevik.Menu/AutoMenuPatchFixes.cs), whose copy the build uses.
+#if SCATTERER_OWN_MAPPED_STREAM
+namespace Quamevik.Menu
+{
+    internal sealed unsafe class CloudDdsMappedStream : UnmanagedMemoryStream
+    {
+        private const uint PageReadOnly = 0x02;
+        private const uint FileMapRead = 0x0004;
+
+        internal CloudDdsMappedStream(string path)
+        {
+            using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            Map(file);
+        }
+
+        internal CloudDdsMappedStream(FileStream file)
+        {
+            Map(file);
+        }
+
+        private void Map(FileStream file)
+        {
+            var length = file.Length;
+            // A size of zero maps the whole file. The mapping handle may be closed once the view
+            // exists, because the view keeps it alive.
+            using var mapping = CreateFileMapping(file.SafeFileHandle, IntPtr.Zero, PageReadOnly,
+                0, 0, IntPtr.Zero);
+            if (mapping.IsInvalid) throw MapError();
+            view = MapViewOfFile(mapping, FileMapRead, 0, 0, UIntPtr.Zero);
+            try
+            {
+                if (view.IsInvalid) throw MapError();
+                var pointer = (byte*)view.DangerousGetHandle().ToPointer();
+                Initialize(pointer, length, length, FileAccess.Read);
+            }
+            catch
+            {
+                // Releases a view that was mapped before the failure, then rethrows.
+                Dispose();
+                throw;
+            }
+        }
+
+        private MappedView view;
+
+        [DllImport("kernel32.dll", EntryPoint = "CreateFileMappingW", SetLastError = true)]
+        private static extern MappingHandle CreateFileMapping(SafeFileHandle file, IntPtr security,
+            uint protection, uint sizeHigh, uint sizeLow, IntPtr name);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern MappedView MapViewOfFile(MappingHandle mapping, uint access,
+            uint offsetHigh, uint offsetLow, UIntPtr size);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr handle);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool UnmapViewOfFile(IntPtr address);
+
+        /// <summary>
+        /// Returns a pointer at the current position and advances past at most the remaining bytes.
+        /// Callers must compare available with count.
+        /// </summary>
+        internal IntPtr Take(int count, out int available)
+        {
+            if (count < 0) throw new ArgumentOutOfRangeException(nameof(count));
+            var source = PositionPointer;
+            available = (int)Math.Min(count, Math.Max(0L, Length - Position));
+            Position += available;
+            return (IntPtr)source;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            // The null check makes a repeated Dispose a no-op.
+            if (view == null) return;
+            view.Dispose();
+            view = null;
+        }
+
+        private sealed class MappingHandle : SafeHandleZeroOrMinusOneIsInvalid
+        {
+            private MappingHandle() : base(true) { }
+
+            protected override bool ReleaseHandle()
+            {
+                return CloseHandle(handle);
+            }
+        }
+
+        private sealed class MappedView : SafeHandleZeroOrMinusOneIsInvalid
+        {
+            private MappedView() : base(true) { }
+
+            protected override bool ReleaseHandle()
+            {
+                return UnmapViewOfFile(handle);
+            }
+        }
+
+        private static IOException MapError()
+        {
+            return new IOException("Could not map DDS file",
+                new Win32Exception(Marshal.GetLastWin32Error()));
+        }
+    }
+}
+#endif
