@@ -9,6 +9,7 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Unloads large stock part DDS textures that no live renderer shows, and reloads each one from its

@@ -11,6 +11,7 @@ using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.Profiling;
 using UnityEngine.Rendering;
+using Debug = UnityEngine.Debug;
 
 [KSPAddon(KSPAddon.Startup.MainMenu, true)]
 public sealed class VerifiedFontAtlasMemory : MonoBehaviour

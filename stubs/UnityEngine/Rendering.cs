@@ -345,7 +345,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8_SRGB = 1, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, RGBA_DXT1_SRGB = 96, RGBA_DXT1_UNorm = 97, RGBA_DXT5_SRGB = 100, RGBA_DXT5_UNorm = 101, R_BC4_UNorm = 102, RG_BC5_UNorm = 104, RGBA_BC7_SRGB = 108, RGBA_BC7_UNorm = 109 }
+    public enum GraphicsFormat { None = 0, R8_SRGB = 1, R8_UNorm = 5, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, RGBA_DXT1_SRGB = 96, RGBA_DXT1_UNorm = 97, RGBA_DXT5_SRGB = 100, RGBA_DXT5_UNorm = 101, R_BC4_UNorm = 102, RG_BC5_UNorm = 104, RGBA_BC7_SRGB = 108, RGBA_BC7_UNorm = 109 }
     public static partial class GraphicsFormatUtility
     {
         public static bool IsSRGBFormat(GraphicsFormat format) => format.ToString().Contains("SRGB");

@@ -1,0 +1,124 @@
+// Stand-in for the game's planetary system as the texture residency code reaches it:
+// CelestialBody, FlightGlobals, PQS spheres and quads (PQS, PQ, PQSMod), PSystemBody/Manager,
+// orbits, MapView, scaled space and time. Bodies are the ones the host builds (Host/StockWorld.cs).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class CelestialBody : MonoBehaviour
+{
+    public string bodyName = "";
+    public CelestialBody referenceBody;
+    public PQS pqsController;
+    public GameObject scaledBody;
+    public bool ocean;
+    public double Radius = 600000d;
+    public Vector3d position;
+}
+
+public partial struct Vector3d
+{
+    public double x, y, z;
+    public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+    public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
+    public double sqrMagnitude => x * x + y * y + z * z;
+    public double magnitude => Math.Sqrt(sqrMagnitude);
+    public static double Distance(Vector3d a, Vector3d b) => (a - b).magnitude;
+}
+
+public partial class Orbit
+{
+    public CelestialBody referenceBody;
+    public Orbit nextPatch;
+    public double StartUT;
+}
+
+public partial class Vessel
+{
+    public Orbit orbit;
+    public CelestialBody mainBody;
+    public Vector3d GetWorldPos3D() => new Vector3d(transform.position.x, transform.position.y, transform.position.z);
+}
+
+public static partial class FlightGlobals
+{
+    public static List<CelestialBody> Bodies = new List<CelestialBody>();
+    public static List<Vessel> Vessels = new List<Vessel>();
+    public static Vessel ActiveVessel { get; set; }
+    public static bool ready { get; set; }
+    public static CelestialBody currentMainBody => ActiveVessel != null ? ActiveVessel.mainBody : null;
+    public static CelestialBody GetHomeBody() => Bodies.Find(b => b != null && b.bodyName == "Kerbin");
+    public static CelestialBody GetBodyByName(string name) => Bodies.Find(b => b != null && b.bodyName == name);
+}
+
+public static partial class Planetarium
+{
+    public static double UniversalTime;
+    public static double GetUniversalTime() => UniversalTime;
+}
+
+public partial class TimeWarp : MonoBehaviour
+{
+    public static float CurrentRate { get; set; } = 1f;
+}
+
+public partial class MapView : MonoBehaviour
+{
+    public static bool MapIsEnabled { get; private set; }
+    public static void EnterMapView() { MapIsEnabled = true; }
+    public static void ExitMapView() { MapIsEnabled = false; }
+}
+
+public partial class ScaledCamera : MonoBehaviour
+{
+    public static ScaledCamera Instance { get; private set; }
+    public Camera cam;
+    private void Awake() { Instance = this; cam = GetComponent<Camera>(); }
+}
+
+public static partial class ScaledSpace
+{
+    public static double ScaleFactor = 6000d;
+    public static double InverseScaleFactor => 1d / ScaleFactor;
+}
+
+public partial class ScaledSpaceFader : MonoBehaviour
+{
+    /// <summary>Angle (degrees) the renderer's bounds take up seen from the camera.</summary>
+    public static float GetAngularSize(Transform target, Renderer renderer, Camera camera)
+    {
+        float distance = Vector3.Distance(target.position, camera.transform.position);
+        float radius = renderer.bounds.extents.magnitude;
+        return distance <= radius ? 180f : 2f * Mathf.Rad2Deg * (float)Math.Atan(radius / distance);
+    }
+}
+
+public partial class FlightCamera : MonoBehaviour
+{
+    public static FlightCamera fetch;
+    private void Awake() { fetch = this; }
+}
+
+public partial class PSystemBody : MonoBehaviour
+{
+    public CelestialBody celestialBody;
+    public PQS pqsVersion;
+}
+
+public partial class PSystemManager : MonoBehaviour
+{
+    /// <summary>Spawns a body's scaled version from its system template.</summary>
+    public void SpawnBody(PSystemBody body)
+    {
+        if (body != null && body.celestialBody != null && body.celestialBody.scaledBody != null)
+            body.celestialBody.scaledBody.SetActive(true);
+    }
+}
+
+public partial class Orbit { public double EndUT; }
+
+public static partial class GameEvents
+{
+    public static EventData<GameEvents.HostedFromToAction<Vessel, CelestialBody>> onVesselSOIChanged =
+        new EventData<GameEvents.HostedFromToAction<Vessel, CelestialBody>>("onVesselSOIChanged");
+}
