@@ -4,6 +4,7 @@ using System.Reflection;
 using HarmonyLib;
 using KSPTextureLoader;
 using Parallax;
+using Parallax.Scaled_System;
 using UnityEngine;
 
 /// <summary>

@@ -182,3 +182,47 @@ namespace Unity.Collections.LowLevel.Unsafe
             new System.ReadOnlySpan<byte>(ptr1, (int)size).SequenceCompareTo(new System.ReadOnlySpan<byte>(ptr2, (int)size));
     }
 }
+
+namespace UnityEngine
+{
+    public partial struct Plane
+    {
+        public Vector3 normal;
+        public float distance;
+        public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
+        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
+    }
+
+    public static partial class GeometryUtility
+    {
+        /// <summary>The six frustum planes (left, right, bottom, top, near, far) of projection times view, normals inward.</summary>
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
+        {
+            Matrix4x4 m = camera.projectionMatrix * camera.worldToCameraMatrix;
+            Vector4 r0 = new Vector4(m.m00, m.m01, m.m02, m.m03), r1 = new Vector4(m.m10, m.m11, m.m12, m.m13);
+            Vector4 r2 = new Vector4(m.m20, m.m21, m.m22, m.m23), r3 = new Vector4(m.m30, m.m31, m.m32, m.m33);
+            Vector4[] rows = { r3 + r0, r3 + r0 * -1f, r3 + r1, r3 + r1 * -1f, r3 + r2, r3 + r2 * -1f };
+            for (int i = 0; i < 6; i++) {
+                var n = new Vector3(rows[i].x, rows[i].y, rows[i].z);
+                float length = n.magnitude;
+                planes[i] = new Plane { normal = n / length, distance = rows[i].w / length };
+            }
+        }
+    }
+
+    public partial class Camera { public bool orthographic { get; set; } }
+}
+
+namespace UnityEngine
+{
+    public partial class Camera
+    {
+        public static int GetAllCameras(Camera[] cameras)
+        {
+            Camera[] all = allCameras;
+            int count = System.Math.Min(all.Length, cameras.Length);
+            System.Array.Copy(all, cameras, count);
+            return count;
+        }
+    }
+}

@@ -34,8 +34,8 @@ namespace KerbalOverEngineering.Tests
                 if (booted) return;
                 booted = true;
                 Application.logMessageReceived += (message, trace, type) => { lock (Log) Log.Add(message); };
-                Game.Boot(GameRoot);
-                Game.LoadScene(GameScenes.MAINMENU);
+                Host.Game.Boot(GameRoot);
+                Host.Game.LoadScene(GameScenes.MAINMENU);
             }
         }
 

@@ -14,6 +14,7 @@ public partial class CelestialBody : MonoBehaviour
     public bool ocean;
     public double Radius = 600000d;
     public Vector3d position;
+    public CBAttributeMapSO BiomeMap;
 }
 
 public partial struct Vector3d
@@ -24,6 +25,7 @@ public partial struct Vector3d
     public double sqrMagnitude => x * x + y * y + z * z;
     public double magnitude => Math.Sqrt(sqrMagnitude);
     public static double Distance(Vector3d a, Vector3d b) => (a - b).magnitude;
+    public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
 }
 
 public partial class Orbit
@@ -37,6 +39,7 @@ public partial class Vessel
 {
     public Orbit orbit;
     public CelestialBody mainBody;
+    public double verticalSpeed;
     public Vector3d GetWorldPos3D() => new Vector3d(transform.position.x, transform.position.y, transform.position.z);
 }
 
@@ -79,7 +82,7 @@ public partial class ScaledCamera : MonoBehaviour
 public static partial class ScaledSpace
 {
     public static double ScaleFactor = 6000d;
-    public static double InverseScaleFactor => 1d / ScaleFactor;
+    public static float InverseScaleFactor => (float)(1d / ScaleFactor);
 }
 
 public partial class ScaledSpaceFader : MonoBehaviour
@@ -96,7 +99,9 @@ public partial class ScaledSpaceFader : MonoBehaviour
 public partial class FlightCamera : MonoBehaviour
 {
     public static FlightCamera fetch;
-    private void Awake() { fetch = this; }
+    public Camera mainCamera;
+    public Camera[] cameras = new Camera[0];
+    private void Awake() { fetch = this; mainCamera = GetComponent<Camera>(); if (mainCamera != null) cameras = new[] { mainCamera }; }
 }
 
 public partial class PSystemBody : MonoBehaviour
@@ -121,4 +126,15 @@ public static partial class GameEvents
 {
     public static EventData<GameEvents.HostedFromToAction<Vessel, CelestialBody>> onVesselSOIChanged =
         new EventData<GameEvents.HostedFromToAction<Vessel, CelestialBody>>("onVesselSOIChanged");
+}
+
+/// <summary>A body's biome map: each pixel's colour names one attribute (biome).</summary>
+public partial class CBAttributeMapSO : MapSO
+{
+    public partial class MapAttribute
+    {
+        public string name = "";
+        public Color mapColor;
+    }
+    public MapAttribute[] Attributes = new MapAttribute[0];
 }

@@ -16,6 +16,7 @@ public partial class PQS : MonoBehaviour
     public bool quadAllowBuild = true;
     public bool isActive;
     public double radius = 600000d, radiusMax = 606000d;
+    public Color mapOceanColor;
     public Material surfaceMaterial, fallbackMaterial, lowQualitySurfaceMaterial, mediumQualitySurfaceMaterial,
         highQualitySurfaceMaterial, ultraQualitySurfaceMaterial;
 

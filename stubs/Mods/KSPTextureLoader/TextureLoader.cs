@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using System.Threading.Tasks;
 using UnityEngine;
 
 namespace KSPTextureLoader
@@ -101,5 +102,19 @@ namespace KSPTextureLoader
             yield return request;
             Bundles[path] = request.assetBundle;
         }
+    }
+}
+
+namespace KSPTextureLoader
+{
+    public static partial class TextureLoader
+    {
+        /// <summary>Loads a GameData texture (raw RGBA32 file with a 8-byte width/height header) as a handle.</summary>
+        public static TextureHandle LoadTexture(string url) =>
+            new TextureHandle(null, Task.Run(() => System.IO.File.ReadAllBytes(System.IO.Path.Combine(KSPUtil.ApplicationRootPath, "GameData", url))).ContinueWith<Texture>(read => {
+                byte[] bytes = read.Result;
+                var texture = new Texture2D(BitConverter.ToInt32(bytes, 0), BitConverter.ToInt32(bytes, 4), TextureFormat.RGBA32, 1, false) { name = url };
+                return texture;
+            }));
     }
 }

@@ -1,1 +1,312 @@
-namespace Parallax { }
+// Stand-in for the Parallax Continued mod (assembly ParallaxContinued): configured scaled, terrain
+// and scatter bodies (ConfigLoader), the terrain PQSMod with its UV pool (one `ldc.i4 750` top-up in
+// DetermineRequirements, one Queue.Enqueue in OnQuadDestroy), scatter manager and renderers that
+// load textures through KSPTextureLoader handles and read stock scatter models (3 + 1 GetModel
+// reads, 3 in PerformAdditionalOperations), scaled on-demand loading, raymarched shadows (one
+// Loaded read), the toolbar, and the skybox helper.
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using KSPTextureLoader;
+using UnityEngine;
+
+namespace Parallax
+{
+    public partial class ShaderProperties
+    {
+        public Dictionary<string, string> shaderTextures = new Dictionary<string, string>();
+    }
+
+    public partial struct MaterialParams
+    {
+        public ShaderProperties shaderProperties;
+        public List<string> shaderKeywords;
+    }
+
+    public partial struct LODParams { public MaterialParams materialOverride; }
+
+    public partial struct DistributionParams
+    {
+        public float range;
+        public bool fixedAltitude;
+        public float placementAltitude;
+        public LODParams lod1, lod2;
+    }
+
+    public partial class Scatter
+    {
+        public string scatterName = "";
+        public string modelPath = "";
+        public DistributionParams distributionParams;
+        public MaterialParams materialParams;
+        public ComputeShader shader;
+        public float sqrLargestBound;
+        /// <summary>Takes its own copy of the scatter compute shader.</summary>
+        public void InitShader() { shader = UnityEngine.Object.Instantiate(AssetBundleLoader.parallaxComputeShaders["TerrainScatters"]); }
+        public void CalculateSqrLargestBound()
+        {
+            Mesh mesh = GameDatabase.Instance.GetModel(modelPath).GetComponent<MeshFilter>().mesh;
+            sqrLargestBound = mesh.bounds.size.sqrMagnitude;
+        }
+    }
+
+    public partial class ParallaxScatterBody
+    {
+        public string planetName = "";
+        public Scatter[] fastScatters = new Scatter[0];
+        public Dictionary<string, TextureHandle> loadedTextures = new Dictionary<string, TextureHandle>();
+        /// <summary>Starts a load of every scatter texture not loaded yet.</summary>
+        public void LoadTextures()
+        {
+            foreach (Scatter scatter in fastScatters)
+                foreach (string path in scatter.materialParams.shaderProperties.shaderTextures.Values)
+                    if (!loadedTextures.ContainsKey(path)) loadedTextures[path] = TextureLoader.LoadTexture(path);
+        }
+        public void UnloadTextures()
+        {
+            foreach (TextureHandle handle in loadedTextures.Values) handle.Dispose();
+            loadedTextures.Clear();
+        }
+    }
+
+    public partial class ParallaxMaterials
+    {
+        public Material parallaxLow, parallaxMid, parallaxHigh, parallaxLowMid, parallaxMidHigh, parallaxFull;
+    }
+
+    public partial class ParallaxTerrainBody
+    {
+        public string planetName = "";
+        public ParallaxMaterials parallaxMaterials = new ParallaxMaterials();
+        public Dictionary<string, TextureHandle> loadedTextures = new Dictionary<string, TextureHandle>();
+        public bool Loaded { get; private set; }
+        public bool IsLoading { get; private set; }
+        public void Load(Dictionary<string, string> textures)
+        {
+            foreach (KeyValuePair<string, string> slot in textures) loadedTextures[slot.Key] = TextureLoader.LoadTexture(slot.Value);
+            Loaded = true;
+        }
+        public void Unload() { foreach (TextureHandle handle in loadedTextures.Values) handle.Dispose(); loadedTextures.Clear(); Loaded = false; }
+    }
+
+    public partial class ParallaxScaledBody
+    {
+        public string planetName = "";
+        public Material scaledMaterial, shadowCasterMaterial;
+        public MaterialParams scaledMaterialParams;
+        public ParallaxTerrainBody terrainBody;
+        public Dictionary<string, TextureHandle> loadedTextures = new Dictionary<string, TextureHandle>();
+        public bool Loaded { get; private set; }
+        public bool IsLoading { get; private set; }
+        public bool texturesReloading;
+        public void Load()
+        {
+            foreach (KeyValuePair<string, string> slot in scaledMaterialParams.shaderProperties.shaderTextures)
+                loadedTextures[slot.Key] = TextureLoader.LoadTexture(slot.Value);
+            foreach (KeyValuePair<string, TextureHandle> slot in loadedTextures) scaledMaterial.SetTexture(slot.Key, slot.Value.GetTexture());
+            Loaded = true;
+        }
+        public void Unload()
+        {
+            foreach (TextureHandle handle in loadedTextures.Values) handle.Dispose();
+            loadedTextures.Clear();
+            Loaded = false;
+        }
+        public void ReloadTexture(string name) { texturesReloading = true; Unload(); Load(); texturesReloading = false; }
+    }
+
+    public static partial class ConfigLoader
+    {
+        public static Dictionary<string, ParallaxScaledBody> parallaxScaledBodies = new Dictionary<string, ParallaxScaledBody>();
+        public static Dictionary<string, ParallaxTerrainBody> parallaxTerrainBodies = new Dictionary<string, ParallaxTerrainBody>();
+        public static Dictionary<string, ParallaxScatterBody> parallaxScatterBodies = new Dictionary<string, ParallaxScatterBody>();
+        /// <summary>Checks that the three stock scatter models exist.</summary>
+        public static void PerformAdditionalOperations()
+        {
+            if (GameDatabase.Instance.GetModel("Parallax_StockScatterTextures/Models/Grass") == null ||
+                GameDatabase.Instance.GetModel("Parallax_StockScatterTextures/Models/Rock") == null ||
+                GameDatabase.Instance.GetModel("Parallax_StockScatterTextures/Models/Tree") == null)
+                Debug.LogWarning("[Parallax] Stock scatter models missing");
+        }
+    }
+
+    public static partial class AssetBundleLoader
+    {
+        public static Dictionary<string, ComputeShader> parallaxComputeShaders = new Dictionary<string, ComputeShader>();
+    }
+
+    public partial class PQSMod_Parallax : PQSMod
+    {
+        public static Queue<Vector3[]> uvPool = new Queue<Vector3[]>();
+        public static Dictionary<PQ, Vector3[]> quadPlanetUVs = new Dictionary<PQ, Vector3[]>();
+        public bool hasTerrainShader = true;
+
+        /// <summary>Tops the idle UV pool up by a fixed reservation before quads are built.</summary>
+        public void DetermineRequirements()
+        {
+            int reserve = 750;
+            for (int i = 0; i < reserve; i++) uvPool.Enqueue(new Vector3[225]);
+        }
+
+        public override void OnQuadBuilt(PQ quad) { quadPlanetUVs[quad] = uvPool.Count > 0 ? uvPool.Dequeue() : new Vector3[225]; }
+
+        public void OnQuadDestroy(PQ quad)
+        {
+            Vector3[] uvs;
+            if (!quadPlanetUVs.TryGetValue(quad, out uvs)) return;
+            quadPlanetUVs.Remove(quad);
+            uvPool.Enqueue(uvs);
+        }
+    }
+
+    public partial class ScatterRenderer : MonoBehaviour
+    {
+        public string planetName = "";
+        public Scatter scatter;
+        public Material instancedMaterialLOD0, instancedMaterialLOD1, instancedMaterialLOD2;
+        public Mesh meshLOD0, meshLOD1, meshLOD2;
+
+        public void PreloadTextures() { PreloadMaterialTextures(ref scatter.materialParams); }
+        public void PreloadMaterialTextures(ref MaterialParams materialParams)
+        {
+            ParallaxScatterBody body;
+            if (ConfigLoader.parallaxScatterBodies.TryGetValue(planetName, out body)) body.LoadTextures();
+        }
+
+        /// <summary>Each LOD reads its own copy of the model's mesh.</summary>
+        public void Prerequisites()
+        {
+            meshLOD0 = UnityEngine.Object.Instantiate(GameDatabase.Instance.GetModel(scatter.modelPath).GetComponent<MeshFilter>().mesh);
+            meshLOD1 = UnityEngine.Object.Instantiate(GameDatabase.Instance.GetModel(scatter.modelPath).GetComponent<MeshFilter>().mesh);
+            meshLOD2 = UnityEngine.Object.Instantiate(GameDatabase.Instance.GetModel(scatter.modelPath).GetComponent<MeshFilter>().mesh);
+        }
+
+        public void Cleanup()
+        {
+            UnityEngine.Object.Destroy(meshLOD0);
+            UnityEngine.Object.Destroy(meshLOD1);
+            UnityEngine.Object.Destroy(meshLOD2);
+        }
+    }
+
+    public partial class ScatterManager : MonoBehaviour
+    {
+        public static Texture2D biomeIndexMap;
+        public List<ScatterRenderer> activeScatterRenderers = new List<ScatterRenderer>();
+
+        public void DominantBodyLoaded(string bodyName, bool isRestart)
+        {
+            ParallaxScatterBody body;
+            if (!ConfigLoader.parallaxScatterBodies.TryGetValue(bodyName, out body)) return;
+            foreach (Scatter scatter in body.fastScatters) {
+                var renderer = gameObject.AddComponent<ScatterRenderer>();
+                renderer.planetName = bodyName;
+                renderer.scatter = scatter;
+                scatter.InitShader();
+                renderer.Prerequisites();
+                renderer.PreloadTextures();
+                activeScatterRenderers.Add(renderer);
+            }
+        }
+
+        public void DominantBodyUnloaded(string bodyName, bool isRestart)
+        {
+            foreach (ScatterRenderer renderer in activeScatterRenderers.ToArray())
+                if (renderer.planetName == bodyName) { renderer.Cleanup(); activeScatterRenderers.Remove(renderer); Destroy(renderer); }
+            ParallaxScatterBody body;
+            if (ConfigLoader.parallaxScatterBodies.TryGetValue(bodyName, out body)) body.UnloadTextures();
+        }
+
+        public void OnCameraPreCull(Camera cam) { }
+        private void OnDestroy() { activeScatterRenderers.Clear(); }
+
+        /// <summary>Biome of each map pixel, as an index byte (the same array for the same map).</summary>
+        public static byte[] GetBiomeIndices(CBAttributeMapSO map)
+        {
+            byte[] indices;
+            if (biomeCache.TryGetValue(map, out indices)) return indices;
+            indices = new byte[map.Width * map.Height];
+            for (int y = 0; y < map.Height; y++)
+                for (int x = 0; x < map.Width; x++) {
+                    Color32 pixel = map.GetPixelColor32(x, y);
+                    for (int i = 0; i < map.Attributes.Length; i++)
+                        if ((Color)pixel == map.Attributes[i].mapColor) { indices[y * map.Width + x] = (byte)i; break; }
+                }
+            biomeCache[map] = indices;
+            return indices;
+        }
+        private static readonly Dictionary<CBAttributeMapSO, byte[]> biomeCache = new Dictionary<CBAttributeMapSO, byte[]>();
+
+        public static void UpdateBiomeIndexMap(CBAttributeMapSO map, string bodyName)
+        {
+            byte[] indices = GetBiomeIndices(map);
+            biomeIndexMap = new Texture2D(map.Width, map.Height, TextureFormat.R8, false) { name = bodyName + " biomes" };
+            biomeIndexMap.LoadRawTextureData(indices);
+        }
+    }
+
+    public partial class EventHandler : MonoBehaviour
+    {
+        /// <summary>Loads the body's scaled textures for a requester.</summary>
+        public static void RequestLoad(string planetName, string requester)
+        {
+            ParallaxScaledBody body;
+            if (ConfigLoader.parallaxScaledBodies.TryGetValue(planetName, out body) && !body.Loaded) body.Load();
+        }
+    }
+
+    public partial class ToolbarMenu : MonoBehaviour
+    {
+        public KSP.UI.Screens.ApplicationLauncherButton button;
+        private void Start()
+        {
+            button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(null, null, null, null, null, null,
+                KSP.UI.Screens.ApplicationLauncher.AppScenes.FLIGHT, null);
+        }
+    }
+}
+
+namespace Parallax.Scaled_System
+{
+    public partial class ScaledOnDemandComponent : MonoBehaviour
+    {
+        public static float loadScreenSizePixels = 160f, unloadScreenSizePixels = 128f;
+        public ParallaxScaledBody scaledBody;
+        public CelestialBody celestialBody;
+        public float screenSize;
+        public void UpdateVisibility()
+        {
+            if (scaledBody == null) return;
+            if (screenSize >= loadScreenSizePixels && !scaledBody.Loaded) EventHandler.RequestLoad(scaledBody.planetName, "EventHandler");
+            else if (screenSize < unloadScreenSizePixels && scaledBody.Loaded) scaledBody.Unload();
+        }
+        private void Update() => UpdateVisibility();
+    }
+
+    public partial class ScaledManager : MonoBehaviour
+    {
+        public int GetScaledMaterialIndex(Material[] materials) => materials.Length - 1;
+        private void Start() { }
+    }
+
+    public partial class RaymarchedShadowsRenderer : MonoBehaviour
+    {
+        public ParallaxScaledBody body;
+        public bool rendered;
+        public void RenderShadows() { rendered = body != null && body.Loaded; }
+    }
+
+    /// <summary>The skybox helper: builds the galaxy cubemap from the stock skybox once.</summary>
+    public partial class SkyboxControl : MonoBehaviour
+    {
+        public static bool alreadyGenerated;
+        public static Cubemap cubeMap;
+        private void Awake() { }
+        public static void ExtractSkyboxFrom(GameObject skybox)
+        {
+            if (alreadyGenerated) return;
+            cubeMap = new Cubemap(Math.Max(1, skybox.GetComponentInChildren<Renderer>(true)?.sharedMaterial?.mainTexture?.width ?? 1), TextureFormat.RGBA32, true);
+            alreadyGenerated = true;
+        }
+    }
+}
