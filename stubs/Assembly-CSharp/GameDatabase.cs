@@ -24,7 +24,14 @@ public partial class GameDatabase : MonoBehaviour
         }
     }
 
-    public Texture2D GetTexture(string url, bool asNormalMap) => databaseTexture.Find(t => t.name == url)?.texture;
+    /// <summary>As a normal map, a texture loaded as a bitmap is converted once (BitmapToUnityNormalMap).</summary>
+    public Texture2D GetTexture(string url, bool asNormalMap)
+    {
+        TextureInfo info = databaseTexture.Find(t => t.name == url);
+        if (info == null) return null;
+        if (asNormalMap && !info.isNormalMap) { info.texture = BitmapToUnityNormalMap(info.texture); info.isNormalMap = true; }
+        return info.texture;
+    }
     public TextureInfo GetTextureInfo(string url) => databaseTexture.Find(t => t.name == url);
 }
 

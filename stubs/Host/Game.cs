@@ -66,6 +66,7 @@ namespace Host
             Launcher = toolbar.AddComponent<ApplicationLauncher>();
             UnityEngine.Object.DontDestroyOnLoad(toolbar);
             HighLogic.LoadedScene = GameScenes.LOADING;
+            StockWorld.Build(Root);
             Create(KSPAddon.Startup.Instantly);
             Create(KSPAddon.Startup.EveryScene);
             Frames(FramesPerScene);

@@ -47,6 +47,8 @@ public partial class PQS : MonoBehaviour
         for (int i = 0; i < quads.Length; i++) quads[i].UpdateSubdivision();
     }
 
+    private void Update() { if (isActive && quads != null) UpdateQuads(); }
+
     public void ResetSphere()
     {
         if (quads != null) foreach (PQ quad in quads) if (quad != null) Destroy(quad.gameObject);
