@@ -222,10 +222,10 @@ namespace Host
             FlightCamera.fetch.transform.position = vessel.transform.position;
             // Jool is a dot this far out, so the scaled-space fader hides it.
             JoolRenderer.enabled = false;
+            FlightGlobals.ready = true;
             kerbin.pqsController.EnableSphere();
             // A part asks for its decal as a normal map.
             GameDatabase.Instance.GetTexture(Decal.name, true);
-            FlightGlobals.ready = true;
         }
     }
 

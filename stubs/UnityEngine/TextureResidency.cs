@@ -47,8 +47,8 @@ namespace UnityEngine
     public partial class GameObject
     {
         internal bool asset;
-        /// <summary>Host side: marks a prefab as an asset (in no scene).</summary>
-        public void MarkAsset() => asset = true;
+        /// <summary>Host side: marks a prefab as an asset (in no scene; scene loads leave it).</summary>
+        public void MarkAsset() { asset = true; dontDestroyOnLoad = true; }
         public Scene scene {
             get {
                 GameObject root = Root;
