@@ -167,10 +167,14 @@ namespace Parallax
         public Mesh meshLOD0, meshLOD1, meshLOD2;
 
         public void PreloadTextures() { PreloadMaterialTextures(ref scatter.materialParams); }
+        /// <summary>Loads the scatter's textures and binds them to the LOD0 material.</summary>
         public void PreloadMaterialTextures(ref MaterialParams materialParams)
         {
             ParallaxScatterBody body;
-            if (ConfigLoader.parallaxScatterBodies.TryGetValue(planetName, out body)) body.LoadTextures();
+            if (!ConfigLoader.parallaxScatterBodies.TryGetValue(planetName, out body)) return;
+            body.LoadTextures();
+            foreach (KeyValuePair<string, string> slot in materialParams.shaderProperties.shaderTextures)
+                instancedMaterialLOD0.SetTexture(slot.Key, body.loadedTextures[slot.Value].GetTexture());
         }
 
         /// <summary>Each LOD reads its own copy of the model's mesh.</summary>
@@ -202,6 +206,9 @@ namespace Parallax
                 var renderer = gameObject.AddComponent<ScatterRenderer>();
                 renderer.planetName = bodyName;
                 renderer.scatter = scatter;
+                renderer.instancedMaterialLOD0 = new Material(Shader.Find("Custom/ParallaxInstancedSolid")) { name = scatter.scatterName + " LOD0" };
+                renderer.instancedMaterialLOD1 = new Material(renderer.instancedMaterialLOD0) { name = scatter.scatterName + " LOD1" };
+                renderer.instancedMaterialLOD2 = new Material(renderer.instancedMaterialLOD0) { name = scatter.scatterName + " LOD2" };
                 scatter.InitShader();
                 renderer.Prerequisites();
                 renderer.PreloadTextures();
@@ -217,8 +224,9 @@ namespace Parallax
             if (ConfigLoader.parallaxScatterBodies.TryGetValue(bodyName, out body)) body.UnloadTextures();
         }
 
+        private void Awake() { Camera.onPreCull += OnCameraPreCull; }
         public void OnCameraPreCull(Camera cam) { }
-        private void OnDestroy() { activeScatterRenderers.Clear(); }
+        private void OnDestroy() { Camera.onPreCull -= OnCameraPreCull; activeScatterRenderers.Clear(); }
 
         /// <summary>Biome of each map pixel, as an index byte (the same array for the same map).</summary>
         public static byte[] GetBiomeIndices(CBAttributeMapSO map)

@@ -1,0 +1,136 @@
+// Stock texture residency and asset memory (029, 024, 035, 048), driven through the host
+// stand-in's stock world (stubs/Host/StockWorld.cs).
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using Host;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace KerbalOverEngineering.Tests
+{
+    [Collection("Game")]
+    public class TextureTests
+    {
+        private static void RunFor(double seconds, Func<bool> done)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done() && DateTime.UtcNow < until) { Host.Game.Frames(1); Thread.Sleep(10); }
+        }
+
+        [Fact]
+        public void ScaledTexturesRetireInFlightAndReturnWhenDrawn()
+        {
+            Session.Start();
+            Assert.True(Session.Logged("[RALNOTRA Stock Texture Residency] Independent stock path active"));
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Assert.True(Session.Logged("[QUAMEVIK PQS Far Build] Kerbin pendingRoots=6"));
+            Material duna = StockWorld.DunaRenderer.sharedMaterial;
+            Assert.Null(duna.GetTexture("_MainTex"));
+            Assert.False(UnityEngine.Object.IsResident(StockWorld.Duna));
+            // Duna's scaled body comes out of the deactivator: restored before the camera culls.
+            GameObject deactivator = StockWorld.DunaRenderer.transform.parent.gameObject;
+            deactivator.SetActive(true);
+            Host.Game.Frames(2);
+            deactivator.SetActive(false);
+            Assert.Same(StockWorld.Duna, duna.GetTexture("_MainTex"));
+            Assert.True(UnityEngine.Object.IsResident(StockWorld.Duna));
+            Assert.True(Session.Logged("restored Duna00 reason=renderer"));
+            // An index entry whose asset file this build lacks is kept as it is.
+            Assert.True(Session.Logged("kept original texture; source range differs: Eve00"));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+        }
+
+        [Fact]
+        public void PartTexturesRetireAtTheSpaceCenterAndReloadOnLookup()
+        {
+            Session.Start();
+            Host.Game.LoadScene(GameScenes.SPACECENTER);
+            Material engine = PartLoader.LoadedPartsList[0].partPrefab.GetComponentInChildren<Renderer>(true).sharedMaterial;
+            Assert.Null(engine.GetTexture("_MainTex"));
+            Assert.True(Session.Logged("[QUAMEVIK Dormant Part Textures] retired=1"));
+            // A lookup by name reads the DDS file again before the database answers.
+            Texture2D reloaded = GameDatabase.Instance.GetTexture("Squad/Parts/Engine/engineA/model000", false);
+            Assert.NotNull(reloaded);
+            Assert.Same(reloaded, engine.GetTexture("_MainTex"));
+            Assert.Equal(TextureFormat.DXT5, reloaded.format);
+            // A texture name nothing retired is left to the database.
+            Assert.Null(GameDatabase.Instance.GetTexture("Squad/Parts/Engine/engineA/missing", false));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+        }
+
+        [Fact]
+        public void UnusedFallbackAtlasUnloadsInFlightAndReturnsForAGlyph()
+        {
+            Session.Start();
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            RunFor(8, () => Session.Logged("[QUAMEVIK Fallback Atlas] retired="));
+            TMP_FontAsset fallback = StockWorld.Fallback;
+            Assert.Null(fallback.atlas);
+            Assert.True(Session.Logged("[QUAMEVIK Fallback Atlas] retired=1"));
+            // The default font is in the foreground and keeps its atlas.
+            Assert.NotNull(TMP_Settings.defaultFontAsset.atlas);
+            TMP_FontAsset owner = TMP_FontUtilities.SearchForGlyph(TMP_Settings.defaultFontAsset, 0x3042, out TMP_Glyph glyph);
+            Assert.Same(fallback, owner);
+            Assert.NotNull(fallback.atlas);
+            Assert.Same(fallback.atlas, fallback.material.mainTexture);
+            Assert.True(Session.Logged("[QUAMEVIK Fallback Atlas] restored NotoSansCJKjp-Regular SDF"));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+        }
+
+        [Fact]
+        public void CatalogueAdmissionDropsBlacklistedIdentitiesAndTheirMipRelatives()
+        {
+            Session.Start();
+            string dir = Path.Combine(Path.GetTempPath(), "admission-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string a = new string('a', 64), b = new string('b', 64), c = new string('c', 64);
+            File.WriteAllLines(Path.Combine(dir, "texture-cache-blacklist.txt"), new[] { "# stock", "sha256:" + a, b });
+            File.WriteAllLines(Path.Combine(dir, "stock-mip-lineage.tsv"), new[] { a + "\t" + b });
+            File.WriteAllLines(Path.Combine(dir, "stock-render-texture-catalog.tsv"), new[] { "x\t1\t" + a, "y\t2\t" + b, "z\t3\t" + c });
+            string admitted = RalnotraStockTextureCatalogAdmission.CatalogPath(dir, "stock-render-texture-catalog.tsv");
+            Assert.Equal(new[] { "z\t3\t" + c }, File.ReadAllLines(admitted));
+            Assert.True(Session.Logged("[RALNOTRA Texture Admission] stock-render-texture-catalog.tsv: rejected 2 exact identities"));
+            // A bare digest is not an exact sha256: identity and is ignored.
+            Assert.True(Session.Logged("[RALNOTRA Texture Admission] Ignored 1 entries without an exact sha256: identity."));
+            RalnotraStockTextureCatalogAdmission.Cleanup();
+            Assert.False(File.Exists(admitted));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void PartTextureMemoryArchivesInTheStockGameAndRefusesWithMods()
+        {
+            Session.Start();
+            Assert.True(Session.Logged("[QUAMEVIK AssetLifetime] part_texture_memory=Stock part texture ownership is not exclusive"));
+            string log = Session.RunHost(Session.GameRoot, "--stock");
+            Assert.Contains("[QUAMEVIK AssetLifetime] part_texture_memory=Installed", log);
+            Assert.Contains("[QUAMEVIK PartTextureMemory] textures=1 saved_bytes=16384", log);
+            Assert.DoesNotContain("[EXC", log);
+        }
+
+        [Fact]
+        public void VerifiedFontAtlasMemoryRefusesWithoutBcrypt()
+        {
+            Session.Start();
+            byte[] atlas = new byte[2048 * 2048];
+            string manifest = Path.Combine(Session.PluginData, "font-atlases.tsv");
+            File.WriteAllText(manifest, "NotoSansCJKjp-Regular SDF Atlas\t2048\t2048\t" + Convert.ToHexString(SHA256.HashData(atlas)) + "\n");
+            try {
+                string log = Session.RunHost(Session.GameRoot);
+                Assert.Contains("[RALNOTRA Fonts] NotoSansCJKjp-Regular SDF Atlas: System.DllNotFoundException", log);
+            } finally { File.Delete(manifest); }
+        }
+
+        [Fact]
+        public void NativeTextureCacheAndMonoBudgetRefuseOffWindows()
+        {
+            Session.Start();
+            Assert.True(Session.Logged("[QUAMEVIK TextureCache] Unable to load shared library 'kernel32.dll'"));
+            Assert.True(Session.Logged("[QUAMEVIK Mono Load] Could not find a part of the path"));
+        }
+    }
+}
