@@ -404,7 +404,7 @@ internal sealed class ParallaxScatterShaderPrewarm
             // 2048 x 1024 needs 2,097,152 bytes. A mismatch leaves stagedBiome null, and the
             // normal path builds the map.
             if (stagedBiomeBytes == null || (long)width * height != stagedBiomeBytes.Length) return;
-            stagedBiome = new UnityEngine.Texture2D(width, height, UnityEngine.TextureFormat.RFloat,
+            stagedBiome = new UnityEngine.Texture2D(width, height, UnityEngine.TextureFormat.R8,
                 false, true);
             stagedBiome.filterMode = UnityEngine.FilterMode.Point;
             stagedBiome.wrapMode = UnityEngine.TextureWrapMode.Clamp;

@@ -202,6 +202,8 @@ namespace Parallax
         {
             ParallaxScatterBody body;
             if (!ConfigLoader.parallaxScatterBodies.TryGetValue(bodyName, out body)) return;
+            CelestialBody celestial = FlightGlobals.GetBodyByName(bodyName);
+            if (celestial != null && celestial.BiomeMap != null) UpdateBiomeIndexMap(celestial.BiomeMap, bodyName);
             foreach (Scatter scatter in body.fastScatters) {
                 var renderer = gameObject.AddComponent<ScatterRenderer>();
                 renderer.planetName = bodyName;

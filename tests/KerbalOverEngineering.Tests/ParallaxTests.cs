@@ -1,0 +1,211 @@
+// The Parallax payload (046) that 062 ParallaxStartup loads, driven through the ParallaxContinued
+// and KSPTextureLoader stand-ins and the host's stock world.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Host;
+using KSP.UI.Screens;
+using Parallax;
+using UnityEngine;
+using Xunit;
+
+namespace KerbalOverEngineering.Tests
+{
+    [Collection("Game")]
+    public class ParallaxTests
+    {
+        private static Type Payload(string name) => AppDomain.CurrentDomain.GetAssemblies()
+            .First(a => a.GetName().Name == "StockOverEngineering.ParallaxResidency").GetType(name, true);
+
+        private static object Call(string type, string method, params object[] args)
+        {
+            try { return Payload(type).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args); }
+            catch (TargetInvocationException error) { throw error.InnerException; }
+        }
+
+        [Fact]
+        public void StartupBindsThePayloadAndStartsTheMemoryJobs()
+        {
+            Session.Start();
+            Assert.True(Session.Logged("[QUAMEVIK Parallax] Texture and scatter memory enabled"));
+            Assert.Single(Session.Lines("[QUAMEVIK Scatter Residency] Installed"));
+            Assert.True(Session.Logged("[QUAMEVIK Shared Scatter Meshes] Installed"));
+            // Without both mip indexes the payload keeps Parallax's own distant textures.
+            Assert.True(Session.Logged("[QUAMEVIK Parallax] Distant mip indexes incomplete; using original distant textures"));
+        }
+
+        [Fact]
+        public void JoolRgbaCacheExpandsTheVerifiedRange()
+        {
+            Session.Start();
+            string rgba = (string)Payload("ParallaxSettings").GetField("JoolRgba", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            byte[] expanded = File.ReadAllBytes(rgba);
+            Assert.Equal(StockWorld.JoolBytes / 3 * 4, expanded.Length);
+            byte[] source = File.ReadAllBytes(Path.Combine(Application.dataPath, StockWorld.AssetFile));
+            Assert.Equal(new byte[] { source[StockWorld.DunaBytes], source[StockWorld.DunaBytes + 1], source[StockWorld.DunaBytes + 2], 255 }, expanded.Take(4).ToArray());
+            // A profile whose RGBA digest does not match the source is refused.
+            string dir = Path.Combine(Path.GetTempPath(), "jool-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string[] fields = File.ReadAllText(Path.Combine(Session.PluginData, "Parallax", "jool.tsv")).Split('\t');
+            fields[4] = new string('0', 64);
+            File.WriteAllText(Path.Combine(dir, "jool.tsv"), string.Join("\t", fields));
+            var error = Assert.Throws<InvalidDataException>(() => Call("QuamevikParallaxRelease", "PrepareJool", dir, Application.dataPath));
+            Assert.Equal("Jool texture differs from the verified source", error.Message);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void StockAdapterLetsTheGasGiantRetireThroughTheRgbaCache()
+        {
+            Session.Start();
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Assert.Null(StockWorld.JoolRenderer.sharedMaterial.GetTexture("_MainTex"));
+            Assert.False(UnityEngine.Object.IsResident(StockWorld.Jool));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Assert.Same(StockWorld.Jool, StockWorld.JoolRenderer.sharedMaterial.GetTexture("_MainTex"));
+            // A second replacement integration is refused by the stock residency.
+            Assert.Throws<InvalidOperationException>(() => Call("ParallaxStockTextureIntegration", "Register"));
+        }
+
+        private static ParallaxScatterBody ScatterBody(string body, string model)
+        {
+            string texture = "Parallax_StockScatterTextures/Textures/" + body + ".bin";
+            string file = Path.Combine(Session.GameRoot, "GameData", texture);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, BitConverter.GetBytes(16).Concat(BitConverter.GetBytes(16)).ToArray());
+            MaterialParams Params() => new MaterialParams { shaderProperties = new ShaderProperties {
+                shaderTextures = new Dictionary<string, string> { ["_MainTex"] = texture } } };
+            Scatter Make(string path) => new Scatter { scatterName = body + path.Length, modelPath = path, materialParams = Params(),
+                distributionParams = new DistributionParams { range = 100f, lod1 = new LODParams { materialOverride = Params() },
+                    lod2 = new LODParams { materialOverride = Params() } } };
+            foreach (string path in new[] { "Parallax_StockScatterTextures/Models/Grass", model }) {
+                if (GameDatabase.Instance.GetModelPrefab(path) != null) continue;
+                var prefab = new GameObject(path);
+                prefab.MarkAsset();
+                prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = path, vertices = new[] { Vector3.zero, Vector3.one } };
+                GameDatabase.Instance.databaseModel.Add(prefab);
+            }
+            AssetBundleLoader.parallaxComputeShaders["TerrainScatters"] = new ComputeShader { name = "TerrainScatters" };
+            var definition = new ParallaxScatterBody { planetName = body,
+                fastScatters = new[] { Make("Parallax_StockScatterTextures/Models/Grass"), Make(model) } };
+            ConfigLoader.parallaxScatterBodies[body] = definition;
+            return definition;
+        }
+
+        [Fact]
+        public void ScatterTexturesWaitUntilTheVesselComesNearAndMeshesAreShared()
+        {
+            Session.Start();
+            ParallaxScatterBody kerbin = ScatterBody("Kerbin", "Custom/Models/Boulder");
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            var manager = new GameObject("ScatterManager").AddComponent<ScatterManager>();
+            manager.DominantBodyLoaded("Kerbin", false);
+            Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin deferred 6 material slots"));
+            Assert.Empty(kerbin.loadedTextures);
+            ScatterRenderer grass = manager.activeScatterRenderers[0];
+            Assert.Null(grass.instancedMaterialLOD0.GetTexture("_MainTex"));
+            // Stock models are shared; the other scatter's model is copied for each renderer.
+            Assert.True(Session.Logged("[QUAMEVIK Shared Scatter Meshes] Kerbin shared=3 owned=3 uniqueStockMeshes=1"));
+            Assert.Same(GameDatabase.Instance.GetModelPrefab("Parallax_StockScatterTextures/Models/Grass").GetComponent<MeshFilter>().sharedMesh, grass.meshLOD0);
+            // The vessel drops to the surface: textures load and are bound.
+            FlightGlobals.ActiveVessel.transform.position = new Vector3(600000f, 0f, 0f);
+            FlightCamera.fetch.transform.position = FlightGlobals.ActiveVessel.transform.position;
+            Host.Game.Frames(3);
+            Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin prefetch requested 1 handles"));
+            Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin bound in"));
+            Assert.NotNull(grass.instancedMaterialLOD1.GetTexture("_MainTex"));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+            ConfigLoader.parallaxScatterBodies.Remove("Kerbin");
+        }
+
+        [Fact]
+        public void ScatterShaderAndBiomesArePreparedForTheNextBody()
+        {
+            Session.Start();
+            ParallaxScatterBody mun = ScatterBody("Mun", "Custom/Models/Crater");
+            CelestialBody body = FlightGlobals.GetBodyByName("Mun");
+            var biomes = ScriptableObject.CreateInstance<CBAttributeMapSO>();
+            biomes.CreateMap(MapSO.MapDepth.RGB, "Mun biomes", 16, 16, Enumerable.Repeat((byte)200, 16 * 16 * 3).ToArray());
+            biomes.Attributes = new[] { new CBAttributeMapSO.MapAttribute { name = "Midlands", mapColor = new Color32(200, 200, 200, 255) } };
+            body.BiomeMap = biomes;
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            // The vessel reaches the Mun's sphere of influence in two seconds.
+            Vessel vessel = FlightGlobals.ActiveVessel;
+            vessel.orbit.nextPatch = new Orbit { referenceBody = body, StartUT = Planetarium.GetUniversalTime() + 2d };
+            Host.Game.Frames(24);
+            Assert.True(Session.Logged("[QUAMEVIK Scatter Biome Prewarm] Mun preparedMs="));
+            var manager = new GameObject("ScatterManager").AddComponent<ScatterManager>();
+            manager.DominantBodyLoaded("Mun", false);
+            Assert.True(Session.Logged("[QUAMEVIK Scatter Biome Prewarm] Mun used"));
+            Assert.True(Session.Logged("[QUAMEVIK Scatter Shader Prewarm] body=Mun staged=2 consumed=2"));
+            Assert.Equal(new byte[256], ScatterManager.GetBiomeIndices(biomes));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+            ConfigLoader.parallaxScatterBodies.Remove("Mun");
+            body.BiomeMap = null;
+        }
+
+        [Fact]
+        public void UvPoolStaysAtItsIdleCapacity()
+        {
+            Session.Start();
+            var terrain = new GameObject("Kerbin parallax").AddComponent<PQSMod_Parallax>();
+            terrain.sphere = FlightGlobals.GetHomeBody().pqsController;
+            PQSMod_Parallax.uvPool.Clear();
+            for (int i = 0; i < 700; i++) PQSMod_Parallax.uvPool.Enqueue(new Vector3[225]);
+            terrain.DetermineRequirements();
+            Assert.Equal(750, PQSMod_Parallax.uvPool.Count);
+            Assert.True(Session.Logged("[QUAMEVIK Parallax UV Pool] body=Kerbin idle=750"));
+            // A quad's UVs returned to a full pool are dropped.
+            var quad = new GameObject("quad").AddComponent<PQ>();
+            PQSMod_Parallax.quadPlanetUVs[quad] = new Vector3[225];
+            terrain.OnQuadDestroy(quad);
+            Assert.Equal(750, PQSMod_Parallax.uvPool.Count);
+            PQSMod_Parallax.uvPool.Clear();
+            UnityEngine.Object.Destroy(terrain.gameObject);
+        }
+
+        [Fact]
+        public void JoolMaterialSwapKeepsTheSharedMaterial()
+        {
+            Session.Start();
+            MaterialBasedOnGraphicsSetting Swap(string name)
+            {
+                var gameObject = new GameObject(name);
+                var renderer = gameObject.AddComponent<MeshRenderer>();
+                renderer.sharedMaterial = new Material(Shader.Find("Terrain/Gas Giant")) { name = name };
+                gameObject.AddComponent<GasGiantMaterialControls>();
+                var swap = gameObject.AddComponent<MaterialBasedOnGraphicsSetting>();
+                swap.materialSwaps.Add(new MaterialBasedOnGraphicsSetting.MaterialSwapInformation { ultraQualityMaterial = renderer.sharedMaterial });
+                swap.ApplyMaterials();
+                return swap;
+            }
+            int Copies(string name) => Resources.FindObjectsOfTypeAll<Material>().Count(m => m.name == name + " (Instance)");
+            MaterialBasedOnGraphicsSetting jool = Swap("Jool");
+            Assert.Equal(0, Copies("Jool"));
+            Assert.True(Session.Logged("[QUAMEVIK Jool Material Slots] copies avoided="));
+            // Any other body keeps the stock copying path.
+            MaterialBasedOnGraphicsSetting other = Swap("Laythe");
+            Assert.Equal(1, Copies("Laythe"));
+            UnityEngine.Object.Destroy(jool.gameObject);
+            UnityEngine.Object.Destroy(other.gameObject);
+        }
+
+        [Fact]
+        public void ToolbarWaitsForTheGameUi()
+        {
+            Session.Start();
+            HighLogic logic = HighLogic.fetch;
+            HighLogic.fetch = null;
+            var menu = new GameObject("Parallax toolbar").AddComponent<ToolbarMenu>();
+            Host.Game.Frames(2);
+            Assert.Null(menu.button);
+            HighLogic.fetch = logic;
+            Host.Game.Frames(2);
+            Assert.NotNull(menu.button);
+            ApplicationLauncher.Instance.RemoveModApplication(menu.button);
+            UnityEngine.Object.Destroy(menu.gameObject);
+        }
+    }
+}
