@@ -31,6 +31,7 @@ namespace Host
             string assetPath = Path.Combine(Application.dataPath, AssetFile);
             if (!File.Exists(assetPath) || new FileInfo(assetPath).Length != assets.Length) File.WriteAllBytes(assetPath, assets);
             WriteIndex(root, assets);
+            ParallaxProfile.Build(root);
             Duna = AssetTexture("Duna00", 1024, 512, TextureFormat.DXT5, assets, 0, DunaBytes);
             Jool = AssetTexture("Jool00", 1024, 512, TextureFormat.RGB24, assets, DunaBytes, JoolBytes);
 

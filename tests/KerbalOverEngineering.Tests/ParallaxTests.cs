@@ -32,8 +32,8 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[QUAMEVIK Parallax] Texture and scatter memory enabled"));
             Assert.Single(Session.Lines("[QUAMEVIK Scatter Residency] Installed"));
             Assert.True(Session.Logged("[QUAMEVIK Shared Scatter Meshes] Installed"));
-            // Without both mip indexes the payload keeps Parallax's own distant textures.
-            Assert.True(Session.Logged("[QUAMEVIK Parallax] Distant mip indexes incomplete; using original distant textures"));
+            // A profile entry outside GameData keeps its original file.
+            Assert.True(Session.Logged("[QUAMEVIK Parallax] Original bundle: ../KSP_Data/sharedassets1.assets.resS (Bundle is outside GameData)"));
         }
 
         [Fact]
@@ -206,6 +206,64 @@ namespace KerbalOverEngineering.Tests
             Assert.NotNull(menu.button);
             ApplicationLauncher.Instance.RemoveModApplication(menu.button);
             UnityEngine.Object.Destroy(menu.gameObject);
+        }
+
+        [Fact]
+        public void ListedBundleLoadsFromItsRenderOnlyCopy()
+        {
+            Session.Start();
+            string bundle = Path.GetFullPath(Path.Combine(Session.GameRoot, "GameData", ParallaxProfile.Bundle));
+            Assert.True(Session.Logged("[QUAMEVIK Parallax] Render-only bundle from file: scaled.unity3d"));
+            AssetBundle loaded = KSPTextureLoader.TextureLoader.Bundles[bundle];
+            Assert.Equal(Path.Combine(Session.PluginData, "Parallax", "Cache", "scaled.unity3d"), loaded.path);
+            // Header revised, the LZ4 block stored decoded with its readable flag cleared, the last block copied.
+            Assert.Equal(0x40, loaded.bytes[8]);
+            Assert.Equal(64 + ParallaxProfile.MipBytes * 2 + 4096, loaded.bytes.Length);
+            Assert.Equal(0, loaded.bytes[64 + ParallaxProfile.ReadableFlag]);
+            // A bundle the profile does not list loads from its own file.
+            string other = Path.Combine(Session.GameRoot, "GameData", "Parallax", "Bundles", "other.bundle");
+            File.WriteAllBytes(other, new byte[] { 1, 2, 3 });
+            var routine = KSPTextureLoader.TextureLoader.LoadAssetBundle(other);
+            while (routine.MoveNext()) { }
+            Assert.Equal(other, KSPTextureLoader.TextureLoader.Bundles[other].path);
+            File.Delete(other);
+        }
+
+        [Fact]
+        public void DistantBodyDrawsWithPrebuiltMips()
+        {
+            Session.Start();
+            Assert.True(Session.Logged("[QUAMEVIK Distant Mips] ready textures=1 bytes=4096"));
+            CelestialBody mun = FlightGlobals.GetBodyByName("Mun");
+            ParallaxScaledBody Scaled(string name, string texture) => new ParallaxScaledBody {
+                planetName = name, scaledMaterial = new Material(Shader.Find("Custom/ParallaxScaled")) { name = name + " parallax" },
+                scaledMaterialParams = new MaterialParams { shaderKeywords = new List<string>(), shaderProperties = new ShaderProperties {
+                    shaderTextures = new Dictionary<string, string> { ["_ColorMap"] = texture } } } };
+            ParallaxScaledBody body = Scaled("Mun", "Mun_Color");
+            ConfigLoader.parallaxScaledBodies["Mun"] = body;
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            // The Mun is a 130 px disc from the scaled camera.
+            mun.scaledBody = new GameObject("Mun");
+            mun.scaledBody.transform.position = new Vector3(480f, 0f, 0f);
+            var onDemand = mun.scaledBody.AddComponent<Parallax.Scaled_System.ScaledOnDemandComponent>();
+            onDemand.scaledBody = body;
+            onDemand.celestialBody = mun;
+            var shadows = mun.scaledBody.AddComponent<Parallax.Scaled_System.RaymarchedShadowsRenderer>();
+            shadows.body = body;
+            Host.Game.Frames(2);
+            shadows.RenderShadows();
+            Assert.True(Session.Logged("[QUAMEVIK Distant Mips] bound Mun slots=1"));
+            Assert.Equal("QUAMEVIK distant/Mun_Color", body.scaledMaterial.GetTexture("_ColorMap").name);
+            Assert.False(body.Loaded);
+            Assert.True(shadows.rendered);
+            // A body whose map the profile lacks keeps Parallax's own path.
+            ParallaxScaledBody minmus = Scaled("Minmus", "Minmus_Color");
+            onDemand.scaledBody = minmus;
+            Host.Game.Frames(1);
+            Assert.True(Session.Logged("[QUAMEVIK Distant Mips] stock Minmus missing=Minmus_Color"));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+            ConfigLoader.parallaxScaledBodies.Remove("Mun");
+            mun.scaledBody = null;
         }
     }
 }

@@ -265,6 +265,20 @@ namespace Parallax
         }
     }
 
+    /// <summary>Loads the mod's asset bundles (GameData/Parallax/Bundles) through KSPTextureLoader at the main menu.</summary>
+    [KSPAddon(KSPAddon.Startup.MainMenu, true)]
+    public partial class Loader : MonoBehaviour
+    {
+        private void Start()
+        {
+            string bundles = System.IO.Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "Parallax", "Bundles");
+            if (!System.IO.Directory.Exists(bundles)) return;
+            DontDestroyOnLoad(gameObject);
+            foreach (string path in System.IO.Directory.GetFiles(bundles, "*.unity3d"))
+                StartCoroutine(TextureLoader.LoadAssetBundle(path));
+        }
+    }
+
     public partial class ToolbarMenu : MonoBehaviour
     {
         public KSP.UI.Screens.ApplicationLauncherButton button;
@@ -280,7 +294,7 @@ namespace Parallax.Scaled_System
 {
     public partial class ScaledOnDemandComponent : MonoBehaviour
     {
-        public static float loadScreenSizePixels = 160f, unloadScreenSizePixels = 128f;
+        public static float loadScreenSizePixels = 100f, unloadScreenSizePixels = 90f;
         public ParallaxScaledBody scaledBody;
         public CelestialBody celestialBody;
         public float screenSize;
