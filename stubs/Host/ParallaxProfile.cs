@@ -24,9 +24,13 @@ namespace Host
             if (!Directory.Exists(Path.Combine(gameData, "Parallax"))) return;
             string profile = Path.Combine(gameData, "KerbalOverEngineering", "PluginData", "Parallax");
             string bundle = Path.Combine(gameData, Bundle);
-            if (File.Exists(bundle) && File.Exists(Path.Combine(profile, "bundle-0.bin"))) return;
             Directory.CreateDirectory(Path.GetDirectoryName(bundle));
             Directory.CreateDirectory(profile);
+            if (!File.Exists(bundle) || !File.Exists(Path.Combine(profile, "bundle-0.bin"))) Bundles(bundle, profile);
+        }
+
+        private static void Bundles(string bundle, string profile)
+        {
 
             byte[] prefix = Fill(64, 7);
             System.Text.Encoding.ASCII.GetBytes("UnityFS").CopyTo(prefix, 0);

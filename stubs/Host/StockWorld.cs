@@ -31,7 +31,6 @@ namespace Host
             string assetPath = Path.Combine(Application.dataPath, AssetFile);
             if (!File.Exists(assetPath) || new FileInfo(assetPath).Length != assets.Length) File.WriteAllBytes(assetPath, assets);
             WriteIndex(root, assets);
-            ParallaxProfile.Build(root);
             Duna = AssetTexture("Duna00", 1024, 512, TextureFormat.DXT5, assets, 0, DunaBytes);
             Jool = AssetTexture("Jool00", 1024, 512, TextureFormat.RGB24, assets, DunaBytes, JoolBytes);
 
@@ -66,6 +65,8 @@ namespace Host
 
             BuildDatabase(root);
             BuildFonts();
+            BuildGalaxy();
+            ParallaxProfile.Build(root);
             Game.SceneReady += SceneReady;
             GameEvents.onGameSceneLoadRequested.Add(scene => FlightGlobals.ready = false);
         }
@@ -207,6 +208,37 @@ namespace Host
             main.fallbackFontAssets.Add(Fallback);
             TMP_Settings.defaultFontAsset = main;
             TMP_Settings.fallbackFontAssets = new List<TMP_FontAsset> { Fallback };
+        }
+
+        public const string GalaxyFile = "sharedassets2.assets.resS";
+        public const int FaceBytes = 22369648;
+        public static readonly string[] Faces = { "XP", "XN", "YP", "YN", "ZP", "ZN" };
+        private static readonly string[] FaceTextures = { "GalaxyTex_PositiveX", "GalaxyTex_NegativeX", "GalaxyTex_NegativeY",
+            "GalaxyTex_PositiveY", "GalaxyTex_PositiveZ", "GalaxyTex_NegativeZ" };
+
+        /// <summary>The stock galaxy skybox: six 4096x4096 BC7 faces (13 mips) stored one after another in the asset file.</summary>
+        private static void BuildGalaxy()
+        {
+            string path = Path.Combine(Application.dataPath, GalaxyFile);
+            if (!File.Exists(path) || new FileInfo(path).Length != 6L * FaceBytes) {
+                var face = new byte[FaceBytes];
+                using (var file = File.Create(path))
+                    for (int i = 0; i < 6; i++) {
+                        uint state = 0x9E3779B9u + (uint)i;
+                        for (int b = 0; b < face.Length; b++) { state ^= state << 13; state ^= state >> 17; state ^= state << 5; face[b] = (byte)state; }
+                        file.Write(face, 0, face.Length);
+                    }
+            }
+            var skybox = new GameObject("Skybox");
+            UnityEngine.Object.DontDestroyOnLoad(skybox);
+            for (int i = 0; i < 6; i++) {
+                var texture = new Texture2D(4096, 4096, TextureFormat.BC7, 13, false) { name = FaceTextures[i] };
+                texture.Apply(false, true);
+                UnityEngine.Object.MarkPersistent(texture);
+                var face = new GameObject(Faces[i]);
+                face.transform.SetParent(skybox.transform, false);
+                face.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Skybox/Galaxy")) { name = Faces[i], mainTexture = texture };
+            }
         }
 
         private static void SceneReady(GameScenes scene)

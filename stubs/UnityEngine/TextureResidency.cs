@@ -79,7 +79,11 @@ namespace UnityEngine
 
     public partial class Cubemap : Texture
     {
+        private readonly int mips = 1;
         public Cubemap(int width, TextureFormat format, bool mipChain) { this.width = width; height = width; }
+        public Cubemap(int width, Experimental.Rendering.GraphicsFormat format, TextureCreationFlags flags, int mipCount)
+        { this.width = width; height = width; graphicsFormat = format; mips = mipCount; }
+        public override int mipmapCount => mips;
         public override bool isReadable => false;
     }
 

@@ -265,5 +265,42 @@ namespace KerbalOverEngineering.Tests
             ConfigLoader.parallaxScaledBodies.Remove("Mun");
             mun.scaledBody = null;
         }
+
+        [Fact]
+        public void StockGalaxyCubemapUploadsFromTheVerifiedPack()
+        {
+            Session.Start();
+            string dir = Path.Combine(Path.GetTempPath(), "galaxy-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string manifest = Path.Combine(dir, "stock-galaxy.tsv");
+            var lines = new List<string>();
+            using (FileStream source = File.OpenRead(Path.Combine(Application.dataPath, StockWorld.GalaxyFile))) {
+                lines.Add(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(source)));
+                var face = new byte[StockWorld.FaceBytes];
+                source.Position = 0;
+                for (int i = 0; i < 6; i++) {
+                    source.ReadExactly(face);
+                    lines.Add((long)i * face.Length + "\t" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(face)));
+                }
+            }
+            File.WriteAllLines(manifest, lines);
+            string pack = (string)Call("StockGalaxyCubemap", "PrepareStockPack", Application.dataPath, dir, manifest);
+            Assert.Equal(134217888L, new FileInfo(pack).Length);
+            Environment.SetEnvironmentVariable("QUAMEVIK_PARALLAX_STOCK_CUBEMAP", pack);
+            Environment.SetEnvironmentVariable("QUAMEVIK_PARALLAX_SKYBOX_TEXTURE_LIMIT", "1");
+            try {
+                string log = Session.RunHost(Session.GameRoot);
+                Assert.Contains("[QUAMEVIK Parallax] Stock skybox uploaded in FLIGHT with texture limit 0; texture=", log);
+            } finally {
+                Environment.SetEnvironmentVariable("QUAMEVIK_PARALLAX_STOCK_CUBEMAP", null);
+                Environment.SetEnvironmentVariable("QUAMEVIK_PARALLAX_SKYBOX_TEXTURE_LIMIT", null);
+            }
+            // A pack whose whole digest differs from the faces put together is refused.
+            lines[0] = new string('0', 64);
+            File.WriteAllLines(manifest, lines);
+            Assert.Null(Call("StockGalaxyCubemap", "PrepareStockPack", Application.dataPath, dir, manifest));
+            Assert.True(Session.Logged("[QUAMEVIK Parallax] Stock skybox cache unavailable: Stock galaxy face ordering differs"));
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -86,7 +86,8 @@ namespace KSPTextureLoader
         public static TextureLoadTask<Cubemap> LoadOwnedCubemap(CubemapConfig config, string path, long offset, long length) =>
             new TextureLoadTask<Cubemap>(ReadRange(path, offset, length), bytes => {
                 if (bytes.Length != length) throw new InvalidDataException("Cubemap length");
-                return new Cubemap(config.Size, (TextureFormat)config.Format, config.MipCount > 1);
+                return new Cubemap(config.Size, UnityEngine.Experimental.Rendering.GraphicsFormatUtility.GetGraphicsFormat((TextureFormat)config.Format, !config.Linear),
+                    config.MipCount > 1 ? TextureCreationFlags.MipChain : TextureCreationFlags.None, config.MipCount);
             });
 
         /// <summary>Bundles loaded so far, by path.</summary>

@@ -320,12 +320,21 @@ namespace Parallax.Scaled_System
         public void RenderShadows() { rendered = body != null && body.Loaded; }
     }
 
-    /// <summary>The skybox helper: builds the galaxy cubemap from the stock skybox once.</summary>
+    /// <summary>
+    /// The skybox helper: in flight it builds the galaxy cubemap from the stock skybox (the six
+    /// face renderers under "Skybox") once, and stays behind in DontDestroyOnLoad.
+    /// </summary>
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
     public partial class SkyboxControl : MonoBehaviour
     {
         public static bool alreadyGenerated;
         public static Cubemap cubeMap;
-        private void Awake() { }
+        private void Awake()
+        {
+            DontDestroyOnLoad(gameObject);
+            GameObject skybox = GameObject.Find("Skybox");
+            if (skybox != null) ExtractSkyboxFrom(skybox);
+        }
         public static void ExtractSkyboxFrom(GameObject skybox)
         {
             if (alreadyGenerated) return;
