@@ -132,5 +132,39 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[QUAMEVIK TextureCache] Unable to load shared library 'kernel32.dll'"));
             Assert.True(Session.Logged("[QUAMEVIK Mono Load] Could not find a part of the path"));
         }
+
+        [Fact]
+        public void MapsOfTheNextBodyArePreloadedBeforeArrival()
+        {
+            Session.Start();
+            CelestialBody mun = FlightGlobals.GetBodyByName("Mun");
+            string file = Path.Combine(Path.GetTempPath(), "mun-height-" + Guid.NewGuid().ToString("N") + ".bin");
+            File.WriteAllBytes(file, Enumerable.Range(0, 64 * 32).Select(i => (byte)i).ToArray());
+            var sphere = new GameObject("Mun").AddComponent<PQS>();
+            UnityEngine.Object.DontDestroyOnLoad(sphere.gameObject);
+            var handler = new GameObject("OnDemand").AddComponent<Kopernicus.OnDemand.PQSMod_OnDemandHandler>();
+            handler.transform.SetParent(sphere.transform, false);
+            handler.sphere = sphere;
+            handler.mapFile = file; handler.width = 64; handler.height = 32;
+            mun.pqsController = sphere;
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            FlightGlobals.ActiveVessel.orbit.nextPatch = new Orbit { referenceBody = mun, StartUT = Planetarium.GetUniversalTime() + 2d };
+            Host.Game.Frames(16);
+            Assert.True(Session.Logged("[QUAMEVIK PQS map prewarm] Mun submittedMs="));
+            Assert.True(handler.unloadPending);
+            handler.LoadMapSOs();
+            Assert.Equal(64 * 32, handler.map.Size);
+            // An active sphere is not preloaded again.
+            sphere.isActive = true;
+            FlightGlobals.ActiveVessel.orbit.nextPatch = null;
+            Host.Game.Frames(8);
+            FlightGlobals.ActiveVessel.orbit.nextPatch = new Orbit { referenceBody = mun, StartUT = Planetarium.GetUniversalTime() + 2d };
+            Host.Game.Frames(16);
+            Assert.Single(Session.Lines("[QUAMEVIK PQS map prewarm] Mun submittedMs="));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+            mun.pqsController = null;
+            UnityEngine.Object.Destroy(sphere.gameObject);
+            File.Delete(file);
+        }
     }
 }
