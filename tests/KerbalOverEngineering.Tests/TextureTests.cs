@@ -166,5 +166,41 @@ namespace KerbalOverEngineering.Tests
             UnityEngine.Object.Destroy(sphere.gameObject);
             File.Delete(file);
         }
+
+        [Fact]
+        public void LandmarksOfOtherBodiesRetireUntilTheirLodTurnsOn()
+        {
+            Session.Start();
+            PQSCity City(string body, string texture)
+            {
+                var city = new GameObject(body + " city").AddComponent<PQSCity>();
+                UnityEngine.Object.DontDestroyOnLoad(city.gameObject);
+                city.celestialBody = FlightGlobals.GetBodyByName(body);
+                var lod = new GameObject(body + " city LOD0");
+                lod.transform.SetParent(city.transform, false);
+                lod.SetActive(false);
+                var walls = new Texture2D(1024, 1024, TextureFormat.DXT5, 1, false) { name = texture };
+                walls.Apply(false, true);
+                UnityEngine.Object.MarkPersistent(walls);
+                var material = new Material(Shader.Find("KSP/Scenery/Diffuse")) { name = texture };
+                material.SetTexture("_MainTex", walls);
+                lod.AddComponent<MeshRenderer>().sharedMaterial = material;
+                city.lod = new[] { new PQSCity.LODRange { renderers = new[] { lod } } };
+                return city;
+            }
+            PQSCity duna = City("Duna", "DunaBase_Walls");
+            PQSCity kerbin = City("Kerbin", "KSC2_Walls");
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Material dunaWalls = duna.lod[0].renderers[0].GetComponent<Renderer>().sharedMaterial;
+            Assert.Null(dunaWalls.GetTexture("_MainTex"));
+            // Scenery of the body the vessel is at stays.
+            Assert.NotNull(kerbin.lod[0].renderers[0].GetComponent<Renderer>().sharedMaterial.GetTexture("_MainTex"));
+            duna.lod[0].SetActive(true);
+            Assert.Equal("DunaBase_Walls", dunaWalls.GetTexture("_MainTex").name);
+            Assert.True(Session.Logged("restored DunaBase_Walls reason=city LOD"));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+            UnityEngine.Object.Destroy(duna.gameObject);
+            UnityEngine.Object.Destroy(kerbin.gameObject);
+        }
     }
 }
