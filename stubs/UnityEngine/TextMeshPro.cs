@@ -50,7 +50,6 @@ namespace TMPro
         protected TMP_FontAsset m_fontAsset;
         protected Material m_sharedMaterial;
         public TMP_FontAsset font { get => m_fontAsset; set { m_fontAsset = value; LoadFontAsset(); } }
-        public string text { get; set; } = "";
         protected virtual void LoadFontAsset() { if (m_fontAsset != null) m_sharedMaterial = m_fontAsset.material; }
     }
 

@@ -6,6 +6,7 @@
 // Loaded read), the toolbar, and the skybox helper.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using KSPTextureLoader;
 using UnityEngine;
@@ -79,14 +80,9 @@ namespace Parallax
         public string planetName = "";
         public ParallaxMaterials parallaxMaterials = new ParallaxMaterials();
         public Dictionary<string, TextureHandle> loadedTextures = new Dictionary<string, TextureHandle>();
-        public bool Loaded { get; private set; }
-        public bool IsLoading { get; private set; }
-        public void Load(Dictionary<string, string> textures)
-        {
-            foreach (KeyValuePair<string, string> slot in textures) loadedTextures[slot.Key] = TextureLoader.LoadTexture(slot.Value);
-            Loaded = true;
-        }
-        public void Unload() { foreach (TextureHandle handle in loadedTextures.Values) handle.Dispose(); loadedTextures.Clear(); Loaded = false; }
+        public bool Loaded => loadedTextures.Count != 0;
+        public bool IsLoading => loadedTextures.Values.Any(handle => !handle.IsComplete);
+        public void Unload() { foreach (TextureHandle handle in loadedTextures.Values) handle.Dispose(); loadedTextures.Clear(); }
     }
 
     public partial class ParallaxScaledBody
@@ -112,7 +108,6 @@ namespace Parallax
             loadedTextures.Clear();
             Loaded = false;
         }
-        public void ReloadTexture(string name) { texturesReloading = true; Unload(); Load(); texturesReloading = false; }
     }
 
     public static partial class ConfigLoader
