@@ -61,10 +61,20 @@ namespace KerbalOverEngineering.Tests
         {
             Session.Start();
             Host.Game.LoadScene(GameScenes.FLIGHT);
-            Assert.Null(StockWorld.JoolRenderer.sharedMaterial.GetTexture("_MainTex"));
+            Material jool = StockWorld.JoolRenderer.sharedMaterial;
+            Assert.Null(jool.GetTexture("_MainTex"));
             Assert.False(UnityEngine.Object.IsResident(StockWorld.Jool));
+            // Map view shows Jool at any size: it comes back through an upload of the RGBA cache.
+            MapView.EnterMapView();
+            for (int i = 0; i < 400 && jool.GetTexture("_MainTex") == null; i++) { Host.Game.Frames(1); System.Threading.Thread.Sleep(5); }
+            MapView.ExitMapView();
+            var uploaded = (Texture2D)jool.GetTexture("_MainTex");
+            Assert.NotSame(StockWorld.Jool, uploaded);
+            Assert.Equal(TextureFormat.RGBA32, uploaded.format);
+            Assert.Equal("Jool00", uploaded.name);
+            Assert.True(Session.Logged("restored Jool00 reason=gas giant prewarm"));
+            Assert.Contains(Session.Lines("restored Jool00 reason=gas giant prewarm"), line => line.EndsWith("source=asynchronous GPU"));
             Host.Game.LoadScene(GameScenes.MAINMENU);
-            Assert.Same(StockWorld.Jool, StockWorld.JoolRenderer.sharedMaterial.GetTexture("_MainTex"));
             // A second replacement integration is refused by the stock residency.
             Assert.Throws<InvalidOperationException>(() => Call("ParallaxStockTextureIntegration", "Register"));
         }
