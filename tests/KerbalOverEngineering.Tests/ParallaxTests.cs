@@ -312,5 +312,47 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[QUAMEVIK Parallax] Stock skybox cache unavailable: Stock galaxy face ordering differs"));
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void TerrainTheReplacementDrawsRetiresUntilItStepsAside()
+        {
+            Session.Start();
+            (PQS, PQSMod_Parallax, Material) Terrain(CelestialBody body, string texture)
+            {
+                PQS sphere = body.pqsController;
+                if (sphere == null) {
+                    sphere = new GameObject(body.bodyName).AddComponent<PQS>();
+                    UnityEngine.Object.DontDestroyOnLoad(sphere.gameObject);
+                    body.pqsController = sphere;
+                }
+                var surface = new Texture2D(1024, 1024, TextureFormat.DXT5, 1, false) { name = texture };
+                surface.Apply(false, true);
+                UnityEngine.Object.MarkPersistent(surface);
+                Material previous = sphere.surfaceMaterial;
+                sphere.surfaceMaterial = new Material(Shader.Find("Terrain/PQS/PQS Main - Optimised")) { name = texture };
+                sphere.surfaceMaterial.SetTexture("_MainTex", surface);
+                var gate = new GameObject(body.bodyName + " parallax").AddComponent<PQSMod_Parallax>();
+                gate.transform.SetParent(sphere.transform, false);
+                gate.sphere = sphere;
+                return (sphere, gate, previous);
+            }
+            CelestialBody dunaBody = FlightGlobals.GetBodyByName("Duna"), kerbinBody = FlightGlobals.GetHomeBody();
+            var (duna, dunaGate, _) = Terrain(dunaBody, "Duna_Terrain");
+            var (kerbin, kerbinGate, kerbinMaterial) = Terrain(kerbinBody, "Kerbin_Terrain");
+            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Assert.Null(duna.surfaceMaterial.GetTexture("_MainTex"));
+            // The terrain of the body the vessel is at is drawn by the stock sphere too and stays.
+            Assert.NotNull(kerbin.surfaceMaterial.GetTexture("_MainTex"));
+            // With Parallax's terrain switched off, the stock sphere gets its texture back before a quad is assigned.
+            dunaGate.modEnabled = false;
+            duna.AssignQuad(new GameObject("quad").AddComponent<PQ>());
+            Assert.Equal("Duna_Terrain", duna.surfaceMaterial.GetTexture("_MainTex").name);
+            Assert.True(Session.Logged("restored Duna_Terrain reason=stock terrain fallback"));
+            Host.Game.LoadScene(GameScenes.MAINMENU);
+            UnityEngine.Object.Destroy(duna.gameObject);
+            UnityEngine.Object.Destroy(kerbinGate.gameObject);
+            dunaBody.pqsController = null;
+            kerbin.surfaceMaterial = kerbinMaterial;
+        }
     }
 }
