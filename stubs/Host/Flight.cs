@@ -59,6 +59,8 @@ namespace Host
                 Debug.LogError("[Host Flight] Cannot read " + SavePath);
                 return;
             }
+            // The bodies of the host's stock world (StockWorld), else two of its own.
+            if (bodies.Count == 0) bodies.AddRange(FlightGlobals.Bodies);
             var globals = new GameObject("FlightGlobals").AddComponent<FlightGlobals>();
             if (bodies.Count == 0) {
                 bodies.Add(Body("Kerbin", 600000, 3.5316e12));

@@ -77,6 +77,7 @@ namespace Host
             foreach (Type kept in new[] { typeof(PQS), typeof(MusicLogic) })
                 UnityEngine.Object.DontDestroyOnLoad(new GameObject(kept.Name, kept));
             HighLogic.LoadedScene = GameScenes.LOADING;
+            StockWorld.Build(Root);
             Create(KSPAddon.Startup.Instantly);
             Create(KSPAddon.Startup.EveryScene);
             Frames(FramesPerScene);

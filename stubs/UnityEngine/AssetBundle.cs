@@ -1,6 +1,7 @@
 // Stand-in for Unity's AssetBundle. A bundle file here is "UnityFS\n<compression>\n" followed by
 // its table (name, asset and scene paths), deflated for "lzma" and stored as is for "lz4";
 // loading parses it, one bundle of a name may be loaded at a time, and recompression rewrites it.
+// A file in another layout (a mod's own bundle data) loads as a bundle named after the file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,7 +52,10 @@ namespace UnityEngine
                 Debug.LogError("Unable to open archive file: " + path);
                 return null;
             }
-            return LoadFromMemory(File.ReadAllBytes(path));
+            byte[] data = File.ReadAllBytes(path);
+            AssetBundle bundle = Parse(data, out _, out _) ? LoadFromMemory(data) : new AssetBundle { name = Path.GetFileName(path) };
+            if (bundle != null) { bundle.path = path; bundle.bytes = data; }
+            return bundle;
         }
 
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest(LoadFromFile(path));

@@ -9,7 +9,8 @@ namespace UnityEngine
     public partial class GameObject
     {
         private readonly Scene createdIn = SceneManager.GetActiveScene();
-        public Scene scene => Root.dontDestroyOnLoad ? SceneManager.DontDestroyOnLoadScene
+        // A prefab marked as an asset (MarkAsset) is in no scene.
+        public Scene scene => Root.asset ? default : Root.dontDestroyOnLoad ? SceneManager.DontDestroyOnLoadScene
             : Root == this ? createdIn : Root.scene;
     }
 

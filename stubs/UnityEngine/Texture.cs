@@ -43,6 +43,8 @@ namespace UnityEngine
     {
         private static Texture2D white;
         internal byte[] raw;
+        // The bytes last uploaded by Apply (the GPU copy, kept when the CPU copy is dropped).
+        internal byte[] gpu;
         internal bool readable = true;
         private readonly int mipLevels;
 
@@ -122,6 +124,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
+            if (raw != null) gpu = (byte[])raw.Clone();
             if (makeNoLongerReadable) { readable = false; raw = null; }
         }
         public bool Resize(int width, int height)

@@ -16,6 +16,9 @@ using Object = UnityEngine.Object;
 
 namespace KerbalOverEngineering.Tests
 {
+    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
+    using Game = Host.Game;
+
     [Collection("Game")]
     public class EveTests
     {

@@ -15,6 +15,9 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
+    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
+    using Game = Host.Game;
+
     [Collection("Game")]
     public class FlightLifetimeTests
     {

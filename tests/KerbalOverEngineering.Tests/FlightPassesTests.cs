@@ -8,6 +8,9 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
+    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
+    using Game = Host.Game;
+
     /// <summary>A55: 041's Ownership takes over the reviewed flight entry points and computes the physics.</summary>
     [Collection("Game")]
     public class FlightPassesTests

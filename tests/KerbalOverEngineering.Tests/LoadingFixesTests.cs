@@ -11,6 +11,9 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
+    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
+    using Game = Host.Game;
+
     /// <summary>DLC caches, craft links, portraits, config growth, event paths (JOBS.md A31-A60).</summary>
     [Collection("Game")]
     public class LoadingFixesTests

@@ -21,6 +21,9 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
+    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
+    using Game = Host.Game;
+
     [Collection("Game")]
     public class StockModsTests
     {
@@ -209,7 +212,9 @@ namespace KerbalOverEngineering.Tests
             new GameObject("masks").AddComponent<Ralnotra.Loading.ShineFixDormantMasks>();
             Assert.True(Session.Logged("[RALNOTRA ShineFix Masks] Armed 2 images in 1 absent integrations."));
             GameDatabase database = GameDatabase.Instance;
+            List<UrlDir.UrlConfig> configs = database.root.AllConfigs;
             database.root = UrlDir.CreateRoot(Path.Combine(Session.GameRoot, "GameData"));
+            database.root.AllConfigs = configs;
             database.databaseTexture.Clear();
             ((IDictionary)typeof(KSPCFFastLoader).GetField("texturesByUrl", All).GetValue(null)).Clear();
             KSPCFFastLoader.loader.StartCoroutine((IEnumerator)typeof(KSPCFFastLoader).GetMethod("FastAssetLoader", All).Invoke(KSPCFFastLoader.loader, null));

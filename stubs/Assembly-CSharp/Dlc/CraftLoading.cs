@@ -1,6 +1,7 @@
 // Stand-in for the game's craft loading: ShipConstruct.LoadShip builds parts from PART nodes
-// (`part = name_<craftID>`, `parent = <craftID>`, `attach = <node>,<craftID>`), links them by
-// craftID (KSPUtil.GetPartByCraftID) and initializes their modules.
+// (`part = name_<craftID>`, `parent = <craftID>`, `attach = <node>,<craftID>`), each a clone of
+// the part's prefab (`ldfld partPrefab; call Instantiate<Part>`), links them by craftID
+// (KSPUtil.GetPartByCraftID) and initializes their modules.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -48,8 +49,11 @@ public partial class ShipConstruct
         foreach (ConfigNode node in root.GetNodes("PART")) {
             string tag = node.GetValue("part");
             int split = tag.LastIndexOf('_');
-            var part = new GameObject(tag.Substring(0, split)).AddComponent<Part>();
-            part.partName = part.gameObject.name;
+            string name = tag.Substring(0, split);
+            AvailablePart available = PartLoader.getPartInfoByName(name);
+            Part part = available != null ? UnityEngine.Object.Instantiate<Part>(available.partPrefab)
+                : new GameObject(name).AddComponent<Part>();
+            part.partName = name;
             part.craftID = uint.Parse(tag.Substring(split + 1));
             parents.Add(uint.Parse(node.GetValue("parent") ?? "0"));
             foreach (ConfigNode.Value value in node.values) {

@@ -63,6 +63,7 @@ public partial class PQS : MonoBehaviour
         StopCoroutine("UpdateSphere");
         StopCoroutine("ResetAndWaitCoroutine");
         sphereStarted = false;
+        DestroyQuads();
     }
 
     public void ForceStart()
