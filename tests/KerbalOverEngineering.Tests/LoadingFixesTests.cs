@@ -127,6 +127,8 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[NativeTextureFix] Disabled: Unsupported Unity native image"));
             Assert.True(Session.Logged("[RALNOTRA ShaderConstants] original Unity path retained"));
             Assert.True(Session.Logged("Unable to load shared library 'kernel32'"));
+            // 043 PQS noise preparation starts and stops at the IL hash of the host's Simplex.noise.
+            Assert.True(Session.Logged("[RALNOTRA PQS Noise] Disabled: Cannot prepare PQS noise: Simplex.noise has IL hash"));
         }
     }
 }
