@@ -45,6 +45,7 @@ namespace KSP.UI.Screens
             button.VisibleInScenes = visibleInScenes;
             button.texture = texture;
             Buttons.Add(button);
+            Debug.Log("[ApplicationLauncher] Added a mod button for " + onTrue?.Method.DeclaringType?.FullName);
             onEnable?.Invoke();
             return button;
         }
