@@ -55,10 +55,12 @@ namespace KerbalOverEngineering.Tests
         public static bool Logged(string text) { lock (Log) return Log.Any(line => line.Contains(text)); }
         public static string[] Lines(string text) { lock (Log) return Log.Where(line => line.Contains(text)).ToArray(); }
 
-        /// <summary>A fresh copy of the built game folder, for a second session that changes files.</summary>
+        /// <summary>A fresh copy of the built game folder, for a second session that changes files; removed when the tests end.</summary>
         public static string CopyGame()
         {
-            string copy = Path.Combine(Path.GetTempPath(), "koe-" + Guid.NewGuid().ToString("N"), "KSP");
+            string folder = Path.Combine(Path.GetTempPath(), "koe-" + Guid.NewGuid().ToString("N"));
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => { if (Directory.Exists(folder)) Directory.Delete(folder, true); };
+            string copy = Path.Combine(folder, "KSP");
             foreach (string file in Directory.GetFiles(GameRoot, "*", SearchOption.AllDirectories)) {
                 string target = Path.Combine(copy, Path.GetRelativePath(GameRoot, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
