@@ -25,15 +25,10 @@ namespace KerbalOverEngineering.Tests
 
         public FlightLifetimeTests() => Session.Start();
 
-        private static Type Plugin(string name) =>
-            Game.Plugins.First(a => a.GetName().Name == "KerbalOverEngineering").GetType(name, true);
+        private static Type Plugin(string name) => Session.Loaded("KerbalOverEngineering", name);
         private static object Get(string type, string field) => Plugin(type).GetField(field, Any).GetValue(null);
         private static int Count(string type, string field) => (int)Get(type, field);
-        private static object Call(string type, string method, params object[] args)
-        {
-            try { return Plugin(type).GetMethod(method, Any).Invoke(null, args); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
+        private static object Call(string type, string method, params object[] args) => Session.Call(Plugin(type), method, args);
 
         private static Vessel Fly()
         {

@@ -16,14 +16,9 @@ namespace KerbalOverEngineering.Tests
     [Collection("Game")]
     public class ParallaxTests
     {
-        private static Type Payload(string name) => AppDomain.CurrentDomain.GetAssemblies()
-            .First(a => a.GetName().Name == "StockOverEngineering.ParallaxResidency").GetType(name, true);
+        private static Type Payload(string name) => Session.Loaded("StockOverEngineering.ParallaxResidency", name);
 
-        private static object Call(string type, string method, params object[] args)
-        {
-            try { return Payload(type).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
+        private static object Call(string type, string method, params object[] args) => Session.Call(Payload(type), method, args);
 
         [Fact]
         public void StartupBindsThePayloadAndStartsTheMemoryJobs()

@@ -19,7 +19,7 @@ namespace KerbalOverEngineering.Tests
         {
             Session.Start();
             Assert.True(Session.Logged("[StockOverEngineering] " + Kind(name) + " Installed"));
-            return AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == name).GetType(name);
+            return Session.Loaded(name, name);
         }
 
         private static string Kind(string name) => name switch {
@@ -29,9 +29,7 @@ namespace KerbalOverEngineering.Tests
             "CubeAxisAreaFeature" => "drag-axis-area", "BuoyancyPoseFeature" => "buoyancy-pose",
             "OriginVelocityFeature" => "origin-velocity", _ => "lift-projection" };
 
-        private static object Call(Type type, string method, params object[] arguments) =>
-            type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
-                .Invoke(null, arguments);
+        private static object Call(Type type, string method, params object[] arguments) => Session.Call(type, method, arguments);
 
         private static long Applications(Type feature) => (long)Call(feature, "Applications");
 

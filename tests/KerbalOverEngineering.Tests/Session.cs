@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -50,6 +51,19 @@ namespace KerbalOverEngineering.Tests
                 Host.Game.Boot(GameRoot);
                 Host.Game.LoadScene(GameScenes.MAINMENU);
             }
+        }
+
+        public const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+        /// <summary>A type of an assembly the game loaded (the plug-in, a payload or a mod).</summary>
+        public static Type Loaded(string assembly, string type) =>
+            AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == assembly).GetType(type, true);
+
+        /// <summary>Calls a static method by name and throws what it threw.</summary>
+        public static object Call(Type type, string method, params object[] args)
+        {
+            try { return type.GetMethod(method, Any).Invoke(null, args); }
+            catch (TargetInvocationException error) { throw error.InnerException; }
         }
 
         public static bool Logged(string text) { lock (Log) return Log.Any(line => line.Contains(text)); }

@@ -29,10 +29,7 @@ namespace KerbalOverEngineering.Tests
     {
         private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-        private static object Call(Type type, string method, params object[] args)
-        {
-            try { return type.GetMethod(method, All).Invoke(null, args); } catch (TargetInvocationException e) { throw e.InnerException; }
-        }
+        private static object Call(Type type, string method, params object[] args) => Session.Call(type, method, args);
 
         private static Type Plugin(string name) => typeof(StartupOptions).Assembly.GetType(name, true);
 

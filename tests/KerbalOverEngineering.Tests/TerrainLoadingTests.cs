@@ -22,9 +22,8 @@ namespace KerbalOverEngineering.Tests
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-        private static Type Payload(string assembly, string type) =>
-            AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == assembly).GetType(type, true);
-        private static object Call(Type type, string method, params object[] args) => type.GetMethod(method, Any).Invoke(null, args);
+        private static Type Payload(string assembly, string type) => Session.Loaded(assembly, type);
+        private static object Call(Type type, string method, params object[] args) => Session.Call(type, method, args);
         private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Any).GetValue(owner);
         private static int Subscribers(object gameEvent) => ((IList)gameEvent.GetType().GetField("events", Any).GetValue(gameEvent)).Count;
         private static string Temp() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tsv");
