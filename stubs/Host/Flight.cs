@@ -44,7 +44,7 @@ namespace Host
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleInventoryPart\n\t\t\t\t}\n\t\t\t}\n\t\t}\n\t}\n}\n";
 
         [ModuleInitializer]
-        internal static void Attach() => Game.SceneReady += scene => { if (scene == GameScenes.FLIGHT) Build(); };
+        internal static void Attach() => Runner.SceneReady += scene => { if (scene == GameScenes.FLIGHT) Build(); };
 
         public static string SavePath => Path.Combine(KSPUtil.ApplicationRootPath, "saves", "default", "persistent.sfs");
 

@@ -19,24 +19,24 @@ namespace Host
             if (args.Contains("--stock")) root = StockCopy(root);
             var clicks = new List<string>();
             for (int i = 0; i < args.Length - 1; i++) if (args[i] == "--click") clicks.Add(args[i + 1]);
-            Game.Boot(root);
-            Game.LoadScene(GameScenes.MAINMENU);
-            Game.LoadScene(GameScenes.SPACECENTER);
+            Runner.Boot(root);
+            Runner.LoadScene(GameScenes.MAINMENU);
+            Runner.LoadScene(GameScenes.SPACECENTER);
             if (args.Contains("--toolbar")) {
-                foreach (var button in Game.Launcher.Buttons.ToList()) {
+                foreach (var button in Runner.Launcher.Buttons.ToList()) {
                     Debug.Log("[Host] Pressing toolbar button " + (button.texture != null ? button.texture.name : "?"));
                     button.Press();
                 }
-                Game.Frames(2);
-                Game.DumpGui();
+                Runner.Frames(2);
+                Runner.DumpGui();
                 foreach (string text in clicks) {
-                    Debug.Log("[Host] Clicking '" + text + "': " + (Game.Click(text) ? "done" : "not shown"));
-                    Game.DumpGui();
+                    Debug.Log("[Host] Clicking '" + text + "': " + (Runner.Click(text) ? "done" : "not shown"));
+                    Runner.DumpGui();
                 }
             }
-            Game.LoadScene(GameScenes.FLIGHT);
-            Game.LoadScene(GameScenes.MAINMENU);
-            Game.Quit();
+            Runner.LoadScene(GameScenes.FLIGHT);
+            Runner.LoadScene(GameScenes.MAINMENU);
+            Runner.Quit();
             return 0;
         }
 

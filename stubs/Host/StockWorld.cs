@@ -67,7 +67,7 @@ namespace Host
             BuildFonts();
             BuildGalaxy();
             ParallaxProfile.Build(root);
-            Game.SceneReady += SceneReady;
+            Runner.SceneReady += SceneReady;
             GameEvents.onGameSceneLoadRequested.Add(scene => FlightGlobals.ready = false);
         }
 

@@ -16,9 +16,6 @@ using Object = UnityEngine.Object;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     [Collection("Game")]
     public class EveTests
     {
@@ -50,19 +47,19 @@ namespace KerbalOverEngineering.Tests
             kept.ReleaseRenderTextures();
             Object.Destroy(dead);
             // The renderer's OnDestroy runs at the end of this frame, its materials go at the next.
-            Game.Frames(2);
+            Runner.Frames(2);
             Assert.True(released == null);
             Assert.True(history.All(texture => texture == null));
             Assert.Null(Get(kept, "newRaysRT"));
             Assert.True(material == null && buffers.All(buffer => buffer.Disposed));
             Assert.True(registry.ContainsKey(deadCamera));
 
-            Game.LoadScene(GameScenes.SPACECENTER);
+            Runner.LoadScene(GameScenes.SPACECENTER);
             Assert.False(registry.ContainsKey(deadCamera));
             // The live camera is not pruned.
             Assert.Same(kept, registry[live.GetComponent<Camera>()]);
             Object.Destroy(live);
-            Game.Frames(1);
+            Runner.Frames(1);
         }
 
         [Fact]
@@ -165,7 +162,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void MainMenuDefersVolumetricLayersAndInsertsThemInOrder()
         {
-            Game.LoadScene(GameScenes.MAINMENU);
+            Runner.LoadScene(GameScenes.MAINMENU);
             var handler = new CelestialBodyCloudsHandler();
             var all = new List<CloudsObject>();
             handler.ApplyConfigNode(Layer("volume-first", false, true), all);
@@ -174,7 +171,7 @@ namespace KerbalOverEngineering.Tests
             handler.ApplyConfigNode(Layer("volume-last", false, true), all);
             Assert.Equal(new[] { "flat" }, all.Select(layer => layer.name));
             Assert.False(handler.Update(all));
-            Game.LoadScene(GameScenes.SPACECENTER);
+            Runner.LoadScene(GameScenes.SPACECENTER);
             Assert.True(handler.Update(all));
             Assert.Equal(new[] { "volume-first", "flat", "volume-last" }, all.Select(layer => layer.name));
             Assert.Equal(all, handler.cloudsObjects);
@@ -191,8 +188,8 @@ namespace KerbalOverEngineering.Tests
         public void ParticleAddOnsRefuseTheUnknownEveMethods()
         {
             // Their fingerprints do not match the stand-in, and they refuse without a message.
-            Game.LoadScene(GameScenes.FLIGHT);
-            Game.LoadScene(GameScenes.MAINMENU);
+            Runner.LoadScene(GameScenes.FLIGHT);
+            Runner.LoadScene(GameScenes.MAINMENU);
             foreach (var method in new MethodBase[] {
                 AccessTools.Method(typeof(ParticleField.ParticleFieldRenderer), "EnableForThisFrame"),
                 AccessTools.Method(typeof(ParticleField), "createMesh"), AccessTools.Method(typeof(ParticleField), "InitGameObjects") })

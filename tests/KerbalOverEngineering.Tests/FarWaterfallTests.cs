@@ -15,9 +15,6 @@ using static KerbalOverEngineering.Tests.VisualModTests;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     [Collection("Game")]
     public class FarWaterfallTests
     {
@@ -76,7 +73,7 @@ namespace KerbalOverEngineering.Tests
             var fx = engine.AddComponent<Waterfall.ModuleWaterfallFX>();
             fx.meshesPerEffect = 1;
             fx.throttle = 0.5f;
-            Game.Frames(2);
+            Runner.Frames(2);
             // The single-element kernels give the integrators' own results.
             Waterfall.WaterfallEffect effect = Assert.Single(fx.FX);
             Renderer plume = Assert.Single(effect.effectRenderers);
@@ -95,7 +92,7 @@ namespace KerbalOverEngineering.Tests
             Material copy = plume.material;
             UnityEngine.Object.Destroy(engine);
             UnityEngine.Object.Destroy(hull.gameObject);
-            Game.Frames(3);
+            Runner.Frames(3);
             Assert.True(Session.Logged("[QUAMEVIK Waterfall Material Lifetime] ownership tracking enabled"));
             Assert.True(copy == null);
         }
@@ -152,8 +149,8 @@ namespace KerbalOverEngineering.Tests
 
         static int SweepsAfter(GameScenes scene)
         {
-            Game.LoadScene(scene);
-            for (int i = 0; i < 200; i++) { Game.Frames(1); Thread.Sleep(5); }
+            Runner.LoadScene(scene);
+            for (int i = 0; i < 200; i++) { Runner.Frames(1); Thread.Sleep(5); }
             return (int)Static("FarWorkerLifetime", "CompletedSweeps");
         }
 

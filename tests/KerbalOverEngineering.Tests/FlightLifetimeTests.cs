@@ -15,9 +15,6 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     [Collection("Game")]
     public class FlightLifetimeTests
     {
@@ -32,14 +29,14 @@ namespace KerbalOverEngineering.Tests
 
         private static Vessel Fly()
         {
-            Game.LoadScene(GameScenes.FLIGHT);
+            Runner.LoadScene(GameScenes.FLIGHT);
             return FlightGlobals.ActiveVessel;
         }
 
         private static void Leave()
         {
-            Game.LoadScene(GameScenes.MAINMENU);
-            Game.Frames(3);
+            Runner.LoadScene(GameScenes.MAINMENU);
+            Runner.Frames(3);
         }
 
         /// <summary>Entries of a GameEvents list whose subscriber is a destroyed Unity object.</summary>
@@ -180,7 +177,7 @@ namespace KerbalOverEngineering.Tests
             Vessel vessel = Fly();
             GameObject node = vessel.parts[2].transform.Find("velocity camera").gameObject;
             var held = new GameObject("held").AddComponent<HeldCargo>();
-            Game.Frames(1);
+            Runner.Frames(1);
             Leave();
             Assert.True(node == null);
             // Only the destroyed subclass' entry is left: the job removes plain ModuleCargoPart ones.

@@ -8,9 +8,6 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     /// <summary>A55: 041's Ownership takes over the reviewed flight entry points and computes the physics.</summary>
     [Collection("Game")]
     public class FlightPassesTests
@@ -31,7 +28,7 @@ namespace KerbalOverEngineering.Tests
         public void IntegratingAPartAppliesThePipelineForcesToItsRigidbody()
         {
             Session.Start();
-            Game.LoadScene(GameScenes.FLIGHT);
+            Runner.LoadScene(GameScenes.FLIGHT);
             var craft = new GameObject("FlightPassesVessel");
             var body = new GameObject("FlightPassesBody");
             var partObject = new GameObject("FlightPassesPart");

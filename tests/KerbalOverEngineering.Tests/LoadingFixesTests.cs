@@ -11,9 +11,6 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     /// <summary>DLC caches, craft links, portraits, config growth, event paths (JOBS.md A31-A60).</summary>
     [Collection("Game")]
     public class LoadingFixesTests
@@ -77,12 +74,12 @@ namespace KerbalOverEngineering.Tests
             Session.Start();
             Assert.True(Session.Logged("[PortraitFrameFix] enabled"));
             var fast = new GameObject("kerbal").AddComponent<Kerbal>();
-            Game.Frames(20);
+            Runner.Frames(20);
             Assert.True(fast.avatarRenders >= 18, "renders " + fast.avatarRenders);
             Assert.True(LiveOptions.Apply("Stock.PortraitFullRate", false));
             try {
                 var timed = new GameObject("kerbal").AddComponent<Kerbal>();
-                Game.Frames(20);
+                Runner.Frames(20);
                 Assert.InRange(timed.avatarRenders, 1, 3);
                 UnityEngine.Object.Destroy(timed.gameObject);
             } finally {

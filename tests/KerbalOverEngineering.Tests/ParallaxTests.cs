@@ -55,13 +55,13 @@ namespace KerbalOverEngineering.Tests
         public void StockAdapterLetsTheGasGiantRetireThroughTheRgbaCache()
         {
             Session.Start();
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             Material jool = StockWorld.JoolRenderer.sharedMaterial;
             Assert.Null(jool.GetTexture("_MainTex"));
             Assert.False(UnityEngine.Object.IsResident(StockWorld.Jool));
             // Map view shows Jool at any size: it comes back through an upload of the RGBA cache.
             MapView.EnterMapView();
-            for (int i = 0; i < 400 && jool.GetTexture("_MainTex") == null; i++) { Host.Game.Frames(1); System.Threading.Thread.Sleep(5); }
+            for (int i = 0; i < 400 && jool.GetTexture("_MainTex") == null; i++) { Host.Runner.Frames(1); System.Threading.Thread.Sleep(5); }
             MapView.ExitMapView();
             var uploaded = (Texture2D)jool.GetTexture("_MainTex");
             Assert.NotSame(StockWorld.Jool, uploaded);
@@ -69,7 +69,7 @@ namespace KerbalOverEngineering.Tests
             Assert.Equal("Jool00", uploaded.name);
             Assert.True(Session.Logged("restored Jool00 reason=gas giant prewarm"));
             Assert.Contains(Session.Lines("restored Jool00 reason=gas giant prewarm"), line => line.EndsWith("source=asynchronous GPU"));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
             // A second replacement integration is refused by the stock residency.
             Assert.Throws<InvalidOperationException>(() => Call("ParallaxStockTextureIntegration", "Register"));
         }
@@ -104,7 +104,7 @@ namespace KerbalOverEngineering.Tests
         {
             Session.Start();
             ParallaxScatterBody kerbin = ScatterBody("Kerbin", "Custom/Models/Boulder");
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             var manager = new GameObject("ScatterManager").AddComponent<ScatterManager>();
             manager.DominantBodyLoaded("Kerbin", false);
             Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin deferred 6 material slots"));
@@ -117,11 +117,11 @@ namespace KerbalOverEngineering.Tests
             // The vessel drops to the surface: textures load and are bound.
             FlightGlobals.ActiveVessel.transform.position = new Vector3(600000f, 0f, 0f);
             FlightCamera.fetch.transform.position = FlightGlobals.ActiveVessel.transform.position;
-            Host.Game.Frames(3);
+            Host.Runner.Frames(3);
             Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin prefetch requested 1 handles"));
             Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin bound in"));
             Assert.NotNull(grass.instancedMaterialLOD1.GetTexture("_MainTex"));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
             ConfigLoader.parallaxScatterBodies.Remove("Kerbin");
         }
 
@@ -135,18 +135,18 @@ namespace KerbalOverEngineering.Tests
             biomes.CreateMap(MapSO.MapDepth.RGB, "Mun biomes", 16, 16, Enumerable.Repeat((byte)200, 16 * 16 * 3).ToArray());
             biomes.Attributes = new[] { new CBAttributeMapSO.MapAttribute { name = "Midlands", mapColor = new Color32(200, 200, 200, 255) } };
             body.BiomeMap = biomes;
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             // The vessel reaches the Mun's sphere of influence in two seconds.
             Vessel vessel = FlightGlobals.ActiveVessel;
             vessel.orbit.nextPatch = new Orbit { referenceBody = body, StartUT = Planetarium.GetUniversalTime() + 2d };
-            Host.Game.Frames(24);
+            Host.Runner.Frames(24);
             Assert.True(Session.Logged("[QUAMEVIK Scatter Biome Prewarm] Mun preparedMs="));
             var manager = new GameObject("ScatterManager").AddComponent<ScatterManager>();
             manager.DominantBodyLoaded("Mun", false);
             Assert.True(Session.Logged("[QUAMEVIK Scatter Biome Prewarm] Mun used"));
             Assert.True(Session.Logged("[QUAMEVIK Scatter Shader Prewarm] body=Mun staged=2 consumed=2"));
             Assert.Equal(new byte[256], ScatterManager.GetBiomeIndices(biomes));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
             ConfigLoader.parallaxScatterBodies.Remove("Mun");
             body.BiomeMap = null;
         }
@@ -204,10 +204,10 @@ namespace KerbalOverEngineering.Tests
             HighLogic logic = HighLogic.fetch;
             HighLogic.fetch = null;
             var menu = new GameObject("Parallax toolbar").AddComponent<ToolbarMenu>();
-            Host.Game.Frames(2);
+            Host.Runner.Frames(2);
             Assert.Null(menu.button);
             HighLogic.fetch = logic;
-            Host.Game.Frames(2);
+            Host.Runner.Frames(2);
             Assert.NotNull(menu.button);
             ApplicationLauncher.Instance.RemoveModApplication(menu.button);
             UnityEngine.Object.Destroy(menu.gameObject);
@@ -246,7 +246,7 @@ namespace KerbalOverEngineering.Tests
                     shaderTextures = new Dictionary<string, string> { ["_ColorMap"] = texture } } } };
             ParallaxScaledBody body = Scaled("Mun", "Mun_Color");
             ConfigLoader.parallaxScaledBodies["Mun"] = body;
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             // The Mun is a 130 px disc from the scaled camera.
             mun.scaledBody = new GameObject("Mun");
             mun.scaledBody.transform.position = new Vector3(480f, 0f, 0f);
@@ -255,7 +255,7 @@ namespace KerbalOverEngineering.Tests
             onDemand.celestialBody = mun;
             var shadows = mun.scaledBody.AddComponent<Parallax.Scaled_System.RaymarchedShadowsRenderer>();
             shadows.body = body;
-            Host.Game.Frames(2);
+            Host.Runner.Frames(2);
             shadows.RenderShadows();
             Assert.True(Session.Logged("[QUAMEVIK Distant Mips] bound Mun slots=1"));
             Assert.Equal("QUAMEVIK distant/Mun_Color", body.scaledMaterial.GetTexture("_ColorMap").name);
@@ -264,9 +264,9 @@ namespace KerbalOverEngineering.Tests
             // A body whose map the profile lacks keeps Parallax's own path.
             ParallaxScaledBody minmus = Scaled("Minmus", "Minmus_Color");
             onDemand.scaledBody = minmus;
-            Host.Game.Frames(1);
+            Host.Runner.Frames(1);
             Assert.True(Session.Logged("[QUAMEVIK Distant Mips] stock Minmus missing=Minmus_Color"));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
             ConfigLoader.parallaxScaledBodies.Remove("Mun");
             mun.scaledBody = null;
         }
@@ -334,7 +334,7 @@ namespace KerbalOverEngineering.Tests
             CelestialBody dunaBody = FlightGlobals.GetBodyByName("Duna"), kerbinBody = FlightGlobals.GetHomeBody();
             var (duna, dunaGate, _) = Terrain(dunaBody, "Duna_Terrain");
             var (kerbin, kerbinGate, kerbinMaterial) = Terrain(kerbinBody, "Kerbin_Terrain");
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             Assert.Null(duna.surfaceMaterial.GetTexture("_MainTex"));
             // The terrain of the body the vessel is at is drawn by the stock sphere too and stays.
             Assert.NotNull(kerbin.surfaceMaterial.GetTexture("_MainTex"));
@@ -343,7 +343,7 @@ namespace KerbalOverEngineering.Tests
             duna.AssignQuad(new GameObject("quad").AddComponent<PQ>());
             Assert.Equal("Duna_Terrain", duna.surfaceMaterial.GetTexture("_MainTex").name);
             Assert.True(Session.Logged("restored Duna_Terrain reason=stock terrain fallback"));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
             UnityEngine.Object.Destroy(duna.gameObject);
             UnityEngine.Object.Destroy(kerbinGate.gameObject);
             dunaBody.pqsController = null;

@@ -48,8 +48,8 @@ namespace KerbalOverEngineering.Tests
                 if (booted) return;
                 booted = true;
                 Application.logMessageReceived += (message, trace, type) => { lock (Log) Log.Add(message); };
-                Host.Game.Boot(GameRoot);
-                Host.Game.LoadScene(GameScenes.MAINMENU);
+                Host.Runner.Boot(GameRoot);
+                Host.Runner.LoadScene(GameScenes.MAINMENU);
             }
         }
 

@@ -21,9 +21,6 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     [Collection("Game")]
     public class StockModsTests
     {
@@ -100,10 +97,10 @@ namespace KerbalOverEngineering.Tests
             sphere.StartSphere(true);
             sphere.ForceStart();
             sphere.sphereUpdateFrames = 0;
-            Game.Frames(2);
+            Runner.Frames(2);
             Assert.Equal(2, sphere.sphereUpdateFrames);
             sphere.ResetSphere();
-            Game.Frames(2);
+            Runner.Frames(2);
             Assert.Equal(2, sphere.sphereUpdateFrames);
             // ResetSphere's two stops by name are expected; a body without them is refused.
             Assert.Throws<NotSupportedException>(() => Call(typeof(PqsCoroutineLifetime), "BindCoroutineHandles",
@@ -120,10 +117,10 @@ namespace KerbalOverEngineering.Tests
             music.FlightSpaceMusic();
             music.FlightSpaceMusic();
             music.flightTracksPlayed = 0;
-            Game.Frames(2);
+            Runner.Frames(2);
             Assert.Equal(2, music.flightTracksPlayed);
             music.ResetFlightValues();
-            Game.Frames(2);
+            Runner.Frames(2);
             Assert.Equal(2, music.flightTracksPlayed);
             Assert.Throws<NotSupportedException>(() => Call(typeof(FlightMusicLifetime), "BindFlightPlaylist", Body(typeof(MusicLogic), "ResetFlightValues")));
             UnityEngine.Object.Destroy(music.gameObject);
@@ -136,8 +133,8 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[RALNOTRA KerbalEngineer] Section subscription retirement installed."));
             var listener = new SectionModule { Name = "listener" };
             for (int i = 0; i < 2; i++) {
-                Game.LoadScene(GameScenes.FLIGHT);
-                Game.LoadScene(GameScenes.MAINMENU);
+                Runner.LoadScene(GameScenes.FLIGHT);
+                Runner.LoadScene(GameScenes.MAINMENU);
             }
             Assert.Contains(Session.Lines("[RALNOTRA KerbalEngineer] Retired "), line => line.EndsWith(" replaced section subscriptions."));
             Assert.True(Session.Logged("[RALNOTRA KerbalEngineer] Retired 1 destroyed display subscriptions."));
@@ -178,7 +175,7 @@ namespace KerbalOverEngineering.Tests
         {
             Session.Start();
             Assert.True(Session.Logged("[RALNOTRA ShineFix Interior] Watcher retirement installed."));
-            Game.LoadScene(GameScenes.MAINMENU);
+            Runner.LoadScene(GameScenes.MAINMENU);
             var lit = new GameObject("lit").AddComponent<Part>();
             var changer = lit.gameObject.AddComponent<ModuleColorChanger>();
             lit.Modules.Add(changer);
@@ -186,14 +183,14 @@ namespace KerbalOverEngineering.Tests
             UnityEngine.Object.DontDestroyOnLoad(kept.gameObject);
             InteriorEvents.current.Watch(lit);
             InteriorEvents.current.Watch(kept);
-            Game.LoadScene(GameScenes.SPACECENTER);
+            Runner.LoadScene(GameScenes.SPACECENTER);
             Assert.True(Session.Logged("[RALNOTRA ShineFix Interior] Retired 1 part watches and 1 colour states, 1 dirty and 0 crew refresh entries after unloading MAINMENU."));
             var watches = (IDictionary)typeof(InteriorEvents).GetField("watches", All).GetValue(InteriorEvents.current);
             // The live part's watch is kept.
             Assert.Equal(new object[] { kept }, watches.Keys.Cast<object>().ToArray());
             InteriorEvents.current.Unwatch(kept);
             UnityEngine.Object.Destroy(kept.gameObject);
-            Game.LoadScene(GameScenes.MAINMENU);
+            Runner.LoadScene(GameScenes.MAINMENU);
         }
 
         [Fact]
@@ -215,7 +212,7 @@ namespace KerbalOverEngineering.Tests
             database.databaseTexture.Clear();
             ((IDictionary)typeof(KSPCFFastLoader).GetField("texturesByUrl", All).GetValue(null)).Clear();
             KSPCFFastLoader.loader.StartCoroutine((IEnumerator)typeof(KSPCFFastLoader).GetMethod("FastAssetLoader", All).Invoke(KSPCFFastLoader.loader, null));
-            Game.Frames(3);
+            Runner.Frames(3);
             Assert.DoesNotContain(database.databaseTexture, t => t.name == absent);
             // The masks of an installed integration are not deferred.
             Assert.Contains(database.databaseTexture, t => t.name == present);

@@ -14,9 +14,6 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     [Collection("Game")]
     public class TerrainLoadingTests
     {
@@ -106,10 +103,10 @@ namespace KerbalOverEngineering.Tests
             Session.Start();
             int before = Subscribers(GameEvents.onPlanetariumTargetChanged);
             var module = new GameObject("commnet").AddComponent<CommNetVessel>();
-            Game.Frames(1);
+            Runner.Frames(1);
             Assert.Equal(before + 1, Subscribers(GameEvents.onPlanetariumTargetChanged));
             UnityEngine.Object.Destroy(module.gameObject);
-            Game.Frames(1);
+            Runner.Frames(1);
             Assert.Equal(before, Subscribers(GameEvents.onPlanetariumTargetChanged));
             Assert.Equal("CommNetVessel.OnDestroy is unavailable or another plugin owns its lifecycle",
                 Call(Payload("CommNetEventLifetime", "CommNetEventLifetime"), "Install", Temp()));
@@ -144,7 +141,7 @@ namespace KerbalOverEngineering.Tests
             var deadSet = new PartSet(dead);
             var liveSet = new PartSet(live);
             UnityEngine.Object.Destroy(dead.gameObject);
-            Game.LoadScene(GameScenes.SPACECENTER);
+            Runner.LoadScene(GameScenes.SPACECENTER);
             var entries = ((IList)typeof(EventData<GameEvents.HostedFromToAction<PartResource, bool>>).GetField("events", Any)
                 .GetValue(GameEvents.onPartResourceFlowStateChange)).Cast<object>().Select(e => Field<object>(e, "originator")).ToList();
             Assert.DoesNotContain(deadSet, entries);
@@ -153,7 +150,7 @@ namespace KerbalOverEngineering.Tests
             string last = File.ReadAllLines(Path.Combine(Session.PluginData, "partset-prune.tsv")).Last();
             Assert.StartsWith("scene-5\t1\t1\t", last);
             UnityEngine.Object.Destroy(live.gameObject);
-            Game.Frames(1);
+            Runner.Frames(1);
         }
 
         [Fact]
@@ -198,7 +195,7 @@ namespace KerbalOverEngineering.Tests
                 return kerbal;
             }
             Kerbal jeb = Crew("Jebediah", ProtoCrewMember.RosterStatus.Assigned), lost = Crew("Lost", ProtoCrewMember.RosterStatus.Dead);
-            Game.Frames(2);
+            Runner.Frames(2);
             Assert.Equal(Kerbal.States.BAILED_OUT, jeb.CurrentState);
             Assert.False(jeb.staticOverlay);
             // A crew member whose roster status is Dead keeps the overlay.
@@ -220,7 +217,7 @@ namespace KerbalOverEngineering.Tests
                 FlightGlobals.fetch = previous;
                 foreach (var o in new UnityEngine.Object[] { globals.gameObject, gallery.gameObject, vessel.gameObject, other.vessel.gameObject, jeb.gameObject, lost.gameObject })
                     UnityEngine.Object.Destroy(o);
-                Game.Frames(1);
+                Runner.Frames(1);
             }
         }
     }

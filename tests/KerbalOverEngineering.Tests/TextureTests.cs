@@ -18,7 +18,7 @@ namespace KerbalOverEngineering.Tests
         private static void RunFor(double seconds, Func<bool> done)
         {
             DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done() && DateTime.UtcNow < until) { Host.Game.Frames(1); Thread.Sleep(10); }
+            while (!done() && DateTime.UtcNow < until) { Host.Runner.Frames(1); Thread.Sleep(10); }
         }
 
         [Fact]
@@ -26,7 +26,7 @@ namespace KerbalOverEngineering.Tests
         {
             Session.Start();
             Assert.True(Session.Logged("[RALNOTRA Stock Texture Residency] Independent stock path active"));
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             Assert.True(Session.Logged("[QUAMEVIK PQS Far Build] Kerbin pendingRoots=6"));
             Material duna = StockWorld.DunaRenderer.sharedMaterial;
             Assert.Null(duna.GetTexture("_MainTex"));
@@ -34,21 +34,21 @@ namespace KerbalOverEngineering.Tests
             // Duna's scaled body comes out of the deactivator: restored before the camera culls.
             GameObject deactivator = StockWorld.DunaRenderer.transform.parent.gameObject;
             deactivator.SetActive(true);
-            Host.Game.Frames(2);
+            Host.Runner.Frames(2);
             deactivator.SetActive(false);
             Assert.Same(StockWorld.Duna, duna.GetTexture("_MainTex"));
             Assert.True(UnityEngine.Object.IsResident(StockWorld.Duna));
             Assert.True(Session.Logged("restored Duna00 reason=renderer"));
             // An index entry whose asset file this build lacks is kept as it is.
             Assert.True(Session.Logged("kept original texture; source range differs: Eve00"));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
         }
 
         [Fact]
         public void PartTexturesRetireAtTheSpaceCenterAndReloadOnLookup()
         {
             Session.Start();
-            Host.Game.LoadScene(GameScenes.SPACECENTER);
+            Host.Runner.LoadScene(GameScenes.SPACECENTER);
             Material engine = PartLoader.LoadedPartsList[0].partPrefab.GetComponentInChildren<Renderer>(true).sharedMaterial;
             Assert.Null(engine.GetTexture("_MainTex"));
             Assert.True(Session.Logged("[QUAMEVIK Dormant Part Textures] retired=1"));
@@ -59,14 +59,14 @@ namespace KerbalOverEngineering.Tests
             Assert.Equal(TextureFormat.DXT5, reloaded.format);
             // A texture name nothing retired is left to the database.
             Assert.Null(GameDatabase.Instance.GetTexture("Squad/Parts/Engine/engineA/missing", false));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
         }
 
         [Fact]
         public void UnusedFallbackAtlasUnloadsInFlightAndReturnsForAGlyph()
         {
             Session.Start();
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             RunFor(8, () => Session.Logged("[QUAMEVIK Fallback Atlas] retired="));
             TMP_FontAsset fallback = StockWorld.Fallback;
             Assert.Null(fallback.atlas);
@@ -78,7 +78,7 @@ namespace KerbalOverEngineering.Tests
             Assert.NotNull(fallback.atlas);
             Assert.Same(fallback.atlas, fallback.material.mainTexture);
             Assert.True(Session.Logged("[QUAMEVIK Fallback Atlas] restored NotoSansCJKjp-Regular SDF"));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
         }
 
         [Fact]
@@ -147,9 +147,9 @@ namespace KerbalOverEngineering.Tests
             handler.sphere = sphere;
             handler.mapFile = file; handler.width = 64; handler.height = 32;
             mun.pqsController = sphere;
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             FlightGlobals.ActiveVessel.orbit.nextPatch = new Orbit { referenceBody = mun, StartUT = Planetarium.GetUniversalTime() + 2d };
-            Host.Game.Frames(16);
+            Host.Runner.Frames(16);
             Assert.True(Session.Logged("[QUAMEVIK PQS map prewarm] Mun submittedMs="));
             Assert.True(handler.unloadPending);
             handler.LoadMapSOs();
@@ -157,11 +157,11 @@ namespace KerbalOverEngineering.Tests
             // An active sphere is not preloaded again.
             sphere.isActive = true;
             FlightGlobals.ActiveVessel.orbit.nextPatch = null;
-            Host.Game.Frames(8);
+            Host.Runner.Frames(8);
             FlightGlobals.ActiveVessel.orbit.nextPatch = new Orbit { referenceBody = mun, StartUT = Planetarium.GetUniversalTime() + 2d };
-            Host.Game.Frames(16);
+            Host.Runner.Frames(16);
             Assert.Single(Session.Lines("[QUAMEVIK PQS map prewarm] Mun submittedMs="));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
             mun.pqsController = null;
             UnityEngine.Object.Destroy(sphere.gameObject);
             File.Delete(file);
@@ -190,7 +190,7 @@ namespace KerbalOverEngineering.Tests
             }
             PQSCity duna = City("Duna", "DunaBase_Walls");
             PQSCity kerbin = City("Kerbin", "KSC2_Walls");
-            Host.Game.LoadScene(GameScenes.FLIGHT);
+            Host.Runner.LoadScene(GameScenes.FLIGHT);
             Material dunaWalls = duna.lod[0].renderers[0].GetComponent<Renderer>().sharedMaterial;
             Assert.Null(dunaWalls.GetTexture("_MainTex"));
             // Scenery of the body the vessel is at stays.
@@ -198,7 +198,7 @@ namespace KerbalOverEngineering.Tests
             duna.lod[0].SetActive(true);
             Assert.Equal("DunaBase_Walls", dunaWalls.GetTexture("_MainTex").name);
             Assert.True(Session.Logged("restored DunaBase_Walls reason=city LOD"));
-            Host.Game.LoadScene(GameScenes.MAINMENU);
+            Host.Runner.LoadScene(GameScenes.MAINMENU);
             UnityEngine.Object.Destroy(duna.gameObject);
             UnityEngine.Object.Destroy(kerbin.gameObject);
         }

@@ -12,9 +12,6 @@ using Xunit;
 
 namespace KerbalOverEngineering.Tests
 {
-    // The game's own Game class (HighLogic.CurrentGame) would hide the host stand-in's.
-    using Game = Host.Game;
-
     [Collection("Game")]
     public class VisualModTests
     {
@@ -23,7 +20,7 @@ namespace KerbalOverEngineering.Tests
         public VisualModTests() { Session.Start(); }
 
         internal static Type PluginType(string name) =>
-            Game.Plugins.Select(a => a.GetType(name, false)).First(t => t != null);
+            Runner.Plugins.Select(a => a.GetType(name, false)).First(t => t != null);
 
         internal static object Static(string type, string member, params object[] args)
         {
@@ -46,7 +43,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void DeferredSubscribesItsCameraHandlerOnce()
         {
-            Game.LoadScene(GameScenes.SPACECENTER);
+            Runner.LoadScene(GameScenes.SPACECENTER);
             var deferred = UnityEngine.Object.FindObjectOfType<global::Deferred.Deferred>();
             deferred.HandleCameras(); // a repeated subscription, which SubscribeOnce refuses
             var events = (IList)AccessTools.Field(typeof(EventData<CameraManager.CameraMode>), "events").GetValue(GameEvents.OnCameraChange);
@@ -61,7 +58,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void PlanetShineLightsMergeIntoOne()
         {
-            Game.LoadScene(GameScenes.FLIGHT);
+            Runner.LoadScene(GameScenes.FLIGHT);
             var planetShine = UnityEngine.Object.FindObjectOfType<global::PlanetShine.PlanetShine>();
             MethodInfo update = AccessTools.Method(planetShine.GetType(), "UpdateAlbedoLights");
             Light[] lights = global::PlanetShine.PlanetShine.albedoLights.Select(o => o.GetComponent<Light>()).ToArray();
@@ -137,8 +134,8 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void OrphanSunflareHooksAreDestroyedWhenFlightIsReady()
         {
-            Game.LoadScene(GameScenes.SPACECENTER);
-            Game.LoadScene(GameScenes.FLIGHT);
+            Runner.LoadScene(GameScenes.SPACECENTER);
+            Runner.LoadScene(GameScenes.FLIGHT);
             var hooks = UnityEngine.Object.FindObjectsOfType<global::Scatterer.SunflareCameraHook>();
             // The hook of this flight's live flare is kept; the space centre's orphan is gone.
             var hook = Assert.Single(hooks);

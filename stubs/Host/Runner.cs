@@ -13,7 +13,7 @@ using UnityEngine.SceneManagement;
 
 namespace Host
 {
-    public static class Game
+    public static class Runner
     {
         private static readonly List<Assembly> plugins = new List<Assembly>();
         private static readonly List<(Type type, KSPAddon addon)> addons = new List<(Type, KSPAddon)>();
