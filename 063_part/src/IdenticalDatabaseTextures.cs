@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
 using UnityEngine;
 
@@ -16,6 +17,42 @@ public sealed class IdenticalDatabaseTextures : MonoBehaviour
     }
     PlanetRingMemory.NativeTiles native;
     bool trace;
+
+    void Awake()
+    {
+        // The same platform and device checks as CloudTileMemory; otherwise the component removes
+        // itself.
+        if (SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Direct3D11 ||
+            Application.platform != RuntimePlatform.WindowsPlayer)
+        {
+            Destroy(this);
+            return;
+        }
+        try
+        {
+            native = new PlanetRingMemory.NativeTiles(Path.Combine(KSPUtil.ApplicationRootPath, "GameData",
+                "KerbalOverEngineering", "PluginData", "RingTiles", "RALNOTRA.SharedTextureTiles.dll.bin"));
+        }
+        catch (Exception error)
+        {
+            Debug.LogWarning(Log + error.Message);
+            Destroy(this);
+            return;
+        }
+        trace = Environment.GetEnvironmentVariable("RALNOTRA_MEASURE_TEXTURE_SHARES") == "1";
+        // Each texture is compared with the first earlier one of the same size, format and mip count.
+        var earlier = new List<Texture2D>();
+        foreach (GameDatabase.TextureInfo info in GameDatabase.Instance.databaseTexture)
+        {
+            Texture2D texture = info.texture;
+            if (texture == null) continue;
+            Texture2D canonical = earlier.Find(candidate => candidate.width == texture.width &&
+                candidate.height == texture.height && candidate.format == texture.format &&
+                candidate.mipmapCount == texture.mipmapCount);
+            if (canonical != null) StartCoroutine(Compare(texture, canonical));
+            else earlier.Add(texture);
+        }
+    }
 
     void OnDestroy()
     {

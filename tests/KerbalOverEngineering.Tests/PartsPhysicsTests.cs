@@ -193,7 +193,9 @@ namespace KerbalOverEngineering.Tests
                 Same(stock[i].exposedArea, fast[i].exposedArea); Same(stock[i].dragCoeff, fast[i].dragCoeff); Same(stock[i].taperDot, fast[i].taperDot);
             }
             Assert.Equal(applied + directions.Length, Applications(feature));
-            Assert.True(File.Exists(Path.Combine(Session.PluginData, "Payloads", "DragCubeFarDirect.dll.bin")));
+            // The FAR drag-cube payload is not in the source: the row keeps this payload.
+            Assert.Contains(Quamevik.Menu.StartupOptions.EnabledModules(Path.Combine(Session.PluginData, "modules.tsv")),
+                row => row.StartsWith("drag-cube\tDragCubeFastFeature.dll.bin"));
         }
 
         [Fact]
