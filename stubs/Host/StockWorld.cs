@@ -1,7 +1,8 @@
 // The host stand-in's stock game content for the texture code: the game's asset file
 // (KSP_Data/sharedassets1.assets.resS) with the scaled textures of Duna (DXT5) and Jool (RGB24),
 // the planetary system (bodies, scaled space, Kerbin's terrain sphere, the scaled and flight
-// cameras, which are culled each frame), the stock part database (a DDS part texture and a PNG
+// cameras, which are culled each frame, and the scene camera "Camera 00" of the space centre and of
+// flight, destroyed with its scene), the stock part database (a DDS part texture and a PNG
 // decal under GameData/Squad), TextMesh Pro fonts with a large CJK fallback, and the flight
 // (an active vessel far above Kerbin, Jool faded out of view). The texture index that describes
 // the asset file (PluginData/Parallax/stock-textures.tsv, jool.tsv) is written once if missing,
@@ -62,6 +63,9 @@ namespace Host
             var flightCamera = new GameObject("FlightCamera", typeof(Camera));
             flightCamera.AddComponent<FlightCamera>();
             UnityEngine.Object.DontDestroyOnLoad(flightCamera);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => {
+                if (scene.name == nameof(GameScenes.SPACECENTER) || scene.name == nameof(GameScenes.FLIGHT)) new GameObject("Camera 00", typeof(Camera));
+            };
 
             BuildDatabase(root);
             BuildFonts();

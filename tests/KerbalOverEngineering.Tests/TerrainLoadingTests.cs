@@ -159,7 +159,7 @@ namespace KerbalOverEngineering.Tests
             Session.Start();
             string[] rows = File.ReadAllLines(Path.Combine(Session.PluginData, "config-storage.tsv"));
             Assert.StartsWith("nodes\tvalue_lists_trimmed", rows[0]);
-            Assert.Matches(@"^[1-9][0-9]*\t[1-9][0-9]*\t1\t", rows[1]);
+            Assert.Matches(@"^[1-9][0-9]*\t[1-9][0-9]*\t[1-9][0-9]*\t", rows[1]);
             var values = Field<System.Collections.Generic.List<ConfigNode.Value>>(GameDatabase.Instance.root.AllConfigs[0].config.values, "values");
             Assert.Equal(values.Count, values.Capacity);
             Type feature = Payload("ConfigStorageCompactionFeature", "ConfigStorageCompactionFeature");

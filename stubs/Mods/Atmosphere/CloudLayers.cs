@@ -1,11 +1,43 @@
-// Stand-in for EVE's cloud layers: CloudsObject (one configured layer, 2D and/or raymarched volume),
-// the per-body CelestialBodyCloudsHandler that loads them into its own and the shared layer lists,
-// and the 2D layer's main menu clone (CloudsPQS, Clouds2D).
+// Stand-in for EVE's cloud layers: the clouds manager (EVE_CLOUDS configs, one handler per body,
+// the volumetric renderer and particle fields on the scene camera of the space centre and flight),
+// CloudsObject (one configured layer, 2D and/or raymarched volume), the per-body
+// CelestialBodyCloudsHandler that loads them into its own and the shared layer lists, and the 2D
+// layer (its material with the main texture and alpha mask) and its main menu clone (CloudsPQS).
 using System.Collections.Generic;
+using System.Linq;
+using EVEManager;
 using UnityEngine;
+using Utils;
 
 namespace Atmosphere
 {
+    [KSPAddon(KSPAddon.Startup.MainMenu, true)]
+    public partial class CloudsManager : GenericEVEManager<CloudsObject>
+    {
+        readonly Dictionary<string, CelestialBodyCloudsHandler> bodies = new Dictionary<string, CelestialBodyCloudsHandler>();
+        protected override string configName => "EVE_CLOUDS";
+
+        protected override void ApplyConfigNode(ConfigNode node)
+        {
+            string body = node.GetValue("body");
+            if (!bodies.TryGetValue(body, out CelestialBodyCloudsHandler handler)) bodies[body] = handler = new CelestialBodyCloudsHandler();
+            handler.ApplyConfigNode(node, ObjectList);
+        }
+
+        protected override void OnSceneLoaded(GameScenes scene)
+        {
+            foreach (CelestialBodyCloudsHandler handler in bodies.Values) handler.Update(ObjectList);
+            GameObject camera = GameObject.Find("Camera 00");
+            var volumes = ObjectList.Select(layer => layer.layerRaymarchedVolume).Where(volume => volume != null).ToList();
+            if (scene != GameScenes.SPACECENTER && scene != GameScenes.FLIGHT || camera == null || volumes.Count == 0) return;
+            camera.AddComponent<DeferredRaymarchedVolumetricCloudsRenderer>().Initialize();
+            foreach (CloudsRaymarchedVolume volume in volumes.Where(volume => volume.particleField != null)) {
+                volume.particleField.InitGameObjects(camera.transform);
+                if (camera.GetComponent<ParticleField.ParticleFieldRenderer>() == null) camera.AddComponent<ParticleField.ParticleFieldRenderer>();
+            }
+        }
+    }
+
     public partial class CloudsObject
     {
         public string name;
@@ -15,8 +47,11 @@ namespace Atmosphere
         public CloudsObject(ConfigNode node)
         {
             name = node.GetValue("name");
-            if (node.HasNode("layer2D")) layer2D = new Clouds2D();
-            if (node.HasNode("layerRaymarchedVolumeV5")) layerRaymarchedVolume = new CloudsRaymarchedVolume();
+            ConfigNode flat = node.GetNode("layer2D"), volume = node.GetNode("layerRaymarchedVolumeV5");
+            if (flat != null) layer2D = new Clouds2D(flat);
+            if (volume != null) layerRaymarchedVolume = new CloudsRaymarchedVolume(volume);
+            Debug.Log("[EVE] Loaded clouds " + name + (layer2D != null ? "; 2D, keywords " + string.Join(" ", layer2D.material.shaderKeywords) : "") +
+                (layerRaymarchedVolume != null ? "; volumetric, " + layerRaymarchedVolume.cloudTypes.Count + " cloud types" : ""));
         }
     }
 
@@ -49,6 +84,20 @@ namespace Atmosphere
     public partial class Clouds2D
     {
         public GameObject parent;
+        public Material material;
+        public TextureWrapper mainTexture;
+
+        public Clouds2D() { }
+
+        public Clouds2D(ConfigNode node)
+        {
+            material = new Material(Shader.Find("EVE/Cloud"));
+            ConfigNode main = node.GetNode("_MainTex");
+            if (main == null) return;
+            mainTexture = new TextureWrapper(main);
+            material.mainTexture = mainTexture.texture;
+            mainTexture.SetAlphaMask(material, 0);
+        }
 
         public Clouds2D CloneForMainMenu(GameObject menuBody) => new Clouds2D { parent = menuBody };
     }

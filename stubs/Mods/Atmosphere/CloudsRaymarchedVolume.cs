@@ -1,10 +1,13 @@
-// Stand-in for EVE's raymarched volume: cloud types (edge hardness, density, density curve) and
-// the curve texture baker, which blends neighbouring cloud types per column and accumulates
-// coverage down each column (one column per thread).
+// Stand-in for EVE's raymarched volume: its config (cloud types with edge hardness, density and
+// density curve keys, the coverage map, a particle field), and the curve texture baker, which blends
+// neighbouring cloud types per column and accumulates coverage down each column (one column per
+// thread).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 using UnityEngine;
+using Utils;
 
 namespace Atmosphere
 {
@@ -13,6 +16,20 @@ namespace Atmosphere
         public float NoiseEdgeHardness { get; set; }
         public float Density { get; set; }
         public AnimationCurve DensityCurve { get; set; } = new AnimationCurve();
+
+        public CloudType() { }
+
+        public CloudType(ConfigNode node)
+        {
+            NoiseEdgeHardness = Number(node.GetValue("noiseEdgeHardness"));
+            Density = Number(node.GetValue("density"));
+            foreach (string key in node.GetNode("densityCurve")?.GetValues("key") ?? new string[0]) {
+                string[] parts = key.Split(new[] { ' ', '\t', ',' }, StringSplitOptions.RemoveEmptyEntries);
+                DensityCurve.AddKey(Number(parts[0]), Number(parts[1]));
+            }
+        }
+
+        static float Number(string text) => text == null ? 0f : float.Parse(text, CultureInfo.InvariantCulture);
     }
 
     public partial class NoiseWrapper
@@ -24,6 +41,19 @@ namespace Atmosphere
     {
         public List<CloudType> cloudTypes = new List<CloudType>();
         public Texture2D curveTexture;
+        public TextureWrapper coverageMap;
+        public ParticleField particleField;
+
+        public CloudsRaymarchedVolume() { }
+
+        public CloudsRaymarchedVolume(ConfigNode node)
+        {
+            foreach (ConfigNode type in node.GetNodes("cloudType")) cloudTypes.Add(new CloudType(type));
+            ConfigNode coverage = node.GetNode("coverageMap"), particles = node.GetNode("particleField");
+            if (coverage != null) coverageMap = new TextureWrapper(coverage);
+            if (particles != null) particleField = new ParticleField { particleCount = int.Parse(particles.GetValue("particleCount")) };
+            if (cloudTypes.Count > 0) BakeCurvesTexture(128);
+        }
 
         public float EvaluateDensityValue(int cloudType, float altitude, float minAltitude, float maxAltitude)
         {

@@ -1,6 +1,8 @@
 // Stand-in for EVE's TextureConverter.DDSToTexture: reads a DDS file (DXT1, DXT5, BC4, BC5) into the
-// database entry's texture, uploading the payload after the 128-byte header.
+// database entry's texture, uploading the payload after the 128-byte header; a configured texture
+// is found by its url in the GameDatabase's GameData tree and loaded through it (kept readable).
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 namespace Utils
@@ -31,6 +33,22 @@ namespace Utils
             texture.texture = result;
             texture.isCompressed = true;
         }
+
+        public static Texture2D DDSFromGameData(string url)
+        {
+            UrlDir.UrlFile file = Find(GameDatabase.Instance.root, url);
+            if (file == null) {
+                Debug.LogWarning("[EVE] No DDS file for texture " + url);
+                return null;
+            }
+            var texture = new GameDatabase.TextureInfo(file, null, false, true, true);
+            DDSToTexture(texture, true, Vector2.zero);
+            return texture.texture;
+        }
+
+        static UrlDir.UrlFile Find(UrlDir dir, string url) =>
+            dir.files.FirstOrDefault(file => file.url == url && file.fileExtension.ToLowerInvariant() == "dds") ??
+            dir.children.Select(child => Find(child, url)).FirstOrDefault(file => file != null);
 
         static TextureFormat Format(uint fourCC)
         {

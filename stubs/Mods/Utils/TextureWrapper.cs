@@ -1,5 +1,7 @@
-// Stand-in for EVE's TextureWrapper: a configured texture whose alpha mask channel selects the
-// shader keywords and properties of layer i.
+// Stand-in for EVE's TextureWrapper: a configured texture (its GameData url in `value`, loaded from
+// the DDS file) whose alpha mask channel (`alphaMask`, when configured) selects the shader keywords
+// and properties of layer i.
+using System;
 using UnityEngine;
 
 namespace Utils
@@ -10,6 +12,19 @@ namespace Utils
     {
         public bool isAlphaMap;
         public AlphaMaskEnum alphaMask;
+        public string value;
+        public Texture2D texture;
+
+        public TextureWrapper() { }
+
+        public TextureWrapper(ConfigNode node)
+        {
+            value = node.GetValue("value");
+            string mask = node.GetValue("alphaMask");
+            isAlphaMap = mask != null;
+            if (isAlphaMap) alphaMask = (AlphaMaskEnum)Enum.Parse(typeof(AlphaMaskEnum), mask);
+            texture = TextureConverter.DDSFromGameData(value);
+        }
 
         public void SetAlphaMask(Material mat, int i)
         {
