@@ -1,5 +1,6 @@
-// Cloud (EVE) add-ons on the EVE stand-in (issue 5): each test makes its own EVE data and checks
-// the add-on's effect, plus one case the add-on's own code leaves alone; GATE add-ons their refusal.
+// Cloud (EVE) add-ons on the EVE stand-in (issues 5, 16): each test checks the add-on's effect on
+// the stand-in cloud pack that the game loads (GameData/CloudPack), in this session and in the quit
+// lines of a plain start, plus one case the add-on's own code leaves alone; GATE add-ons their refusal.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,56 +28,54 @@ namespace KerbalOverEngineering.Tests
 
         static bool Owned(MethodBase method, string id) => Harmony.GetPatchInfo(method)?.Owners.Contains(id) == true;
 
-        [Fact]
-        public void TargetLifetimeRetiresReleasedTargetsAndDeadCameras()
+        // A plain start of the game with the stand-in cloud pack, its 005 menu diagnostics on.
+        static readonly Lazy<string> Start = new Lazy<string>(() => {
+            Environment.SetEnvironmentVariable("RALNOTRA_MEASURE_CLOUD_MENU", "1");
+            try { return Session.RunHost(Session.GameRoot); }
+            finally { Environment.SetEnvironmentVariable("RALNOTRA_MEASURE_CLOUD_MENU", null); }
+        });
+
+        static CloudsObject Layer(string name)
         {
-            var registry = DeferredRaymarchedVolumetricCloudsRenderer.CameraToDeferredRaymarchedVolumetricCloudsRenderer;
-            var live = new GameObject("live camera", typeof(Camera));
-            Object.DontDestroyOnLoad(live);
-            var dead = new GameObject("dead camera", typeof(Camera));
-            var deadCamera = dead.GetComponent<Camera>();
-            var kept = live.AddComponent<DeferredRaymarchedVolumetricCloudsRenderer>();
-            var gone = dead.AddComponent<DeferredRaymarchedVolumetricCloudsRenderer>();
-            kept.Initialize();
-            gone.Initialize();
-            var released = (RenderTexture)Get(kept, "newRaysRT");
-            var history = ((History<RenderTexture>)Get(kept, "historyRT")).array.Cast<RenderTexture>().ToArray();
-            var material = (Material)Get(gone, "unpackRaysMaterial");
-            var buffers = ((History<CommandBuffer>)Get(gone, "commandBuffer")).array.Cast<CommandBuffer>().ToArray();
-
-            kept.ReleaseRenderTextures();
-            Object.Destroy(dead);
-            // The renderer's OnDestroy runs at the end of this frame, its materials go at the next.
-            Runner.Frames(2);
-            Assert.True(released == null);
-            Assert.True(history.All(texture => texture == null));
-            Assert.Null(Get(kept, "newRaysRT"));
-            Assert.True(material == null && buffers.All(buffer => buffer.Disposed));
-            Assert.True(registry.ContainsKey(deadCamera));
-
             Runner.LoadScene(GameScenes.SPACECENTER);
-            Assert.False(registry.ContainsKey(deadCamera));
-            // The live camera is not pruned.
-            Assert.Same(kept, registry[live.GetComponent<Camera>()]);
-            Object.Destroy(live);
-            Runner.Frames(1);
+            return EVEManager.GenericEVEManager<CloudsObject>.GetObjectList().Single(layer => layer.name == name);
+        }
+
+        static byte[] Payload(string texture) =>
+            File.ReadAllBytes(Path.Combine(Session.GameRoot, "GameData", "CloudPack", "Textures", texture + ".dds")).Skip(128).ToArray();
+
+        [Fact]
+        public void TargetLifetimeRetiresTheRenderersOfEachSceneCamera()
+        {
+            Runner.LoadScene(GameScenes.SPACECENTER);
+            var registry = DeferredRaymarchedVolumetricCloudsRenderer.CameraToDeferredRaymarchedVolumetricCloudsRenderer;
+            var camera = GameObject.Find("Camera 00").GetComponent<Camera>();
+            var renderer = registry[camera];
+            var textures = ((History<RenderTexture>)Get(renderer, "historyRT")).array.Cast<RenderTexture>().Append((RenderTexture)Get(renderer, "newRaysRT")).ToArray();
+            var material = (Material)Get(renderer, "unpackRaysMaterial");
+            var buffers = ((History<CommandBuffer>)Get(renderer, "commandBuffer")).array.Cast<CommandBuffer>().ToArray();
+            // Leaving the space centre destroys its camera with the renderer; the flight camera gets its own.
+            Runner.LoadScene(GameScenes.FLIGHT);
+            Assert.True(textures.All(texture => texture == null) && material == null && buffers.All(buffer => buffer.Disposed));
+            Assert.Null(Get(renderer, "newRaysRT"));
+            Assert.False(registry.ContainsKey(camera));
+            Assert.Contains(GameObject.Find("Camera 00").GetComponent<Camera>(), registry.Keys);
+            Assert.Contains("[QUAMEVIK EVE Target Lifetime] Retired textures=8, materials=4, command buffers=4, cameras=2", Start.Value);
         }
 
         [Fact]
         public void CurveBakeHoistsTheLerpsWithTheSameColumns()
         {
-            var volume = new CloudsRaymarchedVolume();
-            volume.cloudTypes.Add(new CloudType { NoiseEdgeHardness = 0.3f, Density = 0.8f, DensityCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)) });
-            volume.cloudTypes.Add(new CloudType { NoiseEdgeHardness = 0.9f, Density = 0.4f });
-            volume.cloudTypes.Add(new CloudType { NoiseEdgeHardness = 0.5f, Density = 1.2f, DensityCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0.2f)) });
-            long columns = EveCurveBakeFix.EveCurveKernel.Columns, fallback = EveCurveBakeFix.EveCurveKernel.Fallback;
-            volume.BakeCurvesTexture(128);
-            Assert.Equal(columns + 128, EveCurveBakeFix.EveCurveKernel.Columns);
+            var volume = Layer("Kerbin-cumulus").layerRaymarchedVolume;
+            Assert.Equal(128, volume.curveTexture.width);
+            Assert.Contains("[QUAMEVIK EVE Curve Bake] mode=3; columns=128; checks=0; mismatches=0; fallback=0;", Start.Value);
+            // The second cloud type has no density curve.
             Assert.Equal(0f, volume.EvaluateDensityValue(1, 0.5f, 0f, 1f));
-            Assert.Equal(0.5f, volume.EvaluateDensityValue(0, 0.5f, 0f, 1f));
+            Assert.Equal(1f, volume.EvaluateDensityValue(0, 0.4f, 0f, 1f));
             Assert.True(Owned(AccessTools.Method(typeof(CloudsRaymarchedVolume), "EvaluateDensityValue"), "StockOverEngineering.Eve.DensityCurveLength"));
 
             // The hoisted column against the original one, on the same random input.
+            long fallback = EveCurveBakeFix.EveCurveKernel.Fallback;
             var random = new System.Random(5);
             var input = Enumerable.Range(0, 128 * 128).Select(i => new Color((float)random.NextDouble(), 0f, 0f, 1f)).ToArray();
             Color[] Bake(int resolution, bool original)
@@ -99,82 +98,44 @@ namespace KerbalOverEngineering.Tests
             Assert.Equal(fallback + 64, EveCurveBakeFix.EveCurveKernel.Fallback);
         }
 
-        static GameDatabase.TextureInfo WriteDds(string name, int size, uint fourCC, int blockBytes, out byte[] payload)
-        {
-            string path = Path.Combine(Path.GetTempPath(), "eve-" + name + ".dds");
-            payload = new byte[size / 4 * (size / 4) * blockBytes];
-            new System.Random(size).NextBytes(payload);
-            var header = new byte[128];
-            BitConverter.GetBytes(0x20534444u).CopyTo(header, 0);
-            BitConverter.GetBytes(size).CopyTo(header, 12);
-            BitConverter.GetBytes(size).CopyTo(header, 16);
-            BitConverter.GetBytes(1).CopyTo(header, 28);
-            BitConverter.GetBytes(fourCC).CopyTo(header, 84);
-            File.WriteAllBytes(path, header.Concat(payload).ToArray());
-            return new GameDatabase.TextureInfo(new UrlDir.UrlFile { fullPath = path, url = name }, null, false, true, true);
-        }
-
         [Fact]
         public void DdsUploadPinsTheFileInsteadOfCopyingIt()
         {
-            long pinned = (long)Get(typeof(Quamevik.Menu.CloudDdsUpload), "pinnedBytes");
-            var large = WriteDds("large", 512, 0x35545844, 16, out byte[] largePayload);
-            TextureConverter.DDSToTexture(large, false, Vector2.zero, null, false);
-            Assert.Equal(TextureFormat.DXT5, large.texture.format);
-            Assert.Equal(largePayload, large.texture.GetRawTextureData());
-            Assert.Equal(pinned + largePayload.Length, (long)Get(typeof(Quamevik.Menu.CloudDdsUpload), "pinnedBytes"));
-            // Below 256 KiB the payload keeps the copying read.
-            var small = WriteDds("small", 64, 0x31545844, 8, out byte[] smallPayload);
-            TextureConverter.DDSToTexture(small, false, Vector2.zero, null, false);
-            Assert.Equal(smallPayload, small.texture.GetRawTextureData());
-            Assert.Equal(pinned + largePayload.Length, (long)Get(typeof(Quamevik.Menu.CloudDdsUpload), "pinnedBytes"));
-            File.Delete(large.file.fullPath);
-            File.Delete(small.file.fullPath);
+            Texture2D coverage = Layer("Kerbin-cumulus").layerRaymarchedVolume.coverageMap.texture;
+            Assert.Equal(TextureFormat.DXT5, coverage.format);
+            Assert.Equal(Payload("kerbin-coverage"), coverage.GetRawTextureData());
+            // Only the coverage map is 256 KiB or more; the dust texture keeps the copying read.
+            Assert.Equal(Payload("kerbin-coverage").Length, (long)Get(typeof(Quamevik.Menu.CloudDdsUpload), "pinnedBytes"));
+            Assert.Equal(Payload("duna-dust"), Layer("Duna-dust").layer2D.mainTexture.texture.GetRawTextureData());
+            Assert.Contains("[QUAMEVIK EVE DDS] Mapped 0 files, uploaded 0 mapped bytes and 262144 pinned bytes.", Start.Value);
         }
 
         [Fact]
         public void AlphaNamesAreCachedWithTheSameMaterial()
         {
             Assert.True(Owned(AccessTools.Method(typeof(TextureWrapper), "SetAlphaMask"), "StockOverEngineering.Eve.AlphaNames"));
-            var wrapper = new TextureWrapper { isAlphaMap = true, alphaMask = AlphaMaskEnum.ALPHAMAP_G };
-            var material = new Material(Shader.Find("EVE/Cloud"));
-            // 3 has cached names; 20 is past the cache and built on the call.
-            foreach (int i in new[] { 3, 20 }) {
-                wrapper.SetAlphaMask(material, i);
-                Assert.True(material.IsKeywordEnabled("ALPHAMAP_" + i) && material.IsKeywordEnabled("ALPHAMAP_G_" + i));
-                Assert.Equal(new Vector4(0f, 1f, 0f, 0f), material.GetVector("alphaMask" + i));
-                Assert.Equal(1f, material.GetFloat("useAlphaMask" + i));
-            }
-            new TextureWrapper { alphaMask = AlphaMaskEnum.ALPHAMAP_G }.SetAlphaMask(material, 3);
-            Assert.False(material.IsKeywordEnabled("ALPHAMAP_3") || material.IsKeywordEnabled("ALPHAMAP_G_3"));
-            Assert.Equal(0f, material.GetFloat("useAlphaMask3"));
-        }
-
-        static ConfigNode Layer(string name, bool flat, bool volume)
-        {
-            var node = new ConfigNode("OBJECT");
-            node.AddValue("name", name);
-            if (flat) node.AddNode("layer2D");
-            if (volume) node.AddNode("layerRaymarchedVolumeV5");
-            return node;
+            // The dust layer's configured mask (alpha channel) on its material, through the cached names.
+            Material material = Layer("Duna-dust").layer2D.material;
+            Assert.Equal(new[] { "ALPHAMAP_0", "ALPHAMAP_A_0" }, material.shaderKeywords.OrderBy(k => k));
+            Assert.Equal(new Vector4(0f, 0f, 0f, 1f), material.GetVector("alphaMask0"));
+            Assert.Equal(1f, material.GetFloat("useAlphaMask0"));
+            // 20 is past the cache and built on the call.
+            new TextureWrapper { isAlphaMap = true, alphaMask = AlphaMaskEnum.ALPHAMAP_G }.SetAlphaMask(material, 20);
+            Assert.True(material.IsKeywordEnabled("ALPHAMAP_20") && material.IsKeywordEnabled("ALPHAMAP_G_20"));
+            Assert.Equal(new Vector4(0f, 1f, 0f, 0f), material.GetVector("alphaMask20"));
         }
 
         [Fact]
         public void MainMenuDefersVolumetricLayersAndInsertsThemInOrder()
         {
-            Runner.LoadScene(GameScenes.MAINMENU);
-            var handler = new CelestialBodyCloudsHandler();
-            var all = new List<CloudsObject>();
-            handler.ApplyConfigNode(Layer("volume-first", false, true), all);
-            // A layer with a 2D part is loaded at the menu.
-            handler.ApplyConfigNode(Layer("flat", true, false), all);
-            handler.ApplyConfigNode(Layer("volume-last", false, true), all);
-            Assert.Equal(new[] { "flat" }, all.Select(layer => layer.name));
-            Assert.False(handler.Update(all));
-            Runner.LoadScene(GameScenes.SPACECENTER);
-            Assert.True(handler.Update(all));
-            Assert.Equal(new[] { "volume-first", "flat", "volume-last" }, all.Select(layer => layer.name));
-            Assert.Equal(all, handler.cloudsObjects);
+            string[] lines = Start.Value.Split('\n');
+            int Line(string text) => Array.FindIndex(lines, line => line.Contains(text));
+            // Kerbin's volumetric layer waits at the menu while Duna's 2D layer loads, and loads at the space centre.
+            Assert.InRange(Line("[RALNOTRA Cloud Menu] Deferred Kerbin-cumulus"), 0, Line("[EVE] Loaded clouds Duna-dust"));
+            Assert.InRange(Line("[EVE] Loaded clouds Kerbin-cumulus"), Line("Loading scene SPACECENTER"), Line("Loading scene FLIGHT"));
+            Assert.True(Line("[RALNOTRA Cloud Menu] Loaded 1 deferred layers") > Line("[EVE] Loaded clouds Kerbin-cumulus"));
+            Layer("Kerbin-cumulus");
+            Assert.Equal(new[] { "Kerbin-cumulus", "Duna-dust" }, EVEManager.GenericEVEManager<CloudsObject>.GetObjectList().Select(layer => layer.name));
         }
 
         [Fact]
@@ -189,6 +150,9 @@ namespace KerbalOverEngineering.Tests
         {
             // Their fingerprints do not match the stand-in, and they refuse without a message.
             Runner.LoadScene(GameScenes.FLIGHT);
+            GameObject camera = GameObject.Find("Camera 00");
+            Assert.NotNull(camera.GetComponent<ParticleField.ParticleFieldRenderer>());
+            Assert.Equal(256 * 4, camera.GetComponentInChildren<MeshFilter>().sharedMesh.vertices.Length);
             Runner.LoadScene(GameScenes.MAINMENU);
             foreach (var method in new MethodBase[] {
                 AccessTools.Method(typeof(ParticleField.ParticleFieldRenderer), "EnableForThisFrame"),
