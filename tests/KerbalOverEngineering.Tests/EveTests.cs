@@ -166,6 +166,8 @@ namespace KerbalOverEngineering.Tests
         {
             Assert.Contains(Session.Lines("[RALNOTRA Cloud Tiles] "), line => line.Contains("RALNOTRA.SharedTextureTiles.dll.bin"));
             Assert.False(Owned(AccessTools.Method(typeof(TextureConverter), "DDSToTexture"), "ralnotra.resource-cloud-tiles"));
+            // IdenticalDatabaseTextures stops at the same library before comparing any texture.
+            Assert.Contains(Session.Lines("[RALNOTRA Texture Shares] "), line => line.Contains("RALNOTRA.SharedTextureTiles.dll.bin"));
         }
     }
 }
