@@ -83,10 +83,13 @@ public partial class FloatingOrigin : MonoBehaviour
 
     /// <summary>
     /// Moves the world by -refPos: bodies, vessels and the particles of their parts' emitters
-    /// (which also follow the part's velocity over a physics step), shared effects, registered
-    /// particle systems, physical objects and the terrain shader offset; then announces the shift.
-    /// nonFrame is the part of the shift not taken up by Krakensbane's moving frame.
+    /// (which also follow the part's velocity over a physics step), shared effects, physical
+    /// objects and the terrain shader offset; then announces the shift. nonFrame is the part of the
+    /// shift not taken up by Krakensbane's moving frame; the particles of registered systems move
+    /// by -nonFrame while there is an active vessel.
     /// </summary>
+    [StandIn.StandInShape("dup-pop:get_particleCount:2")]
+    [StandIn.StandInShape("dup-pop:GetParticleBuffer:2")]
     public void setOffset(Vector3d refPos, Vector3d nonFrame)
     {
         Vector3 offset = -refPos;
@@ -126,10 +129,17 @@ public partial class FloatingOrigin : MonoBehaviour
             }
         }
         EffectBehaviour.OffsetParticles(-(refPos - offsetNonKrakensbane));
-        Vessel active = FlightGlobals.ActiveVessel;
+        bool shifting = FlightGlobals.ActiveVessel != null;
         List<ParticleSystem> registered = particleSystems;
         for (int i = 0; i < registered.Count; i++)
-            if (active != null) Shift(registered[i], offset);
+        {
+            ParticleSystem system = registered[i];
+            int count = system.particleCount;
+            ParticleSystem.Particle[] particles = system.GetParticleBuffer();
+            if (count <= 0 || !shifting) continue;
+            for (int n = count; n-- > 0;) particles[n].position = (Vector3d)particles[n].position - offsetNonKrakensbane;
+            system.SetParticles(particles, count);
+        }
         List<physicalObject> objects = FlightGlobals.physicalObjects;
         for (int i = 0; i < objects.Count; i++) objects[i].transform.position += offset;
         TerrainShaderOffset = TerrainShaderOffset + refPos;
