@@ -5,7 +5,8 @@
 // proto snapshots, stage icons and the vessel's resource part set. It adds the flight UI (map
 // view, hatch tooltip, vessel overlays, autopilot, navball, runway, alarm clock with a maneuver
 // alarm, a tooltip and dialog canvas on the UI master), mounts the persistent velocity camera on
-// the active vessel's cargo part and retires one terrain quad. Leaving flight destroys the scene's
+// the active vessel's cargo part, retires one terrain quad and shifts the floating origin once, with
+// a world-space particle system registered to move with it. Leaving flight destroys the scene's
 // objects; the game's flight state (FlightState) keeps the proto snapshots, whose back-references
 // still reach the destroyed vessels, as the game's do.
 using System.Collections.Generic;
@@ -73,6 +74,7 @@ namespace Host
             globals.activeVessel = globals.vessels.FirstOrDefault();
             BuildUi(globals.activeVessel);
             RetireQuad();
+            ShiftOrigin();
             Debug.Log("[Host Flight] vessels=" + globals.vessels.Count + " parts=" + globals.vessels.Sum(v => v.parts.Count) +
                 " active=" + globals.activeVessel?.vesselName);
         }
@@ -192,6 +194,17 @@ namespace Host
                 Destroy(node.GetComponent<Camera>());
                 node = null;
             }
+        }
+
+        /// <summary>The floating origin moves the world back by 6 km, all of it outside Krakensbane's
+        /// frame; a registered world-space particle system of 64 particles moves with it.</summary>
+        private static void ShiftOrigin()
+        {
+            var origin = new GameObject("FloatingOrigin").AddComponent<FloatingOrigin>();
+            var trail = origin.gameObject.AddComponent<ParticleSystem>();
+            trail.SetParticles(new ParticleSystem.Particle[64], 64);
+            origin.particleSystems.Add(trail);
+            origin.setOffset(new Vector3d(0, 0, 6000), new Vector3d(0, 0, 6000));
         }
 
         /// <summary>A terrain quad of the persistent PQS under the launch site is destroyed as the

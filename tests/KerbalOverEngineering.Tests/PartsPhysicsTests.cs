@@ -285,6 +285,25 @@ namespace KerbalOverEngineering.Tests
         }
 
         [Fact]
+        public void RegisteredBatchShiftsTheFlightsRegisteredParticlesWhenAsked()
+        {
+            Session.Start();
+            string result = Path.Combine(Path.GetTempPath(), "origin-batch-" + Guid.NewGuid().ToString("N") + ".csv");
+            Environment.SetEnvironmentVariable("QUAMEVIK_ORIGIN_REGISTERED_BATCH", "1");
+            Environment.SetEnvironmentVariable("QUAMEVIK_ORIGIN_BATCH_RESULT", result);
+            string output;
+            try { output = Session.RunHost(Session.GameRoot); }
+            finally {
+                Environment.SetEnvironmentVariable("QUAMEVIK_ORIGIN_REGISTERED_BATCH", null);
+                Environment.SetEnvironmentVariable("QUAMEVIK_ORIGIN_BATCH_RESULT", null);
+            }
+            Assert.DoesNotContain("Stock loop layout differs", output);
+            string[] rows = File.ReadAllLines(result);
+            File.Delete(result);
+            Assert.Equal(new[] { "batches,particles,verified,mismatches", "1,64,64,0" }, rows);
+        }
+
+        [Fact]
         public void LiftProjectionIsBitIdentical()
         {
             Type feature = Payload("LiftProjectionFeature");
