@@ -135,6 +135,8 @@ namespace KerbalOverEngineering.Tests
         public void DeadPartSetSubscriptionsArePruned()
         {
             Session.Start();
+            // Sets whose vessels died with an earlier test's scene are pruned at this load, not the next.
+            Runner.LoadScene(GameScenes.SPACECENTER);
             var dead = new GameObject("dead vessel").AddComponent<Vessel>();
             var live = new GameObject("live vessel").AddComponent<Vessel>();
             UnityEngine.Object.DontDestroyOnLoad(live.gameObject);

@@ -66,11 +66,19 @@ namespace KerbalOverEngineering.Tests
         public void UnusedFallbackAtlasUnloadsInFlightAndReturnsForAGlyph()
         {
             Session.Start();
+            // The handler samples once, four seconds into a flight, which the flight visits of other
+            // tests may have used up: the residency gets a fresh handler (the atlas back first).
+            TMP_FontUtilities.SearchForGlyph(TMP_Settings.defaultFontAsset, 0x3042, out TMP_Glyph _);
+            var residency = (MonoBehaviour)UnityEngine.Object.FindObjectOfType(typeof(RalnotraStockTextureStartup));
+            var fonts = residency.GetType().GetField("fonts", Session.Any);
+            fonts.FieldType.GetMethod("Dispose", Session.Any).Invoke(fonts.GetValue(residency), null);
+            fonts.SetValue(residency, Activator.CreateInstance(fonts.FieldType, Session.Any, null, new object[] { residency, new HarmonyLib.Harmony("tests.fallback-atlas") }, null));
+            int sampled = Session.Lines("[QUAMEVIK Fallback Atlas] retired=").Length;
             Host.Runner.LoadScene(GameScenes.FLIGHT);
-            RunFor(8, () => Session.Logged("[QUAMEVIK Fallback Atlas] retired="));
+            RunFor(8, () => Session.Lines("[QUAMEVIK Fallback Atlas] retired=").Length > sampled);
             TMP_FontAsset fallback = StockWorld.Fallback;
             Assert.Null(fallback.atlas);
-            Assert.True(Session.Logged("[QUAMEVIK Fallback Atlas] retired=1"));
+            Assert.Contains("retired=1", Session.Lines("[QUAMEVIK Fallback Atlas] retired=").Last());
             // The default font is in the foreground and keeps its atlas.
             Assert.NotNull(TMP_Settings.defaultFontAsset.atlas);
             TMP_FontAsset owner = TMP_FontUtilities.SearchForGlyph(TMP_Settings.defaultFontAsset, 0x3042, out TMP_Glyph glyph);
