@@ -27,9 +27,10 @@ namespace Atmosphere
         protected override void OnSceneLoaded(GameScenes scene)
         {
             foreach (CelestialBodyCloudsHandler handler in bodies.Values) handler.Update(ObjectList);
+            if (scene != GameScenes.SPACECENTER && scene != GameScenes.FLIGHT) return;
             GameObject camera = GameObject.Find("Camera 00");
             var volumes = ObjectList.Select(layer => layer.layerRaymarchedVolume).Where(volume => volume != null).ToList();
-            if (scene != GameScenes.SPACECENTER && scene != GameScenes.FLIGHT || camera == null || volumes.Count == 0) return;
+            if (camera == null || volumes.Count == 0) return;
             camera.AddComponent<DeferredRaymarchedVolumetricCloudsRenderer>().Initialize();
             foreach (CloudsRaymarchedVolume volume in volumes.Where(volume => volume.particleField != null)) {
                 volume.particleField.InitGameObjects(camera.transform);
