@@ -106,6 +106,12 @@ namespace Host
             }
             vessel.rootPart = vessel.parts.FirstOrDefault();
             vessel.resourcePartSet = new PartSet(vessel);
+            // As the game's vessel module manager: every VesselModule type of the loaded assemblies.
+            foreach (System.Type type in LoadedTypes().Where(t => t.IsSubclassOf(typeof(VesselModule)) && !t.IsAbstract)) {
+                var module = (VesselModule)vessel.gameObject.AddComponent(type);
+                module.vessel = vessel;
+                vessel.vesselModules.Add(module);
+            }
             return vessel;
         }
 
@@ -140,13 +146,27 @@ namespace Host
             part.protoPartSnapshot = new ProtoPartSnapshot { partRef = part, partName = part.partName };
             vessel.protoVessel.protoPartSnapshots.Add(part.protoPartSnapshot);
             foreach (ConfigNode moduleNode in node.GetNodes("MODULE")) {
-                var module = (PartModule)go.AddComponent(typeof(Part).Assembly.GetType(moduleNode.GetValue("name"), true));
+                // The part loader resolves a module by its class name across the loaded assemblies.
+                string moduleName = moduleNode.GetValue("name");
+                System.Type type = LoadedTypes().FirstOrDefault(t => t.Name == moduleName && t.IsSubclassOf(typeof(PartModule)));
+                if (type == null) {
+                    Debug.LogWarning("[Host Flight] Cannot find a PartModule of type '" + moduleName + "' for " + part.partName);
+                    continue;
+                }
+                var module = (PartModule)go.AddComponent(type);
                 part.Modules.Add(module);
+                part.modules.Add(module);
                 module.snapshot = new ProtoPartModuleSnapshot { moduleRef = module, moduleName = module.moduleName };
                 part.protoPartSnapshot.modules.Add(module.snapshot);
             }
             return part;
         }
+
+        /// <summary>The types of the game's assembly and of every loaded plug-in.</summary>
+        private static IEnumerable<System.Type> LoadedTypes() =>
+            new[] { typeof(Part).Assembly }.Concat(Runner.Plugins).Distinct().SelectMany(assembly => {
+                try { return assembly.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException error) { return error.Types.Where(t => t != null).ToArray(); }
+            });
 
         private static void BuildUi(Vessel active)
         {
