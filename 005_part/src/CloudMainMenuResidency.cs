@@ -35,6 +35,12 @@ public sealed class CloudMainMenuResidency : MonoBehaviour
     private static readonly ConditionalWeakTable<object, MenuBody> PartialBodies =
         new ConditionalWeakTable<object, MenuBody>();
 
+    /// <summary>
+    /// The same entries in deferral order, so an insertion can move the anchors it passes; a
+    /// MenuBody holds no handler.
+    /// </summary>
+    private static readonly List<MenuBody> PendingBodies = new List<MenuBody>();
+
     private static MethodInfo apply, unload;
     private static FieldInfo bodyObjects;
     private static bool diagnostics;
@@ -127,9 +133,13 @@ public sealed class CloudMainMenuResidency : MonoBehaviour
         IList values = (IList)bodyObjects.GetValue(__instance);
         IList global = (IList)__1;
         // Anchor is where this body's layers would begin in the shared list, taken at its first
-        // deferral.
+        // deferral and moved on by each earlier layer inserted before it.
         MenuBody body = PartialBodies.GetValue(__instance, _ =>
-            new MenuBody { Anchor = global.Count });
+        {
+            MenuBody created = new MenuBody { Anchor = global.Count };
+            PendingBodies.Add(created);
+            return created;
+        });
         // Index is the body-list slot the layer would have taken, counted among loaded layers
         // only.
         body.Layers.Add(new DeferredLayer { Node = __0, Index = values.Count });
@@ -154,6 +164,8 @@ public sealed class CloudMainMenuResidency : MonoBehaviour
         if (!PartialBodies.TryGetValue(__instance, out body)) return;
         // Removed before loading, so a failure is never retried on the next Update.
         PartialBodies.Remove(__instance);
+        int order = PendingBodies.IndexOf(body);
+        PendingBodies.Remove(body);
         IList values = (IList)bodyObjects.GetValue(__instance);
         IList global = (IList)__0;
         int insertions = 0;
@@ -187,6 +199,10 @@ public sealed class CloudMainMenuResidency : MonoBehaviour
                 global.RemoveAt(global.Count - 1);
                 values.Insert(target, created);
                 global.Insert(position, created);
+                // A body deferred after this one also begins after this layer.
+                for (int i = 0; i < PendingBodies.Count; i++)
+                    if (PendingBodies[i].Anchor > position || PendingBodies[i].Anchor == position && i >= order)
+                        PendingBodies[i].Anchor++;
                 insertions++;
             }
             __result = true;
@@ -205,6 +221,8 @@ public sealed class CloudMainMenuResidency : MonoBehaviour
     private static void Forget(object __instance)
     {
         // An unloaded body must not receive its deferred layers later.
+        MenuBody body;
+        if (PartialBodies.TryGetValue(__instance, out body)) PendingBodies.Remove(body);
         PartialBodies.Remove(__instance);
     }
 }

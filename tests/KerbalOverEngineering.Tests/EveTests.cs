@@ -134,8 +134,10 @@ namespace KerbalOverEngineering.Tests
             Assert.InRange(Line("[RALNOTRA Cloud Menu] Deferred Kerbin-cumulus"), 0, Line("[EVE] Loaded clouds Duna-dust"));
             Assert.InRange(Line("[EVE] Loaded clouds Kerbin-cumulus"), Line("Loading scene SPACECENTER"), Line("Loading scene FLIGHT"));
             Assert.True(Line("[RALNOTRA Cloud Menu] Loaded 1 deferred layers") > Line("[EVE] Loaded clouds Kerbin-cumulus"));
+            // Laythe's volumetric layer, deferred after Duna's, keeps its slot after Kerbin's is inserted before it.
+            Assert.InRange(Line("[RALNOTRA Cloud Menu] Deferred Laythe-haze"), Line("[EVE] Loaded clouds Duna-dust"), Line("Loading scene SPACECENTER"));
             Layer("Kerbin-cumulus");
-            Assert.Equal(new[] { "Kerbin-cumulus", "Duna-dust" }, EVEManager.GenericEVEManager<CloudsObject>.GetObjectList().Select(layer => layer.name));
+            Assert.Equal(new[] { "Kerbin-cumulus", "Duna-dust", "Laythe-haze" }, EVEManager.GenericEVEManager<CloudsObject>.GetObjectList().Select(layer => layer.name));
         }
 
         [Fact]
