@@ -36,6 +36,7 @@ namespace Host
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleInventoryPart\n\t\t\t\t}\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModulePartVariants\n\t\t\t\t}\n\t\t\t}\n" +
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = fuelTank\n\t\t\t\tmass = 0.5625\n\t\t\t\tvariant = true\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleWaterfallFX\n\t\t\t\t}\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModulePartVariants\n\t\t\t\t}\n\t\t\t}\n" +
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = smallCargoContainer\n\t\t\t\tmass = 0.05\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleCargoPart\n\t\t\t\t}\n\t\t\t}\n\t\t}\n" +

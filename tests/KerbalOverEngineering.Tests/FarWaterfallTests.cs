@@ -137,10 +137,14 @@ namespace KerbalOverEngineering.Tests
         {
             Assert.True((bool)Static("Quamevik.FarVoxelPool.Bootstrap", "Available"));
             Assert.True(Session.Logged("[QUAMEVIK FAR] Voxel chunks allocated on demand."));
-            Assert.Equal(0, VehicleVoxel.PooledChunks);
+            // VoxelSetup laid no chunks in advance: the pool holds only chunks that flights rented on demand and returned.
+            int quota = (int)typeof(VehicleVoxel).GetField("MAX_CHUNKS_IN_QUEUE", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.InRange(VehicleVoxel.PooledChunks, 0, quota - 1);
+            var held = Enumerable.Range(0, VehicleVoxel.PooledChunks).Select(_ => VehicleVoxel.RentChunk()).ToList();
             int allocated = VehicleVoxel.chunksAllocated;
-            VehicleVoxel.ReturnChunk(VehicleVoxel.RentChunk());
+            held.Add(VehicleVoxel.RentChunk());
             Assert.Equal(allocated + 1, VehicleVoxel.chunksAllocated);
+            held.ForEach(VehicleVoxel.ReturnChunk);
             // A body without the quota load is left alone.
             var findQuota = AccessTools.Method(PluginType("Quamevik.FarVoxelPool.Bootstrap"), "FindQuota");
             var other = PatchProcessor.GetOriginalInstructions(AccessTools.Method(typeof(VehicleVoxel), "RentChunk"));

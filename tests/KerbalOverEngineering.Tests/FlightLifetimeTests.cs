@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using FerramAerospaceResearch.FARGUI.FARFlightGUI;
 using HarmonyLib;
 using Host;
 using KSP.UI;
@@ -60,8 +61,9 @@ namespace KerbalOverEngineering.Tests
             Vessel vessel = Fly();
             int materials = Count("StockOverEngineering.FlightResourceLifetime", "materialsReleased");
             int colliders = Count("StockOverEngineering.FlightResourceLifetime", "collidersReleased");
-            Material clone = vessel.rootPart.GetComponentInChildren<Renderer>().sharedMaterial;
             Material variant = vessel.rootPart.baseVariant.Materials[0];
+            // The pod's variant clone (ShineFix has since given the renderer its own copy of it).
+            Material clone = UnityEngine.Object.FindObjectsOfType<Material>().Single(m => m.name == variant.name + " (" + vessel.rootPart.partName + ")");
             Camera overlay = UnityEngine.Object.FindObjectOfType<FlightVesselOverlays>().overlayCamera;
             Assert.True(clone != null && overlay != null);
             Leave();
@@ -113,7 +115,11 @@ namespace KerbalOverEngineering.Tests
             PartVariant variant = pod.baseVariant;
             Part[] parts = FlightGlobals.Vessels.SelectMany(v => v.parts).ToArray();
             int variants = parts.Count(p => p.baseVariant != null);
+            Assert.True(FlightGUI.vesselFlightGUI.ContainsKey(vessel) && Waterfall.UI.WaterfallUI.Instance != null);
             Leave();
+            // FAR's flight GUIs of the destroyed vessels and Waterfall's destroyed editor are let go.
+            Assert.DoesNotContain(FlightGUI.vesselFlightGUI.Keys, v => v == null);
+            Assert.True(ReferenceEquals(Waterfall.UI.WaterfallUI.Instance, null));
             Assert.True(vessel == null && !ReferenceEquals(vessel, null));
             Assert.Null(vessel.parts);
             Assert.Null(vessel.protoVessel);

@@ -1,5 +1,7 @@
 // Stand-in for the ShineFix mod: PatchRenderer gives a part renderer its own copy of the material
-// with the specular fix applied.
+// with the specular fix applied; in flight, once the loaded vessels' parts have started (a frame
+// after flight is ready), its add-on patches every renderer of their parts.
+using System.Collections;
 using UnityEngine;
 
 namespace ShineFix
@@ -16,6 +18,24 @@ namespace ShineFix
             patched.SetFloat("_Shininess", specular ? 0.078f : 0f);
             renderer.sharedMaterial = patched;
             Patched++;
+        }
+    }
+
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
+    public class FlightPatcher : MonoBehaviour
+    {
+        private void Awake() { GameEvents.onFlightReady.Add(FlightReady); }
+        private void OnDestroy() { GameEvents.onFlightReady.Remove(FlightReady); }
+        private void FlightReady() { StartCoroutine(PatchLoadedVessels()); }
+
+        private IEnumerator PatchLoadedVessels()
+        {
+            yield return null;
+            foreach (Vessel vessel in FlightGlobals.VesselsLoaded)
+                foreach (Renderer renderer in vessel.GetComponentsInChildren<Renderer>(true)) {
+                    Part part = renderer.GetComponentInParent<Part>();
+                    if (part != null) Runtime.PatchRenderer(part.partName, renderer, true, false);
+                }
         }
     }
 }

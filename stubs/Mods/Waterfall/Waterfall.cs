@@ -1,7 +1,8 @@
 // Stand-in for the Waterfall mod: a ModuleWaterfallFX part module builds its plume effects; each
 // effect instantiates its model (renderers with their own material copies), drives float and
 // vector integrators from the throttle every frame, and tears the model down in CleanupEffect
-// (leaving the material copies to Unity, as the mod does).
+// (leaving the material copies to Unity, as the mod does). The module's throttle follows its part's
+// engine. WaterfallUI, the flight editor add-on, keeps its static Instance after the scene goes.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -233,15 +234,19 @@ namespace Waterfall
         public int meshesPerEffect = 2;
         public float throttle;
         public ulong updateCount;
+        private ModuleEngines engine;
 
         private void Start()
         {
+            engine = part != null ? part.FindModuleImplementing<ModuleEngines>() : null;
             var effect = new WaterfallEffect();
             if (effect.InitializeEffect(this, true, false)) FX.Add(effect);
         }
 
         private void LateUpdate()
         {
+            // The throttle controller follows the part's engine: its thrust over its maximum.
+            if (engine != null) throttle = engine.GetMaxThrust() > 0f ? engine.GetCurrentThrust() / engine.GetMaxThrust() : 0f;
             foreach (WaterfallEffect effect in FX) effect.Update(ref updateCount);
         }
 
@@ -249,5 +254,16 @@ namespace Waterfall
         {
             foreach (WaterfallEffect effect in FX) effect.CleanupEffect();
         }
+    }
+}
+
+namespace Waterfall.UI
+{
+    /// <summary>The flight editor window; its Instance is left set when the flight scene goes.</summary>
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
+    public class WaterfallUI : MonoBehaviour
+    {
+        public static WaterfallUI Instance { get; private set; }
+        private void Awake() { Instance = this; }
     }
 }
