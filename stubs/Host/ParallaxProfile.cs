@@ -2,8 +2,8 @@
 // mod's scaled asset bundle (GameData/Parallax/Bundles/scaled.unity3d: a header, an LZ4 block
 // holding the Mun's 32x32 RGBA colour map and its CPU-readable flag, and a stored block), and the
 // render-only profile that describes it (PluginData/Parallax: bundles.tsv, bundle-0.bin,
-// mip-ranges.tsv, distant-mips.tsv), as the project's tooling makes them. Files already there are
-// kept.
+// mip-ranges.tsv, distant-mips.tsv, and stock-galaxy.tsv, the index of the stock galaxy's faces in
+// the game's asset file), as the project's tooling makes them. Files already there are kept.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +27,26 @@ namespace Host
             Directory.CreateDirectory(Path.GetDirectoryName(bundle));
             Directory.CreateDirectory(profile);
             if (!File.Exists(bundle) || !File.Exists(Path.Combine(profile, "bundle-0.bin"))) Bundles(bundle, profile);
+            if (!File.Exists(Path.Combine(profile, "stock-galaxy.tsv"))) Galaxy(profile);
+        }
+
+        /// <summary>The stock galaxy index: the whole pack's SHA-256, then each face's offset and SHA-256 in the galaxy asset file.</summary>
+        private static void Galaxy(string profile)
+        {
+            var lines = new List<string>();
+            var face = new byte[StockWorld.FaceBytes];
+            using (var pack = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+            using (FileStream source = File.OpenRead(Path.Combine(UnityEngine.Application.dataPath, StockWorld.GalaxyFile))) {
+                for (int i = 0; i < StockWorld.Faces.Length; i++) {
+                    long offset = (long)i * StockWorld.FaceBytes;
+                    source.Position = offset;
+                    source.ReadExactly(face);
+                    pack.AppendData(face);
+                    lines.Add(offset + "\t" + Convert.ToHexString(SHA256.HashData(face)));
+                }
+                lines.Insert(0, Convert.ToHexString(pack.GetHashAndReset()));
+            }
+            File.WriteAllLines(Path.Combine(profile, "stock-galaxy.tsv"), lines);
         }
 
         private static void Bundles(string bundle, string profile)

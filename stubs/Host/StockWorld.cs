@@ -24,6 +24,8 @@ namespace Host
         public static Texture2D Duna, Jool, PartTexture, Decal;
         public static Renderer DunaRenderer, JoolRenderer;
         public static TMP_FontAsset Fallback;
+        private static PQSMod_VertexHeightMap KerbinHeight;
+        private static PQSMod_TextureAtlas KerbinAtlas;
 
         public static void Build(string root)
         {
@@ -43,18 +45,27 @@ namespace Host
             UnityEngine.Object.DontDestroyOnLoad(deactivator);
             deactivator.SetActive(false);
             CelestialBody kerbin = Body(system, "Kerbin", null, 600000d);
-            Body(system, "Mun", kerbin, 200000d);
+            CelestialBody mun = Body(system, "Mun", kerbin, 200000d);
             CelestialBody duna = Body(system, "Duna", null, 320000d);
             CelestialBody jool = Body(system, "Jool", null, 6000000d);
-            var sphere = new GameObject("Kerbin").AddComponent<PQS>();
-            sphere.transform.SetParent(kerbin.transform, false);
-            sphere.surfaceMaterial = new Material(Shader.Find("Terrain/PQS/PQS Main - Optimised")) { name = "Kerbin surface" };
-            kerbin.pqsController = sphere;
+            // Kerbin's terrain: a height map, its texture atlas and craters (maps bound at loading,
+            // BindMaps); the Mun's sphere stays inactive until a vessel arrives.
+            PQS sphere = Sphere(kerbin);
             kerbin.ocean = true;
-            // Duna's scaled body waits under the deactivator; Jool is in scaled space, far away.
+            KerbinHeight = Mod<PQSMod_VertexHeightMap>(sphere);
+            KerbinAtlas = Mod<PQSMod_TextureAtlas>(sphere);
+            Mod<PQSMod_VoronoiCraters>(sphere).voronoiSeed = 462;
+            Sphere(mun);
+            // Duna's scaled body waits under the deactivator; Jool is in scaled space, far away,
+            // with its gas giant controls and quality materials; the Mun is in view of the scaled camera.
             DunaRenderer = ScaledBody(deactivator, duna, Duna, Vector3.zero);
             JoolRenderer = ScaledBody(scaledSpace, jool, Jool, new Vector3(1000000f, 0f, 0f));
+            JoolRenderer.gameObject.AddComponent<GasGiantMaterialControls>();
+            Material joolMaterial = JoolRenderer.sharedMaterial;
+            JoolRenderer.gameObject.AddComponent<MaterialBasedOnGraphicsSetting>().materialSwaps.Add(new MaterialBasedOnGraphicsSetting.MaterialSwapInformation {
+                lowQualityMaterial = joolMaterial, mediumQualityMaterial = joolMaterial, highQualityMaterial = joolMaterial, ultraQualityMaterial = joolMaterial });
             ScaledBody(scaledSpace, kerbin, null, Vector3.zero);
+            ScaledBody(scaledSpace, mun, null, new Vector3(2000f, 0f, 0f));
 
             var scaledCamera = new GameObject("ScaledCamera", typeof(Camera));
             scaledCamera.AddComponent<ScaledCamera>();
@@ -127,6 +138,34 @@ namespace Host
             body.Radius = radius;
             FlightGlobals.Bodies.Add(body);
             return body;
+        }
+
+        private static PQS Sphere(CelestialBody body)
+        {
+            var sphere = new GameObject(body.bodyName).AddComponent<PQS>();
+            sphere.transform.SetParent(body.transform, false);
+            sphere.radius = body.Radius;
+            sphere.radiusMax = body.Radius * 1.01;
+            sphere.surfaceMaterial = new Material(Shader.Find("Terrain/PQS/PQS Main - Optimised")) { name = body.bodyName + " surface" };
+            body.pqsController = sphere;
+            return sphere;
+        }
+
+        private static T Mod<T>(PQS sphere) where T : PQSMod
+        {
+            var mod = new GameObject(typeof(T).Name).AddComponent<T>();
+            mod.transform.SetParent(sphere.transform, false);
+            mod.sphere = sphere;
+            return mod;
+        }
+
+        /// <summary>The maps the loading scene compiles go to their bodies and Kerbin's terrain mods.</summary>
+        internal static void BindMaps(MapSO kerbinHeight, CBAttributeMapSO kerbinBiome, CBTextureAtlasSO kerbinAtlas, CBAttributeMapSO munBiome)
+        {
+            KerbinHeight.heightMap = kerbinHeight;
+            KerbinAtlas.textureAtlasMap = kerbinAtlas;
+            FlightGlobals.GetHomeBody().BiomeMap = kerbinBiome;
+            FlightGlobals.GetBodyByName("Mun").BiomeMap = munBiome;
         }
 
         private static Renderer ScaledBody(GameObject parent, CelestialBody body, Texture2D texture, Vector3 position)

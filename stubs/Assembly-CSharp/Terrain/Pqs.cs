@@ -1,6 +1,6 @@
 // Stand-in for the game's terrain quad pool (PQ quads, PQS's shared vertex/normal cache arrays,
-// PQSCache handing out pooled quads) as 038 pqs-pool reaches it: a pooled quad keeps its own
-// copies of the cache arrays until it is handed out and built.
+// PQSCache handing out pooled quads and taking destroyed ones back) as 038 pqs-pool reaches it: a
+// pooled quad keeps its own copies of the cache arrays until it is handed out and built.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -59,5 +59,13 @@ public partial class PQSCache : MonoBehaviour
         PQ quad = cachePQUnassigned.Count > 0 ? cachePQUnassigned.Pop() : CreateQuad();
         quad.isActive = true;
         return quad;
+    }
+
+    /// <summary>A destroyed quad goes back to the pool, unbuilt and inactive, with its arrays kept.</summary>
+    public void DestroyQuad(PQ quad)
+    {
+        quad.isActive = quad.isBuilt = quad.isVisible = quad.isSubdivided = false;
+        quad.transform.SetParent(transform, false);
+        cachePQUnassigned.Push(quad);
     }
 }

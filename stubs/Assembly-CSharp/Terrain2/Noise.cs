@@ -82,16 +82,8 @@ public partial class Simplex
 
 public partial class PQS
 {
+    /// <summary>The sphere's mods, in the order they run on each vertex of a quad build (BuildQuad).</summary>
     public PQSMod[] mods = new PQSMod[0];
-
-    /// <summary>Builds one quad: its vertices take the height the sphere's mods give them.</summary>
-    public bool BuildQuad(PQ quad)
-    {
-        if (quad == null || quad.isBuilt) return false;
-        foreach (PQSMod mod in mods) if (mod is PQSLandControl land) land.OnVertexBuild(new VertexBuildData());
-        quad.isBuilt = true;
-        return true;
-    }
 }
 
 public partial class PQ
@@ -104,21 +96,21 @@ public partial class PQSMod_VertexSimplexHeightAbsolute : PQSMod
 {
     public Simplex simplex = new Simplex(0, 4, 0.5, 1);
     public double deformity = 100;
-    public void OnVertexBuildHeight(PQS.VertexBuildData data) { data.vertHeight += simplex.noise(data.directionFromCenter) * deformity; }
+    public override void OnVertexBuildHeight(PQS.VertexBuildData data) { data.vertHeight += simplex.noise(data.directionFromCenter) * deformity; }
 }
 
 public partial class PQSMod_VertexRidgedAltitudeCurve : PQSMod
 {
     public Simplex simplex = new Simplex(1, 4, 0.5, 2);
     public double deformity = 50;
-    public void OnVertexBuildHeight(PQS.VertexBuildData data) { data.vertHeight += (1.0 - Math.Abs(simplex.noise(data.directionFromCenter))) * deformity; }
+    public override void OnVertexBuildHeight(PQS.VertexBuildData data) { data.vertHeight += (1.0 - Math.Abs(simplex.noise(data.directionFromCenter))) * deformity; }
 }
 
 public partial class PQSMod_VertexHeightNoiseVertHeightCurve2 : PQSMod
 {
     public Simplex simplex = new Simplex(2, 3, 0.5, 4);
     public double deformity = 25;
-    public void OnVertexBuildHeight(PQS.VertexBuildData data) { data.vertHeight += simplex.noiseNormalized(data.directionFromCenter) * deformity; }
+    public override void OnVertexBuildHeight(PQS.VertexBuildData data) { data.vertHeight += simplex.noiseNormalized(data.directionFromCenter) * deformity; }
 }
 
 public partial class PQSLandControl : PQSMod
@@ -132,13 +124,13 @@ public partial class PQSLandControl : PQSMod
     public LandClass[] landClasses = { new LandClass() };
     public Simplex altitudeSimplex = new Simplex(4, 3, 0.5, 1);
 
-    public void OnVertexBuildHeight(PQS.VertexBuildData data)
+    public override void OnVertexBuildHeight(PQS.VertexBuildData data)
     {
         foreach (LandClass land in landClasses) land.coverage = land.noise.noiseNormalized(data.directionFromCenter);
         data.vertHeight += altitudeSimplex.noise(data.directionFromCenter);
     }
 
-    public void OnVertexBuild(PQS.VertexBuildData data)
+    public override void OnVertexBuild(PQS.VertexBuildData data)
     {
         foreach (LandClass land in landClasses) land.coverage = land.noise.noiseNormalized(data.directionFromCenter);
     }

@@ -116,13 +116,13 @@ public partial class PQSMod_VoronoiCraters : PQSMod
     public int voronoiSeed;
     private LibNoise.Voronoi voronoi;
 
-    public void OnSetup()
+    public override void OnSetup()
     {
         voronoi = new LibNoise.Voronoi(voronoiFrequency, voronoiDisplacement, voronoiSeed, true);
     }
 
     /// <summary>Lowers the vertex into a crater bowl where the cell distance value is below zero.</summary>
-    public void OnVertexBuildHeight(PQS.VertexBuildData data)
+    public override void OnVertexBuildHeight(PQS.VertexBuildData data)
     {
         double cell = voronoi.GetValue(data.directionFromCenter.x, data.directionFromCenter.y, data.directionFromCenter.z);
         data.vertHeight -= deformation * Math.Max(0.0, -cell);

@@ -1,6 +1,7 @@
 // Stand-in for the game's planetary system as the texture residency code reaches it:
 // CelestialBody, FlightGlobals, PQS spheres and quads (PQS, PQ, PQSMod), PSystemBody/Manager,
-// orbits, MapView, scaled space and time. Bodies are the ones the host builds (Host/StockWorld.cs).
+// orbits, MapView, scaled space and time, biome maps and the biome under a vessel (ScienceUtil).
+// Bodies are the ones the host builds (Host/StockWorld.cs).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -11,6 +12,30 @@ public partial class CelestialBody : MonoBehaviour
     public PQS pqsController;
     public GameObject scaledBody;
     public CBAttributeMapSO BiomeMap;
+
+    /// <summary>Latitude and longitude (degrees) of a world position over the body.</summary>
+    public double GetLatitude(Vector3d position)
+    {
+        Vector3d direction = (position - (Vector3d)transform.position).normalized;
+        return Math.Asin(Math.Max(-1d, Math.Min(1d, direction.y))) * 180d / Math.PI;
+    }
+
+    public double GetLongitude(Vector3d position)
+    {
+        Vector3d direction = (position - (Vector3d)transform.position).normalized;
+        return Math.Atan2(direction.z, direction.x) * 180d / Math.PI;
+    }
+}
+
+public static partial class ScienceUtil
+{
+    /// <summary>The name of the biome under a latitude and longitude (degrees), from the body's biome map.</summary>
+    public static string GetExperimentBiome(CelestialBody body, double lat, double lon)
+    {
+        if (body == null || body.BiomeMap == null) return string.Empty;
+        CBAttributeMapSO.MapAttribute attribute = body.BiomeMap.GetAtt(lat * Math.PI / 180d, lon * Math.PI / 180d);
+        return attribute != null ? attribute.name : string.Empty;
+    }
 }
 
 public partial class Orbit
@@ -48,7 +73,7 @@ public partial class MapView : MonoBehaviour
 {
     public static bool MapIsEnabled { get; private set; }
     public static void EnterMapView() { MapIsEnabled = true; }
-    public static void ExitMapView() { MapIsEnabled = false; }
+    public static void ExitMapView() { MapIsEnabled = false; GameEvents.OnMapExited.Fire(); }
 }
 
 public partial class ScaledCamera : MonoBehaviour
@@ -116,4 +141,19 @@ public partial class CBAttributeMapSO : MapSO
         public Color mapColor;
     }
     public MapAttribute[] Attributes = new MapAttribute[0];
+
+    /// <summary>The attribute whose colour is nearest the map's pixel at a latitude and longitude (radians).</summary>
+    public MapAttribute GetAtt(double lat, double lon)
+    {
+        double u = lon / (2d * Math.PI) + 0.5, v = lat / Math.PI + 0.5;
+        Color pixel = GetPixelColor(Math.Min((int)(u * Width), Width - 1), Math.Min((int)(v * Height), Height - 1));
+        MapAttribute nearest = null;
+        float best = float.MaxValue;
+        foreach (MapAttribute attribute in Attributes) {
+            Color c = attribute.mapColor;
+            float distance = (c.r - pixel.r) * (c.r - pixel.r) + (c.g - pixel.g) * (c.g - pixel.g) + (c.b - pixel.b) * (c.b - pixel.b);
+            if (distance < best) { best = distance; nearest = attribute; }
+        }
+        return nearest;
+    }
 }

@@ -133,6 +133,8 @@ public partial class MaterialBasedOnGraphicsSetting : MonoBehaviour
     }
     public List<MaterialSwapInformation> materialSwaps = new List<MaterialSwapInformation>();
 
+    private void Start() => ApplyMaterials();
+
     /// <summary>Puts each swap's material for the current terrain quality into its slot.</summary>
     public void ApplyMaterials()
     {
