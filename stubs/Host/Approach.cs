@@ -4,7 +4,7 @@
 // when that time comes the vessel changes SOI as the game does (its orbit becomes the patch, it and
 // FlightGlobals take the Mun as main body, onVesselSOIChanged fires, the Mun's terrain sphere is
 // enabled). The biome under the vessel is read from its body's biome map when flight starts and at
-// each change of body. Flight also opens the map view for a few frames and closes it.
+// each change of body.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -14,7 +14,7 @@ namespace Host
     {
         /// <summary>Seconds of universal time from the start of flight to the Mun's sphere of influence.</summary>
         public const double PatchSeconds = 3d;
-        private int frames;
+        private CelestialBody arrived;
 
         [ModuleInitializer]
         internal static void Attach() => Runner.SceneReady += scene => {
@@ -35,27 +35,28 @@ namespace Host
         {
             Planetarium.UniversalTime += Time.deltaTime * TimeWarp.CurrentRate;
             if (!HighLogic.LoadedSceneIsFlight) return;
-            frames++;
-            if (frames == 60) MapView.EnterMapView();
-            if (frames == 65) MapView.ExitMapView();
             Vessel vessel = FlightGlobals.ActiveVessel;
             Orbit next = vessel == null || vessel.orbit == null ? null : vessel.orbit.nextPatch;
             if (next != null && next.referenceBody != null && Planetarium.UniversalTime >= next.StartUT) ChangeSoi(vessel, next);
         }
 
+        /// <summary>Leaving flight, the sphere of a body the vessel arrived at is disabled again.</summary>
         private void OnDestroy()
         {
-            if (MapView.MapIsEnabled) MapView.ExitMapView();
+            if (arrived != null && arrived.pqsController != null) arrived.pqsController.DisableSphere();
         }
 
-        private static void ChangeSoi(Vessel vessel, Orbit next)
+        private void ChangeSoi(Vessel vessel, Orbit next)
         {
             CelestialBody from = vessel.mainBody, to = next.referenceBody;
             vessel.orbit = next;
             vessel.mainBody = to;
             FlightGlobals.currentMainBody = to;
             GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(vessel, from, to));
-            if (to.pqsController != null && !to.pqsController.isActive) to.pqsController.EnableSphere();
+            if (to.pqsController != null && !to.pqsController.isActive) {
+                to.pqsController.EnableSphere();
+                arrived = to;
+            }
             LogSituation(vessel);
         }
 

@@ -1,6 +1,6 @@
 // The program's start: `dotnet out/KSP/KSP.dll [--stock] [--toolbar] [--click TEXT]...`.
 // It runs the startup scenes in order: loading (Instantly), main menu, space centre, flight (5 s of
-// real time), back to the main menu, then quits. --stock starts from a stock GameData (this plug-in and Harmony
+// real time, with the map view open for a few frames), back to the main menu, then quits. --stock starts from a stock GameData (this plug-in and Harmony
 // only, copied beside the game folder); --toolbar presses the mod toolbar buttons at the space
 // centre and logs the window they open; each --click presses the control with that text.
 using System;
@@ -36,8 +36,11 @@ namespace Host
             }
             Runner.LoadScene(GameScenes.FLIGHT);
             // The player stays in flight 5 s of real time, frames paced at the game's 50 Hz, past
-            // the vessel's arrival at the Mun (Approach).
-            for (float until = Time.realtimeSinceStartup + 5f; Time.realtimeSinceStartup < until; ) {
+            // the vessel's arrival at the Mun (Approach), and looks at the map view for a few frames.
+            float start = Time.realtimeSinceStartup;
+            for (int frame = 0; Time.realtimeSinceStartup < start + 5f; frame++) {
+                if (frame == 30) MapView.EnterMapView();
+                if (frame == 35) MapView.ExitMapView();
                 Runner.Frames(1);
                 System.Threading.Thread.Sleep(19);
             }

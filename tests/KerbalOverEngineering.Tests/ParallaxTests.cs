@@ -131,6 +131,7 @@ namespace KerbalOverEngineering.Tests
             Session.Start();
             ParallaxScatterBody mun = ScatterBody("Mun", "Custom/Models/Crater");
             CelestialBody body = FlightGlobals.GetBodyByName("Mun");
+            CBAttributeMapSO stock = body.BiomeMap;
             var biomes = ScriptableObject.CreateInstance<CBAttributeMapSO>();
             biomes.CreateMap(MapSO.MapDepth.RGB, "Mun biomes", 16, 16, Enumerable.Repeat((byte)200, 16 * 16 * 3).ToArray());
             biomes.Attributes = new[] { new CBAttributeMapSO.MapAttribute { name = "Midlands", mapColor = new Color32(200, 200, 200, 255) } };
@@ -148,7 +149,7 @@ namespace KerbalOverEngineering.Tests
             Assert.Equal(new byte[256], ScatterManager.GetBiomeIndices(biomes));
             Host.Runner.LoadScene(GameScenes.MAINMENU);
             ConfigLoader.parallaxScatterBodies.Remove("Mun");
-            body.BiomeMap = null;
+            body.BiomeMap = stock;
         }
 
         [Fact]
@@ -248,6 +249,7 @@ namespace KerbalOverEngineering.Tests
             ConfigLoader.parallaxScaledBodies["Mun"] = body;
             Host.Runner.LoadScene(GameScenes.FLIGHT);
             // The Mun is a 130 px disc from the scaled camera.
+            GameObject stock = mun.scaledBody;
             mun.scaledBody = new GameObject("Mun");
             mun.scaledBody.transform.position = new Vector3(480f, 0f, 0f);
             var onDemand = mun.scaledBody.AddComponent<Parallax.Scaled_System.ScaledOnDemandComponent>();
@@ -268,7 +270,7 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[QUAMEVIK Distant Mips] stock Minmus missing=Minmus_Color"));
             Host.Runner.LoadScene(GameScenes.MAINMENU);
             ConfigLoader.parallaxScaledBodies.Remove("Mun");
-            mun.scaledBody = null;
+            mun.scaledBody = stock;
         }
 
         [Fact]

@@ -77,11 +77,21 @@ namespace KerbalOverEngineering.Tests
             Session.Start();
             string[] rows = File.ReadAllLines(Path.Combine(Session.PluginData, "pqs-pool.tsv"));
             Assert.StartsWith("64\t64\t345600\t", rows[1]);
+            // Quads dormant since the install hold empty arrays; quads the terrain spheres gave back
+            // keep the arrays they were built with.
             var pool = Field<System.Collections.Generic.Stack<PQ>>(PQSCache.Instance, "cachePQUnassigned");
-            Assert.All(pool, quad => Assert.Empty(quad.verts));
-            PQ handed = PQSCache.Instance.GetQuad();
-            Assert.Equal(PQS.cacheVerts, handed.verts);
-            Assert.Equal(PQS.cacheNormals, handed.vertNormals);
+            var dormant = pool.Where(quad => quad.verts.Length == 0).ToList();
+            Assert.NotEmpty(dormant);
+            Assert.All(dormant, quad => Assert.Empty(quad.vertNormals));
+            // Handed out by GetQuad, a dormant quad gets its own copy of the cache arrays the job kept.
+            object buffers = Payload("PqsDormantFeature", "PqsDormantFeature").GetField("buffers", Any).GetValue(null);
+            var others = new System.Collections.Generic.List<PQ>();
+            PQ handed;
+            while (!dormant.Contains(handed = PQSCache.Instance.GetQuad())) others.Add(handed);
+            others.ForEach(PQSCache.Instance.DestroyQuad);
+            Assert.Equal(Field<Vector3[]>(buffers, "vertices"), handed.verts);
+            Assert.Equal(Field<Vector3[]>(buffers, "normals"), handed.vertNormals);
+            Assert.NotSame(Field<Vector3[]>(buffers, "vertices"), handed.verts);
             Assert.Equal("PQS pool unavailable or owned by another plugin",
                 Call(Payload("PqsDormantFeature", "PqsDormantFeature"), "Install", Temp()));
         }

@@ -145,34 +145,28 @@ namespace KerbalOverEngineering.Tests
         public void MapsOfTheNextBodyArePreloadedBeforeArrival()
         {
             Session.Start();
+            // The Mun's sphere carries Kopernicus's on-demand handler for its height map (KopernicusPack).
             CelestialBody mun = FlightGlobals.GetBodyByName("Mun");
-            string file = Path.Combine(Path.GetTempPath(), "mun-height-" + Guid.NewGuid().ToString("N") + ".bin");
-            File.WriteAllBytes(file, Enumerable.Range(0, 64 * 32).Select(i => (byte)i).ToArray());
-            var sphere = new GameObject("Mun").AddComponent<PQS>();
-            UnityEngine.Object.DontDestroyOnLoad(sphere.gameObject);
-            var handler = new GameObject("OnDemand").AddComponent<Kopernicus.OnDemand.PQSMod_OnDemandHandler>();
-            handler.transform.SetParent(sphere.transform, false);
-            handler.sphere = sphere;
-            handler.mapFile = file; handler.width = 64; handler.height = 32;
-            mun.pqsController = sphere;
+            var handler = mun.pqsController.GetComponentInChildren<Kopernicus.OnDemand.PQSMod_OnDemandHandler>();
+            int Cued() => Session.Lines("[QUAMEVIK PQS map prewarm] Mun submittedMs=").Length;
+            int before = Cued();
+            // Flight starts with the vessel's next patch in the Mun's sphere of influence a few seconds ahead.
             Host.Runner.LoadScene(GameScenes.FLIGHT);
-            FlightGlobals.ActiveVessel.orbit.nextPatch = new Orbit { referenceBody = mun, StartUT = Planetarium.GetUniversalTime() + 2d };
-            Host.Runner.Frames(16);
-            Assert.True(Session.Logged("[QUAMEVIK PQS map prewarm] Mun submittedMs="));
+            Assert.False(mun.pqsController.isActive);
+            Assert.Equal(before + 1, Cued());
             Assert.True(handler.unloadPending);
             handler.LoadMapSOs();
-            Assert.Equal(64 * 32, handler.map.Size);
+            Assert.Equal(128 * 64, handler.map.Size);
             // An active sphere is not preloaded again.
-            sphere.isActive = true;
+            mun.pqsController.isActive = true;
             FlightGlobals.ActiveVessel.orbit.nextPatch = null;
             Host.Runner.Frames(8);
             FlightGlobals.ActiveVessel.orbit.nextPatch = new Orbit { referenceBody = mun, StartUT = Planetarium.GetUniversalTime() + 2d };
             Host.Runner.Frames(16);
-            Assert.Single(Session.Lines("[QUAMEVIK PQS map prewarm] Mun submittedMs="));
+            Assert.Equal(before + 1, Cued());
+            mun.pqsController.isActive = false;
+            FlightGlobals.ActiveVessel.orbit.nextPatch = null;
             Host.Runner.LoadScene(GameScenes.MAINMENU);
-            mun.pqsController = null;
-            UnityEngine.Object.Destroy(sphere.gameObject);
-            File.Delete(file);
         }
 
         [Fact]

@@ -103,6 +103,12 @@ public partial class PQS : MonoBehaviour
         UpdateQuadsInit();
     }
 
+    public void DisableSphere()
+    {
+        isActive = false;
+        DestroyQuads();
+    }
+
     private void SetupMods()
     {
         mods = GetComponentsInChildren<PQSMod>(true);
