@@ -1,9 +1,10 @@
 // The host stand-in's stock game content for the texture code: the game's asset file
 // (KSP_Data/sharedassets1.assets.resS) with the scaled textures of Duna (DXT5) and Jool (RGB24),
-// the planetary system (bodies, scaled space, Kerbin's terrain sphere, the scaled and flight
-// cameras, which are culled each frame, and the scene camera "Camera 00" of the space centre and of
-// flight, destroyed with its scene), the stock part database (a DDS part texture and a PNG
-// decal under GameData/Squad), TextMesh Pro fonts with a large CJK fallback, and the flight
+// the planetary system (bodies, scaled space with Jool's gas giant controls and quality materials,
+// Kerbin's terrain sphere with its height map, texture atlas and crater mods, the Mun's sphere, the
+// scaled and flight cameras, which are culled each frame, and the scene camera "Camera 00" of the
+// space centre and of flight, destroyed with its scene), the stock part database (a DDS part
+// texture and a PNG decal under GameData/Squad), TextMesh Pro fonts with a large CJK fallback, and the flight
 // (an active vessel far above Kerbin, Jool faded out of view). The texture index that describes
 // the asset file (PluginData/Parallax/stock-textures.tsv, jool.tsv) is written once if missing,
 // as the project's tooling makes it from the game's files.
