@@ -31,18 +31,32 @@ namespace Host
         private const string NewGame =
             "GAME\n{\n\tFLIGHTSTATE\n\t{\n" +
             "\t\tVESSEL\n\t\t{\n\t\t\tname = Kerbal X\n" +
-            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = mk1pod\n\t\t\t\tmass = 0.8\n\t\t\t\tvariant = true\n" +
+            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = mk1pod\n\t\t\t\tmass = 0.8\n\t\t\t\tvariant = true\n\t\t\t\tCrewCapacity = 1\n\t\t\t\tcrew = Valentina Kerman\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleCommand\n\t\t\t\t}\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleInventoryPart\n\t\t\t\t}\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModulePartVariants\n\t\t\t\t}\n\t\t\t}\n" +
-            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = fuelTank\n\t\t\t\tmass = 0.5625\n\t\t\t\tvariant = true\n" +
-            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModulePartVariants\n\t\t\t\t}\n\t\t\t}\n" +
+            Tank +
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = smallCargoContainer\n\t\t\t\tmass = 0.05\n" +
-            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleCargoPart\n\t\t\t\t}\n\t\t\t}\n\t\t}\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleCargoPart\n\t\t\t\t}\n\t\t\t}\n" +
+            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = crewCabin\n\t\t\t\tmass = 2.5\n\t\t\t\tCrewCapacity = 4\n\t\t\t}\n" +
+            Tank + Tank + Tank + Tank + Tank + Tank + Tank +
+            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = liquidEngine\n\t\t\t\tmass = 1.25\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleEngines\n\t\t\t\t\tEngineIgnited = True\n\t\t\t\t\tcurrentThrottle = 1\n\t\t\t\t\tmaxThrust = 215\n" +
+            "\t\t\t\t\tatmosphereCurve\n\t\t\t\t\t{\n\t\t\t\t\t\tkey = 0 310\n\t\t\t\t\t\tkey = 1 265\n\t\t\t\t\t}\n" +
+            "\t\t\t\t\tPROPELLANT\n\t\t\t\t\t{\n\t\t\t\t\t\tname = LiquidFuel\n\t\t\t\t\t\tratio = 0.9\n\t\t\t\t\t}\n" +
+            "\t\t\t\t\tPROPELLANT\n\t\t\t\t\t{\n\t\t\t\t\t\tname = Oxidizer\n\t\t\t\t\t\tratio = 1.1\n\t\t\t\t\t}\n\t\t\t\t}\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleSurfaceFX\n\t\t\t\t}\n\t\t\t}\n\t\t}\n" +
             "\t\tVESSEL\n\t\t{\n\t\t\tname = Jebediah Kerman\n" +
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = kerbalEVA\n\t\t\t\tmass = 0.094\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = KerbalEVA\n\t\t\t\t}\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleInventoryPart\n\t\t\t\t}\n\t\t\t}\n\t\t}\n\t}\n}\n";
+
+        /// <summary>An FL-T400 tank with its liquid fuel and oxidizer.</summary>
+        private const string Tank =
+            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = fuelTank\n\t\t\t\tmass = 0.25\n\t\t\t\tvariant = true\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModulePartVariants\n\t\t\t\t}\n" +
+            "\t\t\t\tRESOURCE\n\t\t\t\t{\n\t\t\t\t\tname = LiquidFuel\n\t\t\t\t\tamount = 180\n\t\t\t\t\tmaxAmount = 180\n\t\t\t\t}\n" +
+            "\t\t\t\tRESOURCE\n\t\t\t\t{\n\t\t\t\t\tname = Oxidizer\n\t\t\t\t\tamount = 220\n\t\t\t\t\tmaxAmount = 220\n\t\t\t\t}\n\t\t\t}\n";
 
         [ModuleInitializer]
         internal static void Attach() => Runner.SceneReady += scene => { if (scene == GameScenes.FLIGHT) Build(); };
@@ -73,6 +87,7 @@ namespace Host
             foreach (ConfigNode node in state.GetNodes("VESSEL")) globals.vessels.Add(BuildVessel(node, staging.transform));
             globals.activeVessel = globals.vessels.FirstOrDefault();
             BuildUi(globals.activeVessel);
+            FlightSystems.Start(globals, FlightGlobals.GetHomeBody() ?? bodies[0]);
             RetireQuad();
             ShiftOrigin();
             Debug.Log("[Host Flight] vessels=" + globals.vessels.Count + " parts=" + globals.vessels.Sum(v => v.parts.Count) +
@@ -105,14 +120,19 @@ namespace Host
                 previous = part;
             }
             vessel.rootPart = vessel.parts.FirstOrDefault();
-            vessel.resourcePartSet = new PartSet(vessel);
-            // As the game's vessel module manager: every VesselModule type of the loaded assemblies.
+            FlightSystems.Equip(vessel, FlightGlobals.GetHomeBody() ?? bodies[0]);
+            AddVesselModules(vessel);
+            return vessel;
+        }
+
+        /// <summary>As the game's vessel module manager: every VesselModule type of the loaded assemblies.</summary>
+        internal static void AddVesselModules(Vessel vessel)
+        {
             foreach (System.Type type in LoadedTypes().Where(t => t.IsSubclassOf(typeof(VesselModule)) && !t.IsAbstract)) {
                 var module = (VesselModule)vessel.gameObject.AddComponent(type);
                 module.vessel = vessel;
                 vessel.vesselModules.Add(module);
             }
-            return vessel;
         }
 
         private static Part BuildPart(Vessel vessel, ConfigNode node, Part parent)
@@ -158,7 +178,9 @@ namespace Host
                 part.modules.Add(module);
                 module.snapshot = new ProtoPartModuleSnapshot { moduleRef = module, moduleName = module.moduleName };
                 part.protoPartSnapshot.modules.Add(module.snapshot);
+                module.Load(moduleNode);
             }
+            FlightSystems.Equip(part, node);
             return part;
         }
 

@@ -1,0 +1,245 @@
+// Stand-in for the game's per-frame flight systems on loaded vessels: the resource library (from
+// the RESOURCE_DEFINITION configs), a vessel's crossfeed sets and a part's resource requests,
+// PartModule loading, ModuleEngines (propellants from its PROPELLANT nodes, a stage gauge each,
+// drawing them through the crossfeed set each physics frame), Part.Update's module dispatch, the
+// flight integrator's FixedUpdate passes with the body's atmosphere, and the delta-v simulation
+// (VesselDeltaV) of the active vessel's stage; parts' crew, and the portrait gallery filling at start.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+
+public partial class PartResourceLibrary
+{
+    private static PartResourceLibrary instance;
+    public Dictionary<string, PartResourceDefinition> resourceDefinitions = new Dictionary<string, PartResourceDefinition>();
+
+    /// <summary>Built from every RESOURCE_DEFINITION config the game database loaded.</summary>
+    public static PartResourceLibrary Instance {
+        get {
+            if (instance != null) return instance;
+            instance = new PartResourceLibrary();
+            foreach (UrlDir.UrlConfig config in GameDatabase.Instance.root.AllConfigs) {
+                if (config.config.name != "RESOURCE_DEFINITION") continue;
+                string name = config.config.GetValue("name");
+                instance.resourceDefinitions[name] = new PartResourceDefinition(name, instance.resourceDefinitions.Count + 1,
+                    float.Parse(config.config.GetValue("density") ?? "0", CultureInfo.InvariantCulture),
+                    double.Parse(config.config.GetValue("specificHeatCapacity") ?? "800", CultureInfo.InvariantCulture));
+            }
+            return instance;
+        }
+    }
+
+    public PartResourceDefinition GetDefinition(string name) => resourceDefinitions.TryGetValue(name, out var found) ? found : null;
+}
+
+public partial class PartSet
+{
+    /// <summary>Draws demand of one resource from the set's parts, by priority when usePri.</summary>
+    public double RequestResource(Part part, int id, double demand, bool usePri, bool simulate = false) =>
+        ProcessRequest(part, GetOrCreateList(id, true, simulate), demand, usePri, true, simulate);
+}
+
+public partial class Part
+{
+    public PartSet crossfeedPartSet;
+    public int CrewCapacity;
+    public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
+
+    /// <summary>Takes demand units of a resource from the part's crossfeed set; returns what it got.</summary>
+    public double RequestResource(int id, double demand) => crossfeedPartSet != null ? crossfeedPartSet.RequestResource(this, id, demand, true) : 0d;
+
+    private void Update() { if (HighLogic.LoadedSceneIsFlight) ModulesOnUpdate(); }
+}
+
+public partial class Vessel
+{
+    public VesselPrecalculate precalc;
+    public double atmDensity;
+
+    /// <summary>One crossfeed set over the vessel's parts (the host's parts feed each other), for flight and simulation.</summary>
+    public void UpdateResourceSets()
+    {
+        resourcePartSet = new PartSet(this);
+        var crossfeed = new PartSet(this);
+        crossfeedSets = new List<PartSet> { crossfeed };
+        simulationCrossfeedSets = crossfeedSets;
+        foreach (Part part in parts) part.crossfeedPartSet = part.simulationCrossfeedPartSet = crossfeed;
+    }
+}
+
+public partial class CelestialBody
+{
+    public bool atmosphere;
+    public double atmosphereDepth, atmDensityASL;
+
+    /// <summary>Air density falling off exponentially with height, zero above the atmosphere.</summary>
+    public double GetDensity(double altitude) =>
+        atmosphere && altitude >= 0d && altitude < atmosphereDepth ? atmDensityASL * Math.Exp(-altitude * 12.5 / atmosphereDepth) : 0d;
+}
+
+public partial class PartModule
+{
+    public virtual void OnLoad(ConfigNode node) { }
+    public void Load(ConfigNode node) => OnLoad(node);
+}
+
+public partial class Propellant
+{
+    public float ratio;
+}
+
+public partial class ModuleEngines
+{
+    public bool EngineIgnited;
+    public float currentThrottle;
+    public FloatCurve atmosphereCurve = new FloatCurve();
+
+    /// <summary>Reads the engine's state, thrust, Isp curve and PROPELLANT nodes (name, ratio).</summary>
+    public override void OnLoad(ConfigNode node)
+    {
+        bool.TryParse(node.GetValue("EngineIgnited"), out EngineIgnited);
+        float.TryParse(node.GetValue("currentThrottle"), NumberStyles.Float, CultureInfo.InvariantCulture, out currentThrottle);
+        if (node.GetValue("maxThrust") != null) maxThrust = float.Parse(node.GetValue("maxThrust"), CultureInfo.InvariantCulture);
+        foreach (ConfigNode curve in node.GetNodes("atmosphereCurve"))
+            foreach (ConfigNode.Value key in curve.values) {
+                string[] pair = key.value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                atmosphereCurve.Add(float.Parse(pair[0], CultureInfo.InvariantCulture), float.Parse(pair[1], CultureInfo.InvariantCulture));
+            }
+        foreach (ConfigNode propellantNode in node.GetNodes("PROPELLANT")) {
+            PartResourceDefinition definition = PartResourceLibrary.Instance.GetDefinition(propellantNode.GetValue("name"));
+            if (definition == null) continue;
+            propellants.Add(new Propellant(definition.id) { name = definition.name, displayName = definition.name,
+                ratio = float.Parse(propellantNode.GetValue("ratio"), CultureInfo.InvariantCulture) });
+        }
+    }
+
+    public override void OnStart(StartState state)
+    {
+        if (state == StartState.Editor || state == StartState.None) return;
+        foreach (Propellant propellant in propellants) AddPropellantGauge(propellant);
+    }
+
+    /// <summary>
+    /// A running engine burns its mixture at the flow its thrust and vacuum Isp give, takes each
+    /// propellant's share through the crossfeed set, thrusts in proportion to the least supplied
+    /// share, and shows each propellant's remaining fraction on its gauge.
+    /// </summary>
+    private void FixedUpdate()
+    {
+        if (!HighLogic.LoadedSceneIsFlight || !EngineIgnited || propellants.Count == 0) return;
+        double mixture = 0d;
+        foreach (Propellant propellant in propellants) mixture += propellant.ratio * PropellantDensity(propellant);
+        double units = mixture > 0d ? maxThrust * currentThrottle / (atmosphereCurve.Evaluate(0f) * 9.80665) / mixture * Time.fixedDeltaTime : 0d;
+        double supplied = 1d;
+        foreach (Propellant propellant in propellants) {
+            double wanted = units * propellant.ratio;
+            if (wanted > 0d) supplied = Math.Min(supplied, part.RequestResource(propellant.id, wanted) / wanted);
+            part.crossfeedPartSet?.GetConnectedResourceTotals(propellant.id, out propellant.currentAmount, out propellant.totalResourceCapacity, true, false);
+            UpdatePropellantGauge(propellant);
+        }
+        finalThrust = (float)(maxThrust * currentThrottle * supplied);
+        if (finalThrust > 0f) EngineExhaustDamage();
+    }
+
+    private static float PropellantDensity(Propellant propellant)
+    {
+        foreach (PartResourceDefinition definition in PartResourceLibrary.Instance.resourceDefinitions.Values)
+            if (definition.id == propellant.id) return definition.density;
+        return 0f;
+    }
+}
+
+public partial class FlightIntegrator
+{
+    /// <summary>
+    /// Each physics frame on a loaded vessel: the air at the vessel's height, the vessel's physics
+    /// stats, the thermal graph, mass stats, the three occlusion passes, radiation per part, then
+    /// the forces from the root part down.
+    /// </summary>
+    private void FixedUpdate()
+    {
+        if (!HighLogic.LoadedSceneIsFlight || vessel == null || vessel.packed || vessel.rootPart == null || vessel.mainBody == null) return;
+        currentMainBody = vessel.mainBody;
+        vessel.atmDensity = currentMainBody.GetDensity(FlightGlobals.getAltitudeAtPos(vessel.transform.position, currentMainBody));
+        mach = vessel.atmDensity > 0d && vessel.rootPart.rb != null ? vessel.rootPart.rb.velocity.magnitude / 340.29 : 0d;
+        foreach (Part part in vessel.parts) part.atmDensity = vessel.atmDensity;
+        if (vessel.precalc != null) vessel.precalc.CalculatePhysicsStats();
+        CheckThermalGraph();
+        UpdateMassStats();
+        UpdateOcclusionSolar();
+        UpdateOcclusionBody();
+        UpdateOcclusionConvection();
+        foreach (PartThermalData data in partThermalDataList) PrecalcRadiation(data);
+        Integrate(vessel.rootPart);
+    }
+}
+
+/// <summary>The delta-v simulation of a vessel: the stage of the active vessel's parts and its engines.</summary>
+public partial class VesselDeltaV : VesselModule
+{
+    public DeltaVStageInfo currentStage;
+
+    private void Update()
+    {
+        if (!HighLogic.LoadedSceneIsFlight || vessel == null || vessel != FlightGlobals.ActiveVessel) return;
+        var engines = new List<DeltaVEngineInfo>();
+        foreach (Part part in vessel.parts) {
+            // The simulation starts from the parts' current resources.
+            for (int i = 0; i < part.Resources.Count; i++) {
+                PartResource resource = part.Resources[i];
+                if (part.SimulationResources.Contains(resource.info.id)) part.SimulationResources.dict[resource.info.id].amount = resource.amount;
+                else part.SimulationResources.Add(new PartResource(part, resource.info, resource.amount, resource.maxAmount));
+            }
+        }
+        currentStage = new DeltaVStageInfo(vessel.parts);
+        foreach (Part part in vessel.parts) {
+            ModuleEngines engine = part.FindModuleImplementing<ModuleEngines>();
+            if (engine == null) continue;
+            var info = new DeltaVEngineInfo(currentStage.GetPartInfo(part)) { isp = engine.atmosphereCurve.Evaluate(0f) };
+            foreach (Propellant propellant in engine.propellants) info.propellantInfo.Add(new DeltaVPropellantInfo(propellant));
+            engines.Add(info);
+        }
+        currentStage.CalculateDeltaV(engines);
+    }
+}
+
+public partial class DeltaVEngineInfo
+{
+    public double isp;
+}
+
+public partial class DeltaVStageInfo
+{
+    public double startMass, endMass, deltaVinVac;
+
+    /// <summary>The stage burns every propellant its engines draw from their fuel groups: Tsiolkovsky with the engines' mean Isp.</summary>
+    public void CalculateDeltaV(List<DeltaVEngineInfo> engines)
+    {
+        startMass = endMass = 0d;
+        foreach (DeltaVPartInfo info in partInfoDictionary.Values) {
+            startMass += info.part.mass;
+            for (int i = 0; i < info.part.SimulationResources.Count; i++)
+                startMass += info.part.SimulationResources[i].amount * info.part.SimulationResources[i].info.density;
+        }
+        endMass = startMass;
+        if (engines.Count == 0) { deltaVinVac = 0d; return; }
+        foreach (DeltaVEngineResourcePartInfo group in GetEngineResourceParts(engines))
+            foreach (int id in group.resourceIdsUsed) {
+                PartResource resource = group.resourcePart.part.SimulationResources.dict[id];
+                endMass -= resource.amount * resource.info.density;
+            }
+        double isp = 0d;
+        foreach (DeltaVEngineInfo engine in engines) isp += engine.isp / engines.Count;
+        deltaVinVac = endMass > 0d ? isp * 9.80665 * Math.Log(startMass / endMass) : 0d;
+    }
+}
+
+namespace KSP.UI.Screens.Flight
+{
+    public partial class KerbalPortraitGallery
+    {
+        /// <summary>The gallery shows the active vessel's crew from its first frame.</summary>
+        private void Start() => StartRefresh(FlightGlobals.ActiveVessel);
+    }
+}
