@@ -34,7 +34,8 @@ namespace Host
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = mk1pod\n\t\t\t\tmass = 0.8\n\t\t\t\tvariant = true\n\t\t\t\tCrewCapacity = 1\n\t\t\t\tcrew = Valentina Kerman\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleCommand\n\t\t\t\t}\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleInventoryPart\n\t\t\t\t}\n" +
-            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModulePartVariants\n\t\t\t\t}\n\t\t\t}\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModulePartVariants\n\t\t\t\t}\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleDeployableSolarPanel\n\t\t\t\t}\n\t\t\t}\n" +
             Tank +
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = smallCargoContainer\n\t\t\t\tmass = 0.05\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleCargoPart\n\t\t\t\t}\n\t\t\t}\n" +

@@ -98,8 +98,15 @@ namespace UnityEngine
             Player.Live.Where(type.IsInstanceOfType).ToArray();
         public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)original.Clone();
-        public static Object Instantiate(Object original) => original.Clone();
+        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+
+        /// <summary>A component is copied with its whole GameObject, as Unity does; the copy's matching component is returned.</summary>
+        public static Object Instantiate(Object original)
+        {
+            if (!(original is Component component) || component is Transform || component.gameObject == null) return original.Clone();
+            int index = component.gameObject.components.IndexOf(component);
+            return ((GameObject)component.gameObject.Clone()).components[index];
+        }
 
         /// <summary>Copies the object; GameObjects copy their components and children.</summary>
         protected internal virtual Object Clone()

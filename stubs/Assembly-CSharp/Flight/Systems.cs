@@ -2,7 +2,8 @@
 // the RESOURCE_DEFINITION configs), a vessel's crossfeed sets and a part's resource requests,
 // PartModule loading, ModuleEngines (propellants from its PROPELLANT nodes, a stage gauge each,
 // drawing them through the crossfeed set each physics frame), Part.Update's module dispatch, the
-// flight integrator's FixedUpdate passes with the body's atmosphere, and the delta-v simulation
+// flight integrator's FixedUpdate passes with the body's atmosphere and sunlight, a solar panel
+// tracking the sun, and the delta-v simulation
 // (VesselDeltaV) of the active vessel's stage; parts' crew, and the portrait gallery filling at start.
 using System;
 using System.Collections.Generic;
@@ -120,17 +121,24 @@ public partial class ModuleEngines
         foreach (Propellant propellant in propellants) AddPropellantGauge(propellant);
     }
 
+    /// <summary>Units of propellant per unit of its ratio per second at full thrust: the mass flow
+    /// thrust and vacuum Isp give, over the mixture's density.</summary>
+    public double MaxFlowUnits()
+    {
+        double mixture = 0d;
+        foreach (Propellant propellant in propellants) mixture += propellant.ratio * PropellantDensity(propellant);
+        return mixture > 0d ? maxThrust / (atmosphereCurve.Evaluate(0f) * 9.80665) / mixture : 0d;
+    }
+
     /// <summary>
-    /// A running engine burns its mixture at the flow its thrust and vacuum Isp give, takes each
-    /// propellant's share through the crossfeed set, thrusts in proportion to the least supplied
-    /// share, and shows each propellant's remaining fraction on its gauge.
+    /// A running engine takes each propellant's share of its flow through the crossfeed set,
+    /// thrusts in proportion to the least supplied share, and shows each propellant's remaining
+    /// fraction on its gauge.
     /// </summary>
     private void FixedUpdate()
     {
         if (!HighLogic.LoadedSceneIsFlight || !EngineIgnited || propellants.Count == 0) return;
-        double mixture = 0d;
-        foreach (Propellant propellant in propellants) mixture += propellant.ratio * PropellantDensity(propellant);
-        double units = mixture > 0d ? maxThrust * currentThrottle / (atmosphereCurve.Evaluate(0f) * 9.80665) / mixture * Time.fixedDeltaTime : 0d;
+        double units = MaxFlowUnits() * currentThrottle * Time.fixedDeltaTime;
         double supplied = 1d;
         foreach (Propellant propellant in propellants) {
             double wanted = units * propellant.ratio;
@@ -163,7 +171,12 @@ public partial class FlightIntegrator
         currentMainBody = vessel.mainBody;
         vessel.atmDensity = currentMainBody.GetDensity(FlightGlobals.getAltitudeAtPos(vessel.transform.position, currentMainBody));
         mach = vessel.atmDensity > 0d && vessel.rootPart.rb != null ? vessel.rootPart.rb.velocity.magnitude / 340.29 : 0d;
-        foreach (Part part in vessel.parts) part.atmDensity = vessel.atmDensity;
+        foreach (Part part in vessel.parts) {
+            part.atmDensity = vessel.atmDensity;
+            // Body lift acts along the drag cube's lift of the last step, turned into the world.
+            part.bodyLiftDirection = part.partTransform.rotation * part.DragCubes.LiftForce;
+        }
+        Sunlight();
         if (vessel.precalc != null) vessel.precalc.CalculatePhysicsStats();
         CheckThermalGraph();
         UpdateMassStats();
@@ -172,6 +185,40 @@ public partial class FlightIntegrator
         UpdateOcclusionConvection();
         foreach (PartThermalData data in partThermalDataList) PrecalcRadiation(data);
         Integrate(vessel.rootPart);
+    }
+
+    /// <summary>
+    /// The sun lies far along +x (the host's system has no sun body): the vessel is in its light
+    /// unless the body is in between. The body gives back 35% of the sunlight it receives and
+    /// emits as a 255 K black body (240 W/m² at its surface), both thinning with height.
+    /// </summary>
+    private void Sunlight()
+    {
+        Vector3d up = (Vector3d)vessel.transform.position - currentMainBody.position;
+        double height = Math.Sqrt(up.sqrMagnitude), along = up.x;
+        vessel.upAxis = height > 0d ? up * (1d / height) : Vector3d.up;
+        sunVector = new Vector3d(1d, 0d, 0d);
+        vessel.directSunlight = along > 0d || Math.Sqrt(up.y * up.y + up.z * up.z) > currentMainBody.Radius;
+        solarFlux = vessel.directSunlight ? 1360d : 0d;
+        double dilution = Math.Min(1d, currentMainBody.Radius * currentMainBody.Radius / up.sqrMagnitude);
+        bodyEmissiveFlux = 240d * dilution;
+        bodyAlbedoFlux = 1360d * 0.35 * dilution * Math.Max(0d, vessel.upAxis.x);
+    }
+}
+
+/// <summary>A solar panel tracks the sun (the integrator's sun direction) each physics frame.</summary>
+public partial class ModuleDeployableSolarPanel
+{
+    public bool sunTracking;
+    public string blockingObject = "";
+
+    public override void OnStart(StartState state) => secondaryTransform = part.transform;
+
+    private void FixedUpdate()
+    {
+        FlightIntegrator integrator = HighLogic.LoadedSceneIsFlight && vessel != null ? vessel.GetComponent<FlightIntegrator>() : null;
+        if (integrator == null || secondaryTransform == null) return;
+        sunTracking = CalculateTrackingLOS(integrator.sunVector, ref blockingObject);
     }
 }
 
@@ -196,42 +243,58 @@ public partial class VesselDeltaV : VesselModule
         foreach (Part part in vessel.parts) {
             ModuleEngines engine = part.FindModuleImplementing<ModuleEngines>();
             if (engine == null) continue;
-            var info = new DeltaVEngineInfo(currentStage.GetPartInfo(part)) { isp = engine.atmosphereCurve.Evaluate(0f) };
+            var info = new DeltaVEngineInfo(currentStage.GetPartInfo(part)) { isp = engine.atmosphereCurve.Evaluate(0f), flowUnits = engine.MaxFlowUnits() };
             foreach (Propellant propellant in engine.propellants) info.propellantInfo.Add(new DeltaVPropellantInfo(propellant));
             engines.Add(info);
         }
-        currentStage.CalculateDeltaV(engines);
+        currentStage.CalculateDeltaV(engines, 5d);
     }
 }
 
 public partial class DeltaVEngineInfo
 {
-    public double isp;
+    public double isp, flowUnits;
 }
 
 public partial class DeltaVStageInfo
 {
     public double startMass, endMass, deltaVinVac;
 
-    /// <summary>The stage burns every propellant its engines draw from their fuel groups: Tsiolkovsky with the engines' mean Isp.</summary>
-    public void CalculateDeltaV(List<DeltaVEngineInfo> engines)
+    /// <summary>
+    /// Burns the engines' propellants from their simulation crossfeed sets in steps of step seconds
+    /// at full thrust until one runs short; the mass the fuel groups lost gives the stage's
+    /// vacuum delta-v with the engines' mean Isp.
+    /// </summary>
+    public void CalculateDeltaV(List<DeltaVEngineInfo> engines, double step)
     {
-        startMass = endMass = 0d;
-        foreach (DeltaVPartInfo info in partInfoDictionary.Values) {
-            startMass += info.part.mass;
-            for (int i = 0; i < info.part.SimulationResources.Count; i++)
-                startMass += info.part.SimulationResources[i].amount * info.part.SimulationResources[i].info.density;
-        }
-        endMass = startMass;
-        if (engines.Count == 0) { deltaVinVac = 0d; return; }
-        foreach (DeltaVEngineResourcePartInfo group in GetEngineResourceParts(engines))
-            foreach (int id in group.resourceIdsUsed) {
-                PartResource resource = group.resourcePart.part.SimulationResources.dict[id];
-                endMass -= resource.amount * resource.info.density;
-            }
+        startMass = 0d;
+        foreach (DeltaVPartInfo info in partInfoDictionary.Values) startMass += info.part.mass + SimulationMass(info.part, null);
+        List<DeltaVEngineResourcePartInfo> groups = GetEngineResourceParts(engines);
+        double fuel = 0d;
+        foreach (DeltaVEngineResourcePartInfo group in groups) fuel += SimulationMass(group.resourcePart.part, group.resourceIdsUsed);
+        bool burning = engines.Count > 0;
+        for (int i = 0; burning && i < 10000; i++)
+            foreach (DeltaVEngineInfo engine in engines)
+                foreach (DeltaVPropellantInfo propellant in engine.propellantInfo) {
+                    Part part = engine.partInfo.part;
+                    double demand = engine.flowUnits * propellant.propellant.ratio * step;
+                    if (part.simulationCrossfeedPartSet.RequestResource(part, propellant.propellant.id, demand, true, true) < demand * 0.999999) burning = false;
+                }
+        foreach (DeltaVEngineResourcePartInfo group in groups) fuel -= SimulationMass(group.resourcePart.part, group.resourceIdsUsed);
+        endMass = startMass - fuel;
         double isp = 0d;
         foreach (DeltaVEngineInfo engine in engines) isp += engine.isp / engines.Count;
         deltaVinVac = endMass > 0d ? isp * 9.80665 * Math.Log(startMass / endMass) : 0d;
+    }
+
+    private static double SimulationMass(Part part, List<int> ids)
+    {
+        double mass = 0d;
+        for (int i = 0; i < part.SimulationResources.Count; i++) {
+            PartResource resource = part.SimulationResources[i];
+            if (ids == null || ids.Contains(resource.info.id)) mass += resource.amount * resource.info.density;
+        }
+        return mass;
     }
 }
 
