@@ -3,8 +3,8 @@
 // PartModule loading, ModuleEngines (propellants from its PROPELLANT nodes, a stage gauge each,
 // drawing them through the crossfeed set each physics frame), Part.Update's module dispatch, the
 // flight integrator's FixedUpdate passes with the body's atmosphere and sunlight, a solar panel
-// tracking the sun, and the delta-v simulation
-// (VesselDeltaV) of the active vessel's stage; parts' crew, and the portrait gallery filling at start.
+// tracking the sun, the delta-v simulation (VesselDeltaV) of the active vessel's stage, parts' crew
+// and the portrait gallery filling at start.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,12 +20,11 @@ public partial class PartResourceLibrary
         get {
             if (instance != null) return instance;
             instance = new PartResourceLibrary();
-            foreach (UrlDir.UrlConfig config in GameDatabase.Instance.root.AllConfigs) {
-                if (config.config.name != "RESOURCE_DEFINITION") continue;
-                string name = config.config.GetValue("name");
-                instance.resourceDefinitions[name] = new PartResourceDefinition(name, instance.resourceDefinitions.Count + 1,
-                    float.Parse(config.config.GetValue("density") ?? "0", CultureInfo.InvariantCulture),
-                    double.Parse(config.config.GetValue("specificHeatCapacity") ?? "800", CultureInfo.InvariantCulture));
+            foreach (UrlDir.UrlConfig url in GameDatabase.Instance.root.AllConfigs) {
+                ConfigNode node = url.config;
+                if (node.name == "RESOURCE_DEFINITION") instance.resourceDefinitions[node.GetValue("name")] = new PartResourceDefinition(node.GetValue("name"),
+                    instance.resourceDefinitions.Count + 1, float.Parse(node.GetValue("density") ?? "0", CultureInfo.InvariantCulture),
+                    double.Parse(node.GetValue("specificHeatCapacity") ?? "800", CultureInfo.InvariantCulture));
             }
             return instance;
         }
@@ -88,6 +87,7 @@ public partial class PartModule
 public partial class Propellant
 {
     public float ratio;
+    public PartResourceDefinition resourceDef;
 }
 
 public partial class ModuleEngines
@@ -109,24 +109,19 @@ public partial class ModuleEngines
             }
         foreach (ConfigNode propellantNode in node.GetNodes("PROPELLANT")) {
             PartResourceDefinition definition = PartResourceLibrary.Instance.GetDefinition(propellantNode.GetValue("name"));
-            if (definition == null) continue;
-            propellants.Add(new Propellant(definition.id) { name = definition.name, displayName = definition.name,
-                ratio = float.Parse(propellantNode.GetValue("ratio"), CultureInfo.InvariantCulture) });
+            if (definition != null) propellants.Add(new Propellant(definition.id) { name = definition.name, displayName = definition.name,
+                resourceDef = definition, ratio = float.Parse(propellantNode.GetValue("ratio"), CultureInfo.InvariantCulture) });
         }
     }
 
-    public override void OnStart(StartState state)
-    {
-        if (state == StartState.Editor || state == StartState.None) return;
-        foreach (Propellant propellant in propellants) AddPropellantGauge(propellant);
-    }
+    public override void OnStart(StartState state) { foreach (Propellant propellant in propellants) AddPropellantGauge(propellant); }
 
     /// <summary>Units of propellant per unit of its ratio per second at full thrust: the mass flow
     /// thrust and vacuum Isp give, over the mixture's density.</summary>
     public double MaxFlowUnits()
     {
         double mixture = 0d;
-        foreach (Propellant propellant in propellants) mixture += propellant.ratio * PropellantDensity(propellant);
+        foreach (Propellant propellant in propellants) mixture += propellant.ratio * propellant.resourceDef.density;
         return mixture > 0d ? maxThrust / (atmosphereCurve.Evaluate(0f) * 9.80665) / mixture : 0d;
     }
 
@@ -148,13 +143,6 @@ public partial class ModuleEngines
         }
         finalThrust = (float)(maxThrust * currentThrottle * supplied);
         if (finalThrust > 0f) EngineExhaustDamage();
-    }
-
-    private static float PropellantDensity(Propellant propellant)
-    {
-        foreach (PartResourceDefinition definition in PartResourceLibrary.Instance.resourceDefinitions.Values)
-            if (definition.id == propellant.id) return definition.density;
-        return 0f;
     }
 }
 
@@ -195,12 +183,11 @@ public partial class FlightIntegrator
     private void Sunlight()
     {
         Vector3d up = (Vector3d)vessel.transform.position - currentMainBody.position;
-        double height = Math.Sqrt(up.sqrMagnitude), along = up.x;
-        vessel.upAxis = height > 0d ? up * (1d / height) : Vector3d.up;
+        double radius2 = currentMainBody.Radius * currentMainBody.Radius, dilution = Math.Min(1d, radius2 / up.sqrMagnitude);
+        vessel.upAxis = up.sqrMagnitude > 0d ? up * (1d / Math.Sqrt(up.sqrMagnitude)) : Vector3d.up;
         sunVector = new Vector3d(1d, 0d, 0d);
-        vessel.directSunlight = along > 0d || Math.Sqrt(up.y * up.y + up.z * up.z) > currentMainBody.Radius;
+        vessel.directSunlight = up.x > 0d || up.y * up.y + up.z * up.z > radius2;
         solarFlux = vessel.directSunlight ? 1360d : 0d;
-        double dilution = Math.Min(1d, currentMainBody.Radius * currentMainBody.Radius / up.sqrMagnitude);
         bodyEmissiveFlux = 240d * dilution;
         bodyAlbedoFlux = 1360d * 0.35 * dilution * Math.Max(0d, vessel.upAxis.x);
     }
@@ -217,8 +204,7 @@ public partial class ModuleDeployableSolarPanel
     private void FixedUpdate()
     {
         FlightIntegrator integrator = HighLogic.LoadedSceneIsFlight && vessel != null ? vessel.GetComponent<FlightIntegrator>() : null;
-        if (integrator == null || secondaryTransform == null) return;
-        sunTracking = CalculateTrackingLOS(integrator.sunVector, ref blockingObject);
+        if (integrator != null) sunTracking = CalculateTrackingLOS(integrator.sunVector, ref blockingObject);
     }
 }
 
@@ -230,6 +216,7 @@ public partial class VesselDeltaV : VesselModule
     private void Update()
     {
         if (!HighLogic.LoadedSceneIsFlight || vessel == null || vessel != FlightGlobals.ActiveVessel) return;
+        currentStage = new DeltaVStageInfo(vessel.parts);
         var engines = new List<DeltaVEngineInfo>();
         foreach (Part part in vessel.parts) {
             // The simulation starts from the parts' current resources.
@@ -238,9 +225,6 @@ public partial class VesselDeltaV : VesselModule
                 if (part.SimulationResources.Contains(resource.info.id)) part.SimulationResources.dict[resource.info.id].amount = resource.amount;
                 else part.SimulationResources.Add(new PartResource(part, resource.info, resource.amount, resource.maxAmount));
             }
-        }
-        currentStage = new DeltaVStageInfo(vessel.parts);
-        foreach (Part part in vessel.parts) {
             ModuleEngines engine = part.FindModuleImplementing<ModuleEngines>();
             if (engine == null) continue;
             var info = new DeltaVEngineInfo(currentStage.GetPartInfo(part)) { isp = engine.atmosphereCurve.Evaluate(0f), flowUnits = engine.MaxFlowUnits() };
@@ -258,7 +242,7 @@ public partial class DeltaVEngineInfo
 
 public partial class DeltaVStageInfo
 {
-    public double startMass, endMass, deltaVinVac;
+    public double deltaVinVac;
 
     /// <summary>
     /// Burns the engines' propellants from their simulation crossfeed sets in steps of step seconds
@@ -267,7 +251,7 @@ public partial class DeltaVStageInfo
     /// </summary>
     public void CalculateDeltaV(List<DeltaVEngineInfo> engines, double step)
     {
-        startMass = 0d;
+        double startMass = 0d;
         foreach (DeltaVPartInfo info in partInfoDictionary.Values) startMass += info.part.mass + SimulationMass(info.part, null);
         List<DeltaVEngineResourcePartInfo> groups = GetEngineResourceParts(engines);
         double fuel = 0d;
@@ -281,10 +265,9 @@ public partial class DeltaVStageInfo
                     if (part.simulationCrossfeedPartSet.RequestResource(part, propellant.propellant.id, demand, true, true) < demand * 0.999999) burning = false;
                 }
         foreach (DeltaVEngineResourcePartInfo group in groups) fuel -= SimulationMass(group.resourcePart.part, group.resourceIdsUsed);
-        endMass = startMass - fuel;
         double isp = 0d;
         foreach (DeltaVEngineInfo engine in engines) isp += engine.isp / engines.Count;
-        deltaVinVac = endMass > 0d ? isp * 9.80665 * Math.Log(startMass / endMass) : 0d;
+        deltaVinVac = startMass > fuel ? isp * 9.80665 * Math.Log(startMass / (startMass - fuel)) : 0d;
     }
 
     private static double SimulationMass(Part part, List<int> ids)
