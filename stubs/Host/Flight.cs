@@ -1,8 +1,9 @@
 // The flight scene of the host stand-in. When FLIGHT is ready it loads the save
 // saves/default/persistent.sfs through ConfigNode.Load (a small default game is written the first
 // time) and builds FlightGlobals with the bodies and each saved vessel: parts with rigidbodies,
-// renderers with their own materials, a base variant, attach nodes, the modules the save names,
-// proto snapshots, stage icons and the vessel's resource part set. It adds the flight UI (map
+// renderers with their own materials, a base variant, attach nodes, the modules the save names
+// (loaded from their MODULE nodes), proto snapshots, stage icons, the vessel modules and what
+// FlightSystems.cs adds to parts and vessels, then starts FlightSystems. It adds the flight UI (map
 // view, hatch tooltip, vessel overlays, autopilot, navball, runway, alarm clock with a maneuver
 // alarm, a tooltip and dialog canvas on the UI master), mounts the persistent velocity camera on
 // the active vessel's cargo part, retires one terrain quad and shifts the floating origin once, with
