@@ -42,16 +42,20 @@ namespace Host
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleCargoPart\n\t\t\t\t}\n\t\t\t}\n" +
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = crewCabin\n\t\t\t\tmass = 2.5\n\t\t\t\tCrewCapacity = 4\n\t\t\t}\n" +
             Tank + Tank + Tank + Tank + Tank + Tank + Tank +
+            Engine + Engine + "\t\t}\n" +
+            "\t\tVESSEL\n\t\t{\n\t\t\tname = Jebediah Kerman\n" +
+            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = kerbalEVA\n\t\t\t\tmass = 0.094\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = KerbalEVA\n\t\t\t\t}\n" +
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleInventoryPart\n\t\t\t\t}\n\t\t\t}\n\t\t}\n\t}\n}\n";
+
+        /// <summary>An LV-T30 engine, burning at full throttle.</summary>
+        private const string Engine =
             "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = liquidEngine\n\t\t\t\tmass = 1.25\n" +
             "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleEngines\n\t\t\t\t\tEngineIgnited = True\n\t\t\t\t\tcurrentThrottle = 1\n\t\t\t\t\tmaxThrust = 215\n" +
             "\t\t\t\t\tatmosphereCurve\n\t\t\t\t\t{\n\t\t\t\t\t\tkey = 0 310\n\t\t\t\t\t\tkey = 1 265\n\t\t\t\t\t}\n" +
             "\t\t\t\t\tPROPELLANT\n\t\t\t\t\t{\n\t\t\t\t\t\tname = LiquidFuel\n\t\t\t\t\t\tratio = 0.9\n\t\t\t\t\t}\n" +
             "\t\t\t\t\tPROPELLANT\n\t\t\t\t\t{\n\t\t\t\t\t\tname = Oxidizer\n\t\t\t\t\t\tratio = 1.1\n\t\t\t\t\t}\n\t\t\t\t}\n" +
-            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleSurfaceFX\n\t\t\t\t}\n\t\t\t}\n\t\t}\n" +
-            "\t\tVESSEL\n\t\t{\n\t\t\tname = Jebediah Kerman\n" +
-            "\t\t\tPART\n\t\t\t{\n\t\t\t\tname = kerbalEVA\n\t\t\t\tmass = 0.094\n" +
-            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = KerbalEVA\n\t\t\t\t}\n" +
-            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleInventoryPart\n\t\t\t\t}\n\t\t\t}\n\t\t}\n\t}\n}\n";
+            "\t\t\t\tMODULE\n\t\t\t\t{\n\t\t\t\t\tname = ModuleSurfaceFX\n\t\t\t\t}\n\t\t\t}\n";
 
         /// <summary>An FL-T400 tank with its liquid fuel and oxidizer.</summary>
         private const string Tank =
