@@ -20,7 +20,6 @@ namespace Host
     public static class FlightSystems
     {
         private static uint lastPersistentId = 1000;
-        private static KerbalPortraitGallery gallery;
 
         private const string Craft =
             "ship = Kerbal Y\nversion = 1.12.5\n" +
@@ -79,7 +78,7 @@ namespace Host
                 home.atmDensityASL = 1.225d;
             }
             new GameObject("StageGroup").AddComponent<StageGroup>();
-            gallery = new GameObject("KerbalPortraitGallery").AddComponent<KerbalPortraitGallery>();
+            var gallery = new GameObject("KerbalPortraitGallery").AddComponent<KerbalPortraitGallery>();
             foreach (Kerbal kerbal in globals.activeVessel != null ? globals.activeVessel.GetComponentsInChildren<Kerbal>() : new Kerbal[0]) {
                 kerbal.portrait = new GameObject("portrait " + kerbal.protoCrewMember.name).AddComponent<KerbalPortrait>();
                 kerbal.portrait.transform.SetParent(gallery.transform, false);
@@ -97,7 +96,9 @@ namespace Host
                 File.WriteAllText(CraftPath, Craft);
             }
             var ship = new ShipConstruct();
-            if (!ship.LoadShip(ConfigNode.Load(CraftPath), 1, true, out string error) || ship.parts.Count == 0) {
+            ConfigNode craft = ConfigNode.Load(CraftPath);
+            string error = "unreadable";
+            if (craft == null || !ship.LoadShip(craft, 1, true, out error) || ship.parts.Count == 0) {
                 Debug.LogError("[Host Flight] Cannot load " + CraftPath + ": " + error);
                 return null;
             }
