@@ -1,7 +1,9 @@
 // Stand-in for the ShineFix mod: PatchRenderer gives a part renderer its own copy of the material
 // with the specular fix applied; in flight, once the loaded vessels' parts have started (a frame
-// after flight is ready), its add-on patches every renderer of their parts.
+// after flight is ready), its add-on patches every renderer of their parts, and destroys the copies
+// it made when flight ends.
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace ShineFix
@@ -24,8 +26,13 @@ namespace ShineFix
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class FlightPatcher : MonoBehaviour
     {
+        private readonly List<Material> copies = new List<Material>();
         private void Awake() { GameEvents.onFlightReady.Add(FlightReady); }
-        private void OnDestroy() { GameEvents.onFlightReady.Remove(FlightReady); }
+        private void OnDestroy()
+        {
+            GameEvents.onFlightReady.Remove(FlightReady);
+            foreach (Material copy in copies) Destroy(copy);
+        }
         private void FlightReady() { StartCoroutine(PatchLoadedVessels()); }
 
         private IEnumerator PatchLoadedVessels()
@@ -34,7 +41,10 @@ namespace ShineFix
             foreach (Vessel vessel in FlightGlobals.VesselsLoaded)
                 foreach (Renderer renderer in vessel.GetComponentsInChildren<Renderer>(true)) {
                     Part part = renderer.GetComponentInParent<Part>();
-                    if (part != null) Runtime.PatchRenderer(part.partName, renderer, true, false);
+                    if (part == null) continue;
+                    Material source = renderer.sharedMaterial;
+                    Runtime.PatchRenderer(part.partName, renderer, true, false);
+                    if (renderer.sharedMaterial != source) copies.Add(renderer.sharedMaterial);
                 }
         }
     }
