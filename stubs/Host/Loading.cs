@@ -14,6 +14,7 @@ namespace Host
         internal static void Run(string gameData)
         {
             GameDatabase.Instance.LoadConfigs(gameData);
+            GameDatabase.Instance.LoadModels(gameData);
             foreach (string font in new[] { "NotoSans-Regular", "Calibri" }) {
                 var asset = ScriptableObject.CreateInstance<KSPFontAsset>();
                 asset.fontName = font;

@@ -67,9 +67,6 @@ namespace Host
             var logic = new GameObject("HighLogic");
             logic.AddComponent<HighLogic>();
             UnityEngine.Object.DontDestroyOnLoad(logic);
-            var toolbar = new GameObject("ApplicationLauncher");
-            Launcher = toolbar.AddComponent<ApplicationLauncher>();
-            UnityEngine.Object.DontDestroyOnLoad(toolbar);
             var database = new GameObject("GameDatabase");
             database.AddComponent<GameDatabase>().root = UrlDir.CreateRoot(gameData);
             UnityEngine.Object.DontDestroyOnLoad(database);
@@ -154,17 +151,23 @@ namespace Host
         {
             Debug.Log("[HighLogic] Loading scene " + scene);
             GameEvents.onGameSceneLoadRequested.Fire(scene);
-            Launcher.Unready();
+            Launcher?.Unready();
             Frames(1);
             HighLogic.LoadedScene = scene;
             SceneManager.Switch(scene.ToString(), (int)scene);
+            // The game's toolbar comes up with the first main menu and stays.
+            if (Launcher == null && scene == GameScenes.MAINMENU) {
+                var toolbar = new GameObject("ApplicationLauncher");
+                Launcher = toolbar.AddComponent<ApplicationLauncher>();
+                UnityEngine.Object.DontDestroyOnLoad(toolbar);
+            }
             KSPAddon.Startup? startup = StartupOf(scene);
             if (startup.HasValue) Create(startup.Value);
             Create(KSPAddon.Startup.EveryScene);
             GameEvents.onLevelWasLoaded.Fire(scene);
             Frames(2);
             GameEvents.onLevelWasLoadedGUIReady.Fire(scene);
-            Launcher.MakeReady();
+            Launcher?.MakeReady();
             if (scene == GameScenes.FLIGHT) {
                 SceneReady?.Invoke(scene);
                 GameEvents.onFlightReady.Fire();

@@ -5,6 +5,7 @@
 // reads, 3 in PerformAdditionalOperations), scaled on-demand loading, raymarched shadows (one
 // Loaded read), the toolbar, and the skybox helper.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -22,6 +23,9 @@ namespace Parallax
     {
         public ShaderProperties shaderProperties;
         public List<string> shaderKeywords;
+        /// <summary>A config node's values as texture slots (slot = GameData url).</summary>
+        public static MaterialParams FromConfig(ConfigNode slots) => new MaterialParams { shaderKeywords = new List<string>(), shaderProperties = new ShaderProperties {
+            shaderTextures = slots == null ? new Dictionary<string, string>() : slots.values.ToDictionary(v => v.name, v => v.value) } };
     }
 
     public partial struct LODParams { public MaterialParams materialOverride; }
@@ -44,6 +48,17 @@ namespace Parallax
         public float sqrLargestBound;
         /// <summary>Takes its own copy of the scatter compute shader.</summary>
         public void InitShader() { shader = UnityEngine.Object.Instantiate(AssetBundleLoader.parallaxComputeShaders["TerrainScatters"]); }
+        /// <summary>A SCATTER node: name, model, range, and the texture slots of its material and of LOD1/LOD2's overrides.</summary>
+        public static Scatter FromConfig(ConfigNode node)
+        {
+            var scatter = new Scatter { scatterName = node.GetValue("name"), modelPath = node.GetValue("model"),
+                materialParams = MaterialParams.FromConfig(node.GetNode("Material")) };
+            scatter.distributionParams.range = float.Parse(node.GetValue("range"), System.Globalization.CultureInfo.InvariantCulture);
+            scatter.distributionParams.lod1.materialOverride = MaterialParams.FromConfig(node.GetNode("LOD1"));
+            scatter.distributionParams.lod2.materialOverride = MaterialParams.FromConfig(node.GetNode("LOD2"));
+            scatter.CalculateSqrLargestBound();
+            return scatter;
+        }
         public void CalculateSqrLargestBound()
         {
             Mesh mesh = GameDatabase.Instance.GetModel(modelPath).GetComponent<MeshFilter>().mesh;
@@ -115,6 +130,47 @@ namespace Parallax
         public static Dictionary<string, ParallaxScaledBody> parallaxScaledBodies = new Dictionary<string, ParallaxScaledBody>();
         public static Dictionary<string, ParallaxTerrainBody> parallaxTerrainBodies = new Dictionary<string, ParallaxTerrainBody>();
         public static Dictionary<string, ParallaxScatterBody> parallaxScatterBodies = new Dictionary<string, ParallaxScatterBody>();
+        /// <summary>
+        /// Fills the three dictionaries from the GameDatabase's PARALLAX_BODY nodes (the stand-in's own
+        /// format: a body `name` with SCALED, TERRAIN and SCATTER nodes), gives each configured terrain
+        /// body's sphere a PQSMod_Parallax and each configured scaled body its on-demand and shadow components.
+        /// </summary>
+        public static void Load()
+        {
+            foreach (UrlDir.UrlConfig url in GameDatabase.Instance.root.AllConfigs) {
+                if (url.config.name != "PARALLAX_BODY") continue;
+                ConfigNode node = url.config, scaled = node.GetNode("SCALED");
+                string name = node.GetValue("name");
+                CelestialBody body = FlightGlobals.GetBodyByName(name);
+                if (node.HasNode("TERRAIN")) {
+                    var terrain = parallaxTerrainBodies[name] = new ParallaxTerrainBody { planetName = name };
+                    Material Tier(string tier) => new Material(Shader.Find("Custom/Parallax")) { name = name + " parallax " + tier };
+                    terrain.parallaxMaterials = new ParallaxMaterials { parallaxLow = Tier("low"), parallaxMid = Tier("mid"), parallaxHigh = Tier("high"),
+                        parallaxLowMid = Tier("low-mid"), parallaxMidHigh = Tier("mid-high"), parallaxFull = Tier("full") };
+                    if (body != null && body.pqsController != null) {
+                        var mod = new GameObject(name + " Parallax").AddComponent<PQSMod_Parallax>();
+                        mod.transform.SetParent(body.pqsController.transform, false);
+                        mod.sphere = body.pqsController;
+                    }
+                }
+                if (scaled != null) {
+                    var entry = parallaxScaledBodies[name] = new ParallaxScaledBody { planetName = name,
+                        scaledMaterial = new Material(Shader.Find("Custom/ParallaxScaled")) { name = name + " parallax scaled" },
+                        scaledMaterialParams = MaterialParams.FromConfig(scaled) };
+                    parallaxTerrainBodies.TryGetValue(name, out entry.terrainBody);
+                    if (body != null && body.scaledBody != null) {
+                        var onDemand = body.scaledBody.AddComponent<Scaled_System.ScaledOnDemandComponent>();
+                        onDemand.scaledBody = entry;
+                        onDemand.celestialBody = body;
+                        body.scaledBody.AddComponent<Scaled_System.RaymarchedShadowsRenderer>().body = entry;
+                    }
+                }
+                ConfigNode[] scatters = node.GetNodes("SCATTER");
+                if (scatters.Length > 0) parallaxScatterBodies[name] = new ParallaxScatterBody { planetName = name, fastScatters = scatters.Select(Scatter.FromConfig).ToArray() };
+            }
+            PerformAdditionalOperations();
+        }
+
         /// <summary>Checks that the three stock scatter models exist.</summary>
         public static void PerformAdditionalOperations()
         {
@@ -128,6 +184,17 @@ namespace Parallax
     public static partial class AssetBundleLoader
     {
         public static Dictionary<string, ComputeShader> parallaxComputeShaders = new Dictionary<string, ComputeShader>();
+        /// <summary>Loads a bundle and registers the compute shaders it holds, by name.</summary>
+        public static IEnumerator LoadBundle(string path)
+        {
+            yield return TextureLoader.LoadAssetBundle(path);
+            AssetBundle bundle;
+            if (!TextureLoader.Bundles.TryGetValue(path, out bundle) || bundle == null) yield break;
+            foreach (string asset in bundle.GetAllAssetNames().Where(a => a.EndsWith(".compute", StringComparison.Ordinal))) {
+                string name = System.IO.Path.GetFileNameWithoutExtension(asset);
+                parallaxComputeShaders[name] = new ComputeShader { name = name };
+            }
+        }
     }
 
     public partial class PQSMod_Parallax : PQSMod
@@ -135,6 +202,15 @@ namespace Parallax
         public static Queue<Vector3[]> uvPool = new Queue<Vector3[]>();
         public static Dictionary<PQ, Vector3[]> quadPlanetUVs = new Dictionary<PQ, Vector3[]>();
         public bool hasTerrainShader = true;
+        private bool sphereStarted;
+
+        /// <summary>Each time its sphere starts (active and started), the pool is topped up for the quads to come.</summary>
+        private void Update()
+        {
+            bool started = sphere != null && sphere.isActive && sphere.sphereStarted;
+            if (started && !sphereStarted) DetermineRequirements();
+            sphereStarted = started;
+        }
 
         /// <summary>Tops the idle UV pool up by a fixed reservation before quads are built.</summary>
         public void DetermineRequirements()
@@ -145,7 +221,7 @@ namespace Parallax
 
         public override void OnQuadBuilt(PQ quad) { quadPlanetUVs[quad] = uvPool.Count > 0 ? uvPool.Dequeue() : new Vector3[225]; }
 
-        public void OnQuadDestroy(PQ quad)
+        public override void OnQuadDestroy(PQ quad)
         {
             Vector3[] uvs;
             if (!quadPlanetUVs.TryGetValue(quad, out uvs)) return;
@@ -188,10 +264,26 @@ namespace Parallax
         }
     }
 
+    /// <summary>In flight, the dominant body (the active vessel's) has its scatters loaded; a change of SOI or the end of flight unloads it.</summary>
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
     public partial class ScatterManager : MonoBehaviour
     {
         public static Texture2D biomeIndexMap;
         public List<ScatterRenderer> activeScatterRenderers = new List<ScatterRenderer>();
+        private string dominantBody;
+
+        private void OnFlightReady() => Dominate(FlightGlobals.currentMainBody);
+        private void OnVesselSOIChanged(GameEvents.HostedFromToAction<Vessel, CelestialBody> change)
+        {
+            if (change.host == FlightGlobals.ActiveVessel) Dominate(change.to);
+        }
+        private void Dominate(CelestialBody body)
+        {
+            if (body == null || body.bodyName == dominantBody) return;
+            if (dominantBody != null) DominantBodyUnloaded(dominantBody, false);
+            dominantBody = body.bodyName;
+            DominantBodyLoaded(dominantBody, false);
+        }
 
         public void DominantBodyLoaded(string bodyName, bool isRestart)
         {
@@ -221,9 +313,21 @@ namespace Parallax
             if (ConfigLoader.parallaxScatterBodies.TryGetValue(bodyName, out body)) body.UnloadTextures();
         }
 
-        private void Awake() { Camera.onPreCull += OnCameraPreCull; }
+        private void Awake()
+        {
+            Camera.onPreCull += OnCameraPreCull;
+            GameEvents.onFlightReady.Add(OnFlightReady);
+            GameEvents.onVesselSOIChanged.Add(OnVesselSOIChanged);
+        }
         public void OnCameraPreCull(Camera cam) { }
-        private void OnDestroy() { Camera.onPreCull -= OnCameraPreCull; activeScatterRenderers.Clear(); }
+        private void OnDestroy()
+        {
+            Camera.onPreCull -= OnCameraPreCull;
+            GameEvents.onFlightReady.Remove(OnFlightReady);
+            GameEvents.onVesselSOIChanged.Remove(OnVesselSOIChanged);
+            if (dominantBody != null) DominantBodyUnloaded(dominantBody, false);
+            activeScatterRenderers.Clear();
+        }
 
         /// <summary>Biome of each map pixel, as an index byte (the same array for the same map).</summary>
         public static byte[] GetBiomeIndices(CBAttributeMapSO map)
@@ -260,28 +364,35 @@ namespace Parallax
         }
     }
 
-    /// <summary>Loads the mod's asset bundles (GameData/Parallax/Bundles) through KSPTextureLoader at the main menu.</summary>
+    /// <summary>Loads the mod's configs and asset bundles (GameData/Parallax/Bundles, through KSPTextureLoader) at the main menu.</summary>
     [KSPAddon(KSPAddon.Startup.MainMenu, true)]
     public partial class Loader : MonoBehaviour
     {
         private void Start()
         {
+            ConfigLoader.Load();
             string bundles = System.IO.Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "Parallax", "Bundles");
             if (!System.IO.Directory.Exists(bundles)) return;
             DontDestroyOnLoad(gameObject);
             foreach (string path in System.IO.Directory.GetFiles(bundles, "*.unity3d"))
-                StartCoroutine(TextureLoader.LoadAssetBundle(path));
+                StartCoroutine(AssetBundleLoader.LoadBundle(path));
         }
     }
 
+    /// <summary>The mod's toolbar button (its settings window in flight), added once at start.</summary>
+    [KSPAddon(KSPAddon.Startup.Instantly, true)]
     public partial class ToolbarMenu : MonoBehaviour
     {
         public KSP.UI.Screens.ApplicationLauncherButton button;
+        public bool showing;
+        private void Awake() { DontDestroyOnLoad(gameObject); }
         private void Start()
         {
-            button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(null, null, null, null, null, null,
+            button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(Show, Hide, null, null, null, null,
                 KSP.UI.Screens.ApplicationLauncher.AppScenes.FLIGHT, null);
         }
+        private void Show() { showing = true; }
+        private void Hide() { showing = false; }
     }
 }
 
@@ -313,6 +424,7 @@ namespace Parallax.Scaled_System
         public ParallaxScaledBody body;
         public bool rendered;
         public void RenderShadows() { rendered = body != null && body.Loaded; }
+        private void Update() => RenderShadows();
     }
 
     /// <summary>
