@@ -74,63 +74,61 @@ namespace KerbalOverEngineering.Tests
             Assert.Throws<InvalidOperationException>(() => Call("ParallaxStockTextureIntegration", "Register"));
         }
 
-        private static ParallaxScatterBody ScatterBody(string body, string model)
+        /// <summary>A scatter whose model lies outside the stock scatter folder (a prefab added to the database once).</summary>
+        private static Scatter CustomScatter(string name, string model, string texture)
         {
-            string texture = "Parallax_StockScatterTextures/Textures/" + body + ".bin";
-            string file = Path.Combine(Session.GameRoot, "GameData", texture);
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllBytes(file, BitConverter.GetBytes(16).Concat(BitConverter.GetBytes(16)).ToArray());
-            MaterialParams Params() => new MaterialParams { shaderProperties = new ShaderProperties {
-                shaderTextures = new Dictionary<string, string> { ["_MainTex"] = texture } } };
-            Scatter Make(string path) => new Scatter { scatterName = body + path.Length, modelPath = path, materialParams = Params(),
-                distributionParams = new DistributionParams { range = 100f, lod1 = new LODParams { materialOverride = Params() },
-                    lod2 = new LODParams { materialOverride = Params() } } };
-            foreach (string path in new[] { "Parallax_StockScatterTextures/Models/Grass", model }) {
-                if (GameDatabase.Instance.GetModelPrefab(path) != null) continue;
-                var prefab = new GameObject(path);
+            if (GameDatabase.Instance.GetModelPrefab(model) == null) {
+                var prefab = new GameObject(model);
                 prefab.MarkAsset();
-                prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = path, vertices = new[] { Vector3.zero, Vector3.one } };
+                prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = model, vertices = new[] { Vector3.zero, Vector3.one } };
                 GameDatabase.Instance.databaseModel.Add(prefab);
             }
-            AssetBundleLoader.parallaxComputeShaders["TerrainScatters"] = new ComputeShader { name = "TerrainScatters" };
-            var definition = new ParallaxScatterBody { planetName = body,
-                fastScatters = new[] { Make("Parallax_StockScatterTextures/Models/Grass"), Make(model) } };
-            ConfigLoader.parallaxScatterBodies[body] = definition;
-            return definition;
+            MaterialParams Params() => new MaterialParams { shaderProperties = new ShaderProperties {
+                shaderTextures = new Dictionary<string, string> { ["_MainTex"] = texture } } };
+            return new Scatter { scatterName = name, modelPath = model, materialParams = Params(),
+                distributionParams = new DistributionParams { range = 100f, lod1 = new LODParams { materialOverride = Params() },
+                    lod2 = new LODParams { materialOverride = Params() } } };
         }
 
         [Fact]
         public void ScatterTexturesWaitUntilTheVesselComesNearAndMeshesAreShared()
         {
             Session.Start();
-            ParallaxScatterBody kerbin = ScatterBody("Kerbin", "Custom/Models/Boulder");
-            Host.Runner.LoadScene(GameScenes.FLIGHT);
-            var manager = new GameObject("ScatterManager").AddComponent<ScatterManager>();
-            manager.DominantBodyLoaded("Kerbin", false);
-            Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin deferred 6 material slots"));
-            Assert.Empty(kerbin.loadedTextures);
-            ScatterRenderer grass = manager.activeScatterRenderers[0];
-            Assert.Null(grass.instancedMaterialLOD0.GetTexture("_MainTex"));
-            // Stock models are shared; the other scatter's model is copied for each renderer.
-            Assert.True(Session.Logged("[QUAMEVIK Shared Scatter Meshes] Kerbin shared=3 owned=3 uniqueStockMeshes=1"));
-            Assert.Same(GameDatabase.Instance.GetModelPrefab("Parallax_StockScatterTextures/Models/Grass").GetComponent<MeshFilter>().sharedMesh, grass.meshLOD0);
-            // The vessel drops to the surface: textures load and are bound.
-            FlightGlobals.ActiveVessel.transform.position = new Vector3(600000f, 0f, 0f);
-            FlightCamera.fetch.transform.position = FlightGlobals.ActiveVessel.transform.position;
-            Host.Runner.Frames(3);
-            Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin prefetch requested 1 handles"));
-            Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin bound in"));
-            Assert.NotNull(grass.instancedMaterialLOD1.GetTexture("_MainTex"));
-            Host.Runner.LoadScene(GameScenes.MAINMENU);
-            ConfigLoader.parallaxScatterBodies.Remove("Kerbin");
+            // Kerbin's configured scatters (the stand-in pack's grass and trees), and one with a model of its own.
+            ParallaxScatterBody kerbin = ConfigLoader.parallaxScatterBodies["Kerbin"];
+            Scatter[] configured = kerbin.fastScatters;
+            string grassTexture = configured[0].materialParams.shaderProperties.shaderTextures["_MainTex"];
+            kerbin.fastScatters = configured.Append(CustomScatter("Kerbin-boulders", "Custom/Models/Boulder", grassTexture)).ToArray();
+            try {
+                // The flight's scatter manager loads the dominant body at flight ready, its textures held back.
+                Host.Runner.LoadScene(GameScenes.FLIGHT);
+                var manager = UnityEngine.Object.FindObjectOfType<ScatterManager>();
+                Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin deferred 9 material slots"));
+                Assert.Empty(kerbin.loadedTextures);
+                ScatterRenderer grass = manager.activeScatterRenderers[0];
+                Assert.Null(grass.instancedMaterialLOD0.GetTexture("_MainTex"));
+                // Stock models are shared; the other scatter's model is copied for each renderer.
+                Assert.True(Session.Logged("[QUAMEVIK Shared Scatter Meshes] Kerbin shared=6 owned=3 uniqueStockMeshes=2"));
+                Assert.Same(GameDatabase.Instance.GetModelPrefab(configured[0].modelPath).GetComponent<MeshFilter>().sharedMesh, grass.meshLOD0);
+                // The vessel drops to the surface: textures load and are bound.
+                FlightGlobals.ActiveVessel.transform.position = new Vector3(600000f, 0f, 0f);
+                FlightCamera.fetch.transform.position = FlightGlobals.ActiveVessel.transform.position;
+                Host.Runner.Frames(3);
+                Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin prefetch requested 2 handles"));
+                Assert.True(Session.Logged("[QUAMEVIK Scatter Residency] Kerbin bound in"));
+                Assert.NotNull(grass.instancedMaterialLOD1.GetTexture("_MainTex"));
+                Host.Runner.LoadScene(GameScenes.MAINMENU);
+            } finally {
+                kerbin.fastScatters = configured;
+            }
         }
 
         [Fact]
         public void ScatterShaderAndBiomesArePreparedForTheNextBody()
         {
             Session.Start();
-            ParallaxScatterBody mun = ScatterBody("Mun", "Custom/Models/Crater");
             CelestialBody body = FlightGlobals.GetBodyByName("Mun");
+            CBAttributeMapSO previous = body.BiomeMap;
             var biomes = ScriptableObject.CreateInstance<CBAttributeMapSO>();
             biomes.CreateMap(MapSO.MapDepth.RGB, "Mun biomes", 16, 16, Enumerable.Repeat((byte)200, 16 * 16 * 3).ToArray());
             biomes.Attributes = new[] { new CBAttributeMapSO.MapAttribute { name = "Midlands", mapColor = new Color32(200, 200, 200, 255) } };
@@ -138,25 +136,28 @@ namespace KerbalOverEngineering.Tests
             Host.Runner.LoadScene(GameScenes.FLIGHT);
             // The vessel reaches the Mun's sphere of influence in two seconds.
             Vessel vessel = FlightGlobals.ActiveVessel;
+            CelestialBody from = vessel.mainBody;
             vessel.orbit.nextPatch = new Orbit { referenceBody = body, StartUT = Planetarium.GetUniversalTime() + 2d };
             Host.Runner.Frames(24);
             Assert.True(Session.Logged("[QUAMEVIK Scatter Biome Prewarm] Mun preparedMs="));
-            var manager = new GameObject("ScatterManager").AddComponent<ScatterManager>();
-            manager.DominantBodyLoaded("Mun", false);
+            // At the change of SOI the flight's scatter manager loads the Mun's configured scatter (the stand-in pack's rocks).
+            if (vessel.mainBody != body) {
+                vessel.mainBody = body;
+                GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(vessel, from, body));
+            }
             Assert.True(Session.Logged("[QUAMEVIK Scatter Biome Prewarm] Mun used"));
-            Assert.True(Session.Logged("[QUAMEVIK Scatter Shader Prewarm] body=Mun staged=2 consumed=2"));
+            Assert.True(Session.Logged("[QUAMEVIK Scatter Shader Prewarm] body=Mun staged=1 consumed=1"));
             Assert.Equal(new byte[256], ScatterManager.GetBiomeIndices(biomes));
             Host.Runner.LoadScene(GameScenes.MAINMENU);
-            ConfigLoader.parallaxScatterBodies.Remove("Mun");
-            body.BiomeMap = null;
+            body.BiomeMap = previous;
         }
 
         [Fact]
         public void UvPoolStaysAtItsIdleCapacity()
         {
             Session.Start();
-            var terrain = new GameObject("Kerbin parallax").AddComponent<PQSMod_Parallax>();
-            terrain.sphere = FlightGlobals.GetHomeBody().pqsController;
+            // The terrain mod the stand-in config puts under Kerbin's sphere.
+            PQSMod_Parallax terrain = FlightGlobals.GetHomeBody().pqsController.GetComponentInChildren<PQSMod_Parallax>(true);
             PQSMod_Parallax.uvPool.Clear();
             for (int i = 0; i < 700; i++) PQSMod_Parallax.uvPool.Enqueue(new Vector3[225]);
             terrain.DetermineRequirements();
@@ -168,7 +169,6 @@ namespace KerbalOverEngineering.Tests
             terrain.OnQuadDestroy(quad);
             Assert.Equal(750, PQSMod_Parallax.uvPool.Count);
             PQSMod_Parallax.uvPool.Clear();
-            UnityEngine.Object.Destroy(terrain.gameObject);
         }
 
         [Fact]
@@ -201,6 +201,8 @@ namespace KerbalOverEngineering.Tests
         public void ToolbarWaitsForTheGameUi()
         {
             Session.Start();
+            // The mod's own menu started while loading, before the toolbar existed, and got its button at the main menu.
+            Assert.Contains(ApplicationLauncher.Instance.Buttons, button => button.onTrue?.Target is ToolbarMenu);
             HighLogic logic = HighLogic.fetch;
             HighLogic.fetch = null;
             var menu = new GameObject("Parallax toolbar").AddComponent<ToolbarMenu>();
