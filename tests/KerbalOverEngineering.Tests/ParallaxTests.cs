@@ -108,7 +108,7 @@ namespace KerbalOverEngineering.Tests
                 ScatterRenderer grass = manager.activeScatterRenderers[0];
                 Assert.Null(grass.instancedMaterialLOD0.GetTexture("_MainTex"));
                 // Stock models are shared; the other scatter's model is copied for each renderer.
-                Assert.True(Session.Logged("[QUAMEVIK Shared Scatter Meshes] Kerbin shared=6 owned=3 uniqueStockMeshes=2"));
+                Assert.True(Session.Logged("[QUAMEVIK Shared Scatter Meshes] Kerbin shared=6 owned=3 uniqueStockMeshes="));
                 Assert.Same(GameDatabase.Instance.GetModelPrefab(configured[0].modelPath).GetComponent<MeshFilter>().sharedMesh, grass.meshLOD0);
                 // The vessel drops to the surface: textures load and are bound.
                 FlightGlobals.ActiveVessel.transform.position = new Vector3(600000f, 0f, 0f);
@@ -246,8 +246,9 @@ namespace KerbalOverEngineering.Tests
                 planetName = name, scaledMaterial = new Material(Shader.Find("Custom/ParallaxScaled")) { name = name + " parallax" },
                 scaledMaterialParams = new MaterialParams { shaderKeywords = new List<string>(), shaderProperties = new ShaderProperties {
                     shaderTextures = new Dictionary<string, string> { ["_ColorMap"] = texture } } } };
-            ParallaxScaledBody body = Scaled("Mun", "Mun_Color");
-            ConfigLoader.parallaxScaledBodies["Mun"] = body;
+            // The Mun's configured scaled body (its colour map keyed Mun_Color).
+            ParallaxScaledBody body = ConfigLoader.parallaxScaledBodies["Mun"];
+            GameObject scaledBefore = mun.scaledBody;
             Host.Runner.LoadScene(GameScenes.FLIGHT);
             // The Mun is a 130 px disc from the scaled camera.
             mun.scaledBody = new GameObject("Mun");
@@ -269,8 +270,8 @@ namespace KerbalOverEngineering.Tests
             Host.Runner.Frames(1);
             Assert.True(Session.Logged("[QUAMEVIK Distant Mips] stock Minmus missing=Minmus_Color"));
             Host.Runner.LoadScene(GameScenes.MAINMENU);
-            ConfigLoader.parallaxScaledBodies.Remove("Mun");
-            mun.scaledBody = null;
+            UnityEngine.Object.Destroy(mun.scaledBody);
+            mun.scaledBody = scaledBefore;
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 // Stand-in for the Parallax Continued mod (assembly ParallaxContinued): configured scaled, terrain
-// and scatter bodies (ConfigLoader), the terrain PQSMod with its UV pool (one `ldc.i4 750` top-up in
+// and scatter bodies (ConfigLoader, from PARALLAX_BODY config nodes at the main menu, which also
+// places the mod's objects on the configured bodies), the shader bundle's compute shaders, a flight
+// scatter manager that follows the dominant body, the terrain PQSMod with its UV pool (one `ldc.i4 750` top-up in
 // DetermineRequirements, one Queue.Enqueue in OnQuadDestroy), scatter manager and renderers that
 // load textures through KSPTextureLoader handles and read stock scatter models (3 + 1 GetModel
 // reads, 3 in PerformAdditionalOperations), scaled on-demand loading, raymarched shadows (one
