@@ -128,7 +128,7 @@ namespace KerbalOverEngineering.Tests
         {
             Session.Start();
             CelestialBody body = FlightGlobals.GetBodyByName("Mun");
-            CBAttributeMapSO previous = body.BiomeMap;
+            CBAttributeMapSO stock = body.BiomeMap;
             var biomes = ScriptableObject.CreateInstance<CBAttributeMapSO>();
             biomes.CreateMap(MapSO.MapDepth.RGB, "Mun biomes", 16, 16, Enumerable.Repeat((byte)200, 16 * 16 * 3).ToArray());
             biomes.Attributes = new[] { new CBAttributeMapSO.MapAttribute { name = "Midlands", mapColor = new Color32(200, 200, 200, 255) } };
@@ -149,7 +149,7 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[QUAMEVIK Scatter Shader Prewarm] body=Mun staged=1 consumed=1"));
             Assert.Equal(new byte[256], ScatterManager.GetBiomeIndices(biomes));
             Host.Runner.LoadScene(GameScenes.MAINMENU);
-            body.BiomeMap = previous;
+            body.BiomeMap = stock;
         }
 
         [Fact]
@@ -248,9 +248,9 @@ namespace KerbalOverEngineering.Tests
                     shaderTextures = new Dictionary<string, string> { ["_ColorMap"] = texture } } } };
             // The Mun's configured scaled body (its colour map keyed Mun_Color).
             ParallaxScaledBody body = ConfigLoader.parallaxScaledBodies["Mun"];
-            GameObject scaledBefore = mun.scaledBody;
             Host.Runner.LoadScene(GameScenes.FLIGHT);
             // The Mun is a 130 px disc from the scaled camera.
+            GameObject stock = mun.scaledBody;
             mun.scaledBody = new GameObject("Mun");
             mun.scaledBody.transform.position = new Vector3(480f, 0f, 0f);
             var onDemand = mun.scaledBody.AddComponent<Parallax.Scaled_System.ScaledOnDemandComponent>();
@@ -271,7 +271,7 @@ namespace KerbalOverEngineering.Tests
             Assert.True(Session.Logged("[QUAMEVIK Distant Mips] stock Minmus missing=Minmus_Color"));
             Host.Runner.LoadScene(GameScenes.MAINMENU);
             UnityEngine.Object.Destroy(mun.scaledBody);
-            mun.scaledBody = scaledBefore;
+            mun.scaledBody = stock;
         }
 
         [Fact]
