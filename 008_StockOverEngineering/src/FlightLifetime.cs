@@ -439,7 +439,7 @@ namespace StockOverEngineering
                     // GetType with throwOnError set makes a loaded feature assembly without the
                     // expected type fail the whole install.
                     if (name == "ThermalOcclusionFeature") BindScratch(assembly.GetType("ThermalOcclusionFeature", true), "Work");
-                    if (name == "ShockBatchPlanFeature") BindScratch(assembly.GetType("ShockBatchFeature", true), "Sessions");
+                    if (name == "ShockBatchPlanFeature") BindScratch(assembly.GetType("ShockBatchPlanFeature", true), "Sessions");
                 }
                 Type type = typeof(FlightManagedLifetime);
                 // The integrator finalizer is patched only when some table was bound. Otherwise

@@ -282,7 +282,7 @@ namespace StockOverEngineering
                     }
                     if (name == "ShockBatchPlanFeature")
                     {
-                        BindScratch(assembly.GetType("ShockBatchFeature", true), "Sessions");
+                        BindScratch(assembly.GetType("ShockBatchPlanFeature", true), "Sessions");
                     }
                 }
                 Type patch = typeof(FlightManagedLifetime);
