@@ -34,6 +34,13 @@ namespace KerbalOverEngineering.Tests
             string second = Session.RunHost(game, "--stock");
             Assert.Contains("verified existing=3", second);
             Assert.Contains("built=0; existing=3", second);
+            // A cache root given with a trailing separator takes its staging files all the same.
+            string root = Path.Combine(Path.GetDirectoryName(game), "cache") + Path.DirectorySeparatorChar;
+            var store = new DlcCacheFix.CacheStore(root, "engine");
+            Directory.CreateDirectory(root);
+            File.WriteAllText(root + "staging", "bundle");
+            store.Commit(new string('a', 32), root + "staging");
+            Assert.True(store.TryResolve(new string('a', 32), out _));
             Environment.SetEnvironmentVariable("QUAMEVIK_DLC_FILE_LOAD", "0");
             try {
                 Assert.DoesNotContain("[QUAMEVIK DLC File] installed", Session.RunHost(game, "--stock"));

@@ -69,7 +69,7 @@ namespace DlcCacheFix {
             BundlePath(key);
             // The staging file must sit directly in Root, on the same volume as the target of the
             // rename.
-            if(!string.Equals(Path.GetDirectoryName(Path.GetFullPath(temporary)),Root,StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Cache staging path escaped root.");
+            if(!string.Equals((Path.GetDirectoryName(Path.GetFullPath(temporary))??"").TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar),Root.TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar),StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Cache staging path escaped root.");
             // Keep the cache gate held across the replacement, manifest write, and in-memory validation state update.
             string hash=HashFile(temporary); long size=new FileInfo(temporary).Length; lock(gate) CommitLocked(key,temporary,hash,size);
         }

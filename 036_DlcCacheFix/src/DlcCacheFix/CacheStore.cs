@@ -89,7 +89,7 @@ namespace DlcCacheFix
             BundlePath(key);
             // Staging must sit directly in Root so the move or replace below stays within one
             // directory.
-            if (!string.Equals(Path.GetDirectoryName(Path.GetFullPath(temporary)), Root, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals((Path.GetDirectoryName(Path.GetFullPath(temporary)) ?? "").TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), Root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Cache staging path escaped root.");
             // The staging file is hashed outside the lock so lookups are not blocked while it
             // runs.
