@@ -90,9 +90,13 @@ internal sealed class StockFallbackAtlasResidency {
         if (current != null) current.Restore(__instance.font);
     }
 
-    internal void Dispose() {
+    internal void Dispose(bool quitting) {
         current = null;
         if (check != null) host.StopCoroutine(check);
+        // When the game is quitting, atlases are not reloaded.
+        if (!quitting)
+            foreach (TMP_FontAsset font in new List<TMP_FontAsset>(dormant.Keys))
+                Restore(font);
         dormant.Clear();
     }
 

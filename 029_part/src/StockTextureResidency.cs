@@ -111,7 +111,7 @@ public sealed class RalnotraStockTextureStartup : MonoBehaviour
         GameEvents.onGameSceneLoadRequested.Remove(SceneSwitch);
         if (residency != null) residency.Dispose();
         if (parts != null) parts.Dispose(quitting);
-        if (fonts != null) fonts.Dispose();
+        if (fonts != null) fonts.Dispose(quitting);
         // Patches are removed only after the handlers have been disposed.
         foreach (var harmony in hooks) harmony.UnpatchAll(harmony.Id);
     }

@@ -71,7 +71,7 @@ namespace KerbalOverEngineering.Tests
             TMP_FontUtilities.SearchForGlyph(TMP_Settings.defaultFontAsset, 0x3042, out TMP_Glyph _);
             var residency = (MonoBehaviour)UnityEngine.Object.FindObjectOfType(typeof(RalnotraStockTextureStartup));
             var fonts = residency.GetType().GetField("fonts", Session.Any);
-            fonts.FieldType.GetMethod("Dispose", Session.Any).Invoke(fonts.GetValue(residency), null);
+            fonts.FieldType.GetMethod("Dispose", Session.Any).Invoke(fonts.GetValue(residency), new object[] { false });
             fonts.SetValue(residency, Activator.CreateInstance(fonts.FieldType, Session.Any, null, new object[] { residency, new HarmonyLib.Harmony("tests.fallback-atlas") }, null));
             int sampled = Session.Lines("[QUAMEVIK Fallback Atlas] retired=").Length;
             Host.Runner.LoadScene(GameScenes.FLIGHT);
