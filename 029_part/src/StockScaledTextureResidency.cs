@@ -2026,7 +2026,7 @@ internal sealed partial class StockScaledTextureResidency
 
         internal void BeginRead()
         {
-            if (Read == null)
+            if (Read == null || Read.IsFaulted || Read.IsCanceled)
             {
                 Read = Definition.Read(CancellationToken.None);
             }
