@@ -134,9 +134,9 @@ namespace RalnotraEventPathFix
             // The finally returns the mask to the pool even if a loop throws.
             try
             {
-                // Null entries are never marked, so they stay; only non-null disabled colliders
-                // are dropped.
-                for (int i = 0; i < count; i++) destroyed[i] = triggers[i] != null && !triggers[i].enabled;
+                // Null or destroyed entries are marked along with disabled colliders, so all of
+                // them are dropped.
+                for (int i = 0; i < count; i++) destroyed[i] = triggers[i] == null || !triggers[i].enabled;
                 int write = 0;
                 // Stable in-place compaction: [a, x, b] with x disabled becomes [a, b].
                 for (int i = 0; i < count; i++) if (!destroyed[i])
