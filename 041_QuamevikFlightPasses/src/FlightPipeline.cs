@@ -166,6 +166,7 @@ namespace Quamevik.FlightPasses {
                 double dry = 1d, wet = 0d;
                 bool inWater = integrator.currentMainBody.ocean && submerged > 0d;
                 if (inWater) {
+                    item.dynamicPressurekPa = item.atmDensity;
                     double wetPressure = integrator.currentMainBody.oceanDensity * 1000d;
                     item.submergedDynamicPressurekPa = wetPressure;
                     if (submerged >= 1d) {
@@ -593,6 +594,7 @@ namespace Quamevik.FlightPasses {
                     flight.wasMachConvectionEnabled = false;
                     return;
                 }
+                flight.wasMachConvectionEnabled = true;
                 EnsureThermalGraph(flight);
                 List<OcclusionData> parts = flight.occlusionConv;
                 PrepareVisibilityOrder(flight, parts, flight.nVel);

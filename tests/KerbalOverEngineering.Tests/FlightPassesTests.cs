@@ -58,6 +58,12 @@ namespace KerbalOverEngineering.Tests
                 Assert.True((part.rb.AccumulatedForce - (new Vector3(1f, 10f, 0f) + drag)).magnitude < 1e-4f);
                 Assert.True(part.force.IsZero());
                 Assert.Empty(part.forces);
+
+                // Half under water, the dry half still meets the air's drag.
+                integrator.currentMainBody.ocean = true;
+                part.submergedPortion = 0.5;
+                integrator.Integrate(part);
+                Assert.True(part.dragScalar > 0f);
             } finally {
                 UnityEngine.Object.DestroyImmediate(craft);
                 UnityEngine.Object.DestroyImmediate(body);
