@@ -42,10 +42,12 @@ namespace Quamevik.FlightPasses
             // axis, which normalises to the identity.
             double dot = Math.Sqrt(sightline.sqrMagnitude * upAxis.sqrMagnitude) + Vector3d.Dot(sightline, upAxis);
             // Near-opposite vectors leave w at about zero and no usable cross product. A half-turn
-            // (w = 0) about a sign-flipped copy of the sightline is used instead.
+            // (w = 0) about an axis perpendicular to the sightline is used instead.
             bool degenerate = dot < 1e-12;
             Vector3d axis = degenerate
-                ? new Vector3d(sightline.x, sightline.y, -sightline.z)
+                ? (Math.Abs(sightline.x) > Math.Abs(sightline.z)
+                    ? new Vector3d(-sightline.y, sightline.x, 0d)
+                    : new Vector3d(0d, -sightline.z, sightline.y))
                 : Vector3d.Cross(sightline, upAxis);
 
             if (degenerate) { dot = 0d; }

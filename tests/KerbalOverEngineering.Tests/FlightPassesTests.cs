@@ -64,6 +64,10 @@ namespace KerbalOverEngineering.Tests
                 part.submergedPortion = 0.5;
                 integrator.Integrate(part);
                 Assert.True(part.dragScalar > 0f);
+                // Falling straight down, the projection still turns the sightline onto the up axis.
+                var down = new Vector3d(0, -1, 0);
+                var rotation = (QuaternionD)AccessTools.Method("Quamevik.FlightPasses.FlightMath:ProjectionRotation").Invoke(null, new object[] { down, Vector3d.up });
+                Assert.True(rotation * down == Vector3d.up);
             } finally {
                 UnityEngine.Object.DestroyImmediate(craft);
                 UnityEngine.Object.DestroyImmediate(body);
