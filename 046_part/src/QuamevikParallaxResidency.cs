@@ -288,7 +288,7 @@ public sealed class QuamevikParallaxRelease : MonoBehaviour
 	static string PrepareJool(string directory, string stockData)
 	{
 		// The fields are the source file name, offset, RGB length, source hash and RGBA hash.
-		var fields = File.ReadAllText(Path.Combine(directory, "jool.tsv")).Split('\t');
+		var fields = File.ReadAllText(Path.Combine(directory, "jool.tsv")).TrimEnd('\r', '\n').Split('\t');
 		var cache = Path.Combine(directory, "Cache");
 		Directory.CreateDirectory(cache);
 		// Naming the cache file by the RGBA hash gives changed content a new file.

@@ -44,6 +44,9 @@ namespace KerbalOverEngineering.Tests
             string dir = Path.Combine(Path.GetTempPath(), "jool-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string[] fields = File.ReadAllText(Path.Combine(Session.PluginData, "Parallax", "jool.tsv")).Split('\t');
+            // A profile ending in a line break reads the same.
+            File.WriteAllText(Path.Combine(dir, "jool.tsv"), string.Join("\t", fields) + "\n");
+            Assert.Equal(expanded, File.ReadAllBytes((string)Call("QuamevikParallaxRelease", "PrepareJool", dir, Application.dataPath)));
             fields[4] = new string('0', 64);
             File.WriteAllText(Path.Combine(dir, "jool.tsv"), string.Join("\t", fields));
             var error = Assert.Throws<InvalidDataException>(() => Call("QuamevikParallaxRelease", "PrepareJool", dir, Application.dataPath));
