@@ -129,6 +129,8 @@ internal static class MethodContract {
             return false;
         } catch (NotSupportedException) {
             return false;
+        } catch (MissingMemberException) {
+            return false;
         }
     }
 

@@ -111,6 +111,7 @@ internal static class MethodContract
         catch (TypeLoadException) { return false; }
         catch (System.IO.FileNotFoundException) { return false; }
         catch (NotSupportedException) { return false; }
+        catch (MissingMemberException) { return false; }
     }
 
     private static void AppendBytes(System.Text.StringBuilder output, byte[] code, ref int offset, int length)

@@ -132,6 +132,8 @@ namespace Quamevik.Menu {
                 return false;
             } catch (NotSupportedException) {
                 return false;
+            } catch (MissingMemberException) {
+                return false;
             }
         }
 

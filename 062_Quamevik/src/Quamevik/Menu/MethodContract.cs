@@ -130,6 +130,10 @@ namespace Quamevik.Menu
             {
                 return false;
             }
+            catch (MissingMemberException)
+            {
+                return false;
+            }
         }
 
         private static void AppendBytes(StringBuilder output, byte[] code, ref int offset, int length)

@@ -98,6 +98,7 @@ namespace Quamevik.Menu
             catch (TypeLoadException) { return false; }
             catch (FileNotFoundException) { return false; }
             catch (NotSupportedException) { return false; }
+            catch (MissingMemberException) { return false; }
         }
 
         private static void AppendBytes(StringBuilder output, byte[] code, ref int offset, int length)
