@@ -1,4 +1,4 @@
-// Issue 13: FAR, Waterfall and Firefly integrations as the host starts them, on the mod stand-ins
+// FAR, Waterfall and Firefly integrations as the host starts them, on the mod stand-ins
 // (JOBS.md A03, A04, A05, A06, A22, A23, A58, A61).
 using System;
 using System.IO;

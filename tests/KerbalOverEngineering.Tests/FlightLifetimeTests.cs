@@ -1,4 +1,4 @@
-// Flight lifetime and callback add-ons (issue 8): each job through the host's flight scene, and
+// Flight lifetime and callback add-ons: each job through the host's flight scene, and
 // one case each job's own code refuses.
 using System;
 using System.Collections;

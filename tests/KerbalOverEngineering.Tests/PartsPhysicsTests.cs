@@ -1,4 +1,4 @@
-// Parts and physics payloads (issue 3, JOBS P01-P14): each RUN job's stock method is called with
+// Parts and physics payloads (JOBS P01-P14): each RUN job's stock method is called with
 // the payload as Bootstrap installed it and with it switched off, the results compared bit for bit
 // and the payload's counter read; the GATE jobs' refusals are read from the log.
 using System;

@@ -1,4 +1,4 @@
-// Terrain, loading, rendering and crew payloads (issue 4, JOBS.md P15-P26): each row as Bootstrap
+// Terrain, loading, rendering and crew payloads (JOBS.md P15-P26): each row as Bootstrap
 // installed it at the main menu, its effect on input made here, and one case its own code refuses.
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// Issue 6: the Deferred, PlanetShine, FreeIVA/CameraTools and Scatterer add-ons as the host starts
+// The Deferred, PlanetShine, FreeIVA/CameraTools and Scatterer add-ons as the host starts
 // them, on the mod stand-ins (JOBS.md A09, A10, A14, A15, A16, A19, A49, A54, A64).
 using System;
 using System.Collections;
