@@ -605,11 +605,11 @@ namespace Quamevik.FlightPasses {
                 ShockTangentCache table = ShockTangentCache.ForThread;
                 // The occluder list is rebuilt from empty every frame.
                 flight.occludersConvectionCount = 0;
-                // Example at mach 4: logMach is 2, omega is asin(0.5) = 0.5236 rad, delta is
+                // Example at mach 4: sqrtMach is 2, omega is asin(0.5) = 0.5236 rad, delta is
                 // 0.7957 * (1 - 1/8) = 0.6962.
-                double mach = flight.mach, logMach = Math.Sqrt(mach),
-                    omega = Math.Asin(1d / logMach),
-                    delta = 0.7957 * (1d - (1d / (mach * logMach)));
+                double mach = flight.mach, sqrtMach = Math.Sqrt(mach),
+                    omega = Math.Asin(1d / sqrtMach),
+                    delta = 0.7957 * (1d - (1d / (mach * sqrtMach)));
                 // Parts are visited from largest maximumDot down. Each part is therefore blended
                 // only against cones of parts already visited, which lie further along the flow
                 // direction.
@@ -622,7 +622,7 @@ namespace Quamevik.FlightPasses {
                     // shadowed parts never shadow parts behind them.
                     if (blended.Area > 0d) {
                         OcclusionCone cone = sample.convCone;
-                        cone.Setup(sample, logMach, omega, delta);
+                        cone.Setup(sample, sqrtMach, omega, delta);
                         cone.shockAngle = table.Get(cone.shockAngle);
                         cones[kept] = cone;
                         flight.occludersConvectionCount = kept + 1;
@@ -806,11 +806,11 @@ namespace Quamevik.FlightPasses {
                 craft.CoM = (Vector3)craft.CoMD;
                 craft.localCoM = craft.vesselTransform.InverseTransformPoint(craft.CoM);
                 craft.rb_velocity = (Vector3)craft.rb_velocityD;
-                Vector3d heavens = angular * scale;
-                craft.angularVelocityD = heavens;
-                craft.angularVelocity = (Vector3)heavens;
+                Vector3d spin = angular * scale;
+                craft.angularVelocityD = spin;
+                craft.angularVelocity = (Vector3)spin;
                 // A packed vessel with no spin skips the tensor pass and clears inertia.
-                if (craft.packed && heavens == Vector3d.zero) {
+                if (craft.packed && spin == Vector3d.zero) {
                     ClearInertia(craft);
                     return true;
                 }
@@ -834,8 +834,8 @@ namespace Quamevik.FlightPasses {
                 }
                 craft.MOI = inertia.Diagonal;
                 // Momentum is taken per axis from the diagonal only.
-                craft.angularMomentum = new Vector3((float)(inertia.X * heavens.x),
-                    (float)(inertia.Y * heavens.y), (float)(inertia.Z * heavens.z));
+                craft.angularMomentum = new Vector3((float)(inertia.X * spin.x),
+                    (float)(inertia.Y * spin.y), (float)(inertia.Z * spin.z));
                 return true;
             }
 
