@@ -242,19 +242,19 @@ namespace Ralnotra.Loading
                 string profiles = Path.Combine(integration, "Optics.cfg");
                 string masks = Path.Combine(integration, "Masks");
                 if (!File.Exists(manifest) || !File.Exists(profiles) || !Directory.Exists(masks)) continue;
-                ConfigNode root_ = ConfigNode.Load(manifest, true);
+                ConfigNode manifestConfig = ConfigNode.Load(manifest, true);
                 // The manifest must hold exactly one top-level node.
-                if (root_ == null || root_.nodes.Count != 1) continue;
-                ConfigNode node = root_.GetNode("SHINEFIX_INTEGRATION");
+                if (manifestConfig == null || manifestConfig.nodes.Count != 1) continue;
+                ConfigNode node = manifestConfig.GetNode("SHINEFIX_INTEGRATION");
                 if (node == null) continue;
                 string id = node.GetValue("id");
                 var gates = node.GetValues("file");
                 if (string.IsNullOrEmpty(id) || gates.Length == 0
                     || !gates.All(file => ProbeMissing(root, file))) continue;
-                ConfigNode manifests = ConfigNode.Load(profiles, true);
-                if (manifests == null || manifests.nodes.Count == 0) continue;
+                ConfigNode profileConfig = ConfigNode.Load(profiles, true);
+                if (profileConfig == null || profileConfig.nodes.Count == 0) continue;
                 bool enabled = true;
-                foreach (ConfigNode profile in manifests.nodes)
+                foreach (ConfigNode profile in profileConfig.nodes)
                 {
                     string required = profile.GetValue("needs");
                     // A single profile that does not name this id disables the whole integration.
@@ -269,11 +269,11 @@ namespace Ralnotra.Loading
                 var urls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // Base names shared by files with different extensions are dropped, so each
                 // admitted URL names one file.
-                var pairs = from siblings in Directory.EnumerateFiles(masks)
+                var uniqueFiles = from siblings in Directory.EnumerateFiles(masks)
                                 .GroupBy(Path.GetFileNameWithoutExtension, StringComparer.OrdinalIgnoreCase)
                             where siblings.Count() == 1
                             select siblings.First();
-                foreach (string asset in pairs)
+                foreach (string asset in uniqueFiles)
                 {
                     string extension = Path.GetExtension(asset);
                     if (extension.Equals(".png", StringComparison.OrdinalIgnoreCase))
