@@ -555,18 +555,18 @@ namespace Quamevik.Menu
 				(waterfallAvailable ? 1 : 0) + (planetShineAvailable ? 1 : 0) + (CloudPackAvailable ? 1 : 0) +
 				(FreeIvaAvailable ? 1 : 0) + (CameraToolsAvailable ? 1 : 0));
 			float width = region.Begin(ref sectionScroll, content);
-			float option = 0f;
-			DrawSection(Section.Stock, "STOCK", width, 40f, ref option);
-			DrawSection(Section.Community, "KSPCF", width, 40f, ref option);
-			DrawSection(Section.Far, "FAR", width, 40f, ref option);
-			DrawSection(Section.Firefly, "FIREFLY", width, 40f, ref option);
-			DrawSection(Section.Parallax, "PARALLAX", width, 40f, ref option);
-				DrawSection(Section.Waterfall, "WATERFALL", width, 40f, ref option);
-				DrawSection(Section.PlanetShine, "PLANETSHINE", width, 40f, ref option);
-				DrawSection(Section.CloudPack, "CLOUD PACK", width, 40f, ref option);
-				DrawSection(Section.FreeIva, "FREEIVA", width, 40f, ref option);
-				DrawSection(Section.CameraTools, "CAMERATOOLS", width, 40f, ref option);
-				DrawSection(Section.Bugfixes, "BUGFIXES", width, 40f, ref option);
+			float y = 0f;
+			DrawSection(Section.Stock, "STOCK", width, 40f, ref y);
+			DrawSection(Section.Community, "KSPCF", width, 40f, ref y);
+			DrawSection(Section.Far, "FAR", width, 40f, ref y);
+			DrawSection(Section.Firefly, "FIREFLY", width, 40f, ref y);
+			DrawSection(Section.Parallax, "PARALLAX", width, 40f, ref y);
+				DrawSection(Section.Waterfall, "WATERFALL", width, 40f, ref y);
+				DrawSection(Section.PlanetShine, "PLANETSHINE", width, 40f, ref y);
+				DrawSection(Section.CloudPack, "CLOUD PACK", width, 40f, ref y);
+				DrawSection(Section.FreeIva, "FREEIVA", width, 40f, ref y);
+				DrawSection(Section.CameraTools, "CAMERATOOLS", width, 40f, ref y);
+				DrawSection(Section.Bugfixes, "BUGFIXES", width, 40f, ref y);
 				region.End(ref sectionScroll, content);
 		}
 
