@@ -127,26 +127,26 @@ namespace RalnotraEventPathFix
             int count = triggers.Count;
             if (count == 0) return false;
             if (colliderMasks == null) colliderMasks = new System.Collections.Generic.Stack<bool[]>();
-            var destroyed = colliderMasks.Count == 0 ? new bool[count] : colliderMasks.Pop();
+            var drop = colliderMasks.Count == 0 ? new bool[count] : colliderMasks.Pop();
             // Grows to at least double: a pooled length of 4 with 5 triggers becomes 8. Entries
             // past count are stale but never read.
-            if (destroyed.Length < count) Array.Resize(ref destroyed, Math.Max(count, destroyed.Length * 2));
+            if (drop.Length < count) Array.Resize(ref drop, Math.Max(count, drop.Length * 2));
             // The finally returns the mask to the pool even if a loop throws.
             try
             {
                 // Null or destroyed entries are marked along with disabled colliders, so all of
                 // them are dropped.
-                for (int i = 0; i < count; i++) destroyed[i] = triggers[i] == null || !triggers[i].enabled;
+                for (int i = 0; i < count; i++) drop[i] = triggers[i] == null || !triggers[i].enabled;
                 int write = 0;
                 // Stable in-place compaction: [a, x, b] with x disabled becomes [a, b].
-                for (int i = 0; i < count; i++) if (!destroyed[i])
+                for (int i = 0; i < count; i++) if (!drop[i])
                 {
                     if (write != i) triggers[write] = triggers[i];
                     write++;
                 }
                 if (write != count) triggers.RemoveRange(write, count - write);
             }
-            finally { colliderMasks.Push(destroyed); }
+            finally { colliderMasks.Push(drop); }
             return false;
         }
 
