@@ -99,12 +99,10 @@ internal sealed class CloudCompressedBacking : IDisposable {
             return false;
         }
 
-        int result = Compare(
+        return Compare(
             (IntPtr)NativeArrayUnsafeUtility.GetUnsafeReadOnlyPtr(current),
             payload,
-            (UIntPtr)(uint)read);
-
-        return result == 0;
+            (UIntPtr)(uint)read) == 0;
     }
 
     internal Texture2D Restore(Texture2D texture) {

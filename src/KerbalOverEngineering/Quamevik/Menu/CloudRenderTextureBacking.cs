@@ -79,8 +79,7 @@ namespace Quamevik.Menu
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT || SystemInfo.graphicsDeviceType != GraphicsDeviceType.Direct3D11)
                     throw new NotSupportedException("Compressed cloud texture backing requires Windows and D3D11.");
-                var harmony = new Harmony(PatchId);
-                BindAndPatch(harmony);
+                BindAndPatch(new Harmony(PatchId));
                 DontDestroyOnLoad(this);
                 installed = true;
             }

@@ -155,8 +155,7 @@ namespace Quamevik.Menu
         internal static bool AssemblyInstalled(string name) =>
             AppDomain.CurrentDomain.GetAssemblies().Any(assembly =>
             {
-                var assemblyName = assembly.GetName().Name;
-                return string.Equals(assemblyName, name,
+                return string.Equals(assembly.GetName().Name, name,
                     StringComparison.OrdinalIgnoreCase);
             });
 
