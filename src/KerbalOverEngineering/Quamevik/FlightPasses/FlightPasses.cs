@@ -182,10 +182,10 @@ namespace Quamevik.FlightPasses
             RayQueries.Reset();
         }
 
-        static MethodInfo Find(System.Type type, string key, System.Type[] args)
+        static MethodInfo Find(System.Type type, string name, System.Type[] args)
         {
-            return AccessTools.DeclaredMethod(type, key, args)
-                ?? throw new System.MissingMethodException(type.Name, key);
+            return AccessTools.DeclaredMethod(type, name, args)
+                ?? throw new System.MissingMethodException(type.Name, name);
         }
 
         static MethodInfo Register(System.Type type, string target, string implementation,
