@@ -324,9 +324,9 @@ namespace Quamevik.Menu
             var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(item =>
                 item.GetName().Name == "Utils" &&
                 item.Location.Replace('\\','/').Contains("/EnvironmentalVisualEnhancements/"));
-            var source = new[] {typeof(GameDatabase.TextureInfo),typeof(bool),typeof(Vector2),typeof(string),typeof(bool)};
+            var signature = new[] {typeof(GameDatabase.TextureInfo),typeof(bool),typeof(Vector2),typeof(string),typeof(bool)};
             var converter = assembly == null ? null : assembly.GetType("Utils.TextureConverter",false);
-            return converter == null ? null : AccessTools.DeclaredMethod(converter,"DDSToTexture",source);
+            return converter == null ? null : AccessTools.DeclaredMethod(converter,"DDSToTexture",signature);
         }
         void Awake(){
             var started = false;
