@@ -89,7 +89,7 @@ public sealed class IdenticalDatabaseTextures : MonoBehaviour
                 if (status != 2) continue;
                 // Gives up if the texture was recreated meanwhile, or the reported target is not
                 // the canonical one.
-                if (current == null || (IntPtr)
+                if (current == null ||
                     current.GetNativeTexturePtr() != target
                     || nativeTarget != source)
                     yield break;
@@ -101,7 +101,6 @@ public sealed class IdenticalDatabaseTextures : MonoBehaviour
                     current.UpdateExternalTexture(
                         nativeTarget);
                     resolvedTarget =
-                        (IntPtr)
                         current.GetNativeTexturePtr()
                         == nativeTarget && !current.isReadable;
                     // Restores the original pointer whenever the swap did not take, or the texture
