@@ -132,7 +132,7 @@ namespace KerbalOverEngineering {
                 new[] { getter.DeclaringType }, typeof(ScattererNativeMotionMode).Module, true);
             ILGenerator il = method.GetILGenerator();
             Label publicCall = il.DefineLabel();
-            Label live = il.DefineLabel();
+            Label zeroPointer = il.DefineLabel();
             il.Emit(OpCodes.Ldsfld, AccessTools.Field(typeof(ScattererNativeMotionMode), nameof(onUnityThread)));
             il.Emit(OpCodes.Brfalse_S, publicCall);
             il.Emit(OpCodes.Ldarg_0);
@@ -140,7 +140,7 @@ namespace KerbalOverEngineering {
             // The duplicated pointer is tested against zero, and the zero branch pops it before
             // the public call.
             il.Emit(OpCodes.Dup);
-            il.Emit(OpCodes.Brfalse_S, live);
+            il.Emit(OpCodes.Brfalse_S, zeroPointer);
             // Reads 32 bits at pointer + 0x128 and keeps bits 10 and 11. For example, 0x00000C00
             // >> 10 = 3, and 3 & 3 = 3.
             il.Emit(OpCodes.Ldc_I4, RendererFlagsOffset);
@@ -152,7 +152,7 @@ namespace KerbalOverEngineering {
             il.Emit(OpCodes.Ldc_I4_3);
             il.Emit(OpCodes.And);
             il.Emit(OpCodes.Ret);
-            il.MarkLabel(live);
+            il.MarkLabel(zeroPointer);
             il.Emit(OpCodes.Pop);
             il.MarkLabel(publicCall);
             il.Emit(OpCodes.Ldarg_0);
@@ -171,14 +171,14 @@ namespace KerbalOverEngineering {
                 typeof(ScattererNativeMotionMode).Module, true);
             ILGenerator il = method.GetILGenerator();
             LocalBuilder pointer = il.DeclareLocal(typeof(IntPtr));
-            Label publicCall = il.DefineLabel(), live = il.DefineLabel();
+            Label publicCall = il.DefineLabel(), zeroPointer = il.DefineLabel();
             il.Emit(OpCodes.Ldsfld, AccessTools.Field(typeof(ScattererNativeMotionMode),
                 nameof(onUnityThread)));
             il.Emit(OpCodes.Brfalse_S, publicCall);
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldfld, cachedPointer);
             il.Emit(OpCodes.Dup);
-            il.Emit(OpCodes.Brfalse_S, live);
+            il.Emit(OpCodes.Brfalse_S, zeroPointer);
             il.Emit(OpCodes.Stloc, pointer);
             il.Emit(OpCodes.Ldsfld, AccessTools.Field(typeof(ScattererNativeMotionMode),
                 nameof(nativeMatrix)));
@@ -189,7 +189,7 @@ namespace KerbalOverEngineering {
             // The function's IntPtr result is discarded.
             il.Emit(OpCodes.Pop);
             il.Emit(OpCodes.Ret);
-            il.MarkLabel(live);
+            il.MarkLabel(zeroPointer);
             il.Emit(OpCodes.Pop);
             il.MarkLabel(publicCall);
             // The public getter's result is stored through the out reference.
