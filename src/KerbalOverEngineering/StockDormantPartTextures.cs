@@ -473,7 +473,7 @@ internal sealed class StockDormantPartTextures
             yield return new WaitForSecondsRealtime(5f);
         var owners = new Dictionary<Renderer, GameObject>();
         var variants = new Dictionary<Material, HashSet<GameObject>>();
-        var cargo = new HashSet<Material>();
+        var protectedVariantMaterials = new HashSet<Material>();
         var usedInFlight = new HashSet<string>(StringComparer.Ordinal);
         // Parts on existing vessels, and at the space center also every saved vessel, are
         // protected. Their variant materials are never cleared, and their prefabs get no owner.
@@ -512,7 +512,7 @@ internal sealed class StockDormantPartTextures
                             if (material == null) continue;
                             if (protectedPart)
                             {
-                                cargo.Add(material);
+                                protectedVariantMaterials.Add(material);
                                 continue;
                             }
                             HashSet<GameObject> prefabs;
@@ -583,7 +583,7 @@ internal sealed class StockDormantPartTextures
                 Entry entry;
                 if (texture != null && entries.TryGetValue(texture, out entry))
                 {
-                    if (!stockPartMaterial || cargo.Contains(material))
+                    if (!stockPartMaterial || protectedVariantMaterials.Contains(material))
                         entry.Protected = true;
                     else
                     {
