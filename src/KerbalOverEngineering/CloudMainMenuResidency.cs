@@ -112,13 +112,13 @@ public sealed class CloudMainMenuResidency : MonoBehaviour
                 StringComparison.OrdinalIgnoreCase) >= 0);
         });
         // Two Add calls: one to the body's list and one to the shared list passed in.
-        int expectedAdds = PatchProcessor.GetOriginalInstructions(apply).Count(instruction =>
+        int addCalls = PatchProcessor.GetOriginalInstructions(apply).Count(instruction =>
         {
             MethodInfo method = instruction.operand as MethodInfo;
             return method != null && method.DeclaringType == bodyObjects.FieldType &&
                 method.Name == "Add";
         });
-        return hadClone && !hadVolume && expectedAdds == 2 &&
+        return hadClone && !hadVolume && addCalls == 2 &&
             PatchProcessor.GetOriginalInstructions(update).Any(instruction =>
                 instruction.Calls(CloudMainMenuResidency.unload));
     }

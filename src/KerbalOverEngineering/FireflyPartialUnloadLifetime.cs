@@ -44,10 +44,10 @@ internal sealed class FireflyPartialUnloadLifetime : MonoBehaviour {
             module, "RemoveVesselFx", new[] { typeof(bool) });
         if (!MethodContract.Matches(removal, RemovalContract)) return;
 
-        var patchedMethod = Harmony.GetPatchInfo(removal);
+        var patches = Harmony.GetPatchInfo(removal);
         // A transpiler that is already present could have reshaped the instructions Rewrite
         // expects, so any existing one makes this back off.
-        if (patchedMethod != null && patchedMethod.Transpilers.Count > 0) return;
+        if (patches != null && patches.Transpilers.Count > 0) return;
 
         var harmony = new Harmony("ralnotra.firefly.partial-unload-lifetime");
         try {

@@ -102,9 +102,9 @@ internal static class StockPqsFarBuildBudget
     private static IEnumerable<CodeInstruction> ReplaceRootBuild(IEnumerable<CodeInstruction> instructions)
     {
         List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-        MethodInfo countMethod = AccessTools.DeclaredMethod(typeof(PQ), nameof(PQ.UpdateSubdivision));
+        MethodInfo updateSubdivision = AccessTools.DeclaredMethod(typeof(PQ), nameof(PQ.UpdateSubdivision));
         MethodInfo replacement = AccessTools.DeclaredMethod(typeof(StockPqsFarBuildBudget), "QueueOrBuild");
-        CodeInstruction[] root = code.Where(item => item.Calls(countMethod)).ToArray();
+        CodeInstruction[] root = code.Where(item => item.Calls(updateSubdivision)).ToArray();
         // Exactly one UpdateSubdivision call must exist. Otherwise the throw reaches Install,
         // which removes every patch.
         if (root.Length != 1) throw new InvalidOperationException("Unexpected stock PQS root build call count: " + root.Length);

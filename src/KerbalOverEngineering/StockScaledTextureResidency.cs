@@ -1308,9 +1308,9 @@ internal sealed partial class StockScaledTextureResidency
 
     void StartGasRequest(Retired item)
     {
-        StockScaledTextureDefinition d = item.Definition;
-        RalnotraTextureUpload request = replacement.RequestGas(d.Source, d.Width, d.Height,
-            d.Mips, d.Format, d.Offset, d.Length, item.Sampler.GraphicsFormat, gasRgba);
+        StockScaledTextureDefinition definition = item.Definition;
+        RalnotraTextureUpload request = replacement.RequestGas(definition.Source, definition.Width, definition.Height,
+            definition.Mips, definition.Format, definition.Offset, definition.Length, item.Sampler.GraphicsFormat, gasRgba);
         item.GasRequest = request;
         item.GasFormat = request.Format;
     }
@@ -1909,9 +1909,9 @@ internal sealed partial class StockScaledTextureResidency
             }
             if (Texture.TerrainSpheres != null)
             {
-                var osculatingQuad = renderer.GetComponent<PQ>();
-                if (osculatingQuad != null && Texture.TerrainSpheres.Contains(
-                    osculatingQuad.sphereRoot))
+                var quad = renderer.GetComponent<PQ>();
+                if (quad != null && Texture.TerrainSpheres.Contains(
+                    quad.sphereRoot))
                 {
                     Owners.Add(renderer);
                 }
