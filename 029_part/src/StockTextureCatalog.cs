@@ -22,13 +22,13 @@ internal sealed class StockScaledTextureDefinition
     /// </summary>
     private StockScaledTextureDefinition(string line)
     {
-        string[] f = line.Split('\t');
-        if (f.Length != 10) throw new InvalidDataException("Invalid stock texture index entry");
-        Name = f[0]; Source = f[1]; Offset = long.Parse(f[2], CultureInfo.InvariantCulture);
-        Length = int.Parse(f[3], CultureInfo.InvariantCulture); Hash = f[4];
-        Width = int.Parse(f[5], CultureInfo.InvariantCulture); Height = int.Parse(f[6], CultureInfo.InvariantCulture);
-        Mips = int.Parse(f[7], CultureInfo.InvariantCulture); Format = int.Parse(f[8], CultureInfo.InvariantCulture);
-        Bindings = f[9].Split('|');
+        string[] fields = line.Split('\t');
+        if (fields.Length != 10) throw new InvalidDataException("Invalid stock texture index entry");
+        Name = fields[0]; Source = fields[1]; Offset = long.Parse(fields[2], CultureInfo.InvariantCulture);
+        Length = int.Parse(fields[3], CultureInfo.InvariantCulture); Hash = fields[4];
+        Width = int.Parse(fields[5], CultureInfo.InvariantCulture); Height = int.Parse(fields[6], CultureInfo.InvariantCulture);
+        Mips = int.Parse(fields[7], CultureInfo.InvariantCulture); Format = int.Parse(fields[8], CultureInfo.InvariantCulture);
+        Bindings = fields[9].Split('|');
         // Split always yields at least one element, so this is true only when every binding starts
         // with "Jool."; one other binding makes it false.
         IsGasGiant = Bindings.All(binding => binding.StartsWith("Jool.", StringComparison.Ordinal));

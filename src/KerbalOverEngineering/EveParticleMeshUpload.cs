@@ -142,7 +142,7 @@ namespace KerbalOverEngineering
                             // The order of random draws (position xyz, normal xyz, noise xy)
                             // decides both the mesh and the final random state, which Verify
                             // compares with the original.
-                            var p = 0.5f * new Vector3(UnityEngine.Random.Range(-1f, 1f),
+                            var position = 0.5f * new Vector3(UnityEngine.Random.Range(-1f, 1f),
                                 UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f));
                             var normal = new Vector3(UnityEngine.Random.Range(-1f, 1f),
                                 UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f));
@@ -151,7 +151,7 @@ namespace KerbalOverEngineering
                             // Scratch offsets restart at 0 in each chunk, but index values use the
                             // global vertex number.
                             FillQuad(rawVertices + i * 4, rawIndices + i * 6, (first + i) * 4,
-                                p, normal, noise);
+                                position, normal, noise);
                         }
                         // Bounds are recomputed once after all chunks rather than per chunk.
                         mesh.SetVertexBufferData(vertexBuffer, 0, first * 4, chunkCount * 4,

@@ -171,8 +171,8 @@ internal static class StockSceneryRenderers
         foreach (ROC roc in rocs)
         {
             if (roc != null && roc.myCelestialBodies != null)
-                foreach (RocCBDefinition assigned2 in roc.myCelestialBodies)
-                    AddRoot(roots, roc.gameObject, "roc:" + assigned2.name);
+                foreach (RocCBDefinition assigned in roc.myCelestialBodies)
+                    AddRoot(roots, roc.gameObject, "roc:" + assigned.name);
             yield return 0;
         }
 
