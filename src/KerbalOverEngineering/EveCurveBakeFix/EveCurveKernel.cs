@@ -68,11 +68,11 @@ namespace EveCurveBakeFix {
         throw new NotSupportedException("EVE's curve baker must expose a resolution and two Color[] fields.");
       clone=typeof(object).GetMethod("MemberwiseClone",BindingFlags.Instance|BindingFlags.NonPublic);
       if(selectedMode!=1){
-        var g=new DynamicMethod("RALNOTRA_ValidateCurveHoist",typeof(void),Type.EmptyTypes).GetILGenerator();
+        var generator=new DynamicMethod("RALNOTRA_ValidateCurveHoist",typeof(void),Type.EmptyTypes).GetILGenerator();
         // This is a dry run against a throwaway generator, so unexpected IL throws before anything
         // is patched. ToList is required because Transpile is a lazy iterator and none of its
         // checks run until it is enumerated.
-        Transpile(PatchProcessor.GetOriginalInstructions(target,g),g).ToList();
+        Transpile(PatchProcessor.GetOriginalInstructions(target,generator),generator).ToList();
       }
       mode=selectedMode; emit=report;
       var harmony=new Harmony(Id);
@@ -87,11 +87,11 @@ namespace EveCurveBakeFix {
     public struct ColumnState { public long Start; public Color[] Oracle,Output; }
     public static bool Begin(object __instance,int x,out ColumnState __state){
       __state=new ColumnState();
-      var a=(Color[])input.GetValue(__instance); var b=(Color[])output.GetValue(__instance);
+      var curves=(Color[])input.GetValue(__instance); var coverage=(Color[])output.GetValue(__instance);
       // Returning false skips the patched body and bakes with the original instead. The fast path
       // assumes a fixed 128×128 layout. Harmony still runs End, which sees Start==0 and does
       // nothing.
-      if(Interlocked.CompareExchange(ref rejected,0,0)!=0||Interlocked.CompareExchange(ref compatible,0,0)==0||(int)resolution.GetValue(__instance)!=128||x<0||x>=128||a==null||a.Length<128*128||b==null||b.Length<128*128){ Interlocked.Increment(ref Fallback); OriginalColumn(__instance,x); return false; }
+      if(Interlocked.CompareExchange(ref rejected,0,0)!=0||Interlocked.CompareExchange(ref compatible,0,0)==0||(int)resolution.GetValue(__instance)!=128||x<0||x>=128||curves==null||curves.Length<128*128||coverage==null||coverage.Length<128*128){ Interlocked.Increment(ref Fallback); OriginalColumn(__instance,x); return false; }
       Interlocked.Increment(ref Columns);
       if(mode==2){
         Color[] scratch;
@@ -102,8 +102,8 @@ namespace EveCurveBakeFix {
         output.SetValue(oracle,scratch);
         // The reference bake is timed before Start is taken, so its cost never counts toward
         // FastTicks.
-        long o=Stopwatch.GetTimestamp(); OriginalColumn((object)oracle,x); Interlocked.Add(ref OriginalTicks,Stopwatch.GetTimestamp()-o);
-        __state.Oracle=scratch; __state.Output=b;
+        long oracleStart=Stopwatch.GetTimestamp(); OriginalColumn(oracle,x); Interlocked.Add(ref OriginalTicks,Stopwatch.GetTimestamp()-oracleStart);
+        __state.Oracle=scratch; __state.Output=coverage;
       }
       __state.Start=Stopwatch.GetTimestamp(); return true;
     }
@@ -166,13 +166,13 @@ namespace EveCurveBakeFix {
       // The first region runs from 23 before the first Lerp through the store after it. The second
       // region runs from 13 before the second Lerp up to, but not including, the Mul that consumes
       // it.
-      int a=lerps[0]-23,end=lerps[0]+2,b=lerps[1]-13,final=lerps[1]+1; int lower=CloudValue(code,a+1,critical[0]),upper=CloudValue(code,a+12,critical[0]),blend=LoadLocal(code[lerps[0]-1]);
-      if(end>=b||lower<0||upper<0||blend<0||!HardnessClamp(code,a)||!HardnessClamp(code,a+11)||CloudValue(code,b,critical[1])!=lower||CloudValue(code,b+6,critical[1])!=upper||LoadLocal(code[lerps[1]-1])!=blend||StoreLocal(code[end-1])<0||code[final].opcode!=OpCodes.Mul) throw new NotSupportedException("Cloud column interpolation operands changed.");
+      int firstStart=lerps[0]-23,end=lerps[0]+2,secondStart=lerps[1]-13,final=lerps[1]+1; int lower=CloudValue(code,firstStart+1,critical[0]),upper=CloudValue(code,firstStart+12,critical[0]),blend=LoadLocal(code[lerps[0]-1]);
+      if(end>=secondStart||lower<0||upper<0||blend<0||!HardnessClamp(code,firstStart)||!HardnessClamp(code,firstStart+11)||CloudValue(code,secondStart,critical[1])!=lower||CloudValue(code,secondStart+6,critical[1])!=upper||LoadLocal(code[lerps[1]-1])!=blend||StoreLocal(code[end-1])<0||code[final].opcode!=OpCodes.Mul) throw new NotSupportedException("Cloud column interpolation operands changed.");
       int insert=code.FindIndex(c=>StoreLocal(c)==blend)+1;
       // The hoisted code goes just before the loop init (load 0, store, branch). Its inputs must
       // be assigned before that point and never written afterwards.
-      if(insert<1||insert+2>=a||!code[insert].LoadsConstant(0L)||StoreLocal(code[insert+1])<0||code[insert+2].opcode.FlowControl!=FlowControl.Branch||new[]{lower,upper}.Any(index=>code.FindIndex(c=>StoreLocal(c)==index)<0||code.FindIndex(c=>StoreLocal(c)==index)>=insert)||code.Skip(insert).Any(c=>WritesLocal(c,lower,upper,blend))) throw new NotSupportedException("Cloud interpolation inputs are no longer invariant.");
-      var noise=(FieldInfo)code[a+3].operand;
+      if(insert<1||insert+2>=firstStart||!code[insert].LoadsConstant(0L)||StoreLocal(code[insert+1])<0||code[insert+2].opcode.FlowControl!=FlowControl.Branch||new[]{lower,upper}.Any(index=>code.FindIndex(c=>StoreLocal(c)==index)<0||code.FindIndex(c=>StoreLocal(c)==index)>=insert)||code.Skip(insert).Any(c=>WritesLocal(c,lower,upper,blend))) throw new NotSupportedException("Cloud interpolation inputs are no longer invariant.");
+      var noise=(FieldInfo)code[firstStart+3].operand;
       var allowed=new HashSet<MethodBase>(critical){noise.FieldType.GetMethod("get_Item"),typeof(Color).GetConstructor(new[]{typeof(float),typeof(float),typeof(float),typeof(float)})};
       var erosionProperty=noise.DeclaringType.Assembly.GetType("Atmosphere.NoiseWrapper",true).GetProperty("ErosionDepth").GetGetMethod();
       if(Harmony.GetPatchInfo(erosionProperty)!=null) throw new NotSupportedException("Cloud erosion is already patched.");
@@ -182,15 +182,15 @@ namespace EveCurveBakeFix {
         // and can call nothing but the whitelisted methods. Any of those could change the hoisted
         // values.
         if(op==OpCodes.Stfld||op==OpCodes.Stsfld||op==OpCodes.Ldflda||op==OpCodes.Starg||op==OpCodes.Starg_S||op==OpCodes.Calli||(operand!=null&&!allowed.Contains(operand))) throw new NotSupportedException("Cloud column contains an unrecognized operation."); }
-      var first=code.GetRange(a,end-a).Concat(code.GetRange(b,final-b)).ToList();
+      var moved=code.GetRange(firstStart,end-firstStart).Concat(code.GetRange(secondStart,final-secondStart)).ToList();
       // The moved code must not be a branch target, and nothing before the insert point may
       // branch. This guarantees the hoisted copy runs exactly once before the loop.
-      if(first.Any(c=>c.labels.Count!=0||c.blocks.Count!=0)||code.Take(insert+2).Any(c=>c.labels.Count!=0||c.blocks.Count!=0||c.opcode.FlowControl==FlowControl.Branch||c.opcode.FlowControl==FlowControl.Cond_Branch)) throw new NotSupportedException("Curve hoist crosses a branch");
+      if(moved.Any(c=>c.labels.Count!=0||c.blocks.Count!=0)||code.Take(insert+2).Any(c=>c.labels.Count!=0||c.blocks.Count!=0||c.opcode.FlowControl==FlowControl.Branch||c.opcode.FlowControl==FlowControl.Cond_Branch)) throw new NotSupportedException("Curve hoist crosses a branch");
       var local=generator.DeclareLocal(typeof(float));
-      var replacement=new List<CodeInstruction>(); replacement.AddRange(code.GetRange(a,end-a).Select(c=>new CodeInstruction(c))); replacement.AddRange(code.GetRange(b,final-b).Select(c=>new CodeInstruction(c))); replacement.Add(new CodeInstruction(OpCodes.Stloc,local));
+      var replacement=new List<CodeInstruction>(); replacement.AddRange(code.GetRange(firstStart,end-firstStart).Select(c=>new CodeInstruction(c))); replacement.AddRange(code.GetRange(secondStart,final-secondStart).Select(c=>new CodeInstruction(c))); replacement.Add(new CodeInstruction(OpCodes.Stloc,local));
       // In the loop, the first region is dropped because its local keeps the hoisted value. The
       // second region becomes a load of the new local, placed just before the Mul.
-      for(int i=0;i<code.Count;i++){ if(i==insert) foreach(var c in replacement) yield return c; if(i==b){ yield return new CodeInstruction(OpCodes.Ldloc,local); i=final-1; continue; } if(i==a){i=end-1;continue;} yield return code[i]; }
+      for(int i=0;i<code.Count;i++){ if(i==insert) foreach(var c in replacement) yield return c; if(i==secondStart){ yield return new CodeInstruction(OpCodes.Ldloc,local); i=final-1; continue; } if(i==firstStart){i=end-1;continue;} yield return code[i]; }
     }
   }
 }
