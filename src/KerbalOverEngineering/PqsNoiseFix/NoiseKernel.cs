@@ -154,9 +154,9 @@ namespace PqsNoiseFix
                 if (!Compatible()) throw new NotSupportedException("Other noise/callback patches present");
                 // With Simplex as owner and visibility checks skipped, this delegate reads the
                 // private perm field directly instead of through reflection on every read.
-                DynamicMethod g=new DynamicMethod("RALNOTRA_SimplexPermutation",typeof(int[]),new[]{typeof(Simplex)},typeof(Simplex),true);
-                ILGenerator il=g.GetILGenerator(); il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Ldfld,AccessTools.Field(typeof(Simplex),"perm")); il.Emit(OpCodes.Ret);
-                readPerm=(Func<Simplex,int[]>)g.CreateDelegate(typeof(Func<Simplex,int[]>));
+                DynamicMethod permGetter=new DynamicMethod("RALNOTRA_SimplexPermutation",typeof(int[]),new[]{typeof(Simplex)},typeof(Simplex),true);
+                ILGenerator il=permGetter.GetILGenerator(); il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Ldfld,AccessTools.Field(typeof(Simplex),"perm")); il.Emit(OpCodes.Ret);
+                readPerm=(Func<Simplex,int[]>)permGetter.CreateDelegate(typeof(Func<Simplex,int[]>));
                 mode=selected;
                 foreach (MethodInfo method in callbacks) harmony.Patch(method,transpiler:new HarmonyMethod(typeof(NoiseKernel),"Callbacks"));
                 // Begin runs as prefix, Init as transpiler and End as finalizer.
@@ -385,7 +385,7 @@ namespace PqsNoiseFix
                 }
                 batch.Generators=retained.ToArray();
                 Generator[] kernels=distinct.ToArray(); batch.Kernels=kernels.Length;
-                long Q=(long)batch.Points.Count*(long)kernels.Length;
+                long preparedValues=(long)batch.Points.Count*(long)kernels.Length;
                 batch.Values=kernels.Select(s=>new double[batch.Points.Count]).ToArray();
                 batch.Owners=new Dictionary<Simplex,int>();
                 for(int i=0;i<batch.Generators.Length;i++) batch.Owners.Add(batch.Generators[i].Original,i);
@@ -419,7 +419,7 @@ namespace PqsNoiseFix
                 batch.WorkerSeconds=(Stopwatch.GetTimestamp()-start)/(double)Stopwatch.Frequency;
                 // Ready is set only after all workers finish. Prepared counts values, meaning
                 // points times kernels.
-                Prepared+=Q; batch.Ready=true;
+                Prepared+=preparedValues; batch.Ready=true;
             }
             catch(Exception e) { batch.Ready=false; batch.Values=null; batch.Index=null; Emit("PQS_NOISE_FALLBACK",e.GetType().Name+": "+e.Message); }
         }
