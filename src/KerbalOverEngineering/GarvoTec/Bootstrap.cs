@@ -57,12 +57,12 @@ public sealed class Bootstrap : MonoBehaviour {
 			// stacking on their patch.
 			var patches = Harmony.GetPatchInfo(original); if (patches != null && patches.Owners.Count > 0) throw new NotSupportedException("Another mod patches KSPCF DLC bundle loading.");
 			string gameData = KSPExpansionsUtils.ExpansionsGameDataPath;
-			if (Directory.Exists(gameData)) foreach (string ex in Directory.GetDirectories(gameData)) {
-				string dir = Path.Combine(ex, "AssetBundles");
-				if (Directory.Exists(dir)) foreach (string s in Directory.GetFiles(dir)) { FileInfo f = new FileInfo(s);
+			if (Directory.Exists(gameData)) foreach (string expansion in Directory.GetDirectories(gameData)) {
+				string dir = Path.Combine(expansion, "AssetBundles");
+				if (Directory.Exists(dir)) foreach (string file in Directory.GetFiles(dir)) { FileInfo fileInfo = new FileInfo(file);
 					// A duplicate full path makes Add throw, which aborts the whole patch. Length
 					// and write time are kept for the Unchanged checks.
-					entries.Add(Path.GetFullPath(s), new Entry{ Source=s, Length=f.Length, Stamp=f.LastWriteTimeUtc.Ticks }); }
+					entries.Add(Path.GetFullPath(file), new Entry{ Source=file, Length=fileInfo.Length, Stamp=fileInfo.LastWriteTimeUtc.Ticks }); }
 			}
 			// The patch goes in before Prepare starts, so loads that arrive during preparation
 			// wait in LoadCached instead of missing the cache.
@@ -125,7 +125,7 @@ public sealed class Bootstrap : MonoBehaviour {
 		// Length and stamp must still match what Awake saw, or the hashed key may describe a
 		// different file.
 		if (!Unchanged(entry)) throw new IOException("DLC source changed before preparation.");
-		var find = Task.Factory.StartNew(() => { string c; return store.TryResolve(entry.Key, out c) ? c : null; });
+		var find = Task.Factory.StartNew(() => { string cached; return store.TryResolve(entry.Key, out cached) ? cached : null; });
 		while (!find.IsCompleted) yield return null;
 		if (find.IsFaulted) throw find.Exception.GetBaseException();
 		if (find.Result != null) { entry.Cached = find.Result; yield break; }
@@ -188,7 +188,7 @@ public sealed class Bootstrap : MonoBehaviour {
 		// A hit needs the current file's MD5 in hex to equal the key from SourceKey, besides
 		// unchanged length and stamp.
 		if (entry.Cached != null && Unchanged(entry) && DlcCacheFix.CacheStore.Hex(digest.Result) == entry.Key) {
-			Task<string> find = Task.Factory.StartNew(() => { string c; return store.TryResolve(entry.Key, out c) ? c : null; });
+			Task<string> find = Task.Factory.StartNew(() => { string cached; return store.TryResolve(entry.Key, out cached) ? cached : null; });
 			while (!find.IsCompleted) yield return null;
 			if (find.IsFaulted) throw find.Exception.GetBaseException();
 			if (find.Result != null) {
