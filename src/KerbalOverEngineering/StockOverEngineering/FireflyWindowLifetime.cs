@@ -124,8 +124,8 @@ public sealed class FireflyWindowLifetime : MonoBehaviour
     private static void AfterDestroy(object __instance)
     {
         // Textures are released even when no windows were recorded for this manager.
-        var manager = editor.GetValue(__instance);
-        var colorPicker = manager == null ? null : picker.GetValue(manager);
+        var effectEditor = editor.GetValue(__instance);
+        var colorPicker = effectEditor == null ? null : picker.GetValue(effectEditor);
         if (colorPicker != null)
         {
             ReleaseTextures(colorPicker);
