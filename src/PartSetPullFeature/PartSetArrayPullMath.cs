@@ -27,11 +27,11 @@ internal static class PartSetArrayPullMath
             if (contents > amount) {
                 // Proportional share. With 200 units held and 50 owed, each tank is asked for
                 // -0.25 of its own amount, so an 80-unit tank gives 20.
-                double quantized = -amount / contents;
+                double share = -amount / contents;
                 double transferred = 0;
                 for (int i = list.Count - 1; i >= 0; i--) {
                     PartResource resource = list[i];
-                    transferred += Transfer(requester, resource, quantized * resource.amount, inlineTransfer);
+                    transferred += Transfer(requester, resource, share * resource.amount, inlineTransfer);
                 }
                 double remaining = amount - transferred;
                 // If the proportional pass moved nothing, control falls through to drawing tank by

@@ -162,9 +162,9 @@ public static class PartSetPullFeature
             for (int i = 0; i < items.Length; i++) {
                 items[i].amount = __state.Before[i];
             }
-            double stock = PartSetArrayPullMath.ProcessPriority(__0, __1, __2, true);
+            double replayed = PartSetArrayPullMath.ProcessPriority(__0, __1, __2, true);
             // Compares bit patterns, so -0.0 against 0.0 or differing NaNs count as mismatches.
-            if (BitConverter.DoubleToInt64Bits(stock) != BitConverter.DoubleToInt64Bits(__result)) {
+            if (BitConverter.DoubleToInt64Bits(replayed) != BitConverter.DoubleToInt64Bits(__result)) {
                 throw new InvalidOperationException("Faster fuel request differs from stock");
             }
             for (int i = 0; i < items.Length; i++) {
@@ -208,7 +208,6 @@ public static class PartSetPullFeature
         // The original body is kept whole, and the fallback label marks its first instruction.
         body[0].labels.Add(fallback);
 
-        CodeInstruction instruction;
         // Argument 0 is the PartSet instance, so argument 6 is simulated. Non-simulated requests
         // branch to the stock body without calling TryRun.
         yield return new CodeInstruction(OpCodes.Ldarg_S, (byte)6);
@@ -227,8 +226,7 @@ public static class PartSetPullFeature
         yield return new CodeInstruction(OpCodes.Ldloc, result);
         yield return new CodeInstruction(OpCodes.Ret);
 
-        foreach (var original_instruction in body) {
-            instruction = original_instruction;
+        foreach (var instruction in body) {
             yield return instruction;
         }
     }
