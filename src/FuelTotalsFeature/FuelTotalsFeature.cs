@@ -72,9 +72,9 @@ public static class FuelTotalsFeature
 
     public static string Install()
     {
-        Type ratio = typeof(double).MakeByRefType();
+        Type doubleRef = typeof(double).MakeByRefType();
         target = AccessTools.DeclaredMethod(typeof(PartSet), StockMethod,
-            new Type[] { typeof(int), ratio, ratio, typeof(bool), typeof(bool) });
+            new Type[] { typeof(int), doubleRef, doubleRef, typeof(bool), typeof(bool) });
         if (target == null || Harmony.GetPatchInfo(target) != null || !FuelTotalsMath.Available) return "Stock fuel totals unavailable";
         using (SHA256 sha = SHA256.Create())
         {
