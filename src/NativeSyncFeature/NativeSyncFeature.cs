@@ -38,10 +38,10 @@ public static class NativeSyncFeature
         inner = Environment.GetEnvironmentVariable("QUAMEVIK_SYNC_INNER") == "1";
         // A missing export throws EntryPointNotFoundException instead of returning a message. All
         // three are resolved before Initialize runs.
-        Switch native = Export<Switch>(module, "Initialize");
+        Switch initialize = Export<Switch>(module, "Initialize");
         enable = Export<Switch>(module, "Enable");
         calls = Export<Count>(module, "Applications");
-        int result = native(inner ? 1 : 0);
+        int result = initialize(inner ? 1 : 0);
         return result == 0 ? "Installed" : "Native sync hook returned " + result;
     }
 

@@ -155,12 +155,12 @@ internal struct OcclusionPreparedAxis {
         return rotation;
     }
 
-    internal OcclusionRotationPlane Plane(Quaternion use) {
+    internal OcclusionRotationPlane Plane(Quaternion requested) {
         // Caches only the plane for the quaternion this thread's Rotate last returned. Any other
         // quaternion gets a fresh plane that is not stored.
-        if (!hasRotation || !Same(rotation, use)) return OcclusionRotationPlane.FromQuaternion(use);
+        if (!hasRotation || !Same(rotation, requested)) return OcclusionRotationPlane.FromQuaternion(requested);
         if (!hasPlane) {
-            plane = OcclusionRotationPlane.FromQuaternion(use);
+            plane = OcclusionRotationPlane.FromQuaternion(requested);
             hasPlane = true;
         }
         return plane;

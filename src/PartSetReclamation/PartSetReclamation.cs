@@ -59,14 +59,14 @@ public static class PartSetReclamation {
   }
 
   static void Prune(string stage) {
-    var watch = Stopwatch.GetTimestamp();
+    var start = Stopwatch.GetTimestamp();
     var removedState = flowState.Prune();
     var removedMode = flowMode.Prune();
     using (var writer = File.AppendText(log))
       writer.WriteLine(string.Format(CultureInfo.InvariantCulture,
         "{0}\t{1}\t{2}\t{3}\t{4}\t{5:F3}",
         stage, removedState, removedMode, flowState.Count, flowMode.Count,
-        (Stopwatch.GetTimestamp() - watch) * 1000.0 / Stopwatch.Frequency));
+        (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency));
   }
 
   public static int Compact(IList list, Predicate<object> remove,
