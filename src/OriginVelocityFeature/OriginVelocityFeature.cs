@@ -137,7 +137,7 @@ public static class OriginVelocityFeature {
         var replace = il.DefineLabel();
         var start = new CodeInstruction(OpCodes.Ldc_I4_0);
         start.labels.AddRange(body[load].labels);
-        var output = new CodeInstruction(body[load].opcode, body[load].operand);
+        var partLoad = new CodeInstruction(body[load].opcode, body[load].operand);
         var stale = new CodeInstruction(body[load - 1].opcode, body[load - 1].operand);
         var guard = new CodeInstruction(OpCodes.Ldloc, abort);
         guard.labels.AddRange(body[copy].labels);
@@ -151,7 +151,7 @@ public static class OriginVelocityFeature {
             guard, new CodeInstruction(OpCodes.Brtrue, replace),
             new CodeInstruction(OpCodes.Ldc_I4_1),
             new CodeInstruction(OpCodes.Stloc, abort),
-            output,
+            partLoad,
             ReadLocal(body[empty - 1], OpCodes.Ldloca),
             new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(OriginVelocityFeature), nameof(Resolve))),
             stale
@@ -235,13 +235,13 @@ static partial class OriginPhaseTrace {
     // ticks since the previous one under its phase.
     internal static bool TryAdd(List<CodeInstruction> body, ILGenerator il) {
         var bodies = AccessTools.PropertyGetter(typeof(FlightGlobals), nameof(FlightGlobals.Bodies));
-        var v = AccessTools.PropertyGetter(typeof(FlightGlobals), nameof(FlightGlobals.Vessels));
+        var vessels = AccessTools.PropertyGetter(typeof(FlightGlobals), nameof(FlightGlobals.Vessels));
         var effects = AccessTools.DeclaredMethod(typeof(EffectBehaviour), nameof(EffectBehaviour.OffsetParticles), new[] { typeof(Vector3d) });
         var particles = AccessTools.DeclaredField(typeof(FloatingOrigin), nameof(FloatingOrigin.particleSystems));
         var objects = AccessTools.DeclaredField(typeof(FlightGlobals), nameof(FlightGlobals.physicalObjects));
         var terrain = AccessTools.PropertyGetter(typeof(FloatingOrigin), nameof(FloatingOrigin.TerrainShaderOffset));
         var fired = AccessTools.DeclaredField(typeof(GameEvents), nameof(GameEvents.onFloatingOriginShift));
-        if (bodies == null || v == null || effects == null || particles == null || objects == null ||
+        if (bodies == null || vessels == null || effects == null || particles == null || objects == null ||
             terrain == null || fired == null)
             return false;
         int g = body.FindIndex(i => i.Calls(effects));
@@ -254,7 +254,7 @@ static partial class OriginPhaseTrace {
             return false;
         // Eight markers in strict order give seven phases. Marker i records phase i-1; for
         // example, the marker before the Vessels getter records the "bodies" ticks.
-        var guard = new[] { body.FindIndex(i => i.Calls(bodies)), body.FindIndex(i => i.Calls(v)), g - 5, e - 1, p, t, ev, r };
+        var guard = new[] { body.FindIndex(i => i.Calls(bodies)), body.FindIndex(i => i.Calls(vessels)), g - 5, e - 1, p, t, ev, r };
         for (var i = 0; i < guard.Length; i++)
             if (guard[i] < 0 || i > 0 && guard[i] <= guard[i - 1] || body[guard[i]].blocks.Count != 0)
                 return false;
@@ -314,16 +314,16 @@ static partial class OriginPhaseTrace {
         }
         var ts = AccessTools.Method(typeof(Stopwatch), nameof(Stopwatch.GetTimestamp));
         var last = il.DeclareLocal(typeof(long));
-        var read_value = new CodeInstruction(body[exact].opcode, body[exact].operand);
+        var countLoad = new CodeInstruction(body[exact].opcode, body[exact].operand);
         // Edits go from the highest index down (done, exact, read, skip), so each insertion leaves
         // the lower indices valid. WriteRegistered receives the timestamp taken at exact as
-        // readLock.
+        // copyStart.
         body[done].opcode = OpCodes.Call;
         body[done].operand = AccessTools.DeclaredMethod(typeof(OriginPhaseTrace), nameof(WriteRegistered));
         body.Insert(done, new CodeInstruction(OpCodes.Ldloc, last));
         body.InsertRange(exact, new[] { new CodeInstruction(OpCodes.Call, ts), new CodeInstruction(OpCodes.Stloc, last) });
         body[read].operand = AccessTools.DeclaredMethod(typeof(OriginPhaseTrace), nameof(ReadRegistered));
-        body.Insert(read, read_value);
+        body.Insert(read, countLoad);
         body[skip].opcode = OpCodes.Call;
         body[skip].operand = AccessTools.DeclaredMethod(typeof(OriginPhaseTrace), nameof(CountRegistered));
         return true;
@@ -338,12 +338,12 @@ static partial class OriginPhaseTrace {
         // Phase 1 counts buffer reads with a zero count, and phase 2 counts the rest.
         int phase = count > 0 ? 2 : 1; registeredTicks[phase] += Stopwatch.GetTimestamp() - start; registeredCalls[phase]++; return value;
     }
-    static void WriteRegistered(ParticleSystem system, ParticleSystem.Particle[] particles, int count, long readLock) {
+    static void WriteRegistered(ParticleSystem system, ParticleSystem.Particle[] particles, int count, long copyStart) {
         long start = Stopwatch.GetTimestamp(); system.SetParticles(particles, count);
         registeredTicks[3] += Stopwatch.GetTimestamp() - start;
         // coordinateTicks accumulates the time from the timestamp at exact until this write
         // starts.
-        coordinateTicks += start - readLock; registeredCalls[3]++; movedParticles += count;
+        coordinateTicks += start - copyStart; registeredCalls[3]++; movedParticles += count;
     }
     static long Record(int phase, long prior) {
         long end = Stopwatch.GetTimestamp();

@@ -235,8 +235,8 @@ internal static class RegisteredParticleShift
         bool fused = enableFused ?? OriginPhaseTrace.RegisteredFusedActive;
         if (fused && (body[read].labels.Count != 0 || body[read].blocks.Count != 0))
             return false;
-        Label skipNativeShift = il.DefineLabel();
-        body[loadCount].labels.Add(skipNativeShift);
+        Label skipStockShift = il.DefineLabel();
+        body[loadCount].labels.Add(skipStockShift);
         // The inserted instructions can push this branch's target beyond short-form range, so it
         // becomes a long branch.
         body[read + 6].opcode = OpCodes.Ble;
@@ -253,7 +253,7 @@ internal static class RegisteredParticleShift
             new CodeInstruction(OpCodes.Ldfld, offset),
             new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(
                 typeof(RegisteredParticleShift), nameof(TrySubtract))),
-            new CodeInstruction(OpCodes.Brtrue, skipNativeShift) });
+            new CodeInstruction(OpCodes.Brtrue, skipStockShift) });
         if (fused)
         {
             body[read].operand = AccessTools.DeclaredMethod(
