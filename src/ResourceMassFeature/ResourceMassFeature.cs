@@ -112,12 +112,12 @@ public static class ResourceMassFeature
         // Pop, first+3 is Count), so this removal leaves loopTest unchanged.
         code.RemoveAt(second);
 
-        CodeInstruction original_get = code[loopTest];
+        CodeInstruction countCall = code[loopTest];
         var field = new CodeInstruction(OpCodes.Ldfld, list);
         // The new first instruction takes over the Count call's labels and blocks so branches to
         // the loop test still land on it.
-        field.labels.AddRange(original_get.labels);
-        field.blocks.AddRange(original_get.blocks);
+        field.labels.AddRange(countCall.labels);
+        field.blocks.AddRange(countCall.blocks);
         code.RemoveAt(loopTest);
         // The loop test now stores the ordered values list in held, which the element read reuses
         // instead of fetching Resources again.

@@ -298,8 +298,8 @@ namespace WaterfallWork
                 if (BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "") != PlayerHash)
                     throw new InvalidOperationException(
                         "UnityPlayer.dll does not match the native batch ABI");
-            string fallback = Path.GetDirectoryName(typeof(MaterialBatchBridge).Assembly.Location);
-            string binary = Path.Combine(fallback, "WaterfallMaterialBatch.bin");
+            string folder = Path.GetDirectoryName(typeof(MaterialBatchBridge).Assembly.Location);
+            string binary = Path.Combine(folder, "WaterfallMaterialBatch.bin");
 
             // GetCachedPtr is non-public, so it is bound once as a delegate instead of being
             // invoked by reflection on each write.

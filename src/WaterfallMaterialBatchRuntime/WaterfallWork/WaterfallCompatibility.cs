@@ -112,7 +112,7 @@ namespace WaterfallWork
     .FirstOrDefault(type => type != null);
    // Without ShineFix loaded nothing is patched.
    if (shineType == null) return;
-   MethodInfo destination = Required(typeof(WaterfallEffect), "InitializeEffect",
+   MethodInfo initializeEffect = Required(typeof(WaterfallEffect), "InitializeEffect",
     new[] { typeof(ModuleWaterfallFX), typeof(bool), typeof(bool) });
    MethodInfo shineFixRenderer = Required(shineType, "PatchRenderer",
     new[] { typeof(string), typeof(Renderer), typeof(bool), typeof(bool) });
@@ -120,10 +120,10 @@ namespace WaterfallWork
    // All signatures are checked before any patch is applied, so a mismatch leaves both methods
    // untouched.
    if (effectRenderers == null || effectRenderers.FieldType != typeof(List<Renderer>)
-    || destination.ReturnType != typeof(bool) || shineFixRenderer.ReturnType != typeof(void))
+    || initializeEffect.ReturnType != typeof(bool) || shineFixRenderer.ReturnType != typeof(void))
     throw new InvalidOperationException("Unexpected renderer ownership contract.");
    Harmony shield = new Harmony(ShineFixOwner);
-   shield.Patch(destination, postfix: Hook("RecordPlumeRenderers"));
+   shield.Patch(initializeEffect, postfix: Hook("RecordPlumeRenderers"));
    shield.Patch(shineFixRenderer, prefix: Hook("AllowShineFixRenderer"));
    SceneManager.sceneUnloaded += RetireDestroyedPlumeRenderers;
    Debug.Log("[RALNOTRA Waterfall] ShineFix leaves existing plume materials with Waterfall.");
