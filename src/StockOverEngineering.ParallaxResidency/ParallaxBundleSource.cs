@@ -161,13 +161,13 @@ internal sealed class ParallaxBundleSource
                     Block block = blocks[index++];
                     if (block.Edits != null)
                     {
-                        byte[] encoded = Decode(input, block, buffers);
+                        byte[] decoded = Decode(input, block, buffers);
                         foreach (int edit in block.Edits)
                         {
-                            encoded[edit] = 0;
+                            decoded[edit] = 0;
                         }
                         // Edited blocks are written at their decoded length, uncompressed.
-                        output.Write(encoded, 0, block.Length);
+                        output.Write(decoded, 0, block.Length);
                     }
                     else
                     {

@@ -87,7 +87,7 @@ static class ParallaxStockTextureAudit {
         Dictionary<int, List<MaterialSlot>> slotsByTexture = new Dictionary<int, List<MaterialSlot>>();
         Dictionary<int, HashSet<string>> attached = new Dictionary<int, HashSet<string>>();
         HashSet<int> terrain = new HashSet<int>();
-        HashSet<int> fixedMaterials = new HashSet<int>();
+        HashSet<int> referencingMaterials = new HashSet<int>();
         // This reads attached and terrain, which are filled below. It is only invoked in the final
         // logging loop, after both are complete.
         var describeOwner = new System.Func<MaterialSlot, string>(owner => {
@@ -111,7 +111,7 @@ static class ParallaxStockTextureAudit {
                     slotsByTexture.Add(textureId, slots);
                 }
                 slots.Add(new MaterialSlot(id, material.name + "." + property + "#" + id));
-                fixedMaterials.Add(id);
+                referencingMaterials.Add(id);
             }
         }
 
@@ -119,7 +119,7 @@ static class ParallaxStockTextureAudit {
         // valid scene are tagged "asset:". The set collapses repeated owner labels.
         foreach (Renderer renderer in Resources.FindObjectsOfTypeAll<Renderer>()) {
             foreach (Material material in renderer.sharedMaterials) {
-                if (material == null || !fixedMaterials.Contains(material.GetInstanceID())) continue;
+                if (material == null || !referencingMaterials.Contains(material.GetInstanceID())) continue;
                 int materialId = material.GetInstanceID();
                 HashSet<string> owners;
                 if (!attached.TryGetValue(materialId, out owners)) {

@@ -167,8 +167,8 @@ internal sealed class ParallaxFarTextureResidency
                 calculated = true;
             }
             // The current main body is loaded without the size and frustum tests.
-            bool target = record.Component.celestialBody != FlightGlobals.currentMainBody;
-            if (!target || (LargeEnough(record, camera) && Intersects(record.Renderer.bounds, camera, cullPlanes, 0.01f)))
+            bool notMainBody = record.Component.celestialBody != FlightGlobals.currentMainBody;
+            if (!notMainBody || (LargeEnough(record, camera) && Intersects(record.Renderer.bounds, camera, cullPlanes, 0.01f)))
             {
                 Stopwatch timer = Stopwatch.StartNew();
                 body.Load();
