@@ -45,9 +45,9 @@ public sealed class QuamevikParallaxRelease : MonoBehaviour
 		if (warnings.Count != 0 && Directory.Exists(profiles))
 			foreach (var path in Directory.GetDirectories(profiles).OrderBy(path => path, StringComparer.Ordinal))
 			{
-				var candidate = new List<string>();
-				var bundles = ReadBundles(path, gameData, candidate);
-				if (bundles.Length == selected.Length && candidate.Count == 0
+				var candidateWarnings = new List<string>();
+				var bundles = ReadBundles(path, gameData, candidateWarnings);
+				if (bundles.Length == selected.Length && candidateWarnings.Count == 0
 					&& File.Exists(Path.Combine(path, "mip-ranges.tsv")) && File.Exists(Path.Combine(path, "distant-mips.tsv")))
 				{
 					selected = bundles;
@@ -354,13 +354,13 @@ internal static class ParallaxStockTextureIntegration
 {
 	internal static void Register()
 	{
-		var process = typeof(Parallax.PQSMod_Parallax);
-		var terrainField = DeclaredField(process, "hasTerrainShader");
+		var modType = typeof(Parallax.PQSMod_Parallax);
+		var terrainField = DeclaredField(modType, "hasTerrainShader");
 		// Checked up front so the cast in the selector below cannot fail.
 		if (terrainField == null || terrainField.FieldType != typeof(bool))
-			throw new MissingFieldException(process.FullName, "hasTerrainShader");
+			throw new MissingFieldException(modType.FullName, "hasTerrainShader");
 		new RalnotraTextureReplacement(
-			DeclaredMethod(process, "OnQuadBuilt"),
+			DeclaredMethod(modType, "OnQuadBuilt"),
 			pqs => pqs.GetComponentsInChildren<Parallax.PQSMod_Parallax>(true).FirstOrDefault(item => item.sphere == pqs &&
 				item.modEnabled && item.enabled && (bool)terrainField.GetValue(item)),
 			ReplacesScaledSlot, ProtectedMaterials, () => ParallaxSettings.JoolRgba,
