@@ -85,9 +85,9 @@ public static class DeltaVResourceIndexFeature
 
     static void Begin(List<DeltaVEngineInfo> __0, out long __state)
     {
-        bool logical = capture != null && Thread.CurrentThread.ManagedThreadId == captureThread;
+        bool capturing = capture != null && Thread.CurrentThread.ManagedThreadId == captureThread;
         // Tracing is limited to 64 batches per capture; network inspection to the first 3.
-        if (logical && batches < 64)
+        if (capturing && batches < 64)
         {
             pending = new List<Lookup>();
             if (validateCandidate && batches < 3) InspectNetworks(__0);

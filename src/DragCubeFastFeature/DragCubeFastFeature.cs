@@ -87,13 +87,13 @@ public static class DragCubeFastFeature
         var method = AccessTools.DeclaredMethod(typeof(DragCubeList), "AddSurfaceDragDirection",
             new[] { typeof(Vector3), typeof(float), typeof(DragCubeList.CubeData).MakeByRefType() });
         var curve = AccessTools.DeclaredMethod(typeof(FloatCurve), "Evaluate", new[] { typeof(float) });
-        var components = AccessTools.DeclaredMethod(typeof(PhysicsGlobals), "DragCurveValue");
-        var power = AccessTools.DeclaredMethod(typeof(Mathf), "Pow", new[] { typeof(float), typeof(float) });
+        var dragCurveValue = AccessTools.DeclaredMethod(typeof(PhysicsGlobals), "DragCurveValue");
+        var pow = AccessTools.DeclaredMethod(typeof(Mathf), "Pow", new[] { typeof(float), typeof(float) });
         var field = AccessTools.DeclaredField(typeof(DragCubeList), "faceDirections");
-        if(method == null || curve == null || components == null || power == null || field == null ||
+        if(method == null || curve == null || dragCurveValue == null || pow == null || field == null ||
             field.FieldType != typeof(Vector3[]) || Harmony.GetPatchInfo(method) != null ||
-            Harmony.GetPatchInfo(curve) != null || Harmony.GetPatchInfo(components) != null ||
-            Harmony.GetPatchInfo(power) != null)
+            Harmony.GetPatchInfo(curve) != null || Harmony.GetPatchInfo(dragCurveValue) != null ||
+            Harmony.GetPatchInfo(pow) != null)
             return "Stock drag cube or curve method unavailable or owned by another plugin";
 
         // Reads the private static faceDirections array. Skipping visibility checks allows access
@@ -188,8 +188,8 @@ public static class DragCubeFastFeature
             var actual = default(DragCubeList.CubeData);
             DragCubeComponentsKernel.Evaluate(__0, face, ___areaOccluded, ___weightedDrag, ___weightedDepth, ref curves, ref actual);
             Write(actual);
-            string value = DragCubeFastMath.Difference(actual, __2);
-            if(value != null && difference == null) difference = "Live stock drag-cube comparison differs in " + value + " at group " + groups;
+            string mismatch = DragCubeFastMath.Difference(actual, __2);
+            if(mismatch != null && difference == null) difference = "Live stock drag-cube comparison differs in " + mismatch + " at group " + groups;
         }
     }
     static bool Valid(Vector3[] faces, float[] drag, float[] depth, float[] area)
