@@ -27,7 +27,7 @@ public static class ResourceMassFeature
         // Any existing patch, including one from an earlier Install, blocks installation.
         if (target == null || Harmony.GetPatchInfo(target) != null) return "Stock resource-mass method unavailable or already owned";
         harmony = new Harmony(Id);
-        // Replay mode skips the timing prefix and postfix.
+        // Replay mode skips the timing prefix and postfix, and only counts applications.
         if (!Offline)
         {
             Type type = typeof(ResourceMassFeature);
@@ -36,6 +36,8 @@ public static class ResourceMassFeature
                 new HarmonyMethod(type, "Begin"),
                 new HarmonyMethod(type, "End"));
         }
+        else
+            harmony.Patch(target, new HarmonyMethod(typeof(ResourceMassFeature), "Applied"));
         return "Installed";
     }
     public static string Backend() { return "Keep one ordered stock resource list per mass-and-heat calculation"; }
@@ -62,6 +64,7 @@ public static class ResourceMassFeature
         // zero marks an untimed call.
         __state = (++calls & 63u) == 0u ? Stopwatch.GetTimestamp() : 0;
     }
+    private static void Applied() { if (enabled) applications++; }
     private static void End(long __state)
     {
         if (__state == 0) return;
